@@ -1,0 +1,18 @@
+namespace Telrerex.Engine.Components
+{
+    public enum LogLevel : byte {
+        System,
+        Fatal,
+        Error,
+        Warn,
+        Info,
+        Debug,
+        Trace
+    }
+
+    public enum LogStatus : byte {
+        None,
+        Error,
+        Success
+    }
+}

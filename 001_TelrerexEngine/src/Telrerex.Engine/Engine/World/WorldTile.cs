@@ -1,0 +1,24 @@
+namespace Telrerex.Engine {
+	using Microsoft.Xna.Framework.Graphics;
+	using Microsoft.Xna.Framework;
+
+	public class WorldTile {
+		public byte texture;
+		public byte index;
+		public Rectangle positionWorld = new Rectangle();
+		public Rectangle positionChunk = new Rectangle();
+		public Rectangle positionSprite = new Rectangle();
+		public Color color = Color.White;
+
+		public WorldTile(Vector2 positionMap, Vector2 positionChunk) {
+			this.positionWorld = new Rectangle((int)positionMap.X * 32, (int)positionMap.Y * 32, 32, 32);
+			this.positionChunk = new Rectangle((int)positionChunk.X * 32, (int)positionChunk.Y * 32, 32, 32);
+		}
+
+		public void Draw(SpriteBatch batch, WorldSetTexture setTexture) {
+			batch.Draw(setTexture.texture, this.positionChunk, this.positionSprite, this.color);
+		}
+
+	}
+
+}

@@ -1,0 +1,12 @@
+using Microsoft.Xna.Framework;
+
+namespace Telrerex.Game
+{
+    class Replay
+    {
+        public Replay()
+        {
+
+        }
+    }
+}
