@@ -814,7 +814,7 @@ namespace Telrerex.Engine {
 				} catch {
 					this.doc = new XmlDocument();
 					this.doc.XmlResolver = null;
-					this.doc.LoadXml(Crypto.DecryptStringAES(writer.GetStringBuilder().ToString(), "MAP_PASSWORD_PLACEHOLDER"));
+					this.doc.LoadXml(Crypto.DecryptStringAES(writer.GetStringBuilder().ToString(), "MAP_ENCRYPTION_KEY"));
 				}
 			}
 

@@ -16,3 +16,13 @@ namespace Telrerex.Engine.Components
         Success
     }
 }
+
+namespace Telrerex.Engine.Components
+{
+    public class GameLogEntry
+    {
+        public LogLevel Level;
+        public LogStatus Status;
+        public string Message;
+    }
+}

@@ -16,7 +16,7 @@ namespace Telrerex.Engine.Variables
         public static string CurrentPath(CommandArguments args)
         {
             string path = Path.GetFullPath(args["path"] ?? Directory.GetCurrentDirectory());
-            return path + (!path.EndsWith("\\") ? "\\" : "");
+            return path + (!path.EndsWith(Path.DirectorySeparatorChar.ToString()) ? Path.DirectorySeparatorChar.ToString() : "");
         }
     }
 }
