@@ -1,0 +1,11 @@
+namespace Telrerex.Engine
+{
+    public enum DeathCause : byte
+    {
+        ByWeapon,
+        ByMelee,
+        ByGrenade,
+        BySuicide,
+        ByRestart
+    }
+}
