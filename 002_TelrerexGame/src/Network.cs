@@ -218,10 +218,10 @@ namespace Telrerex.Game
                         }
                         break;
 
-                    case NetIncomingMessageType.DiscoveryResponse:
-                        switch (incoming.ReadByte())
+                    case NetIncomingMessageType.StatusChanged:
+                        switch ((NetConnectionStatus)incoming.ReadByte())
                         {
-                            case (byte)Constants.DiscoverHeaderResponse.ServerDisconnect:
+                            case NetConnectionStatus.Disconnected:
                                 OnServerDisconnect();
                                 break;
                         }
@@ -442,7 +442,7 @@ namespace Telrerex.Game
         {
             // Request a team switch.
             outgoing = clientMain.CreateMessage();
-            outgoing.Write((byte)DataStatus.GameTeam);
+            outgoing.Write((byte)DataStatus.GameSwitch);
             outgoing.Write(team);
             clientMain.SendMessage(outgoing, NetDeliveryMethod.ReliableOrdered);
             switchRequestSent = true;
@@ -451,7 +451,7 @@ namespace Telrerex.Game
         {
             // Request an equipment change.
             outgoing = clientMain.CreateMessage();
-            outgoing.Write((byte)DataStatus.GameEquipment);
+            outgoing.Write((byte)DataStatus.GameEquip);
             outgoing.Write(wPrimary);
             outgoing.Write(wSecondary);
             outgoing.Write(grenade);
@@ -470,7 +470,7 @@ namespace Telrerex.Game
         {
             // Request spectator player change.
             outgoing = clientMain.CreateMessage();
-            outgoing.Write((byte)DataStatus.GameSpectate);
+            outgoing.Write((byte)DataStatus.GamePlayer);
             outgoing.Write(index);
             clientMain.SendMessage(outgoing, NetDeliveryMethod.ReliableOrdered);
         }
@@ -512,7 +512,7 @@ namespace Telrerex.Game
                     name = incoming.ReadString(),
                     active = incoming.ReadBoolean(),
                     position = incoming.ReadVector2(),
-                    team = (Team)incoming.ReadByte(),
+                    team = (Telrerex.Engine.Team)incoming.ReadByte(),
                     level = incoming.ReadByte(),
                     score = incoming.ReadInt32(),
                     kills = incoming.ReadInt16(),
@@ -570,7 +570,7 @@ namespace Telrerex.Game
                 id = id,
                 index = index,
                 name = incoming.ReadString(),
-                team = (Team)incoming.ReadByte()
+                team = (Telrerex.Engine.Team)incoming.ReadByte()
             };
             player.Initialize(texturePlayer, textureLight);
             player.CorrectOverlay();

@@ -59,7 +59,7 @@ namespace Telrerex.Game.Screens
 						Hide(false);
 						screenConfirm = null;
 
-						screenDefault.network.SendSuicideRequest(SuicideCause.Other);
+						screenDefault.network.SendSuicideRequest(SuicideCause.BadLuck);
 					};
 					Manager.AddScreen(screenConfirm, ScreenState.Active);
 				})

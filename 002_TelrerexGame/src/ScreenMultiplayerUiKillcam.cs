@@ -144,19 +144,19 @@ namespace Telrerex.Game.Screens
 
 			switch (cause)
 			{
-				case DeathCause.Gun:
+				case DeathCause.ByWeapon:
 					var refWeapon = screenDefault.weapons[weapon];
 
 					playerWeaponLabel.Text = refWeapon.name;
 					weaponSprite.X = (int)refWeapon.iconSprite.X;
 					weaponSprite.Y = (int)refWeapon.iconSprite.Y;
 					break;
-				case DeathCause.Melee:
+				case DeathCause.ByMelee:
 					playerWeaponLabel.Text = "Melee";
 					weaponSprite.X = 32;
 					weaponSprite.Y = 224;
 					break;
-				case DeathCause.FragGrenade:
+				case DeathCause.ByGrenade:
 					playerWeaponLabel.Text = "Frag Grenade";
 					weaponSprite.X = 64;
 					weaponSprite.Y = 224;

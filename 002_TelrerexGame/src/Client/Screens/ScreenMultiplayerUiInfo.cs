@@ -171,7 +171,7 @@ namespace Telrerex.Game.Screens
 								gameMode.Text	= "Team Deathmatch";
 								break;
 							}
-							case GameMode.Dominator:
+							case GameMode.Domination:
 							{
 								gameMode.Text	= "Domination";
 								break;
@@ -245,13 +245,13 @@ namespace Telrerex.Game.Screens
 				string spectatorNames = "";
 				foreach (KeyValuePair<byte, Player> item in screenDefault.network.players)
 				{
-					if (item.Value.team == Telrerex.Engine.Team.None)
+					if (item.Value.team == Telrerex.Engine.Team.Spectator)
 						spectatorNames += item.Value.name + ", ";
 					else
 						players.Add(new LabelPlayer(item.Value.name, item.Value.kills, item.Value.deaths, item.Value.score, item.Value.ping, item.Value.voip, item.Value.level) { id = item.Value.id, team = (byte)(item.Value.team - 1), color = Color.White * (item.Value.active ? 1f : .4f) });
 				}
 
-				if (screenDefault.player.team == Telrerex.Engine.Team.None)
+				if (screenDefault.player.team == Telrerex.Engine.Team.Spectator)
 				{
 					boxCurrent.Rectangle.Y = -30;
 					spectatorNames += screenDefault.player.name + ", ";
@@ -331,14 +331,14 @@ namespace Telrerex.Game.Screens
 					for (int boxID = boxIDSecond; boxID < boxIDCount; boxID++)
 					{
 						Team team	= (Team)(byte)(boxID - boxIDFirst);
-						if (screenDefault.player.team == Telrerex.Engine.Team.None)
+						if (screenDefault.player.team == Telrerex.Engine.Team.Spectator)
 						{
 							switch (team)
 							{
-								case Telrerex.Engine.Team.A:	boxes[boxID].Color = colorTeamA; break;
-								case Telrerex.Engine.Team.B:	boxes[boxID].Color = colorTeamB; break;
-								case Telrerex.Engine.Team.C:	boxes[boxID].Color = colorTeamC; break;
-								case Telrerex.Engine.Team.D:	boxes[boxID].Color = colorTeamD; break;
+								case Telrerex.Engine.Team.TeamA:	boxes[boxID].Color = colorTeamA; break;
+								case Telrerex.Engine.Team.TeamB:	boxes[boxID].Color = colorTeamB; break;
+								case Telrerex.Engine.Team.TeamC:	boxes[boxID].Color = colorTeamC; break;
+								case Telrerex.Engine.Team.TeamD:	boxes[boxID].Color = colorTeamD; break;
 								default:						boxes[boxID].Color = colorTeamNone; break;
 							}
 						}

@@ -105,15 +105,15 @@ namespace Telrerex.Game.Screens
 
 			switch (message)
 			{
-				case GameModeMessage.MatchCountdown:
+				case GameModeMessage.PredatorMatchStart:
 					messageFull = "The match will start in " + aux + " seconds...";
 					break;
 
-				case GameModeMessage.Attackers:
+				case GameModeMessage.PredatorRoundWinA:
 					messageFull = "The Attackers win! New round in " + aux + " seconds...";
 					break;
 
-				case GameModeMessage.Predator:
+				case GameModeMessage.PredatorRoundWinB:
 					messageFull = "The Predator wins! New round in " + aux + " seconds...";
 					break;
 

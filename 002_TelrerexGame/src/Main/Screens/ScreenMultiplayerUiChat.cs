@@ -258,7 +258,7 @@ namespace Telrerex.Game.Screens
             {
                 // move handle
                 float _height = boxMain.Height - 2;
-                float _nScale = _height / (n - start);
+                float _nScale = _height / Math.Max(n - start, 1);
                 float _pMax = (_nScale * chatLines.Count);
                 float _nScaleReverse = _height / _pMax;
                 float _hSize = _height * _nScaleReverse;

@@ -61,11 +61,11 @@ namespace Telrerex.Game.Screens
         {
             switch (screenDefault.player.team)
             {
-                case Team.Blue:
+                case Team.TeamA:
                     boxes[2].Color = Consts.COLOR_OVERLAY_SAME;
                     boxes[3].Color = Consts.COLOR_OVERLAY_ENEMY;
                     break;
-                case Team.Red:
+                case Team.TeamB:
                     boxes[2].Color = Consts.COLOR_OVERLAY_ENEMY;
                     boxes[3].Color = Consts.COLOR_OVERLAY_SAME;
                     break;
@@ -83,7 +83,7 @@ namespace Telrerex.Game.Screens
 
             foreach (WorldReactor current in reactors)
             {
-                current.Update(screenDefault, screenDefault.player.team == Team.Red ? this.basePlayerOwn : this.basePlayerNotOwn, i, reactors.Count, !CheckOutBounds(current.reactor));
+                current.Update(screenDefault, screenDefault.player.team == Team.TeamB ? this.basePlayerOwn : this.basePlayerNotOwn, i, reactors.Count, !CheckOutBounds(current.reactor));
                 i++;
             }
 
@@ -119,9 +119,10 @@ namespace Telrerex.Game.Screens
 		    foreach (EntitySection current in screenDefault.world.ReturnChunkSections(reactor.chunks))
 		    {
 			    if (current.CheckAllowValue(screenDefault.player.team))
-				    return false;
+				    continue;
 
-			    return reactor.Rectangle.Intersects(current.rect);
+			    if (reactor.Rectangle.Intersects(current.rect))
+				    return true;
 	    	}
 
 		    return false;
@@ -130,7 +131,7 @@ namespace Telrerex.Game.Screens
 	    public void UpdateScores()
 	    {
             boxes[2].Width = (int)(((float)screenDefault.scoresRound[0] / (float)screenDefault.network.scoreLimit) * 75);
-            boxes[3].Width = (int)(((float)screenDefault.scoresRound[1] / (float)screenDefault.world.entityReactors.Count) * 75);
+            boxes[3].Width = (int)(((float)screenDefault.scoresRound[1] / (float)Math.Max(1, screenDefault.world.entityReactors.Count)) * 75);
 
 	 	    boxes[2].Left = boxes[0].Right - 1 - boxes[2].Width;
 		    boxes[3].Left = boxes[1].Left + 1;	
@@ -282,8 +283,8 @@ namespace Telrerex.Game.Screens
 
                 switch (reactor.state)
                 {
-                    case EntityReactorState.Attacked:
-                    case EntityReactorState.Destroying:
+                    case EntityReactorState.Arming:
+                    case EntityReactorState.Armed:
                         _flash += Globals.Delta;
                         if (_flash >= 0.2f)
                         {
@@ -291,7 +292,7 @@ namespace Telrerex.Game.Screens
                             _flash = 0;
                         }
                         break;
-                    case EntityReactorState.Destroyed:
+                    case EntityReactorState.Blown:
                         this._opacityHud = 1;
 		                this.labelLetterColor = Consts.COLOR_OVERLAY_DEFAULT * 0.2f;
                         this.visibleIcon = false;
@@ -313,13 +314,13 @@ namespace Telrerex.Game.Screens
                     this._opacityHud = 1;
                 }
 
-                if (screenDefault.player.team == Team.White)
+                if (screenDefault.player.team == Team.Spectator)
                     this.boxProgressColor = Consts.COLOR_OVERLAY_DEFAULT;
                 
-                if (screenDefault.player.team == Team.Blue)
+                if (screenDefault.player.team == Team.TeamA)
                     this.boxProgressColor = Consts.COLOR_OVERLAY_ENEMY;
                     
-                if (screenDefault.player.team == Team.Red)
+                if (screenDefault.player.team == Team.TeamB)
                     this.boxProgressColor = Consts.COLOR_OVERLAY_SAME;
 
                 this.labelLetterColor = this.boxProgressColor;
@@ -331,7 +332,7 @@ namespace Telrerex.Game.Screens
                 if (reactor.Intersects(screenDefault.player.rectF) && screenDefault.player.active)  
                 {
                     screenDefault.player.reactor = reactor;
-                    this.boxBackground.Visible = (reactor.state == EntityReactorState.Locked) || (reactor.state == EntityReactorState.Destroying);
+                    this.boxBackground.Visible = (reactor.state == EntityReactorState.Defusing) || (reactor.state == EntityReactorState.Armed);
                     this.boxProgress.Visible = this.boxBackground.Visible;
                     this.visible = true;
                     this.opacity = 1;
@@ -380,7 +381,7 @@ namespace Telrerex.Game.Screens
 
             public void DrawMinimap(SpriteBatch batch, Texture2D icons, float zoom)
             {
-                if (reactor.state == EntityReactorState.Destroyed) return;
+                if (reactor.state == EntityReactorState.Blown) return;
 
                 this.positionMinimap = reactor.position * zoom;
                 if (this.visibleIcon)

@@ -108,7 +108,7 @@ namespace Telrerex.Game.Screens
 			{
 				if (screenDefault.network.players.ContainsKey(focusedPlayerIndex))
 				{
-					if (!focusedPlayerObject.active && screenDefault.network.spectator == SpectatorMode.Follow)
+					if (!focusedPlayerObject.active && screenDefault.network.spectator == SpectatorMode.Team)
 					{
 						DisableFollow();
 					}
@@ -123,7 +123,7 @@ namespace Telrerex.Game.Screens
 					DisableFollow();
 				}
 			}
-			if (screenDefault.network.spectator == SpectatorMode.Follow && !hasPlayerFocus)
+			if (screenDefault.network.spectator == SpectatorMode.Team && !hasPlayerFocus)
 			{
 				GoToPlayer(focusedPlayerIndex, false);
 			}
@@ -154,7 +154,7 @@ namespace Telrerex.Game.Screens
 			{
 				overrideVisible = !overrideVisible;
 			}
-			if (screenDefault.network.spectator == SpectatorMode.NoClip || screenDefault.player.team == Team.None)
+			if (screenDefault.network.spectator == SpectatorMode.Enabled || screenDefault.player.team == Team.Spectator)
 			{
 				Vector2 vector = Vector2.Zero;
 				Vector2 position = screenDefault.camera.Position;
@@ -323,7 +323,7 @@ namespace Telrerex.Game.Screens
 
 		public bool CheckIfPlayerCanFocus(Player player)
 		{
-			return screenDefault.network.spectator == SpectatorMode.NoClip || (screenDefault.network.spectator == SpectatorMode.Follow && player.team == screenDefault.player.team);
+			return screenDefault.network.spectator == SpectatorMode.Enabled || (screenDefault.network.spectator == SpectatorMode.Team && player.team == screenDefault.player.team);
 		}
 
 		public List<byte> GetActivePlayerIndexes()
@@ -411,7 +411,7 @@ namespace Telrerex.Game.Screens
 				return;
 			}
 			buttonFocusSelect.boxNormal = player.drawNameColor * 0.2f;
-			string text = string.Format("{0} {1}", player.name, (screenDefault.world.mode == GameMode.FreeForAll) ? "" : ("(" + player.team.ToString().Replace("Team", "") + ")"));
+			string text = string.Format("{0} {1}", player.name, (screenDefault.world.mode == GameMode.Deathmatch) ? "" : ("(" + player.team.ToString().Replace("Team", "") + ")"));
 			string text2 = string.Format("Health: {0}%\nK/D: {1}/{2}", player.health, player.kills, player.deaths);
 			labelFollowingName.Text = text;
 			labelFollowingStats.Text = text2;
@@ -441,7 +441,7 @@ namespace Telrerex.Game.Screens
 			{
 				if (keyValuePair.Value.active && CheckIfPlayerCanFocus(keyValuePair.Value))
 				{
-					buttonPlayers.Add(new ScreenMultiplayerUiSpectator.ButtonPlayer(keyValuePair.Key, keyValuePair.Value.name, keyValuePair.Value.kills, keyValuePair.Value.team, new Button(Globals.TextureBlank, Program.fontChat, string.Format("{0} {1}", keyValuePair.Value.name, (screenDefault.world.mode == GameMode.FreeForAll) ? "" : ("(" + keyValuePair.Value.team.ToString().Replace("Team", "") + ")")), new Vector2((float)buttonFocusCancel.X, (float)buttonFocusCancel.Y), Vector2.Zero, 250, 32, true)
+					buttonPlayers.Add(new ScreenMultiplayerUiSpectator.ButtonPlayer(keyValuePair.Key, keyValuePair.Value.name, keyValuePair.Value.kills, keyValuePair.Value.team, new Button(Globals.TextureBlank, Program.fontChat, string.Format("{0} {1}", keyValuePair.Value.name, (screenDefault.world.mode == GameMode.Deathmatch) ? "" : ("(" + keyValuePair.Value.team.ToString().Replace("Team", "") + ")")), new Vector2((float)buttonFocusCancel.X, (float)buttonFocusCancel.Y), Vector2.Zero, 250, 32, true)
 					{
 						boxNormal = keyValuePair.Value.drawNameColor * 0.2f
 					}));

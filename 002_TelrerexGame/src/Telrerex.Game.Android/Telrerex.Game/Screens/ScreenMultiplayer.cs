@@ -5,7 +5,6 @@ using System.Globalization;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
@@ -207,9 +206,9 @@ namespace Telrerex.Game.Screens
 
 			// Load variables
 			this.crosshair = new Crosshair();
-			this.crosshair.type = Telrerex.Game.Manager.Configuration.mpCrosshairType;
-			this.crosshair.color = Telrerex.Game.Manager.Configuration.mpCrosshairColor;
-			this.crosshair.translucent = Telrerex.Game.Manager.Configuration.mpCrosshairTranslucent;
+			this.crosshair.type = Manager.Configuration.mpCrosshairType;
+			this.crosshair.color = Manager.Configuration.mpCrosshairColor;
+			this.crosshair.translucent = Manager.Configuration.mpCrosshairTranslucent;
 
 			this.scoresRound = new List<short>();
 			this.scoresGlobal = new List<short>();
@@ -236,7 +235,7 @@ namespace Telrerex.Game.Screens
 			this.camera = new Camera(Manager.GraphicsDevice) { ZoomRes = 1f };
 			this.camera.OnZoom += delegate
 			{
-				this.world.CalculateChunkBounds(Telrerex.Game.Manager.Configuration.screenWidth, Telrerex.Game.Manager.Configuration.screenHeight, this.camera.Zoom);
+				this.world.CalculateChunkBounds(Manager.Configuration.screenWidth, Manager.Configuration.screenHeight, this.camera.Zoom);
 			};
 
 			// Load rest of visuals
@@ -271,19 +270,19 @@ namespace Telrerex.Game.Screens
 
 			this.network.OnServerDisconnect += this.NetworkServerDisconnect;
 
-			this.network.playerName = Telrerex.Game.Manager.Configuration.mpPlayerName;
+			this.network.playerName = Manager.Configuration.mpPlayerName;
 
-			if (Telrerex.Game.Manager.lastConnectValid)
+			if (Manager.lastConnectValid)
 			{
-				this.network.serverIP = Telrerex.Game.Manager.lastConnectIP;
-				this.network.serverPort = Telrerex.Game.Manager.lastConnectPort;
-				this.network.serverPass = Telrerex.Game.Manager.lastConnectPass;
+				this.network.serverIP = Manager.lastConnectIP;
+				this.network.serverPort = Manager.lastConnectPort;
+				this.network.serverPass = Manager.lastConnectPass;
 			}
 			else
 			{
-				this.network.serverIP = Program.args["ip"] != null ? Program.args["ip"] : Telrerex.Game.Manager.Configuration.serverIP;
-				this.network.serverPort = Program.args["port"] != null ? Int32.Parse(Program.args["port"]) : Telrerex.Game.Manager.Configuration.serverPort;
-				this.network.serverPass = Program.args["pass"] != null ? Program.args["pass"] : Telrerex.Game.Manager.Configuration.serverPass;
+				this.network.serverIP = Program.args["ip"] != null ? Program.args["ip"] : Manager.Configuration.serverIP;
+				this.network.serverPort = Program.args["port"] != null ? Int32.Parse(Program.args["port"]) : Manager.Configuration.serverPort;
+				this.network.serverPass = Program.args["pass"] != null ? Program.args["pass"] : Manager.Configuration.serverPass;
 			}
 			
 			this.CreateConsoleCommands();
@@ -293,11 +292,11 @@ namespace Telrerex.Game.Screens
 			Manager.Console.Write(String.Format("Connecting to host {0} at port {1}...", this.network.serverIP, this.network.serverPort), ManagerConsole.COLOR_NORMAL);
 
 			// Send loading screen
-			if (Telrerex.Game.Manager.screenDefaultReasonTitle != "")
+			if (Manager.screenDefaultReasonTitle != "")
 			{
-				Manager.Loading.Write(Telrerex.Game.Manager.screenDefaultReasonTitle, Telrerex.Game.Manager.screenDefaultReasonMessage);
-				Telrerex.Game.Manager.screenDefaultReasonTitle = "";
-				Telrerex.Game.Manager.screenDefaultReasonMessage = "";
+				Manager.Loading.Write(Manager.screenDefaultReasonTitle, Manager.screenDefaultReasonMessage);
+				Manager.screenDefaultReasonTitle = "";
+				Manager.screenDefaultReasonMessage = "";
 			}
 			else
 			{
@@ -310,7 +309,7 @@ namespace Telrerex.Game.Screens
 		}
 		public override void ReloadContent()
 		{
-			this.connectionStatus.Position = new Vector2((Telrerex.Game.Manager.Configuration.screenWidth - this.connectionStatus.Width) - 5, 5);
+			this.connectionStatus.Position = new Vector2((Manager.Configuration.screenWidth - this.connectionStatus.Width) - 5, 5);
 
 			if (!this.Running) return;
 
@@ -322,15 +321,15 @@ namespace Telrerex.Game.Screens
 			const float baseWidth = 1280;
 			const float baseHeight = 720;
 
-			float newWidth = baseWidth * (Telrerex.Game.Manager.Configuration.screenWidth / baseWidth);
-			float newHeight = baseHeight * (Telrerex.Game.Manager.Configuration.screenWidth / baseWidth);
+			float newWidth = baseWidth * (Manager.Configuration.screenWidth / baseWidth);
+			float newHeight = baseHeight * (Manager.Configuration.screenWidth / baseWidth);
 
-			Rectangle safeZone = new Rectangle(0, (int)(Telrerex.Game.Manager.Configuration.screenHeight - newHeight) / 2, (int)newWidth, (int)newHeight);
+			Rectangle safeZone = new Rectangle(0, (int)(Manager.Configuration.screenHeight - newHeight) / 2, (int)newWidth, (int)newHeight);
 
-			this.drawFovTop = new Rectangle(0, 0, Telrerex.Game.Manager.Configuration.screenWidth, safeZone.Y);
-			this.drawFovBottom = new Rectangle(0, Telrerex.Game.Manager.Configuration.screenHeight - safeZone.Y, Telrerex.Game.Manager.Configuration.screenWidth, safeZone.Y);
+			this.drawFovTop = new Rectangle(0, 0, Manager.Configuration.screenWidth, safeZone.Y);
+			this.drawFovBottom = new Rectangle(0, Manager.Configuration.screenHeight - safeZone.Y, Manager.Configuration.screenWidth, safeZone.Y);
 
-			this.drawFlash = new Box(Globals.TextureBlank, Vector2.Zero, Telrerex.Game.Manager.Configuration.screenWidth, Telrerex.Game.Manager.Configuration.screenHeight, Color.White) { Opacity = 0f };
+			this.drawFlash = new Box(Globals.TextureBlank, Vector2.Zero, Manager.Configuration.screenWidth, Manager.Configuration.screenHeight, Color.White) { Opacity = 0f };
 			this.render = new RenderTarget2D(Manager.GraphicsDevice, Manager.Graphics.PreferredBackBufferWidth, Manager.Graphics.PreferredBackBufferHeight);
 		}
 		public override void UnloadContent()
@@ -344,14 +343,14 @@ namespace Telrerex.Game.Screens
 			if (this.player != null)
 			{
 				Manager.Console.Write("Saving player loadout...", ManagerConsole.COLOR_NORMAL);
-				if (this.world.mode == GameMode.Gunrace)
-					Telrerex.Game.Manager.Configuration.mpPlayerSkill = this.player.skill;
+				if (this.world.mode == GameMode.GunRace)
+					Manager.Configuration.mpPlayerSkill = this.player.skill;
 				else
 				{
-					Telrerex.Game.Manager.Configuration.mpPlayerWeaponPrimary = this.player.weaponPrimary;
-					Telrerex.Game.Manager.Configuration.mpPlayerWeaponSecondary = this.player.weaponSecondary;
-					Telrerex.Game.Manager.Configuration.mpPlayerGrenade = this.player.grenade;
-					Telrerex.Game.Manager.Configuration.mpPlayerSkill = this.player.skill;
+					Manager.Configuration.mpPlayerWeaponPrimary = this.player.weaponPrimary;
+					Manager.Configuration.mpPlayerWeaponSecondary = this.player.weaponSecondary;
+					Manager.Configuration.mpPlayerGrenade = this.player.grenade;
+					Manager.Configuration.mpPlayerSkill = this.player.skill;
 				}
 			}
 			if (this.screenMenu != null)
@@ -469,7 +468,7 @@ namespace Telrerex.Game.Screens
 					{
 						// Dumb players
 						kvp.Value.UpdateVoip(Globals.Delta);
-						kvp.Value.Interpolate(Telrerex.Game.Manager.Configuration.clientInterp);
+						kvp.Value.Interpolate(Manager.Configuration.clientInterp);
 						this.world.RegisterPlayer(this.world.ReturnChunks(kvp.Value.rectInflated20), kvp.Key);
 
 						if (kvp.Value.lastMoved > 0f)
@@ -552,13 +551,13 @@ namespace Telrerex.Game.Screens
 				// Skill
 				if (this.player.active)
 				{
-					if (Manager.Input.KeyDown(Telrerex.Game.Manager.Configuration.KEY_SKILL))
+					if (Manager.Input.KeyDown(Manager.Configuration.KEY_SKILL))
 						this.SkillsShoot();
 					else
 						this.SkillsStop();
 
 					// Input movement
-					this.player.sprinting = Manager.Input.KeyDown(Telrerex.Game.Manager.Configuration.KEY_SPRINT);
+					this.player.sprinting = Manager.Input.KeyDown(Manager.Configuration.KEY_SPRINT);
 					this.player.Update(Manager);
 				}
 				else
@@ -579,9 +578,9 @@ namespace Telrerex.Game.Screens
 					// Weapons
 					if (this.currentWeapon.gID == 255)
 					{
-						if (Manager.Input.MouseState.LeftButton == ButtonState.Pressed || Manager.Input.MouseState.RightButton == ButtonState.Pressed || Manager.Input.KeyDown(Telrerex.Game.Manager.Configuration.KEY_MELEE))
+						if (Manager.Input.MouseState.LeftButton == ButtonState.Pressed || Manager.Input.MouseState.RightButton == ButtonState.Pressed || Manager.Input.KeyDown(Manager.Configuration.KEY_MELEE))
 							this.MeleeShoot();
-						else if (Manager.Input.LeftClicked || Manager.Input.RightClicked || Manager.Input.KeyPressed(Telrerex.Game.Manager.Configuration.KEY_MELEE))
+						else if (Manager.Input.LeftClicked || Manager.Input.RightClicked || Manager.Input.KeyPressed(Manager.Configuration.KEY_MELEE))
 							this.meleeFreeShot = true;
 					}
 					else
@@ -591,36 +590,36 @@ namespace Telrerex.Game.Screens
 						else if (Manager.Input.LeftClicked)
 							this.currentWeapon.gCanShoot = true;
 
-						if (Manager.Input.MouseState.RightButton == ButtonState.Pressed || Manager.Input.KeyDown(Telrerex.Game.Manager.Configuration.KEY_MELEE))
+						if (Manager.Input.MouseState.RightButton == ButtonState.Pressed || Manager.Input.KeyDown(Manager.Configuration.KEY_MELEE))
 							this.MeleeShoot();
-						else if (Manager.Input.RightClicked || Manager.Input.KeyPressed(Telrerex.Game.Manager.Configuration.KEY_MELEE))
+						else if (Manager.Input.RightClicked || Manager.Input.KeyPressed(Manager.Configuration.KEY_MELEE))
 							this.meleeFreeShot = true;
 					}
 
-					if (Manager.Input.KeyPressed(Telrerex.Game.Manager.Configuration.KEY_WEAPON_RELOAD))
+					if (Manager.Input.KeyPressed(Manager.Configuration.KEY_WEAPON_RELOAD))
 						this.WeaponsReload();
-					else if (Manager.Input.KeyPressed(Telrerex.Game.Manager.Configuration.KEY_WEAPON_SWITCH))
+					else if (Manager.Input.KeyPressed(Manager.Configuration.KEY_WEAPON_SWITCH))
 						this.WeaponsSwitch();
 
 					// Grenades
-					if (Manager.Input.KeyPressed(Telrerex.Game.Manager.Configuration.KEY_GRENADE))
+					if (Manager.Input.KeyPressed(Manager.Configuration.KEY_GRENADE))
 						this.GrenadesShoot();
 
 					// Overlay
 					if (this.network.overlays)
 					{
-						if (Telrerex.Game.Manager.Configuration.mpOverlayToggle)
+						if (Manager.Configuration.mpOverlayToggle)
 						{
-							if (Manager.Input.KeyPressed(Telrerex.Game.Manager.Configuration.KEY_OVERLAY))
+							if (Manager.Input.KeyPressed(Manager.Configuration.KEY_OVERLAY))
 								this.overlayToggled = !this.overlayToggled;
 						}
 						else
-							this.overlayToggled = Manager.Input.KeyDown(Telrerex.Game.Manager.Configuration.KEY_OVERLAY);
+							this.overlayToggled = Manager.Input.KeyDown(Manager.Configuration.KEY_OVERLAY);
 					}
 				}
 
 				// Specific focus
-				if (Manager.Input.KeyPressed(Telrerex.Game.Manager.Configuration.KEY_OPTION_CANCEL))
+				if (Manager.Input.KeyPressed(Manager.Configuration.KEY_OPTION_CANCEL))
 					this.screenMenu.Show();
 			}
 
@@ -748,7 +747,7 @@ namespace Telrerex.Game.Screens
 						kvp.Value.DrawOverlay(Manager.Batch, true);
 
 				if (this.player.active && this.player.drawOverlay)
-					this.player.DrawOverlay(Manager.Batch, Telrerex.Game.Manager.Configuration.mpOverlayName);
+					this.player.DrawOverlay(Manager.Batch, Manager.Configuration.mpOverlayName);
 			}
 
 			// Dead players
@@ -969,7 +968,7 @@ namespace Telrerex.Game.Screens
 				this.world.GenerateWorld(Manager, this.poemStack);
 
 				Manager.Console.Write("Map loaded.", ManagerConsole.COLOR_NORMAL);
-				this.network.SendMapLoaded(this.world.hash, this.world.@set.globalHash, Telrerex.Game.Manager.Configuration.mpPlayerWeaponPrimary, Telrerex.Game.Manager.Configuration.mpPlayerWeaponSecondary, Telrerex.Game.Manager.Configuration.mpPlayerGrenade, Telrerex.Game.Manager.Configuration.mpPlayerSkill);
+				this.network.SendMapLoaded(this.world.hash, this.world.@set.globalHash, Manager.Configuration.mpPlayerWeaponPrimary, Manager.Configuration.mpPlayerWeaponSecondary, Manager.Configuration.mpPlayerGrenade, Manager.Configuration.mpPlayerSkill);
 
 				this.loadedMap = true;
 
@@ -981,13 +980,13 @@ namespace Telrerex.Game.Screens
 			{
 				switch (this.world.fileError)
 				{
-					case FileStatus.MapMissing:
+					case FileStatus.MissingMap:
 						Manager.Loading.Write("Map file missing", "Waiting for server to send it");
-						this.network.SendFileMissing(FileStatus.MapMissing);
+						this.network.SendFileMissing(FileStatus.MissingMap);
 						break;
-					case FileStatus.TextureSetMissing:
+					case FileStatus.MissingSet:
 						Manager.Loading.Write("Texture set missing", "Waiting for server to send it");
-						this.network.SendFileMissing(FileStatus.TextureSetMissing, this.world.@set.errorFile);
+						this.network.SendFileMissing(FileStatus.MissingSet, this.world.@set.errorFile);
 						break;
 					default:
 						this.network.Disconnect(String.Format("Error loading {0}:\n{1}", file, ex.Message));
@@ -1024,7 +1023,7 @@ namespace Telrerex.Game.Screens
 				case GameMode.Predator:
 					this.screenGameMode = new ScreenMultiplayerUiModePredator(this);
 					break;
-				case GameMode.Gunrace:
+				case GameMode.GunRace:
 					this.screenGameMode = new ScreenMultiplayerUiModeGunRace(this);
 					break;
 			}
@@ -1104,7 +1103,7 @@ namespace Telrerex.Game.Screens
 				if (this.player.capture == capture &&
 					(capture.state == EntityCaptureState.Neutralizing || capture.state == EntityCaptureState.Capturing))
 				{
-					Byte round = (Byte)(Math.Ceiling((Decimal)((capture.percentage / 10))) * 10);
+					Byte round = (Byte)(Math.Ceiling(((Decimal)capture.percentage / 10)) * 10);
 					if (screen.lastBeeped == round || round < 0 || round > 100)
 						continue;
 
@@ -1118,10 +1117,10 @@ namespace Telrerex.Game.Screens
 				// Light color is defined by the team holding it
 				switch (capture.Team)
 				{
-					case Team.A:
+					case Team.TeamA:
 						capture.light.Color = Consts.COLOR_OVERLAY_A;
 						break;
-					case Team.B:
+					case Team.TeamB:
 						capture.light.Color = Consts.COLOR_OVERLAY_B;
 						break;
 					default:
@@ -1136,7 +1135,7 @@ namespace Telrerex.Game.Screens
 			{
 				switch (reactor.state)
 				{
-					case EntityReactorState.Disarming:
+					case EntityReactorState.Defusing:
 					case EntityReactorState.Armed:
 						reactor.armedLightElapsed += reactor.armedPercentage < 90 ? Globals.Delta : 0f;
 						reactor.lastBeepedArmedElapsed += Globals.Delta;
@@ -1208,9 +1207,9 @@ namespace Telrerex.Game.Screens
 				}
 
 				// Sound indicators
-				if (reactor.state == EntityReactorState.Arming || reactor.state == EntityReactorState.Disarming)
+				if (reactor.state == EntityReactorState.Arming || reactor.state == EntityReactorState.Defusing)
 				{
-					Byte action = (Byte)Math.Ceiling((Decimal)(reactor.activityPercentage / 10));
+					Byte action = (Byte)Math.Ceiling((Decimal)reactor.activityPercentage / 10);
 
 					if (reactor.lastBeepedAction != action)
 					{
@@ -1227,7 +1226,7 @@ namespace Telrerex.Game.Screens
 
 			foreach (EntityFlag flag in this.world.entityFlags)
 			{
-				if (flag.state == EntityFlagState.Carried)
+				if (flag.state == EntityFlagState.Player)
 				{
 					Player player;
 					if (this.network.playerIndex == flag.player)
@@ -1250,11 +1249,11 @@ namespace Telrerex.Game.Screens
 		}
 		public void UpdatePredatorHeartbeats()
 		{
-			if (!this.player.active || this.player.team != Team.B)
+			if (!this.player.active || this.player.team != Team.TeamB)
 				return;
 
 			foreach (KeyValuePair<Byte, Player> kvp in this.network.players)
-				if (kvp.Value.active && kvp.Value.team == Team.A)
+				if (kvp.Value.active && kvp.Value.team == Team.TeamA)
 				{
 					float distance = Vector2.Distance(this.player.position, kvp.Value.position);
 					float length = kvp.Value.secondHeartbeat ? 0.18f : Math.Max(0.27f, (distance * 0.6f / 192f));
@@ -1365,9 +1364,11 @@ namespace Telrerex.Game.Screens
 			foreach (Grenade grenade in this.grenades)
 			{
 				grenade.remove = true;
-				grenade.render = true;
-				grenade.sound = true;
+				grenade.render = false;
+				grenade.sound = false;
+				this.world.krypton.LightsDynamic.Remove(grenade.light);
 			}
+			this.grenades.Clear();
 
 			Manager.Console.Write("Round restarted...", ManagerConsole.COLOR_NORMAL);
 		}
@@ -1388,8 +1389,8 @@ namespace Telrerex.Game.Screens
 		public Boolean SameTeam(Player player1, Player player2)
 		{
 			if (player1 == player2) return false;
-			if (this.world.mode == GameMode.FreeForAll) return false;
-			if ((this.world.mode == GameMode.Gunrace && this.network.gunRaceAll)) return false;
+			if (this.world.mode == GameMode.Deathmatch) return false;
+			if ((this.world.mode == GameMode.GunRace && this.network.gunRaceAll)) return false;
 			return player1.team == player2.team;
 		}
 
@@ -1400,21 +1401,21 @@ namespace Telrerex.Game.Screens
 		{
 			if (!this.Running) return;
 
-			if (Manager.Input.KeyPressed(Telrerex.Game.Manager.Configuration.KEY_CHAT_TOGGLE))
+			if (Manager.Input.KeyPressed(Manager.Configuration.KEY_CHAT_TOGGLE))
 			{
 				this.screenChat.ToggleMessages(!this.screenChat.Showing);
 			}
-			else if (Manager.Input.KeyPressed(Telrerex.Game.Manager.Configuration.KEY_CHAT_TO_ALL)  ||
-					 Manager.Input.KeyPressed(Telrerex.Game.Manager.Configuration.KEY_CHAT_TO_TEAM))
+			else if (Manager.Input.KeyPressed(Manager.Configuration.KEY_CHAT_TO_ALL)  ||
+					 Manager.Input.KeyPressed(Manager.Configuration.KEY_CHAT_TO_TEAM))
 				this.screenChat.ToggleWrite(true);
 		}
 		public void CheckCommonKeyScoreboard()
 		{
 			if (!this.Playing) return;
 
-			if (Manager.Input.KeyDown(Telrerex.Game.Manager.Configuration.KEY_SCOREBOARD))
+			if (Manager.Input.KeyDown(Manager.Configuration.KEY_SCOREBOARD))
 				this.screenInfo.State = ScreenState.Active;
-			else if (Manager.Input.KeyPressed(Telrerex.Game.Manager.Configuration.KEY_SCOREBOARD))
+			else
 				this.screenInfo.State = ScreenState.Inactive;
 		}
 
@@ -1464,14 +1465,14 @@ namespace Telrerex.Game.Screens
 			{
 				if (!command.HasArguments)
 				{
-					Manager.Console.Write(String.Format("{0}f", Telrerex.Game.Manager.Configuration.clientInterp), ManagerConsole.COLOR_NORMAL);
+					Manager.Console.Write(String.Format("{0}f", Manager.Configuration.clientInterp), ManagerConsole.COLOR_NORMAL);
 					return;
 				}
 
 				float result = Single.Parse(command.Arguments, NumberStyles.Float, CultureInfo.InvariantCulture.NumberFormat);
-				Telrerex.Game.Manager.Configuration.clientInterp = result;
+				Manager.Configuration.clientInterp = result;
 
-				Manager.Console.Write(String.Format("interp is now {0}f", Telrerex.Game.Manager.Configuration.clientInterp), ManagerConsole.COLOR_NORMAL);
+				Manager.Console.Write(String.Format("interp is now {0}f", Manager.Configuration.clientInterp), ManagerConsole.COLOR_NORMAL);
 			}, "Changes interpolation value in order to make other players' movement smoother.", "interp [amount]");
 
 			// RCON
@@ -1624,13 +1625,13 @@ namespace Telrerex.Game.Screens
 		}
 		private void WeaponsReset(Boolean alive = false, Byte current = 0, Boolean recharge = true)
 		{
-			if (this.world.mode == GameMode.Gunrace)
+			if (this.world.mode == GameMode.GunRace)
 			{
 				this.currentWeapons = this.player.weaponPrimaryO != 255
 					? new Weapon[] { (Weapon)this.weapons[(Int32)this.player.weaponPrimaryO].Clone() }
 					: new Weapon[] { Weapon.Melee };
 			}
-			else if (this.world.mode == GameMode.Predator && this.player.team == Team.B)
+			else if (this.world.mode == GameMode.Predator && this.player.team == Team.TeamB)
 			{
 				this.currentWeapons = new Weapon[] { Weapon.Melee }; 
 			}
@@ -1640,7 +1641,7 @@ namespace Telrerex.Game.Screens
 			}
 
 			foreach (Weapon weapon in this.currentWeapons)
-				weapon.Reset(alive, this.world.mode == GameMode.Gunrace);
+				weapon.Reset(alive, this.world.mode == GameMode.GunRace);
 
 			this.currentWeaponSlot = (Byte)MathHelper.Clamp(current, 0f, (Single)(this.currentWeapons.Length - 1));
 			this.currentWeapon = this.currentWeapons[this.currentWeaponSlot];
@@ -1940,7 +1941,7 @@ namespace Telrerex.Game.Screens
 		{
 			if (this.skills.Count > 0)
 			{
-				Byte index = this.world.mode == GameMode.Gunrace || (this.world.mode == GameMode.Predator && this.player.team == Team.B) ? this.player.skillO : this.player.skill;
+				Byte index = this.world.mode == GameMode.GunRace || (this.world.mode == GameMode.Predator && this.player.team == Team.TeamB) ? this.player.skillO : this.player.skill;
 				this.currentSkill = (Skill)this.skills[(Int32)index].Clone();
 				this.currentSkill.Reset();
 
@@ -2213,7 +2214,7 @@ namespace Telrerex.Game.Screens
 								this.camera.Shake(0.30f, 5f, Vector2.Distance(remove.position, this.camera.Position), 600f);
 
 								break;
-							case GrenadeType.FlashBang:
+							case GrenadeType.Flashbang:
 								this.grenadeFlashEffect.Trigger(remove.position);
 								this.camera.Shake(0.20f, 4f, Vector2.Distance(remove.position, this.camera.Position), 600f);
 
@@ -2226,7 +2227,7 @@ namespace Telrerex.Game.Screens
 									flashBang.Color = color;
 								}}, true);
 								break;
-							case GrenadeType.SmokeBridge:
+							case GrenadeType.Smoke:
 								this.grenadeSmokeEffect.Trigger(remove.position);
 								break;
 						}
@@ -2391,7 +2392,7 @@ namespace Telrerex.Game.Screens
 						return true;
 					}
 					else if (bullet.local && bullet.rectF.Intersects(player.rectInflated10))
-						if (this.world.mode != GameMode.Predator || player.team != Team.B)
+						if (this.world.mode != GameMode.Predator || player.team != Team.TeamB)
 							player.ActivateOverlay(true);
 				}
 			}
@@ -2855,7 +2856,7 @@ namespace Telrerex.Game.Screens
 					player = this.player;
 
 					// Secondary sync for gun race loadout or if equipment needs update
-					if (this.world.mode == GameMode.Gunrace && player.weaponPrimaryO != evt.wPrimaryO)
+					if (this.world.mode == GameMode.GunRace && player.weaponPrimaryO != evt.wPrimaryO)
 					{
 						player.weaponPrimaryO = evt.wPrimaryO;
 						this.WeaponsReset(player.active, 0, false);
@@ -2911,7 +2912,7 @@ namespace Telrerex.Game.Screens
 					victim.overlayTimeElapsed = victim.overlayTimeLimit;
 					this.screenKillcam.ShowKillcam(killer, cause, evt.str, evt.weapon);
 
-					this.SwapPlayerState(false, evt.wait, this.network.killcam && !(cause == DeathCause.TeamKilled));
+					this.SwapPlayerState(false, evt.wait, this.network.killcam && !(cause == DeathCause.ByRestart));
 				}
 				else if (this.network.players.ContainsKey(evt.victim))
 				{
@@ -2922,7 +2923,7 @@ namespace Telrerex.Game.Screens
 					continue;
 
 				// Player has a cadaver!
-				if (cause != DeathCause.TeamKilled)
+				if (cause != DeathCause.ByRestart)
 				{
 					Manager.Sound.PlaySfxCue("Player_Death", victim.position, true);
 					this.deadPlayers.Add(victim.position, victim.rotation);
@@ -2976,10 +2977,10 @@ namespace Telrerex.Game.Screens
 					else
 						switch ((SwitchCause)evt.message)
 						{
-							case SwitchCause.AlmostFinished:
+							case SwitchCause.GameEnding:
 								this.screenEvent.AddEvent("You", "", "cannot switch teams because the game is almost finishing.", Color.White, Color.White);
 								break;
-							case SwitchCause.Cooldown:
+							case SwitchCause.GameFlood:
 								this.screenEvent.AddEvent("You", "", "cannot switch teams so soon after switching.", Color.White, Color.White);
 								break;
 							case SwitchCause.TeamFull:
@@ -3044,7 +3045,7 @@ namespace Telrerex.Game.Screens
 							message = "KILL +";
 							soundString = "Score_Kill";
 							break;
-						case ScoreType.TeamKill:
+						case ScoreType.KillFF:
 							message = "TEAMKILL -";
 							colorText = Color.OrangeRed;
 							soundString = "Score_Negative";
@@ -3073,11 +3074,11 @@ namespace Telrerex.Game.Screens
 							message = "BASE ARMED ASSIST +";
 							soundString = "Score_Capture";
 							break;
-						case ScoreType.BaseDefended:
+						case ScoreType.BaseDefused:
 							message = "BASE DEFENDED +";
 							soundString = "Score_Capture";
 							break;
-						case ScoreType.BaseDefendedAssist:
+						case ScoreType.BaseDefusedAssist:
 							message = "BASE DEFENDED ASSIST +";
 							soundString = "Score_Capture";
 							break;
@@ -3101,7 +3102,6 @@ namespace Telrerex.Game.Screens
 							message = "FLAG CAPTURED +";
 							soundString = "Score_Capture";
 							break;
-						case ScoreType.Assist:
 						default:
 							message = "+";
 							soundString = "Score_Kill";
@@ -3121,7 +3121,7 @@ namespace Telrerex.Game.Screens
 
 				Team team = (Team)evt.team;
 				if (evt.pvt == 0 || evt.pvt == this.network.playerIndex)
-					if (team == Team.Both || this.player.team == team)
+					if (team == Team.Everyone || this.player.team == team)
 					{
 						if (evt.system)
 							this.screenHUD.ChangeServerMessage(true, evt.message);
@@ -3141,9 +3141,9 @@ namespace Telrerex.Game.Screens
 				if (evt.all || ((evt.team || (evt.index == this.network.playerIndex)) && (!evt.team || evt.index == (int)this.player.team)))
 					switch (msg)
 					{
-						case GameModeMessage.PredatorStart:
-						case GameModeMessage.PredatorPlayerRemoved:
-						case GameModeMessage.PredatorPlayerSwitched:
+						case GameModeMessage.PredatorMatchStart:
+						case GameModeMessage.PredatorRoundWinA:
+						case GameModeMessage.PredatorRoundWinB:
 							((ScreenMultiplayerUiModePredator)this.screenGameMode).ShowMessage(msg, evt.aux);
 							break;
 					}
@@ -3342,8 +3342,8 @@ namespace Telrerex.Game.Screens
 
 		private void NetworkServerDisconnect()
 		{
-			Telrerex.Game.Manager.screenDefaultReasonTitle = "";
-			Telrerex.Game.Manager.screenDefaultReasonMessage = "";
+			Manager.screenDefaultReasonTitle = "";
+			Manager.screenDefaultReasonMessage = "";
 
 			String reason = this.network.incoming.ReadString();
 			this.roundFinished = this.Endmatch || reason == "Restarting...";
@@ -3361,10 +3361,10 @@ namespace Telrerex.Game.Screens
 			}
 			else
 			{
-				Telrerex.Game.Manager.screenDefaultReasonTitle = "Server is changing map";
-				Telrerex.Game.Manager.screenDefaultReasonMessage = "Reinitializing the game session...";
+				Manager.screenDefaultReasonTitle = "Server is changing map";
+				Manager.screenDefaultReasonMessage = "Reinitializing the game session...";
 
-				Manager.Loading.Write(Telrerex.Game.Manager.screenDefaultReasonTitle, Telrerex.Game.Manager.screenDefaultReasonMessage);
+				Manager.Loading.Write(Manager.screenDefaultReasonTitle, Manager.screenDefaultReasonMessage);
 				Manager.RemoveScreen(this);
 			}
 

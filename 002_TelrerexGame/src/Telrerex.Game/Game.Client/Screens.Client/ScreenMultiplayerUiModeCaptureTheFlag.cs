@@ -102,7 +102,7 @@ namespace Telrerex.Game.Screens
 
 				this.positionHud = new Vector2((screenDefault.camera.Screen.Width - (limit - 1) * 34) / 2f + index * 34, 32);
 
-				if (this.flag.state == EntityFlagState.Captured || this.flag.state == EntityFlagState.Captureless)
+				if (this.flag.state == EntityFlagState.Player || this.flag.state == EntityFlagState.Loose)
 				{
 					this._opacity = 0.85f;
 					this._flash += Globals.Delta;
@@ -118,10 +118,10 @@ namespace Telrerex.Game.Screens
 					this._opacity = 0.6f;
 				}
 
-				if (screenDefault.player.team == Team.Other)
+				if (screenDefault.player.team == Team.Spectator)
 				{
-					if (this.flag.Team == Team.Team1) this.color = Consts.COLOR_OVERLAY_A;
-					else if (this.flag.Team == Team.Team2) this.color = Consts.COLOR_OVERLAY_B;
+					if (this.flag.Team == Team.TeamA) this.color = Consts.COLOR_OVERLAY_A;
+					else if (this.flag.Team == Team.TeamB) this.color = Consts.COLOR_OVERLAY_B;
 				}
 				else if (this.flag.Team != screenDefault.player.team)
 				{
@@ -254,11 +254,11 @@ namespace Telrerex.Game.Screens
 			Team team = this.screenDefault.player.team;
 			switch (team)
 			{
-				case Team.Team1:
+				case Team.TeamA:
 					this.boxes[2].Color = Consts.COLOR_OVERLAY_SAME;
 					this.boxes[3].Color = Consts.COLOR_OVERLAY_ENEMY;
 					break;
-				case Team.Team2:
+				case Team.TeamB:
 					this.boxes[2].Color = Consts.COLOR_OVERLAY_ENEMY;
 					this.boxes[3].Color = Consts.COLOR_OVERLAY_SAME;
 					break;

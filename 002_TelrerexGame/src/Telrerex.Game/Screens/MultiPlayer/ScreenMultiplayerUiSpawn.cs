@@ -52,7 +52,7 @@ namespace Telrerex.Game.Screens
 				itemSpectate = new MenuStandardItem("Spectate", delegate { actionSpectate(); }) { tip = "Enter Spectator mode.", enabled = CanActivateSpectatorMode }
 			);
 
-			if (screenDefault.world.mode == GameMode.Crunch)
+			if (screenDefault.world.mode == GameMode.GunRace)
 				menuMain.AddItems(
 					itemGunRace = FactoryItemGunRace,
 					itemTeam = FactoryItemTeam
@@ -126,19 +126,19 @@ namespace Telrerex.Game.Screens
 			{
 				string find = "Team", rename = "Team ";
 
-				if (screenDefault.world.mode == GameMode.Rounds)
+				if (screenDefault.world.mode == GameMode.SquadDeathmatch)
 					rename = "Squad ";
-				else if (screenDefault.world.mode == GameMode.Deathmatch || (screenDefault.world.mode == GameMode.Crunch && screenDefault.network.gunRaceAll))
+				else if (screenDefault.world.mode == GameMode.Deathmatch || (screenDefault.world.mode == GameMode.GunRace && screenDefault.network.gunRaceAll))
 				{
 					find = "TeamA";
 					rename = "Playing";
 				}
-				else if (screenDefault.world.mode == GameMode.Showdown && screenDefault.player.team != Team.Spectator)
+				else if (screenDefault.world.mode == GameMode.Predator && screenDefault.player.team != Team.Spectator)
 				{
 					find = screenDefault.player.team.ToString();
 					rename = screenDefault.player.team == Team.TeamA ? "Attacker" : "Predator";
 				}
-				else if (screenDefault.world.mode == GameMode.VIP && screenDefault.player.team != Team.Spectator)
+				else if (screenDefault.world.mode == GameMode.BaseAttack && screenDefault.player.team != Team.Spectator)
 				{
 					find = screenDefault.player.team.ToString();
 					rename = screenDefault.player.team == Team.TeamA ? "Attacker" : "Defender";
@@ -197,7 +197,7 @@ namespace Telrerex.Game.Screens
 
 			}
 
-			if (screenDefault.world.mode == GameMode.Showdown)
+			if (screenDefault.world.mode == GameMode.Predator)
 			{
 				itemSpawn.Label = "Wait for round to start.";
 				itemSpawn.enabled = false;
@@ -207,7 +207,7 @@ namespace Telrerex.Game.Screens
 				if (spawnTimeElapsed > spawnTimeLimit)
 				{
 					itemSpawn.Label = "Spawn!";
-					if (screenDefault.player.team != Team.Spectator && screenDefault.world.mode != GameMode.Showdown)
+					if (screenDefault.player.team != Team.Spectator && screenDefault.world.mode != GameMode.Predator)
 						itemSpawn.enabled = true;
 					spawnWaiting = false;
 				}
@@ -363,16 +363,16 @@ namespace Telrerex.Game.Screens
 					return false;
 				switch (screenDefault.network.spectator)
 				{
-					case SpectatorMode.DeadOnly:
+					case SpectatorMode.Team:
 						if (screenDefault.world.mode == GameMode.Deathmatch)
 							return screenDefault.player.team == Team.Spectator;
-						else if (screenDefault.world.mode == GameMode.Crunch)
+						else if (screenDefault.world.mode == GameMode.GunRace)
 							return !screenDefault.network.gunRaceAll || (screenDefault.network.gunRaceAll && screenDefault.player.team == Team.Spectator);
 						return true;
 					case SpectatorMode.Enabled:
 						if (screenDefault.world.mode == GameMode.Deathmatch)
 							return false;
-						else if (screenDefault.world.mode == GameMode.Crunch)
+						else if (screenDefault.world.mode == GameMode.GunRace)
 							return !screenDefault.network.gunRaceAll;
 						else
 							return screenDefault.player.team != Team.Spectator;
@@ -424,7 +424,7 @@ namespace Telrerex.Game.Screens
 			itemSpawn.enabled = false;
 			itemSpawn.Label = "Wait...";
 
-			State = show ? ScreenState.Active : ScreenState.Hidden;
+			State = show ? ScreenState.Active : ScreenState.Inactive;
 		}
 
 		public void Deactivate(bool hide = true)

@@ -1,5 +1,3 @@
-using System.Windows.Forms;
-
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
@@ -11,21 +9,11 @@ using Lidgren.Network;
 
 using Krypton;
 using Krypton.Lights;
-using Krypton.Controls;
 using Krypton.Common;
 using ProjectMercury;
 
 using Telrerex.Engine;
-using Telrerex.Engine.Core;
-
-using Telrerex.Engine.Utility;
 using Telrerex.Game.Core;
-using Telrerex.Game.Entities;
-using Telrerex.Game.Networking;
-using Telrerex.Game.Utility;
-using Telrerex.Simulation;
-using Telrerex.Simulation.Objects;
-using Telrerex.Simulation.Objects.Entities;
 
 namespace Telrerex.Game.Screens
 {

@@ -258,18 +258,18 @@ namespace Telrerex.Game
         {
             Rectangle zero = new Rectangle(0, 0, size, size);
 
-            if ((mode == GameMode.DM || (mode == GameMode.GRD && grAll)) && team == Team.Red)
+            if ((mode == GameMode.Deathmatch || (mode == GameMode.GunRace && grAll)) && team == Team.TeamA)
                 return zero;
 
             switch (team)
             {
-                case Team.Red:
-                case Team.Spec1:
+                case Team.TeamA:
+                case Team.TeamC:
                     zero.X = size;
                     break;
-                case Team.Blue:
-                case Team.Spec2:
-                    zero.X = (mode == GameMode.MBD ? 3 : 2) * size;
+                case Team.TeamB:
+                case Team.TeamD:
+                    zero.X = (mode == GameMode.Predator ? 3 : 2) * size;
                     break;
                 default:
                     zero.X = 5 * size;
@@ -283,9 +283,9 @@ namespace Telrerex.Game
         {
             this.sprite = SwapPlayerSprite(mode, this.team, this.size, grAll);
 
-            if (mode == GameMode.DM || (mode == GameMode.GRD && grAll))
+            if (mode == GameMode.Deathmatch || (mode == GameMode.GunRace && grAll))
             {
-                if (activePlayer || activePlayerTeam == Team.None)
+                if (activePlayer || activePlayerTeam == Team.Spectator)
                 {
                     this.drawNameColor = Consts.COLOR_NAME_DEFAULT;
                     this.drawOverlayColor = Consts.COLOR_OVERLAY_DEFAULT;
@@ -306,7 +306,7 @@ namespace Telrerex.Game
                 this.drawNameColor = Consts.COLOR_NAME_DEFAULT;
                 this.drawOverlayColor = Consts.COLOR_OVERLAY_DEFAULT;
             }
-            else if (activePlayerTeam != Team.None)
+            else if (activePlayerTeam != Team.Spectator)
             {
                 if (this.team == activePlayerTeam)
                 {
@@ -323,19 +323,19 @@ namespace Telrerex.Game
             {
                 switch (this.team)
                 {
-                    case Team.Red:
+                    case Team.TeamA:
                         this.drawNameColor = Consts.COLOR_NAME_A;
                         this.drawOverlayColor = Consts.COLOR_OVERLAY_A;
                         break;
-                    case Team.Blue:
+                    case Team.TeamB:
                         this.drawNameColor = Consts.COLOR_NAME_B;
                         this.drawOverlayColor = Consts.COLOR_OVERLAY_B;
                         break;
-                    case Team.Spec1:
+                    case Team.TeamC:
                         this.drawNameColor = Consts.COLOR_NAME_C;
                         this.drawOverlayColor = Consts.COLOR_OVERLAY_C;
                         break;
-                    case Team.Spec2:
+                    case Team.TeamD:
                         this.drawNameColor = Consts.COLOR_NAME_D;
                         this.drawOverlayColor = Consts.COLOR_OVERLAY_D;
                         break;

@@ -83,7 +83,7 @@ namespace Telrerex.Game
             {
                 foreach (EntityStation entityStation in entityStations)
                 {
-                    if (entityStation.CurrentPackage == EntityStationType.Empty)
+                    if (entityStation.CurrentPackage == EntityStationType.None)
                     {
                         entityStation.rotation = 0;
                     }
@@ -173,10 +173,10 @@ namespace Telrerex.Game
 
                 switch (entityFlag.Team)
                 {
-                    case Team.Red:
+                    case Telrerex.Engine.Team.TeamA:
                         color = Consts.COLOR_OVERLAY_A;
                         break;
-                    case Team.Blue:
+                    case Telrerex.Engine.Team.TeamB:
                         color = Consts.COLOR_OVERLAY_B;
                         break;
                 }

@@ -52,7 +52,7 @@ namespace Telrerex.Game.Screens
 
             menuMain.Refresh();
 
-            String teamTerminology = screenDefault.world.mode == GameMode.TeamDeathmatch ? "Squad " : "Team ";
+            String teamTerminology = screenDefault.world.mode == GameMode.SquadDeathmatch ? "Squad " : "Team ";
 
             if (menuMain.items.Count > 0)
                 menuMain.RemoveItems(itemTeams);
@@ -69,14 +69,14 @@ namespace Telrerex.Game.Screens
                 case GameMode.GunRace:
                     if (screenDefault.network.gunRaceAll) terminologyA = "Playing";
                     break;
-                case GameMode.Ffa:
+                case GameMode.Deathmatch:
                     terminologyA = "Playing";
                     break;
-                case GameMode.Hunt:
+                case GameMode.BaseAttack:
                     terminologyA = "Attackers";
                     terminologyB = "Defenders";
                     break;
-                case GameMode.Stalk:
+                case GameMode.Predator:
                     terminologyA = "Attackers";
                     terminologyB = "Predator";
                     break;
@@ -87,57 +87,57 @@ namespace Telrerex.Game.Screens
             itemTeams.Add(new MenuInfoItem(terminologyA, " ", new Action<MenuItem>(obj =>
             {
                 obj.enabled = false;
-                screenDefault.network.SendSwitchRequest((byte)Team.Alpha);
+                screenDefault.network.SendSwitchRequest((byte)Team.TeamA);
             }))
             {
-                tag = Team.Alpha,
+                tag = Team.TeamA,
                 tip = "Choose this team to play with.",
-                enabled = screenDefault.player.team != Team.Alpha,
+                enabled = screenDefault.player.team != Team.TeamA,
                 IconTexture = screenDefault.texturePlayer,
-                IconSprite = Player.SwapPlayerSprite(screenDefault.world.mode, Team.Alpha, 32, screenDefault.network.gunRaceAll),
+                IconSprite = Player.SwapPlayerSprite(screenDefault.world.mode, Team.TeamA, 32, screenDefault.network.gunRaceAll),
                 IconSize = teamIconSize,
             });
-            if (screenDefault.world.mode != GameMode.Ffa && (screenDefault.world.mode != GameMode.GunRace || !screenDefault.network.gunRaceAll))
+            if (screenDefault.world.mode != GameMode.Deathmatch && (screenDefault.world.mode != GameMode.GunRace || !screenDefault.network.gunRaceAll))
             {
                 itemTeams.Add(new MenuInfoItem(terminologyB, " ", new Action<MenuItem>(obj =>
                 {
                     obj.enabled = false;
-                    screenDefault.network.SendSwitchRequest((byte)Team.Bravo);
+                    screenDefault.network.SendSwitchRequest((byte)Team.TeamB);
                 }))
                 {
-                    tag = Team.Bravo,
+                    tag = Team.TeamB,
                     tip = "Choose this team to play with.",
-                    enabled = screenDefault.player.team != Team.Bravo,
+                    enabled = screenDefault.player.team != Team.TeamB,
                     IconTexture = screenDefault.texturePlayer,
-                    IconSprite = Player.SwapPlayerSprite(screenDefault.world.mode, Team.Bravo, 32, screenDefault.network.gunRaceAll),
+                    IconSprite = Player.SwapPlayerSprite(screenDefault.world.mode, Team.TeamB, 32, screenDefault.network.gunRaceAll),
                     IconSize = teamIconSize,
                 });
-                if (screenDefault.world.mode == GameMode.TeamDeathmatch)
+                if (screenDefault.world.mode == GameMode.SquadDeathmatch)
                 {
                     itemTeams.Add(new MenuInfoItem(terminologyC, " ", new Action<MenuItem>(obj =>
                     {
                         obj.enabled = false;
-                        screenDefault.network.SendSwitchRequest((byte)Team.Charlie);
+                        screenDefault.network.SendSwitchRequest((byte)Team.TeamC);
                     }))
                     {
-                        tag = Team.Charlie,
+                        tag = Team.TeamC,
                         tip = "Choose this team to play with.",
-                        enabled = screenDefault.player.team != Team.Charlie,
+                        enabled = screenDefault.player.team != Team.TeamC,
                         IconTexture = screenDefault.texturePlayer,
-                        IconSprite = Player.SwapPlayerSprite(screenDefault.world.mode, Team.Charlie, 32, screenDefault.network.gunRaceAll),
+                        IconSprite = Player.SwapPlayerSprite(screenDefault.world.mode, Team.TeamC, 32, screenDefault.network.gunRaceAll),
                         IconSize = teamIconSize,
                     });
                     itemTeams.Add(new MenuInfoItem(terminologyD, " ", new Action<MenuItem>(obj =>
                     {
                         obj.enabled = false;
-                        screenDefault.network.SendSwitchRequest((byte)Team.Delta);
+                        screenDefault.network.SendSwitchRequest((byte)Team.TeamD);
                     }))
                     {
-                        tag = Team.Delta,
+                        tag = Team.TeamD,
                         tip = "Choose this team to play with.",
-                        enabled = screenDefault.player.team != Team.Delta,
+                        enabled = screenDefault.player.team != Team.TeamD,
                         IconTexture = screenDefault.texturePlayer,
-                        IconSprite = Player.SwapPlayerSprite(screenDefault.world.mode, Team.Delta, 32, screenDefault.network.gunRaceAll),
+                        IconSprite = Player.SwapPlayerSprite(screenDefault.world.mode, Team.TeamD, 32, screenDefault.network.gunRaceAll),
                         IconSize = teamIconSize,
                     });
                 }
@@ -201,7 +201,7 @@ namespace Telrerex.Game.Screens
                         {
                             iitem.Info = "Spectator mode is disabled on this server.";
                         }
-                        else if (screenDefault.network.spectator == SpectatorMode.TeamOnly)
+                        else if (screenDefault.network.spectator == SpectatorMode.Team)
                         {
                             iitem.Info = "You can only spectate members of your team.";
                         }

@@ -158,7 +158,7 @@ namespace Telrerex.Game.Screens
 
             boxMain = new Box(Globals.TextureBlank, 0, 0, 800, 0, Color.Black * 0.8f);
 
-            menuMain = new Menu(Manager, "Change " + currentSlot.ToString() + (currentSlot == WeaponSlot.Equipment ? "" : " Weapon"), false) { styleWidth = 300 };
+            menuMain = new Menu(Manager, "Change " + currentSlot.ToString() + (currentSlot == WeaponSlot.Grenade ? "" : " Weapon"), false) { styleWidth = 300 };
             menuMain.cancelKey = Manager.Configuration.KEY_OPTION_CANCEL;
             menuMain.cancelItem = new MenuStandardItem("Back", new Action(() =>
             {
@@ -210,7 +210,7 @@ namespace Telrerex.Game.Screens
                             weaponSecondary = weapon_c.gID;
                         else if (currentSlot == WeaponSlot.Primary)
                             weaponPrimary = weapon_c.gID;
-                        else if (currentSlot == WeaponSlot.Equipment)
+                        else if (currentSlot == WeaponSlot.Grenade)
                             grenade = weapon_c.gID;
 
                         screenDefault.network.SendEquipmentRequest(weaponPrimary, weaponSecondary, grenade, skill);
@@ -272,7 +272,7 @@ namespace Telrerex.Game.Screens
                     playerCount[(int)screenDefault.player.weaponSecondary]++;
                     playerCountTeam[(int)screenDefault.player.weaponSecondary]++;
                     break;
-                case WeaponSlot.Equipment:
+                case WeaponSlot.Grenade:
                     foreach (var kvp in screenDefault.network.players)
                     {
                         playerCount[(int)kvp.Value.grenade]++;
@@ -294,9 +294,9 @@ namespace Telrerex.Game.Screens
                     {
                         Weapon weapon = (Weapon)iitem.tag;
 
-                        Boolean isCurrent = ((currentSlot == WeaponSlot.Primary && screenDefault.player.weaponPrimary == weapon.gID) || (currentSlot == WeaponSlot.Secondary && screenDefault.player.weaponSecondary == weapon.gID) || (currentSlot == WeaponSlot.Equipment && screenDefault.player.grenade == weapon.gID));
+                        Boolean isCurrent = ((currentSlot == WeaponSlot.Primary && screenDefault.player.weaponPrimary == weapon.gID) || (currentSlot == WeaponSlot.Secondary && screenDefault.player.weaponSecondary == weapon.gID) || (currentSlot == WeaponSlot.Grenade && screenDefault.player.grenade == weapon.gID));
 
-                        if (isCurrent && weapon.gID != indicator.current && currentSlot != WeaponSlot.Equipment)
+                        if (isCurrent && weapon.gID != indicator.current && currentSlot != WeaponSlot.Grenade)
                         {
                             indicator = new UiWeaponIndicator(Globals.TextureBlank, screenDefault.weapons[weapon.gID], weapon.gID, menuMain.Right + menuMain.scrollBarOffset + 30, menuMain.TitleBottom + (currentSlot == WeaponSlot.Primary ? 40 : 185), 660 - menuMain.Right);
 
@@ -311,21 +311,21 @@ namespace Telrerex.Game.Screens
                             description.Left = indicator.Left;
                             description.Top = ammunition.Bottom + 10;
                         }
-                        else if (isCurrent && weapon.gID != indicator.current && currentSlot == WeaponSlot.Equipment)
+                        else if (isCurrent && weapon.gID != indicator.current && currentSlot == WeaponSlot.Grenade)
                         {
                             description.Text = Label.Wrap(description.Font, weapon.description, 660 - menuMain.Right);
                             description.Left = menuMain.Right + menuMain.scrollBarOffset + 30;
                             description.Top = menuMain.TitleBottom;
                         }
 
-                        iitem.Info = String.Format("{0} player{1} using {2}", playerCount[(int)weapon.gID], (playerCount[(int)weapon.gID] == 1 ? "" : "s"), (screenDefault.world.mode != GameMode.Ffa ? String.Format("(on team: {0})", playerCountTeam[(int)weapon.gID]) : ""));
+                        iitem.Info = String.Format("{0} player{1} using {2}", playerCount[(int)weapon.gID], (playerCount[(int)weapon.gID] == 1 ? "" : "s"), (screenDefault.world.mode != GameMode.Deathmatch ? String.Format("(on team: {0})", playerCountTeam[(int)weapon.gID]) : ""));
 
                         iitem.enabled = !isCurrent && weapon.enabled;
                     }
                 }
             }
 
-            if (currentSlot != WeaponSlot.Equipment)
+            if (currentSlot != WeaponSlot.Grenade)
             {
                 indicator.UpdateComparison();
                 if (menuMain.priorityItem is MenuInfoItem && menuMain.priorityItem.tag is Weapon)
@@ -349,7 +349,7 @@ namespace Telrerex.Game.Screens
             menuMain.Draw(Manager.Batch);
 
             description.Draw(Manager.Batch);
-            if (currentSlot != WeaponSlot.Equipment)
+            if (currentSlot != WeaponSlot.Grenade)
             {
                 indicator.Draw(Manager.Batch, Globals.TextureBlank);
                 ammunition.Draw(Manager.Batch);

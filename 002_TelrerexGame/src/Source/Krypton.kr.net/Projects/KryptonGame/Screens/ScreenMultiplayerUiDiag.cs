@@ -99,7 +99,7 @@ namespace Telrerex.Game.Screens
         public void UpdateWorldGraph(int bytes)
         {
             if (!Showing) return;
-            timeFrames[0].bytesWorld = bytes;
+            timeFrames[0].bytesWorld += bytes;
             lastBytesWorld = timeFrames[0].bytesWorld;
 
             maxBytesWorld = 0;

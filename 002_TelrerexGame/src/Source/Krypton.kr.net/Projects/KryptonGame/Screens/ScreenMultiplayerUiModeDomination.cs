@@ -130,7 +130,7 @@ namespace Telrerex.Game.Screens
                 iconFlagSprite = sprite;
                 positionHud = new Vector2((screenDefault.camera.Screen.Width - ((limit - 1) * 34)) / 2f + (index * 34), 32);
 
-                if (capture.state == EntityCaptureState.Caturing || capture.state == EntityCaptureState.Contested)
+                if (capture.state == EntityCaptureState.Capturing || capture.state == EntityCaptureState.Neutralizing)
                 {
                     _flash += Globals.Delta;
                     if (_flash >= 0.2f)
@@ -155,7 +155,7 @@ namespace Telrerex.Game.Screens
                     _opacityHud = 1;
                 }
 
-                if (screenDefault.player.team == Team.None)
+                if (screenDefault.player.team == Team.Spectator)
                 {
                     if (capture.currentTeam == Team.TeamA)
                         boxProgressColor = Consts.COLOR_OVERLAY_A;
@@ -170,18 +170,18 @@ namespace Telrerex.Game.Screens
                         boxProgressColor = Consts.COLOR_OVERLAY_SAME;
                 }
 
-                if (capture.Team == Team.Neutral)
+                if (capture.Team == Team.Everyone)
                 {
                     labelLetterColor = Consts.COLOR_OVERLAY_DEFAULT;
                 }
-                else if (screenDefault.player.team != Team.None)
+                else if (screenDefault.player.team != Team.Spectator)
                 {
                     if (capture.Team != screenDefault.player.team)
                         labelLetterColor = boxProgressColor;
                     else if (capture.Team == screenDefault.player.team)
                         labelLetterColor = boxProgressColor;
                 }
-                else if (screenDefault.player.team == Team.None)
+                else if (screenDefault.player.team == Team.Spectator)
                 {
                     if (capture.currentTeam == Team.TeamA)
                         labelLetterColor = Consts.COLOR_OVERLAY_A;
@@ -359,7 +359,8 @@ namespace Telrerex.Game.Screens
         {
             foreach (EntitySection es in screenDefault.world.ReturnChunkSections(capture.chunks))
             {
-                return (!es.CheckAllowValue(screenDefault.player.team) && (capture.Rectangle.Intersects(es.rect)));
+                if (!es.CheckAllowValue(screenDefault.player.team) && (capture.Rectangle.Intersects(es.rect)))
+                    return true;
             }
             return false;
         }
