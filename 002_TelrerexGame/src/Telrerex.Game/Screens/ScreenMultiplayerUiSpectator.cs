@@ -1,7 +1,6 @@
 using Telrerex.Engine;
 using Telrerex.Engine.Components;
 using Telrerex.Engine.Interface;
-using Telrerex.Engine.Tiled;
 using Telrerex.Game;
 using Telrerex.Game.Screens;
 using Microsoft.Xna.Framework;

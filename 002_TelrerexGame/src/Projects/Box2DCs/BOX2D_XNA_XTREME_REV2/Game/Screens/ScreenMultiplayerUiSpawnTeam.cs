@@ -6,10 +6,7 @@ using Microsoft.Xna.Framework.Input;
 using Krypton;
 using ProjectMercury;
 using Telrerex.Engine;
-using Telrerex.Engine.Audio;
 using Telrerex.Engine.Interface;
-using Telrerex.Engine.Network;
-using Telrerex.Game.Prototypes;
 
 namespace Telrerex.Game.Screens
 {

@@ -6,8 +6,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Telrerex.Engine;
 using Telrerex.Engine.Components;
 using Telrerex.Engine.Interface;
-using Telrerex.Engine.Network;
-using Telrerex.Engine.Network.Enumerators;
 
 namespace Telrerex.Game.Screens
 {

@@ -6,9 +6,7 @@ using Krypton.Common;
 
 using Telrerex.Engine;
 using Telrerex.Engine.Components;
-using Telrerex.Engine.Graphics;
 using Telrerex.Engine.Interface;
-using Telrerex.Engine.Sound;
 
 namespace Telrerex.Game.Screens
 {
