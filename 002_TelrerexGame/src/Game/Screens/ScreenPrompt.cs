@@ -119,7 +119,7 @@ namespace Telrerex.Game.Screens
 
 		public void TooltipChange(string tip)
 		{
-			menuMain.ChangeCurrentTip(0, tip);
+			menuMain.ChangeCurrentTip(-1, tip);
 		}
 	}
 }

@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Text.RegularExpressions;
 using System.Threading;
-using System.Windows.Forms;
 using Telrerex.Engine.Interface;
 using Telrerex.Engine.Variables;
 using Telrerex.Game.Core;

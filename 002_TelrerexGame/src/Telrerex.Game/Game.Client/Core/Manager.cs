@@ -64,7 +64,7 @@ namespace Telrerex.Game.Core
 		#region Constructor
 		public Manager()
 		{
-			this.Content.RootDirectory = Path.Combine(Environment.CurrentDirectory, "Content\\");
+			this.Content.RootDirectory = "Content";
 			this.Graphics = new GraphicsDeviceManager(this);						// Graphics device manager
 			this.Poems = new PoemStack();									// Poem list
 			this.Input = new Input(this);									// Input handler
@@ -182,8 +182,8 @@ namespace Telrerex.Game.Core
 		}
 
 		#region Mouse trap
-		[DllImport("user32.dll")]
-		static extern void ClipCursor(ref Rectangle rect);
+		[DllImport("SDL2")]
+		static extern void SDL_SetWindowGrab(IntPtr window, bool grabbed);
 		#endregion
 
 		protected override void Update(GameTime gameTime)
@@ -196,12 +196,9 @@ namespace Telrerex.Game.Core
 			{
 				if (Configuration.screenMousetrap == 1 && Graphics.IsFullScreen			// If under fullscreen trap or free mouse trap and is fullscreen
 					|| Configuration.screenMousetrap == 2)
-				{
-					Rectangle window = Window.ClientBounds;
-					window.Width += window.X;
-					window.Height += window.Y;
-					ClipCursor(ref window);
-				}
+					SDL_SetWindowGrab(Window.Handle, true);
+				else
+					SDL_SetWindowGrab(Window.Handle, false);
 			}
 
 			Globals.UpdateFramerate(gameTime);						// Update the framerate (count or reset)

@@ -394,7 +394,7 @@ namespace Telrerex.Game.Screens
         
         void UpdateServerInfo(bool available, 
             short version = 0, string name = "", string map = "", 
-            int slotsCurrent = 0, int slotsLimit = 0, bool password = false, Region region = Region.None)
+            int slotsCurrent = 0, int slotsLimit = 0, bool password = false, Region region = Region.World)
         {
             labelIP.Text = string.Format("{0}:{1}", endPoint.Address, endPoint.Port);
             hasVersion = Constants.Version == version;

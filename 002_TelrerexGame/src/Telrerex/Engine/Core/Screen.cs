@@ -136,7 +136,7 @@ namespace Telrerex.Game.Core
 
         public void Hide(bool invisible = false)
         {
-            State = invisible ? ScreenState.Invisible : ScreenState.Hidden;
+            State = invisible ? ScreenState.Invisible : ScreenState.Inactive;
         }
         
         /// <summary>

@@ -177,6 +177,7 @@ namespace Telrerex.Game.Core
             this.KEY_SPECTATOR_ZOOM_OUT = this.GetKey("key_spectator_zoom_out", KEY_SPECTATOR_ZOOM_OUT);
             this.KEY_SPECTATOR_ZOOM_NORMAL = this.GetKey("key_spectator_zoom_normal", KEY_SPECTATOR_ZOOM_NORMAL);
             this.KEY_SPECTATOR_HIDE = this.GetKey("key_spectator_hide", KEY_SPECTATOR_HIDE);
+            this.KEY_SPAWN = this.GetKey("key_spawn", KEY_SPAWN);
 
             this.KEY_OPTION_UP = this.GetKey("key_option_up", KEY_OPTION_UP);
             this.KEY_OPTION_DOWN = this.GetKey("key_option_down", KEY_OPTION_DOWN);

@@ -1,0 +1,16 @@
+// Stand-in for WinForms' Clipboard (WinForms doesn't exist on Linux): sets the text through SDL2.
+using System.Runtime.InteropServices;
+
+namespace System.Windows.Forms
+{
+    public static class Clipboard
+    {
+        [DllImport("SDL2", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int SDL_SetClipboardText(byte[] text);
+
+        public static void SetText(string text, TextDataFormat format)
+        {
+            SDL_SetClipboardText(Text.Encoding.UTF8.GetBytes(text + "\0"));
+        }
+    }
+}
