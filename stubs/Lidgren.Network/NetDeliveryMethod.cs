@@ -1,5 +1,4 @@
-// Replacement of the Lidgren network library (not served by any package registry), written from its callers;
-// the transport is LiteNetLib.
+// Part of the replacement of the Lidgren network library (not served by any package registry) over LiteNetLib.
 namespace Lidgren.Network
 {
     /// <summary>
