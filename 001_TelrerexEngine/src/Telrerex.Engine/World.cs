@@ -330,7 +330,7 @@ namespace Telrerex.Engine {
 			EntityFlag flag = new EntityFlag() {
 				name = this.EntityValidName("", "flag"),
 
-				position = position,
+				Position = position,
 
 				Team = Team.TeamA
 			};
@@ -794,7 +794,7 @@ namespace Telrerex.Engine {
 
 			if(!File.Exists(this.path)) {
 				this.fileError = FileStatus.MissingMap;
-				throw new Exception("The map \"" + this.name + "\" could not be found");
+				throw new Exception("The map \"" + Path.GetFileNameWithoutExtension(this.path) + "\" could not be found");
 			}
 
 			this.hash = ConvertHash.CheckFile(this.path);
@@ -818,7 +818,7 @@ namespace Telrerex.Engine {
 				}
 			}
 
-			mapData = Path.GetFullPath(Path.Combine(new FileInfo(mapFile).Directory.FullName, @"..\"));
+			mapData = Path.GetFullPath(Path.Combine(new FileInfo(mapFile).Directory.FullName, ".." + Path.DirectorySeparatorChar));
 
 			this.set = new WorldSet(this.doc["world"]["set"].InnerText, mapData);
 			if(this.set.error) {

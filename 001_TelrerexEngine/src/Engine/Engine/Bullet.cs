@@ -10,8 +10,6 @@ using Krypton;
 using Krypton.Common;
 using Krypton.Lights;
 
-using Telrerex.Engine.NET;
-
 namespace Telrerex.Engine
 {
     public class Bullet : GameObject

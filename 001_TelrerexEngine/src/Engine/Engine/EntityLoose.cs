@@ -13,8 +13,6 @@ using Krypton;
 using Krypton.Common;
 using Krypton.Lights;
 
-using Telrerex.Engine.NET;
-
 namespace Telrerex.Engine
 {
     public class EntityLoose : IEntity

@@ -75,7 +75,7 @@ namespace Telrerex.Engine {
                     currentPackage = value;
                     if (light != null) {
                         switch (value) {
-                            case EntityStationType.Nothing:
+                            case EntityStationType.None:
                                 light.IsOn = false;
                                 break;
                             default:

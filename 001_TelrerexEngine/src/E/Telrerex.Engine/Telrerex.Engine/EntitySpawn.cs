@@ -36,7 +36,7 @@ namespace Telrerex.Engine
         
 		[Category("Behavior")]
         [Description("The team to which the spawn point belongs to. Members of the selected team will spawn here. If set to Spectator, the spawn point will be disabled.")]
-        public Team Team { get { return team; } set { if ((value != Team.Everyone) && (value != Team.Spectator)) { switch (mode) { case GameMode.Deathmatch: if (value > Team.Spectator) return; break; case GameMode.TeamDeathmatch: case GameMode.Domination: case GameMode.BaseAttack: case GameMode.GunRace: if (value > Team.Violet) return; break; } } team = value; } }
+        public Team Team { get { return team; } set { if ((value != Team.Everyone) && (value != Team.Spectator)) { switch (mode) { case GameMode.Deathmatch: if (value > Team.Spectator) return; break; case GameMode.TeamDeathmatch: case GameMode.Domination: case GameMode.BaseAttack: case GameMode.GunRace: if (value > Team.TeamB) return; break; } } team = value; } }
 		
 		[Browsable(false)]
         public float Radius { get { return (float)Consts.SPAWN_RADIUS; } }

@@ -1,0 +1,9 @@
+namespace Telrerex.Engine
+{
+    public enum EntityFlagState : byte
+    {
+        Base,
+        Player,
+        Loose
+    }
+}

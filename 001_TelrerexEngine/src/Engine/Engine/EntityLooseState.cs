@@ -1,0 +1,6 @@
+namespace Telrerex.Engine
+{
+    public enum EntityLooseState : byte
+    {
+    }
+}

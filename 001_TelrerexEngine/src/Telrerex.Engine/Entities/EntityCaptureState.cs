@@ -1,0 +1,12 @@
+namespace Telrerex.Engine
+{
+    public enum EntityCaptureState : byte
+    {
+        Neutral,
+        Capturing,
+        Captured,
+        Neutralizing,
+        NeutralizingSelf,
+        CapturingSelf
+    }
+}
