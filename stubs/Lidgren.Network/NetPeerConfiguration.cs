@@ -25,8 +25,8 @@ namespace Lidgren.Network
 
         public bool EnableUPnP { get; set; }
 
-        /// <summary>Where DiscoverLocalPeers sends its requests.</summary>
-        public IPAddress BroadcastAddress { get; set; } = IPAddress.Broadcast;
+        /// <summary>Where DiscoverLocalPeers sends its requests: the environment setting LIDGREN_BROADCAST_ADDRESS, else the LAN broadcast.</summary>
+        public IPAddress BroadcastAddress { get; set; } = IPAddress.Parse(System.Environment.GetEnvironmentVariable("LIDGREN_BROADCAST_ADDRESS") ?? "255.255.255.255");
 
         public void EnableMessageType(NetIncomingMessageType type)
         {
