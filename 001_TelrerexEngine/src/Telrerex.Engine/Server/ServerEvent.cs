@@ -370,6 +370,324 @@ namespace Telrerex.Engine.Server {
 			);
 		}
 	}
+	public struct EventWorldLight {
+		public short index;
+		public bool enabled;
+		public short degrees;
+		public short fov;
+		public EventWorldLight(short index, bool enabled, short degrees, short fov) {
+			this.index = index;
+			this.enabled = enabled;
+			this.degrees = degrees;
+			this.fov = fov;
+		}
+		public EventWorldLight(EntityLight light) : this(light.index, light.Enabled, (short)Math.Round(light.Angle), (short)Math.Round(light.FOV)) {
+		}
+		public void Write(NetOutgoingMessage outgoing) {
+			outgoing.Write(index);
+			outgoing.Write(enabled);
+			outgoing.Write(degrees);
+			outgoing.Write(fov);
+		}
+		public static EventWorldLight Read(NetIncomingMessage incoming) {
+			return new EventWorldLight(
+				incoming.ReadInt16(),
+				incoming.ReadBoolean(),
+				incoming.ReadInt16(),
+				incoming.ReadInt16()
+			);
+		}
+	}
+	public struct EventWorldStation {
+		public short index;
+		public byte current;
+		public EventWorldStation(short index, byte current) {
+			this.index = index;
+			this.current = current;
+		}
+		public EventWorldStation(EntityStation station) : this(station.index, (byte)station.CurrentPackage) {
+		}
+		public void Write(NetOutgoingMessage outgoing) {
+			outgoing.Write(index);
+			outgoing.Write(current);
+		}
+		public static EventWorldStation Read(NetIncomingMessage incoming) {
+			return new EventWorldStation(
+				incoming.ReadInt16(),
+				incoming.ReadByte()
+			);
+		}
+	}
+	public struct EventWorldSection {
+		public short index;
+		public bool allowTeamA;
+		public bool allowTeamB;
+		public bool allowTeamC;
+		public bool allowTeamD;
+		public EventWorldSection(short index, bool allowTeamA, bool allowTeamB, bool allowTeamC, bool allowTeamD) {
+			this.index = index;
+			this.allowTeamA = allowTeamA;
+			this.allowTeamB = allowTeamB;
+			this.allowTeamC = allowTeamC;
+			this.allowTeamD = allowTeamD;
+		}
+		public EventWorldSection(EntitySection section) : this(section.index, section.AllowTeamA, section.AllowTeamB, section.AllowTeamC, section.AllowTeamD) {
+		}
+		public void Write(NetOutgoingMessage outgoing) {
+			outgoing.Write(index);
+			outgoing.Write(allowTeamA);
+			outgoing.Write(allowTeamB);
+			outgoing.Write(allowTeamC);
+			outgoing.Write(allowTeamD);
+		}
+		public static EventWorldSection Read(NetIncomingMessage incoming) {
+			return new EventWorldSection(
+				incoming.ReadInt16(),
+				incoming.ReadBoolean(),
+				incoming.ReadBoolean(),
+				incoming.ReadBoolean(),
+				incoming.ReadBoolean()
+			);
+		}
+	}
+	public struct EventWorldCapture {
+		public short index;
+		public byte state;
+		public byte team;
+		public byte actingTeam;
+		public byte currentTeam;
+		public byte percentage;
+		public EventWorldCapture(short index, byte state, byte team, byte actingTeam, byte currentTeam, byte percentage) {
+			this.index = index;
+			this.state = state;
+			this.team = team;
+			this.actingTeam = actingTeam;
+			this.currentTeam = currentTeam;
+			this.percentage = percentage;
+		}
+		public EventWorldCapture(EntityCapture capture) : this(capture.index, (byte)capture.state, (byte)capture.Team, (byte)capture.actingTeam, (byte)capture.currentTeam, capture.percentage) {
+		}
+		public void Write(NetOutgoingMessage outgoing) {
+			outgoing.Write(index);
+			outgoing.Write(state);
+			outgoing.Write(team);
+			outgoing.Write(actingTeam);
+			outgoing.Write(currentTeam);
+			outgoing.Write(percentage);
+		}
+		public static EventWorldCapture Read(NetIncomingMessage incoming) {
+			return new EventWorldCapture(
+				incoming.ReadInt16(),
+				incoming.ReadByte(),
+				incoming.ReadByte(),
+				incoming.ReadByte(),
+				incoming.ReadByte(),
+				incoming.ReadByte()
+			);
+		}
+	}
+	public struct EventWorldReactor {
+		public short index;
+		public byte state;
+		public byte activityPercentage;
+		public byte armedPercentage;
+		public EventWorldReactor(short index, byte state, byte activityPercentage, byte armedPercentage) {
+			this.index = index;
+			this.state = state;
+			this.activityPercentage = activityPercentage;
+			this.armedPercentage = armedPercentage;
+		}
+		public EventWorldReactor(EntityReactor reactor) : this(reactor.index, (byte)reactor.state, reactor.activityPercentage, reactor.armedPercentage) {
+		}
+		public void Write(NetOutgoingMessage outgoing) {
+			outgoing.Write(index);
+			outgoing.Write(state);
+			outgoing.Write(activityPercentage);
+			outgoing.Write(armedPercentage);
+		}
+		public static EventWorldReactor Read(NetIncomingMessage incoming) {
+			return new EventWorldReactor(
+				incoming.ReadInt16(),
+				incoming.ReadByte(),
+				incoming.ReadByte(),
+				incoming.ReadByte()
+			);
+		}
+	}
+	public struct EventWorldFlag {
+		public short index;
+		public byte state;
+		public byte player;
+		public Vector2 position;
+		public EventWorldFlag(short index, byte state, byte player, Vector2 position) {
+			this.index = index;
+			this.state = state;
+			this.player = player;
+			this.position = position;
+		}
+		public EventWorldFlag(EntityFlag flag) : this(flag.index, (byte)flag.state, flag.player, flag.position) {
+		}
+		public void Write(NetOutgoingMessage outgoing) {
+			outgoing.Write(index);
+			outgoing.Write(state);
+			outgoing.Write(player);
+			outgoing.Write(position);
+		}
+		public static EventWorldFlag Read(NetIncomingMessage incoming) {
+			return new EventWorldFlag(
+				incoming.ReadInt16(),
+				incoming.ReadByte(),
+				incoming.ReadByte(),
+				incoming.ReadVector2()
+			);
+		}
+	}
+	public struct EventWorldBullet {
+		public byte player;
+		public byte weapon;
+		public byte index;
+		public Vector2 position;
+		public short degrees;
+		public EventWorldBullet(byte player, byte weapon, byte index, Vector2 position, short degrees) {
+			this.player = player;
+			this.weapon = weapon;
+			this.index = index;
+			this.position = position;
+			this.degrees = degrees;
+		}
+		public void Write(NetOutgoingMessage outgoing) {
+			outgoing.Write(player);
+			outgoing.Write(weapon);
+			outgoing.Write(index);
+			outgoing.Write(position);
+			outgoing.Write(degrees);
+		}
+		public static EventWorldBullet Read(NetIncomingMessage incoming) {
+			return new EventWorldBullet(
+				incoming.ReadByte(),
+				incoming.ReadByte(),
+				incoming.ReadByte(),
+				incoming.ReadVector2(),
+				incoming.ReadInt16()
+			);
+		}
+	}
+	public struct EventWorldGrenade {
+		public byte player;
+		public byte grenade;
+		public Vector2 exit;
+		public short degrees;
+		public EventWorldGrenade(byte player, byte grenade, Vector2 exit, short degrees) {
+			this.player = player;
+			this.grenade = grenade;
+			this.exit = exit;
+			this.degrees = degrees;
+		}
+		public void Write(NetOutgoingMessage outgoing) {
+			outgoing.Write(player);
+			outgoing.Write(grenade);
+			outgoing.Write(exit);
+			outgoing.Write(degrees);
+		}
+		public static EventWorldGrenade Read(NetIncomingMessage incoming) {
+			return new EventWorldGrenade(
+				incoming.ReadByte(),
+				incoming.ReadByte(),
+				incoming.ReadVector2(),
+				incoming.ReadInt16()
+			);
+		}
+	}
+	public struct EventWorldMelee {
+		public byte player;
+		public Vector2 position;
+		public bool hit;
+		public EventWorldMelee(byte player, Vector2 position, bool hit) {
+			this.player = player;
+			this.position = position;
+			this.hit = hit;
+		}
+		public void Write(NetOutgoingMessage outgoing) {
+			outgoing.Write(player);
+			outgoing.Write(position);
+			outgoing.Write(hit);
+		}
+		public static EventWorldMelee Read(NetIncomingMessage incoming) {
+			return new EventWorldMelee(
+				incoming.ReadByte(),
+				incoming.ReadVector2(),
+				incoming.ReadBoolean()
+			);
+		}
+	}
+	public struct EventWorldSkill {
+		public byte hitter;
+		public byte victim;
+		public byte skill;
+		public float factor;
+		public EventWorldSkill(byte hitter, byte victim, byte skill, float factor) {
+			this.hitter = hitter;
+			this.victim = victim;
+			this.skill = skill;
+			this.factor = factor;
+		}
+		public void Write(NetOutgoingMessage outgoing) {
+			outgoing.Write(hitter);
+			outgoing.Write(victim);
+			outgoing.Write(skill);
+			outgoing.Write(factor);
+		}
+		public static EventWorldSkill Read(NetIncomingMessage incoming) {
+			return new EventWorldSkill(
+				incoming.ReadByte(),
+				incoming.ReadByte(),
+				incoming.ReadByte(),
+				incoming.ReadFloat()
+			);
+		}
+	}
+	public struct EventWorldHit {
+		public byte hitter;
+		public byte victim;
+		public byte bullet;
+		public short damage;
+		public bool remove;
+		public bool overlay;
+		public Vector2 exit;
+		public Vector2 impact;
+		public EventWorldHit(byte hitter, byte victim, byte bullet, short damage, bool remove, bool overlay, Vector2 exit, Vector2 impact) {
+			this.hitter = hitter;
+			this.victim = victim;
+			this.bullet = bullet;
+			this.damage = damage;
+			this.remove = remove;
+			this.overlay = overlay;
+			this.exit = exit;
+			this.impact = impact;
+		}
+		public void Write(NetOutgoingMessage outgoing) {
+			outgoing.Write(hitter);
+			outgoing.Write(victim);
+			outgoing.Write(bullet);
+			outgoing.Write(damage);
+			outgoing.Write(remove);
+			outgoing.Write(overlay);
+			outgoing.Write(exit);
+			outgoing.Write(impact);
+		}
+		public static EventWorldHit Read(NetIncomingMessage incoming) {
+			return new EventWorldHit(
+				incoming.ReadByte(),
+				incoming.ReadByte(),
+				incoming.ReadByte(),
+				incoming.ReadInt16(),
+				incoming.ReadBoolean(),
+				incoming.ReadBoolean(),
+				incoming.ReadVector2(),
+				incoming.ReadVector2()
+			);
+		}
+	}
 	#endregion
 	#endregion
 }

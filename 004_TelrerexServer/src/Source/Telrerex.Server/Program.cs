@@ -28,16 +28,15 @@ namespace Telrerex.Server
                     ConsoleColor color = ConsoleColor.Gray;
                     switch (log.Level)
                     {
-                        case LogLevel.CONSOLE: color = ConsoleColor.White; break;
-                        case LogLevel.DEBUG: color = ConsoleColor.Magenta; break;
-                        case LogLevel.ERROR: color = ConsoleColor.DarkRed; break;
-                        case LogLevel.WARN: color = ConsoleColor.DarkYellow; break;
-                        case LogLevel.VERBOSE: color = ConsoleColor.DarkGray; break;
-                        case LogLevel.COMMAND: color = ConsoleColor.DarkMagenta; break;
-                        case LogLevel.NET:
-                            if (log.Status == LogStatus.Succeeded)
+                        case LogLevel.System: color = ConsoleColor.White; break;
+                        case LogLevel.Debug: color = ConsoleColor.Magenta; break;
+                        case LogLevel.Error: color = ConsoleColor.DarkRed; break;
+                        case LogLevel.Warn: color = ConsoleColor.DarkYellow; break;
+                        case LogLevel.Trace: color = ConsoleColor.DarkGray; break;
+                        case LogLevel.Info:
+                            if (log.Status == LogStatus.Success)
                                 color = ConsoleColor.Green;
-                            else if (log.Status == LogStatus.Failed)
+                            else if (log.Status == LogStatus.Error)
                                 color = ConsoleColor.Red;
                             break;
                     }

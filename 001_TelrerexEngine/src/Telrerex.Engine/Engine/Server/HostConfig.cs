@@ -151,7 +151,7 @@ namespace Telrerex.Engine.Server {
 			this.grenadeSmokeAmount = config.GetByte("grenade_smoke_amount", this.grenadeSmokeAmount);
 
 			// Server only
-			this.serverSpectator = (SpectatorMode) (byte) MathHelper.Clamp(config.GetByte("spectator", (byte)this.serverSpectator), (byte)SpectatorMode.Disabled, (byte)SpectatorMode.FollowCountry);
+			this.serverSpectator = (SpectatorMode) (byte) MathHelper.Clamp(config.GetByte("spectator", (byte)this.serverSpectator), (byte)SpectatorMode.Disabled, (byte)SpectatorMode.Team);
 
 			this.rateWorld = MathHelper.Clamp(config.GetFloat("rate_world", this.rateWorld), 10, 240);
 			this.rateStats = MathHelper.Clamp(config.GetFloat("rate_stats", this.rateStats), 1, 120);
@@ -159,7 +159,7 @@ namespace Telrerex.Engine.Server {
 			this.rateUpload = MathHelper.Clamp(config.GetFloat("rate_upload", this.rateUpload), 1, this.rateWorld * 1.5f);
 			this.rateMaster = config.GetFloat("rate_announce", this.rateMaster);
 
-			this.serverRegion = (Region) (byte) MathHelper.Clamp(config.GetByte("server_region", (byte)this.serverRegion), (byte)Region.Europe, (byte)Region.SouthAmerica);
+			this.serverRegion = (Region) (byte) MathHelper.Clamp(config.GetByte("server_region", (byte)this.serverRegion), (byte)Region.World, (byte)Region.Africa);
 			this.serverName = config.GetValue("server_name", this.serverName, true);
 			this.serverName = (this.serverName.Length > 100 ? this.serverName.Substring(0, 100).TrimEnd() : this.serverName);
 			this.serverRcon = config.GetValue("server_rcon", this.serverRcon, true);

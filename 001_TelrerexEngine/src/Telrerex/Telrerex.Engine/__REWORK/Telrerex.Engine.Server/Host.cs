@@ -621,7 +621,7 @@ namespace Telrerex.Engine.Server
                 {
                     case UnconStatus.MasterPing:
                         outgoing = serverMain.CreateMessage();
-                        outgoing.Write((byte)UnconStatus.MasterAcknowledge);
+                        outgoing.Write((byte)UnconStatus.MasterPong);
                         serverMain.SendUnconnectedMessage(outgoing, ip);
                         break;
 
@@ -3951,7 +3951,7 @@ restartround, rr"
 
                 for (int i = 0; i < scoresRound.Count; i++)
                 {
-                    scoresGlobal2.Add((scoresGlobal.Count > i) ? scoresRound[i] : (short)0);
+                    scoresGlobal2.Add((scoresGlobal.Count > i) ? scoresGlobal[i] : (short)0);
                 }
 
                 scoresGlobal = new List<short>(scoresGlobal2);
@@ -4186,7 +4186,7 @@ restartround, rr"
             }
             catch { }
 
-            return (modules.Count > 0 || config.optionScripts);
+            return (modules.Count > 0 && config.optionScripts);
         }
 
         /// <summary>
