@@ -770,7 +770,7 @@ namespace Telrerex.Engine.Server
             }
 
             Player player = players[id];
-            int totalBufferSize = incoming.LengthBytes - (int)incoming.Position;
+            int totalBufferSize = incoming.LengthBytes - (int)incoming.Position / 8;
             player.voipbuffer.Add(incoming.ReadBytes(totalBufferSize));
         }
 
