@@ -5,7 +5,7 @@ namespace System.Windows.Forms
 {
     public static class Clipboard
     {
-        [DllImport("SDL2", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("libSDL2-2.0.so.0", CallingConvention = CallingConvention.Cdecl)]
         private static extern int SDL_SetClipboardText(byte[] text);
 
         public static void SetText(string text, TextDataFormat format)

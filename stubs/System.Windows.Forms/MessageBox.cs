@@ -5,7 +5,7 @@ namespace System.Windows.Forms
 {
     public static class MessageBox
     {
-        [DllImport("SDL2", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("libSDL2-2.0.so.0", CallingConvention = CallingConvention.Cdecl)]
         private static extern int SDL_ShowSimpleMessageBox(uint flags, byte[] title, byte[] message, IntPtr window);
 
         public static void Show(string text)

@@ -15,7 +15,7 @@ namespace Telrerex.Engine.Components
 		private KeyboardState keyboardState;
 		private MouseState mouseStatePrev;
 		private StringBuilder typed = new StringBuilder();
-		private int typedCount;
+		private string typedText = "";
 
 		public KeyboardState KeyboardStatePrev { get; private set; }
 		public MouseState MouseState { get; private set; }
@@ -40,8 +40,9 @@ namespace Telrerex.Engine.Components
 			mouseStatePrev = MouseState;
 			MouseState = Mouse.GetState();
 
-			KeyWasPressed = typed.Length > typedCount || keyboardState.GetPressedKeys().Any(key => KeyboardStatePrev.IsKeyUp(key));
-			typedCount = typed.Length;
+			typedText = typed.ToString();
+			typed.Clear();
+			KeyWasPressed = typedText.Length > 0 || keyboardState.GetPressedKeys().Any(key => KeyboardStatePrev.IsKeyUp(key));
 			MouseMoved = MouseState.Position != mouseStatePrev.Position;
 			ScrollWheel = mouseStatePrev.ScrollWheelValue - MouseState.ScrollWheelValue;
 			MouseWorldPos = MouseScreenPos;
@@ -53,15 +54,14 @@ namespace Telrerex.Engine.Components
 		}
 
 		/// <summary>
-		/// The characters typed since the last read ('\b' for backspace); reading empties it.
+		/// The characters typed this frame ('\b' for backspace); reading empties it.
 		/// </summary>
 		public string TypedText
 		{
 			get
 			{
-				string text = typed.ToString();
-				typed.Clear();
-				typedCount = 0;
+				string text = typedText;
+				typedText = "";
 				return text;
 			}
 		}

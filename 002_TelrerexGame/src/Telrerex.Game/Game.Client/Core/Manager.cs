@@ -182,7 +182,7 @@ namespace Telrerex.Game.Core
 		}
 
 		#region Mouse trap
-		[DllImport("SDL2")]
+		[DllImport("libSDL2-2.0.so.0")]
 		static extern void SDL_SetWindowGrab(IntPtr window, bool grabbed);
 		#endregion
 
