@@ -1,0 +1,199 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using System.Threading;
+
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+
+using Telrerex.Engine;
+using Telrerex.Engine.Server;
+using Telrerex.Game;
+using Xunit;
+
+using ClientPlayer = Telrerex.Game.Player;
+using ClientWorld = Telrerex.Game.World;
+
+namespace Telrerex.Tests
+{
+    /// <summary>
+    /// Clients made of the game's own Network, answering the server as ScreenMultiplayer does, against a real Host on loopback
+    /// (a glyphless font stands in for the overlay font, so no GraphicsDevice is needed).
+    /// </summary>
+    public class GameTests : IDisposable
+    {
+        static readonly string ShippedData = Path.Combine(AppContext.BaseDirectory, "../../../../../004_TelrerexServer/data");
+
+        class Client
+        {
+            public Network network;
+            public string path;
+            public ClientWorld world;
+            public ClientPlayer player;
+            public bool ready;
+            public List<EventStatsDeath> deaths = new List<EventStatsDeath>();
+            public List<EventStatsSpawn> spawns = new List<EventStatsSpawn>();
+            public List<string> files = new List<string>();
+
+            public Client(string name, int port, string path)
+            {
+                this.path = path;
+                network = new Network(null) { playerName = name, serverPass = "", serverIP = "127.0.0.1", serverPort = port };
+                network.OnConnectHello += () => { network.ReadServerProperties(); LoadMap(); };
+                network.OnFileHeader += () => network.fileReceiver = new FileReceiver(network.incoming, path);
+                network.OnFileBytes += () => { if (network.fileReceiver.Receive(network.incoming)) { files.Add(network.fileReceiver.filePath); LoadMap(); } };
+                network.OnConnectEntities += network.SendLoadedEntities;
+                network.OnConnectWeapons += network.SendLoadedWeapons;
+                network.OnConnectSkills += network.SendLoadedSkills;
+                network.OnConnectPlayers += () => { player = network.ReadPlayerList(null, null); network.SendLoadedPlayers(); };
+                network.OnConnectReady += () => { ready = true; network.SendReady(); };
+                network.OnGameStats += ReadStats;
+                network.OnGameWorld += () => { };
+                network.OnGameVoip += () => { };
+                network.OnGameRcon += () => { };
+                network.OnStatusConnected += () => { };
+                network.OnStatusDisconnected += () => { };
+                network.OnServerDisconnect += () => { };
+                network.Connect();
+            }
+
+            void LoadMap()
+            {
+                world = new ClientWorld();
+                try
+                {
+                    world.LoadMap(network.serverMap, path);
+                    network.SendMapLoaded(world.hash, world.set.globalHash, 0, 0, 0, 0);
+                }
+                catch (Exception)
+                {
+                    if (world.fileError == FileStatus.MissingMap)
+                        network.SendFileMissing(FileStatus.MissingMap);
+                    else
+                        network.SendFileMissing(FileStatus.MissingSet, world.set.errorFile);
+                }
+            }
+
+            void ReadStats()
+            {
+                network.incoming.ReadUInt32();
+                network.incoming.ReadBoolean();
+                network.incoming.ReadBoolean();
+                network.incoming.ReadByte();
+                network.incoming.ReadByte();
+                byte[] counts = network.incoming.ReadBytes(9);
+                for (int i = 0; i < counts[0] * 2; i++) network.incoming.ReadInt16();
+                for (int i = 0; i < counts[1]; i++) EventStatsPlayer.Read(network.incoming, world.mode);
+                for (int i = 0; i < counts[2]; i++) deaths.Add(EventStatsDeath.Read(network.incoming));
+                for (int i = 0; i < counts[3]; i++) spawns.Add(EventStatsSpawn.Read(network.incoming));
+            }
+        }
+
+        string root;
+        Host host;
+        int port;
+        List<Client> clients = new List<Client>();
+
+        public GameTests()
+        {
+            root = Path.Combine(Path.GetTempPath(), "telrerex-game-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+            foreach (string file in Directory.GetFiles(ShippedData, "*", SearchOption.AllDirectories))
+            {
+                string copy = root + "server/" + Path.GetRelativePath(ShippedData, file);
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
+
+            using (UdpClient probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+            string cfg = root + "server/server.cfg";
+            File.WriteAllText(cfg, Regex.Replace(File.ReadAllText(cfg), @"server_port = \d+", "server_port = " + port));
+
+            Program.uid = "test-machine";
+            Program.fontChat = new SpriteFont(null, new List<Rectangle> { Rectangle.Empty }, new List<Rectangle> { Rectangle.Empty }, new List<char> { ' ' }, 0, 0, new List<Vector3> { Vector3.Zero }, ' ');
+            Globals.Delta = 1f / 30f;
+            host = new Host(root + "server/");
+            Assert.True(host.LoadMatch("dm_tiny", true));
+        }
+
+        public void Dispose()
+        {
+            foreach (Client client in clients)
+                client.network.clientMain.Shutdown("bye");
+            host.Exit();
+            Directory.Delete(root, true);
+        }
+
+        Client Join(string name, string path)
+        {
+            Directory.CreateDirectory(path);
+            Client client = new Client(name, port, path);
+            clients.Add(client);
+            Pump(() => client.ready);
+            return client;
+        }
+
+        [Fact]
+        public void TwoClientsJoinAndAShotReportedInAWorldUpdateKillsTheOther()
+        {
+            Client alice = Join("Alice", root + "alice/");
+            Client bob = Join("Bob", root + "bob/");
+
+            alice.network.SendSpawnRequest();
+            bob.network.SendSpawnRequest();
+            Pump(() => alice.spawns.Count == 2 && bob.spawns.Count == 2);
+
+            Telrerex.Engine.Server.Player victim = host.players.Values.Single(p => p.name == "Bob");
+            Telrerex.Engine.Server.Player shooter = host.players.Values.Single(p => p.name == "Alice");
+            alice.player.active = true;
+            alice.player.position = shooter.position;
+            Pump(() =>
+            {
+                Bullet bullet = new Bullet(alice.network.playerIndex, alice.network.bulletIndex++, victim.position, 0, 0, 4) { weapon = alice.player.weaponPrimary, exit = victim.position };
+                alice.network.QueueBullet(bullet);
+                alice.network.QueueBulletHit(bullet);
+                alice.network.SendWorldData(alice.player, alice.player.weaponPrimary);
+                return alice.deaths.Count > 0 && bob.deaths.Count > 0;
+            });
+
+            foreach (Client client in new[] { alice, bob })
+            {
+                EventStatsDeath death = client.deaths.Single();
+                Assert.Equal(shooter.index, death.killer);
+                Assert.Equal(victim.index, death.victim);
+                Assert.Equal((byte)DeathCause.ByWeapon, death.cause);
+            }
+            Assert.False(victim.active);
+            Assert.Equal(1, shooter.kills);
+        }
+
+        [Fact]
+        public void AMissingMapAndItsSetAreReceivedThroughFileReceiverAndTheMapLoads()
+        {
+            Client carol = Join("Carol", root + "carol/");
+
+            Assert.Equal(new[] { "Maps/dm_tiny.map", "Sets/basic/set.xml", "Sets/basic/tiles.png" }, carol.files.OrderBy(f => f));
+            Assert.Equal(File.ReadAllBytes(root + "server/Maps/dm_tiny.map"), File.ReadAllBytes(root + "carol/Maps/dm_tiny.map"));
+            Assert.Equal(host.world.hash, carol.world.hash);
+            Assert.Equal(GameMode.Deathmatch, carol.world.mode);
+        }
+
+        void Pump(Func<bool> done)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!done())
+            {
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(20), "timed out");
+                host.Update();
+                foreach (Client client in clients)
+                    client.network.Update();
+                Thread.Sleep(2);
+            }
+        }
+    }
+}
