@@ -23,7 +23,7 @@ namespace Telrerex.Tests
             new Rectangle(480, 32, 32, 448), new Rectangle(224, 224, 64, 64)
         };
 
-        private static string DataPath()
+        internal static string DataPath()
         {
             DirectoryInfo dir = new DirectoryInfo(AppContext.BaseDirectory);
             while (!File.Exists(Path.Combine(dir.FullName, "Telrerex.sln"))) dir = dir.Parent;
@@ -38,7 +38,7 @@ namespace Telrerex.Tests
             return world;
         }
 
-        private static string CopyData()
+        internal static string CopyData()
         {
             string source = DataPath(), copy = Path.Combine(Path.GetTempPath(), "telrerex-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(copy + "Maps");

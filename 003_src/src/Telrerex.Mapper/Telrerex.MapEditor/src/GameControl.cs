@@ -15,9 +15,6 @@ using Krypton;
 using SDR = System.Drawing;
 
 using Telrerex.Engine.Variables;
-using Telrerex.Engine.Components.Entities;
-using KMouse = Telrerex.Engine.Components.Mouse;
-using KKeyboard = Telrerex.Engine.Components.Keyboard;
 
 namespace Telrerex.Mapper
 {
@@ -51,6 +48,13 @@ namespace Telrerex.Mapper
         {
             world = new World();
             world.Initialize(Program.path, name, set, length, layers, mode, author);
+
+            if (world.set.error)
+            {
+                Console.WriteLine("The texture set \"" + set + "\" is missing or corrupt");
+                loaded = false;
+                return false;
+            }
 
             world.InitializeKrypton(this.GraphicsDevice, this.lightEffect);
             world.set.LoadContent(this.GraphicsDevice, textureMissing);
@@ -138,8 +142,8 @@ namespace Telrerex.Mapper
 
         void InitializeRest()
         {
-            Update(new Vector2(world.size, world.size) / 2);
             world.CalculateChunkBounds(Width, Height, camera.Zoom);
+            Update(new Vector2(world.size, world.size) / 2);
             world.Update(camera.Position);
             loaded = true;
             hullsNeedUpdate = true;
