@@ -2,6 +2,7 @@ using System;
 using System.Security.Cryptography;
 
 using Telrerex.Engine.Components;
+using Telrerex.Engine.Server;
 using Telrerex.Engine.Variables;
 using Xunit;
 
@@ -9,6 +10,24 @@ namespace Telrerex.Tests
 {
     public class FoundationTests
     {
+        [Fact]
+        public void ServerConfigGivesItsValuesAndKeepsDefaultsForAbsentOrBadKeys()
+        {
+            string file = System.IO.Path.GetTempFileName();
+            System.IO.File.WriteAllLines(file, new[] { "server_name = My Server", "SERVER_PORT = 27105", "rate_world = 1000", "tdm_score_limit = 12.5", "server_slots = many", "killcam = False" });
+
+            HostConfig config = new HostConfig(file);
+            System.IO.File.Delete(file);
+
+            Assert.Equal("My Server", config.serverName);
+            Assert.Equal(27105, config.serverPort);
+            Assert.Equal(240f, config.rateWorld);
+            Assert.Equal(12.5f, config.tdmScoreLimit);
+            Assert.Equal(16, config.serverSlots);
+            Assert.False(config.optionKillcam);
+            Assert.Equal("abcd", config.serverRcon);
+        }
+
         [Fact]
         public void TimedPoemStopsAndIsRemovedOnceAfterItsDuration()
         {

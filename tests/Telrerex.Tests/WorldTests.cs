@@ -32,10 +32,7 @@ namespace Telrerex.Tests
 
         private static World Load(string path, string name)
         {
-            World world = new MapWorld();
-            world.Initialize(path + "Maps/" + name + ".map");
-            world.XmlLoadEntities(true);
-            return world;
+            return new Telrerex.Engine.Server.HostWorld(name, path);
         }
 
         private static string CopyData()
