@@ -9,6 +9,7 @@ using System.Xml;
 using Microsoft.Xna.Framework;
 
 using Telrerex.Engine;
+using Telrerex.Engine.Server;
 using Telrerex.Mapper;
 using Xunit;
 
@@ -95,17 +96,23 @@ namespace Telrerex.Tests
         }
 
         [Fact]
-        public void EncryptedSaveLoadsInTheEditor()
+        public void PlainAndEncryptedSavesLoadInTheEditorAndOnTheServer()
         {
             OnEditor(gc =>
             {
                 string painted = Exported(PaintNewWorld(gc)), root = WorldTests.CopyData();
+                Assert.True(gc.SaveWorld(root + "Maps/plain.map"));
                 Assert.True(gc.SaveWorld(root + "Maps/secret.map", true));
                 Assert.DoesNotContain("<world>", File.ReadAllText(root + "Maps/secret.map"));
 
                 Assert.True(gc.InitializeWorld(root + "Maps/secret.map", out Exception error), error?.ToString());
-                Assert.Equal(new[] { new Rectangle(0, 0, 512, 32), new Rectangle(128, 128, 64, 64) }, gc.world.XmlLoadBlockers("walls").OrderBy(r => r.Y));
                 Assert.Equal(painted, Exported(gc.world));
+                foreach (string name in new[] { "plain", "secret" })
+                {
+                    HostWorld host = new HostWorld(name, root);
+                    Assert.Equal(new[] { new Rectangle(0, 0, 512, 32), new Rectangle(128, 128, 64, 64) }, host.ReturnRectWalls().OrderBy(r => r.Y));
+                    Assert.Equal(new[] { "section0", "light0", "spawn0", "station0" }, host.entities.Select(e => e.Name));
+                }
             });
         }
 
