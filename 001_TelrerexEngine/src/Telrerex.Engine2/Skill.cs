@@ -105,6 +105,7 @@ namespace Telrerex.Engine {
         public bool gUsing = false;
         public bool gLocked = false;
         public float gTime = 0f;
+        public ProjectMercury.ParticleEffect gEffectUseSelf, gEffectUseOthers;
 
         public bool CanShootWeapon {
             get {
