@@ -164,7 +164,7 @@ namespace Telrerex.Game.Screens
         {
             if (client != null)
             {
-                client.Disconnect("");
+                client.Shutdown("");
                 client = null;
             }
             base.UnloadContent();
@@ -225,7 +225,7 @@ namespace Telrerex.Game.Screens
 
             if (File.Exists(Globals.Path + "favourites.cfg"))
             {
-                var regex = new Regex(@"([A-Z0-9_.]*):([0-9]*)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+                var regex = new Regex(@"([A-Z0-9_.]*):([0-9]+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
                 using (var stream = new FileStream(Globals.Path + "favourites.cfg", FileMode.Open, FileAccess.Read))
                 using (var sr = new StreamReader(stream))
                 {
@@ -262,7 +262,7 @@ namespace Telrerex.Game.Screens
                 return false;
             }
 
-            var regex = new Regex(@"([A-Z0-9_.]*):([0-9]*)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+            var regex = new Regex(@"([A-Z0-9_.]*):([0-9]+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
             using (var stream = new FileStream(Globals.Path + "favourites.cfg", FileMode.Open, FileAccess.Read))
             using (var sr = new StreamReader(stream))
             {
@@ -297,7 +297,7 @@ namespace Telrerex.Game.Screens
 
             List<IPEndPoint> endPoints = new List<IPEndPoint>();
 
-            var regex = new Regex(@"([A-Z0-9_.]*):([0-9]*)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+            var regex = new Regex(@"([A-Z0-9_.]*):([0-9]+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
             using (var stream = new FileStream(Globals.Path + "favourites.cfg", FileMode.Open, FileAccess.Read))
             using (var sr = new StreamReader(stream))
             {
@@ -357,6 +357,7 @@ namespace Telrerex.Game.Screens
             {
                 serverWorker.CancelAsync();
             }
+            SpinWait.SpinUntil(() => !serverWorker.IsBusy);
 
             itemRefresh.enabled = false;
             lastRefreshTime = -1f;

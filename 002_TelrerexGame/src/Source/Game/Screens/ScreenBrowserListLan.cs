@@ -109,7 +109,7 @@ namespace Telrerex.Game.Screens
         {
             if (client != null)
             {
-                client.Disconnect("");
+                client.Shutdown("");
                 client = null;
             }
             base.UnloadContent();
@@ -178,6 +178,7 @@ namespace Telrerex.Game.Screens
             {
                 serverWorker.CancelAsync();
             }
+            SpinWait.SpinUntil(() => !serverWorker.IsBusy);
 
             // Empty server list
             menuMain.RemoveItems(new List<MenuItem>(itemServers));

@@ -204,7 +204,7 @@ namespace Telrerex.Game.Screens
         {
             if (client != null)
             {
-                client.Disconnect("");
+                client.Shutdown("");
                 client = null;
             }
 
