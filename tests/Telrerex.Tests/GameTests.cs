@@ -29,7 +29,7 @@ namespace Telrerex.Tests
     {
         static readonly string ShippedData = Path.Combine(AppContext.BaseDirectory, "../../../../../004_TelrerexServer/data");
 
-        class Client
+        internal class Client
         {
             public Network network;
             public string path;
@@ -39,6 +39,11 @@ namespace Telrerex.Tests
             public List<EventStatsDeath> deaths = new List<EventStatsDeath>();
             public List<EventStatsSpawn> spawns = new List<EventStatsSpawn>();
             public List<string> files = new List<string>();
+            public List<short> scoresRound = new List<short>();
+            public List<EventStatsScore> scored = new List<EventStatsScore>();
+            public List<EventStatsMode> modes = new List<EventStatsMode>();
+            public Dictionary<byte, EventStatsPlayer> stats = new Dictionary<byte, EventStatsPlayer>();
+            public bool endmatch;
 
             public Client(string name, int port, string path)
             {
@@ -83,81 +88,133 @@ namespace Telrerex.Tests
             {
                 network.incoming.ReadUInt32();
                 network.incoming.ReadBoolean();
-                network.incoming.ReadBoolean();
+                endmatch |= network.incoming.ReadBoolean();
                 network.incoming.ReadByte();
                 network.incoming.ReadByte();
                 byte[] counts = network.incoming.ReadBytes(9);
-                for (int i = 0; i < counts[0] * 2; i++) network.incoming.ReadInt16();
-                for (int i = 0; i < counts[1]; i++) EventStatsPlayer.Read(network.incoming, world.mode);
+                scoresRound.Clear();
+                for (int i = 0; i < counts[0]; i++) scoresRound.Add(network.incoming.ReadInt16());
+                for (int i = 0; i < counts[0]; i++) network.incoming.ReadInt16();
+                for (int i = 0; i < counts[1]; i++) { EventStatsPlayer evt = EventStatsPlayer.Read(network.incoming, world.mode); stats[evt.index] = evt; }
                 for (int i = 0; i < counts[2]; i++) deaths.Add(EventStatsDeath.Read(network.incoming));
                 for (int i = 0; i < counts[3]; i++) spawns.Add(EventStatsSpawn.Read(network.incoming));
+                for (int i = 0; i < counts[4]; i++) EventStatsSwitch.Read(network.incoming);
+                for (int i = 0; i < counts[5]; i++) EventStatsPickup.Read(network.incoming);
+                for (int i = 0; i < counts[6]; i++) scored.Add(EventStatsScore.Read(network.incoming));
+                for (int i = 0; i < counts[7]; i++) EventStatsChat.Read(network.incoming);
+                for (int i = 0; i < counts[8]; i++) modes.Add(EventStatsMode.Read(network.incoming));
             }
-        }
 
-        string root;
-        Host host;
-        int port;
-        List<Client> clients = new List<Client>();
+            public Team Team { get { return (Team)stats[network.playerIndex].team; } }
 
-        public GameTests()
-        {
-            root = Path.Combine(Path.GetTempPath(), "telrerex-game-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
-            foreach (string file in Directory.GetFiles(ShippedData, "*", SearchOption.AllDirectories))
+            /// <summary>Reports this player standing at a point, as the game's world update does.</summary>
+            public void MoveTo(Vector2 position)
             {
-                string copy = root + "server/" + Path.GetRelativePath(ShippedData, file);
-                Directory.CreateDirectory(Path.GetDirectoryName(copy));
-                File.Copy(file, copy);
+                player.active = true;
+                player.position = position;
+                network.SendWorldData(player, player.weaponPrimary);
             }
 
-            using (UdpClient probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
-                port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
-            string cfg = root + "server/server.cfg";
-            File.WriteAllText(cfg, Regex.Replace(File.ReadAllText(cfg), @"server_port = \d+", "server_port = " + port));
-
-            Program.uid = "test-machine";
-            Program.fontChat = new SpriteFont(null, new List<Rectangle> { Rectangle.Empty }, new List<Rectangle> { Rectangle.Empty }, new List<char> { ' ' }, 0, 0, new List<Vector3> { Vector3.Zero }, ' ');
-            Globals.Delta = 1f / 30f;
-            host = new Host(root + "server/");
-            Assert.True(host.LoadMatch("dm_tiny", true));
+            /// <summary>Reports a bullet of a weapon hitting at a point, as the game's world update does.</summary>
+            public void Shoot(Vector2 at, byte weapon)
+            {
+                Bullet bullet = new Bullet(network.playerIndex, network.bulletIndex++, at, 0, 0, 4) { weapon = weapon, exit = at };
+                network.QueueBullet(bullet);
+                network.QueueBulletHit(bullet);
+                network.SendWorldData(player, weapon);
+            }
         }
+
+        /// <summary>A real Host on loopback with a copy of the shipped data (some settings changed), and the clients joined to it.</summary>
+        internal class Match : IDisposable
+        {
+            public string root;
+            public Host host;
+            int port;
+            List<Client> clients = new List<Client>();
+
+            public Match(string map, params string[] settings)
+            {
+                root = Path.Combine(Path.GetTempPath(), "telrerex-game-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+                foreach (string file in Directory.GetFiles(ShippedData, "*", SearchOption.AllDirectories))
+                {
+                    string copy = root + "server/" + Path.GetRelativePath(ShippedData, file);
+                    Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                    File.Copy(file, copy);
+                }
+
+                using (UdpClient probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                    port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+                string cfg = root + "server/server.cfg";
+                string text = File.ReadAllText(cfg);
+                foreach (string setting in settings.Append("server_port = " + port))
+                    text = Regex.Replace(text, "(?m)^" + setting.Split(' ')[0] + " = [^\r\n]*", setting);
+                File.WriteAllText(cfg, text);
+
+                Program.uid = "test-machine";
+                Program.fontChat = new SpriteFont(null, new List<Rectangle> { Rectangle.Empty }, new List<Rectangle> { Rectangle.Empty }, new List<char> { ' ' }, 0, 0, new List<Vector3> { Vector3.Zero }, ' ');
+                Globals.Delta = 1f / 30f;
+                host = new Host(root + "server/");
+                Assert.True(host.LoadMatch(map, true));
+            }
+
+            public void Dispose()
+            {
+                foreach (Client client in clients)
+                    client.network.clientMain.Shutdown("bye");
+                host.Exit();
+                Directory.Delete(root, true);
+            }
+
+            public Client Join(string name)
+            {
+                string path = root + name.ToLowerInvariant() + "/";
+                Directory.CreateDirectory(path);
+                Client client = new Client(name, port, path);
+                clients.Add(client);
+                Pump(() => client.ready);
+                return client;
+            }
+
+            public void Pump(Func<bool> done, int seconds = 20)
+            {
+                Stopwatch watch = Stopwatch.StartNew();
+                while (!done())
+                {
+                    Assert.True(watch.Elapsed < TimeSpan.FromSeconds(seconds), "timed out");
+                    host.Update();
+                    foreach (Client client in clients)
+                        client.network.Update();
+                    Thread.Sleep(2);
+                }
+            }
+        }
+
+        Match match = new Match("dm_tiny");
+        Host host { get { return match.host; } }
 
         public void Dispose()
         {
-            foreach (Client client in clients)
-                client.network.clientMain.Shutdown("bye");
-            host.Exit();
-            Directory.Delete(root, true);
-        }
-
-        Client Join(string name, string path)
-        {
-            Directory.CreateDirectory(path);
-            Client client = new Client(name, port, path);
-            clients.Add(client);
-            Pump(() => client.ready);
-            return client;
+            match.Dispose();
         }
 
         [Fact]
         public void TwoClientsJoinAndAShotReportedInAWorldUpdateKillsTheOther()
         {
-            Client alice = Join("Alice", root + "alice/");
-            Client bob = Join("Bob", root + "bob/");
+            Client alice = match.Join("Alice");
+            Client bob = match.Join("Bob");
 
             alice.network.SendSpawnRequest();
             bob.network.SendSpawnRequest();
-            Pump(() => alice.spawns.Count == 2 && bob.spawns.Count == 2);
+            match.Pump(() => alice.spawns.Count == 2 && bob.spawns.Count == 2);
 
             Telrerex.Engine.Server.Player victim = host.players.Values.Single(p => p.name == "Bob");
             Telrerex.Engine.Server.Player shooter = host.players.Values.Single(p => p.name == "Alice");
             alice.player.active = true;
             alice.player.position = shooter.position;
-            Pump(() =>
+            match.Pump(() =>
             {
-                Bullet bullet = new Bullet(alice.network.playerIndex, alice.network.bulletIndex++, victim.position, 0, 0, 4) { weapon = alice.player.weaponPrimary, exit = victim.position };
-                alice.network.QueueBullet(bullet);
-                alice.network.QueueBulletHit(bullet);
-                alice.network.SendWorldData(alice.player, alice.player.weaponPrimary);
+                alice.Shoot(victim.position, alice.player.weaponPrimary);
                 return alice.deaths.Count > 0 && bob.deaths.Count > 0;
             });
 
@@ -175,25 +232,12 @@ namespace Telrerex.Tests
         [Fact]
         public void AMissingMapAndItsSetAreReceivedThroughFileReceiverAndTheMapLoads()
         {
-            Client carol = Join("Carol", root + "carol/");
+            Client carol = match.Join("Carol");
 
             Assert.Equal(new[] { "Maps/dm_tiny.map", "Sets/basic/set.xml", "Sets/basic/tiles.png" }, carol.files.OrderBy(f => f));
-            Assert.Equal(File.ReadAllBytes(root + "server/Maps/dm_tiny.map"), File.ReadAllBytes(root + "carol/Maps/dm_tiny.map"));
+            Assert.Equal(File.ReadAllBytes(match.root + "server/Maps/dm_tiny.map"), File.ReadAllBytes(match.root + "carol/Maps/dm_tiny.map"));
             Assert.Equal(host.world.hash, carol.world.hash);
             Assert.Equal(GameMode.Deathmatch, carol.world.mode);
-        }
-
-        void Pump(Func<bool> done)
-        {
-            Stopwatch watch = Stopwatch.StartNew();
-            while (!done())
-            {
-                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(20), "timed out");
-                host.Update();
-                foreach (Client client in clients)
-                    client.network.Update();
-                Thread.Sleep(2);
-            }
         }
     }
 }

@@ -73,7 +73,7 @@ namespace Telrerex.Engine {
         public Team Team {
             get { return this.team; }
             set {
-                switch (this.team) {
+                switch (value) {
                     case Team.TeamA: this.drawRectangle.Y = 32; break;
                     case Team.TeamB: this.drawRectangle.Y = 64; break;
                     default: this.drawRectangle.Y = 96; break;

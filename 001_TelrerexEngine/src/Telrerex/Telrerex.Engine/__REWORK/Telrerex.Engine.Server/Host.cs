@@ -2777,7 +2777,7 @@ restartround, rr"
         private bool CheckBaseAttack()
         {
             float percA = scoresRound[0] / (float)serverScoreLimit;
-            float percB = scoresRound[1] / (float)world.entityReactors.Count;
+            float percB = world.entityReactors.Count > 0 ? scoresRound[1] / (float)world.entityReactors.Count : 1;
 
             serverRoundProgress = 1 - ((percA < percB) ? percA : percB);
             serverMatchProgress = serverRoundProgress;
@@ -2818,7 +2818,7 @@ restartround, rr"
 
             if (elapsedRounds < 1)
             {
-                CreateStatsMode(GameModeMessage.PredatorMatchStart, config.prMatchTimeStart.ToString(), true);
+                CreateStatsMode(GameModeMessage.PredatorMatchStart, config.prMatchTimeStart.ToString(Constants.NumberCulture), true);
                 ScheduleEndround(config.prMatchTimeStart, false, true, true, true);
                 return endMatchForce;
             }
@@ -2832,7 +2832,7 @@ restartround, rr"
             }
             else if (elapsedRoundTime >= serverRoundTimeLimit)
             {
-                CreateStatsMode(GameModeMessage.PredatorRoundWinA, config.prRoundTimeEnd.ToString(), true);
+                CreateStatsMode(GameModeMessage.PredatorRoundWinA, config.prRoundTimeEnd.ToString(Constants.NumberCulture), true);
                 if (elapsedRounds >= serverScoreLimit) return true;
                 ScheduleEndround(config.prRoundTimeEnd, false, true, true, true);
                 elapsedRoundTime = serverRoundTimeLimit;
@@ -2858,7 +2858,7 @@ restartround, rr"
                 if (!predatorHasPlayers)
                 {
                     winningTeam = Team.TeamA;
-                    CreateStatsMode(GameModeMessage.PredatorRoundWinA, config.prRoundTimeEnd.ToString(), true);
+                    CreateStatsMode(GameModeMessage.PredatorRoundWinA, config.prRoundTimeEnd.ToString(Constants.NumberCulture), true);
                     if (elapsedRounds >= serverScoreLimit) return true;
                     ScheduleEndround(config.prRoundTimeEnd, false, true, true, true);
                     elapsedRoundTime = serverRoundTimeLimit;
@@ -2866,7 +2866,7 @@ restartround, rr"
                 else if (!houseHasPlayers)
                 {
                     winningTeam = Team.TeamB;
-                    CreateStatsMode(GameModeMessage.PredatorRoundWinB, config.prRoundTimeEnd.ToString(), true);
+                    CreateStatsMode(GameModeMessage.PredatorRoundWinB, config.prRoundTimeEnd.ToString(Constants.NumberCulture), true);
                     if (elapsedRounds >= serverScoreLimit) return true;
                     ScheduleEndround(config.prRoundTimeEnd, false, true, true, true);
                     elapsedRoundTime = serverRoundTimeLimit;
