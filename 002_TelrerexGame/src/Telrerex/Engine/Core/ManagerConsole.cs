@@ -510,14 +510,14 @@ namespace Telrerex.Game.Core
         
         public void TraverseObjectWithCommand(ConsoleCommand command, object parent, bool mask = true) {
         	// Get all properities of the object.
-			System.ComponentModel.PropertyDescriptorCollection props = System.ComponentModel.TypeDescriptor.GetProperties( parent );
+			System.Reflection.FieldInfo[] props = parent.GetType().GetFields();
 			
 			// Did we pass in no arguments or something that is not a command?
 			if ( command == null || !command.HasArguments ) {
 				// Show all
 				string lines = "";
-				foreach ( System.ComponentModel.PropertyDescriptor prop in props ) {
-					if ( !prop.IsReadOnly ) {
+				foreach ( System.Reflection.FieldInfo prop in props ) {
+					if ( !prop.IsInitOnly ) {
 						string name = prop.Name;
 						object value = prop.GetValue( parent );
 						
@@ -539,7 +539,7 @@ namespace Telrerex.Game.Core
 				
 				string propName = arguments[ 0 ];
 				
-				System.ComponentModel.PropertyDescriptor prop = props.Find( propName, true );
+				System.Reflection.FieldInfo prop = Array.Find( props, field => field.Name.Equals( propName, StringComparison.OrdinalIgnoreCase ) );
 				if ( prop == null ) {
 					Write( String.Format( "\"{0}\" does not exist.", propName ), ManagerConsole.COLOR_ERROR );
 					return;
@@ -554,13 +554,13 @@ namespace Telrerex.Game.Core
 					try {
 						object propValue = arguments[ 1 ].ToLower();
 						
-						if ( prop.PropertyType.IsEnum ) {
-							propValue = Enum.Parse(prop.PropertyType, arguments[ 1 ], true);
-						} else if (prop.PropertyType == typeof(bool)) {
+						if ( prop.FieldType.IsEnum ) {
+							propValue = Enum.Parse(prop.FieldType, arguments[ 1 ], true);
+						} else if (prop.FieldType == typeof(bool)) {
 							propValue = ( arguments[ 1 ] == "1" || arguments[ 1 ] == "true" );
 						}
 						
-						prop.SetValue( parent, Convert.ChangeType( propValue, prop.PropertyType ) );
+						prop.SetValue( parent, Convert.ChangeType( propValue, prop.FieldType ) );
 						Write( String.Format( "{0} is now: {1}", prop.Name, prop.GetValue( parent ) ), ManagerConsole.COLOR_NORMAL );
 					} catch ( System.Exception e ) {
 						// Maybe the reflection failed
