@@ -127,7 +127,7 @@ namespace Telrerex.Tests
     {
         public const string Command = "client-shell";
 
-        private class ScriptedManager : Manager
+        internal class ScriptedManager : Manager
         {
             public Action<int> Frame;
             private int frame;
@@ -142,6 +142,8 @@ namespace Telrerex.Tests
 
         public static int Main(string[] args)
         {
+            if (args.Length == 2 && args[0] == HostCommandProgram.Command)
+                return HostCommandProgram.Run(args[1]);
             if (args.Length < 2 || args[0] != Command)
                 return 1;
 
