@@ -574,7 +574,7 @@ namespace Telrerex.Game
 
 				return MenuItemInputResult.Selected; }
 			else if (randomKey && this.editing)
-			{ string typed = manager.Input.TypedText.Replace("\n","");
+			{ string typed = manager.Input.TypedText.Replace("\n",""); bool changed = false;
 				if (typed != "")
 					foreach (char e in typed)
 						if (e == '\b')
@@ -582,14 +582,15 @@ namespace Telrerex.Game
 							{ this.val = this.val.Remove(this.val.Length - 1, 1);
 								this.UpdateValue();
 								this.change(); }
-							return MenuItemInputResult.Changed; }
+							changed = true; }
 						else if (this.val.Length < this.limit)
 						{ this.val += e.ToString().Replace("\n", "").Replace("\t", "").Replace("\r", "").Replace("\b", "").Replace("\\", "");
 							if (this.val.Length > this.limit) // Multiple key presses can cause a bigger value than rendered value
 								this.val = this.val.Substring(0, this.limit);
 							this.UpdateValue();
 							this.change();
-							return MenuItemInputResult.Changed; }
+							changed = true; }
+				if (changed) return MenuItemInputResult.Changed;
 			}
 			else
 				return MenuItemInputResult.None;
