@@ -63,19 +63,6 @@ namespace Telrerex.Tests
             Assert.Equal(Keys.F1, restarted.KEY_CONSOLE);
         }
 
-        private class ScriptedManager : Manager
-        {
-            public Action<int> Frame;
-            private int frame;
-
-            protected override void Update(GameTime gameTime)
-            {
-                base.Update(gameTime);
-                Frame(frame++);
-                if (frame > 60) Exit();
-            }
-        }
-
         /// <summary>
         /// A process holds one MonoGame game at most (a second one, or one made after a disposed one, fails), and other
         /// tests keep a window open: the client runs in a child process of this assembly (see ClientShellProgram), which
