@@ -134,6 +134,19 @@ namespace Telrerex.Tests
         }
 
         [Fact]
+        public void AdminFindsAndKicksAPlayerByTheNameAsShown()
+        {
+            Join("Admin");
+            SendRcon("rcon telrerex");
+            Next(DataStatus.GameRcon);
+
+            SendRcon("playerinfo Admin");
+            Assert.StartsWith("Name: Admin", Next(DataStatus.GameRcon).ReadString());
+            SendRcon("playerkick Admin");
+            Assert.Equal("Kicked by an admin.", NextDisconnect());
+        }
+
+        [Fact]
         public void MissingMapArrivesThroughFileSenderIntact()
         {
             Next(DataStatus.ConnectHello);
