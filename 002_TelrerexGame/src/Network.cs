@@ -538,7 +538,7 @@ namespace Telrerex.Game
                     playerIndex = player.index;
                 }
 
-                if (!players.ContainsKey(player.index))
+                else if (!players.ContainsKey(player.index))
                 {
                     players.Add(player.index, player);
                 }

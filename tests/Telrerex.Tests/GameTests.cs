@@ -14,6 +14,7 @@ using Microsoft.Xna.Framework.Graphics;
 using Telrerex.Engine;
 using Telrerex.Engine.Server;
 using Telrerex.Game;
+using Telrerex.Game.Core;
 using Xunit;
 
 using ClientPlayer = Telrerex.Game.Player;
@@ -39,6 +40,8 @@ namespace Telrerex.Tests
             public List<EventStatsDeath> deaths = new List<EventStatsDeath>();
             public List<EventStatsSpawn> spawns = new List<EventStatsSpawn>();
             public List<string> files = new List<string>();
+            public List<EventStatsChat> chats = new List<EventStatsChat>();
+            public List<string> rcon = new List<string>();
 
             public Client(string name, int port, string path)
             {
@@ -55,7 +58,7 @@ namespace Telrerex.Tests
                 network.OnGameStats += ReadStats;
                 network.OnGameWorld += () => { };
                 network.OnGameVoip += () => { };
-                network.OnGameRcon += () => { };
+                network.OnGameRcon += () => rcon.Add(network.incoming.ReadString());
                 network.OnStatusConnected += () => { };
                 network.OnStatusDisconnected += () => { };
                 network.OnServerDisconnect += () => { };
@@ -91,6 +94,10 @@ namespace Telrerex.Tests
                 for (int i = 0; i < counts[1]; i++) EventStatsPlayer.Read(network.incoming, world.mode);
                 for (int i = 0; i < counts[2]; i++) deaths.Add(EventStatsDeath.Read(network.incoming));
                 for (int i = 0; i < counts[3]; i++) spawns.Add(EventStatsSpawn.Read(network.incoming));
+                for (int i = 0; i < counts[4]; i++) EventStatsSwitch.Read(network.incoming);
+                for (int i = 0; i < counts[5]; i++) EventStatsPickup.Read(network.incoming);
+                for (int i = 0; i < counts[6]; i++) EventStatsScore.Read(network.incoming);
+                for (int i = 0; i < counts[7]; i++) chats.Add(EventStatsChat.Read(network.incoming));
             }
         }
 
@@ -150,6 +157,7 @@ namespace Telrerex.Tests
 
             Telrerex.Engine.Server.Player victim = host.players.Values.Single(p => p.name == "Bob");
             Telrerex.Engine.Server.Player shooter = host.players.Values.Single(p => p.name == "Alice");
+            Assert.Equal(new[] { shooter.index }, bob.network.players.Keys);
             alice.player.active = true;
             alice.player.position = shooter.position;
             Pump(() =>
@@ -181,6 +189,46 @@ namespace Telrerex.Tests
             Assert.Equal(File.ReadAllBytes(root + "server/Maps/dm_tiny.map"), File.ReadAllBytes(root + "carol/Maps/dm_tiny.map"));
             Assert.Equal(host.world.hash, carol.world.hash);
             Assert.Equal(GameMode.Deathmatch, carol.world.mode);
+        }
+
+        [Fact]
+        public void ChatToAllReachesEveryoneAndTeamChatIsRelayedForTheSendersTeamOnly()
+        {
+            host.serverMain.Shutdown("Restarting...");
+            Assert.True(host.LoadMatch("tdm_tiny", true));
+            Client alice = Join("Alice", root + "alice/");
+            Client bob = Join("Bob", root + "bob/");
+            alice.network.SendSpawnRequest();
+            bob.network.SendSpawnRequest();
+            Pump(() => alice.spawns.Count == 2 && bob.spawns.Count == 2);
+            Team aliceTeam = host.players.Values.Single(p => p.name == "Alice").team;
+            Assert.NotEqual(aliceTeam, host.players.Values.Single(p => p.name == "Bob").team);
+
+            alice.network.SendChatMessage("hello all", false);
+            alice.network.SendChatMessage("hello team", true);
+            Pump(() => alice.chats.Count(c => c.name == "Alice") == 2 && bob.chats.Count(c => c.name == "Alice") == 2);
+
+            foreach (Client client in new[] { alice, bob })
+            {
+                EventStatsChat[] chats = client.chats.Where(c => c.name == "Alice").ToArray();
+                Assert.Equal(new[] { "hello all", "hello team" }, chats.Select(c => c.message));
+                Assert.Equal((byte)Team.Everyone, chats[0].team);
+                Assert.Equal((byte)aliceTeam, chats[1].team);
+            }
+        }
+
+        [Fact]
+        public void AnRconCommandFromTheConsoleGetsTheServersReply()
+        {
+            Client alice = Join("Alice", root + "alice/");
+
+            alice.network.SendRconMessage(new ConsoleCommand("server.players").Message);
+            alice.network.SendRconMessage(new ConsoleCommand("server.rcon telrerex").Message);
+            alice.network.SendRconMessage(new ConsoleCommand("server.players").Message);
+            Pump(() => alice.rcon.Count == 3);
+
+            Assert.DoesNotContain("Alice", alice.rcon[0]);
+            Assert.Contains("Alice", alice.rcon[2]);
         }
 
         void Pump(Func<bool> done)
