@@ -42,6 +42,7 @@ namespace Telrerex.Tests
             public List<string> files = new List<string>();
             public List<EventStatsChat> chats = new List<EventStatsChat>();
             public List<string> rcon = new List<string>();
+            public string disconnect;
 
             public Client(string name, int port, string path)
             {
@@ -61,7 +62,7 @@ namespace Telrerex.Tests
                 network.OnGameRcon += () => rcon.Add(network.incoming.ReadString());
                 network.OnStatusConnected += () => { };
                 network.OnStatusDisconnected += () => { };
-                network.OnServerDisconnect += () => { };
+                network.OnServerDisconnect += () => disconnect = network.incoming.ReadString();
                 network.Connect();
             }
 
@@ -218,17 +219,21 @@ namespace Telrerex.Tests
         }
 
         [Fact]
-        public void AnRconCommandFromTheConsoleGetsTheServersReply()
+        public void AnRconCommandFromTheConsoleGetsTheServersReplyAndAKickReachesThePlayerWithItsReason()
         {
             Client alice = Join("Alice", root + "alice/");
+            Client bob = Join("Bob", root + "bob/");
 
             alice.network.SendRconMessage(new ConsoleCommand("server.players").Message);
             alice.network.SendRconMessage(new ConsoleCommand("server.rcon telrerex").Message);
             alice.network.SendRconMessage(new ConsoleCommand("server.players").Message);
-            Pump(() => alice.rcon.Count == 3);
+            alice.network.SendRconMessage(new ConsoleCommand("server.playerkick Bob").Message);
+            Pump(() => alice.rcon.Count == 4 && bob.disconnect != null);
 
             Assert.DoesNotContain("Alice", alice.rcon[0]);
             Assert.Contains("Alice", alice.rcon[2]);
+            Assert.Equal("Player Bob was kicked.", alice.rcon[3]);
+            Assert.Equal("Kicked by an admin.", bob.disconnect);
         }
 
         void Pump(Func<bool> done)

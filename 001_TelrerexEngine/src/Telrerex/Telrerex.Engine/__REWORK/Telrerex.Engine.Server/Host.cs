@@ -860,7 +860,7 @@ restartround, rr"
                             {
                                 reply = "You have given me no dice. And by dice, I mean a name.";
                             }
-                            else if (!names.Contains(command.argument))
+                            else if (!names.Contains(command.argument.ToLower()))
                             {
                                 reply = "I didn't find that minion... maybe he'll come here tomorrow?";
                             }
@@ -880,7 +880,7 @@ restartround, rr"
                             {
                                 reply = "You have given me no dice. And by dice, I mean a name.";
                             }
-                            else if (!names.Contains(command.argument))
+                            else if (!names.Contains(command.argument.ToLower()))
                             {
                                 reply = "I didn't find that minion... maybe he'll come here tomorrow?";
                             }
