@@ -14,6 +14,7 @@ using Microsoft.Xna.Framework.Graphics;
 using Telrerex.Engine;
 using Telrerex.Engine.Server;
 using Telrerex.Game;
+using Telrerex.Game.Core;
 using Xunit;
 
 using ClientPlayer = Telrerex.Game.Player;
@@ -44,6 +45,9 @@ namespace Telrerex.Tests
             public List<EventStatsMode> modes = new List<EventStatsMode>();
             public Dictionary<byte, EventStatsPlayer> stats = new Dictionary<byte, EventStatsPlayer>();
             public bool endmatch;
+            public List<EventStatsChat> chats = new List<EventStatsChat>();
+            public List<string> rcon = new List<string>();
+            public string disconnect;
 
             public Client(string name, int port, string path)
             {
@@ -60,10 +64,10 @@ namespace Telrerex.Tests
                 network.OnGameStats += ReadStats;
                 network.OnGameWorld += () => { };
                 network.OnGameVoip += () => { };
-                network.OnGameRcon += () => { };
+                network.OnGameRcon += () => rcon.Add(network.incoming.ReadString());
                 network.OnStatusConnected += () => { };
                 network.OnStatusDisconnected += () => { };
-                network.OnServerDisconnect += () => { };
+                network.OnServerDisconnect += () => disconnect = network.incoming.ReadString();
                 network.Connect();
             }
 
@@ -101,7 +105,7 @@ namespace Telrerex.Tests
                 for (int i = 0; i < counts[4]; i++) EventStatsSwitch.Read(network.incoming);
                 for (int i = 0; i < counts[5]; i++) EventStatsPickup.Read(network.incoming);
                 for (int i = 0; i < counts[6]; i++) scored.Add(EventStatsScore.Read(network.incoming));
-                for (int i = 0; i < counts[7]; i++) EventStatsChat.Read(network.incoming);
+                for (int i = 0; i < counts[7]; i++) chats.Add(EventStatsChat.Read(network.incoming));
                 for (int i = 0; i < counts[8]; i++) modes.Add(EventStatsMode.Read(network.incoming));
             }
 
@@ -210,6 +214,7 @@ namespace Telrerex.Tests
 
             Telrerex.Engine.Server.Player victim = host.players.Values.Single(p => p.name == "Bob");
             Telrerex.Engine.Server.Player shooter = host.players.Values.Single(p => p.name == "Alice");
+            Assert.Equal(new[] { shooter.index }, bob.network.players.Keys);
             alice.player.active = true;
             alice.player.position = shooter.position;
             match.Pump(() =>
@@ -238,6 +243,49 @@ namespace Telrerex.Tests
             Assert.Equal(File.ReadAllBytes(match.root + "server/Maps/dm_tiny.map"), File.ReadAllBytes(match.root + "carol/Maps/dm_tiny.map"));
             Assert.Equal(host.world.hash, carol.world.hash);
             Assert.Equal(GameMode.Deathmatch, carol.world.mode);
+        }
+
+        [Fact]
+        public void ChatToAllReachesEveryoneAndTeamChatIsRelayedForTheSendersTeamOnly()
+        {
+            using Match tdm = new Match("tdm_tiny");
+            Client alice = tdm.Join("Alice");
+            Client bob = tdm.Join("Bob");
+            alice.network.SendSpawnRequest();
+            bob.network.SendSpawnRequest();
+            tdm.Pump(() => alice.spawns.Count == 2 && bob.spawns.Count == 2);
+            Team aliceTeam = tdm.host.players.Values.Single(p => p.name == "Alice").team;
+            Assert.NotEqual(aliceTeam, tdm.host.players.Values.Single(p => p.name == "Bob").team);
+
+            alice.network.SendChatMessage("hello all", false);
+            alice.network.SendChatMessage("hello team", true);
+            tdm.Pump(() => alice.chats.Count(c => c.name == "Alice") == 2 && bob.chats.Count(c => c.name == "Alice") == 2);
+
+            foreach (Client client in new[] { alice, bob })
+            {
+                EventStatsChat[] chats = client.chats.Where(c => c.name == "Alice").ToArray();
+                Assert.Equal(new[] { "hello all", "hello team" }, chats.Select(c => c.message));
+                Assert.Equal((byte)Team.Everyone, chats[0].team);
+                Assert.Equal((byte)aliceTeam, chats[1].team);
+            }
+        }
+
+        [Fact]
+        public void AnRconCommandFromTheConsoleGetsTheServersReplyAndAKickReachesThePlayerWithItsReason()
+        {
+            Client alice = match.Join("Alice");
+            Client bob = match.Join("Bob");
+
+            alice.network.SendRconMessage(new ConsoleCommand("server.players").Message);
+            alice.network.SendRconMessage(new ConsoleCommand("server.rcon telrerex").Message);
+            alice.network.SendRconMessage(new ConsoleCommand("server.players").Message);
+            alice.network.SendRconMessage(new ConsoleCommand("server.playerkick Bob").Message);
+            match.Pump(() => alice.rcon.Count == 4 && bob.disconnect != null);
+
+            Assert.DoesNotContain("Alice", alice.rcon[0]);
+            Assert.Contains("Alice", alice.rcon[2]);
+            Assert.Equal("Player Bob was kicked.", alice.rcon[3]);
+            Assert.Equal("Kicked by an admin.", bob.disconnect);
         }
     }
 }
