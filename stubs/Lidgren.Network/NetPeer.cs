@@ -89,8 +89,9 @@ namespace Lidgren.Network
 
         public void SendMessage(NetOutgoingMessage msg, IList<NetConnection> recipients, NetDeliveryMethod method, int sequenceChannel)
         {
+            byte[] bytes = msg.ToArray();
             foreach (NetConnection recipient in recipients)
-                SendMessage(msg, recipient, method, sequenceChannel);
+                recipient.Send(bytes, method, sequenceChannel);
         }
 
         public void SendUnconnectedMessage(NetOutgoingMessage msg, IPEndPoint recipient)

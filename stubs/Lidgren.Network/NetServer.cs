@@ -19,9 +19,10 @@ namespace Lidgren.Network
 
         public void SendToAll(NetOutgoingMessage msg, NetConnection except, NetDeliveryMethod method, int sequenceChannel)
         {
+            byte[] bytes = msg.ToArray();
             foreach (NetConnection connection in Connections)
                 if (connection != except)
-                    SendMessage(msg, connection, method, sequenceChannel);
+                    connection.Send(bytes, method, sequenceChannel);
         }
 
         private void Approve(ConnectionRequest request)
