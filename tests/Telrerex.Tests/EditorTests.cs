@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -7,6 +8,9 @@ using System.Threading.Tasks;
 using System.Xml;
 
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+
+using Krypton;
 
 using Telrerex.Engine;
 using Telrerex.Engine.Server;
@@ -113,6 +117,27 @@ namespace Telrerex.Tests
                     Assert.Equal(new[] { new Rectangle(0, 0, 512, 32), new Rectangle(128, 128, 64, 64) }, host.ReturnRectWalls().OrderBy(r => r.Y));
                     Assert.Equal(new[] { "section0", "light0", "spawn0", "station0" }, host.entities.Select(e => e.Name));
                 }
+            });
+        }
+
+        [Fact]
+        public void PrerenderingAChunkAgainReleasesTheTargetsItReplaces()
+        {
+            OnEditor(gc =>
+            {
+                WorldChunk chunk = PaintNewWorld(gc).chunks[0, 0];
+                Texture2D wall = new Texture2D(gc.GraphicsDevice, 1, 1);
+                Func<Texture2D[]> prerender = () =>
+                {
+                    gc.world.PrerenderChunk(gc.GraphicsDevice, gc.batch, chunk);
+                    gc.world.PrerenderChunksMinimap(gc.GraphicsDevice, gc.batch, wall);
+                    chunk.PrerenderLightmap(gc.GraphicsDevice, gc.world.krypton, new HashSet<ShadowHull>());
+                    return new[] { chunk.layers[0].prerender, chunk.prerenderMinimap, chunk.prerenderLightmap };
+                };
+
+                Texture2D[] replaced = prerender(), current = prerender();
+                Assert.All(replaced, target => Assert.True(target.IsDisposed));
+                Assert.All(current, target => Assert.False(target.IsDisposed));
             });
         }
 

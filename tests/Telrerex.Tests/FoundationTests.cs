@@ -25,7 +25,7 @@ namespace Telrerex.Tests
             Assert.Equal(12.5f, config.tdmScoreLimit);
             Assert.Equal(16, config.serverSlots);
             Assert.False(config.optionKillcam);
-            Assert.Equal("abcd", config.serverRcon);
+            Assert.Equal("", config.serverRcon);
         }
 
         [Fact]

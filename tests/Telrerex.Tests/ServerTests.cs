@@ -171,6 +171,36 @@ namespace Telrerex.Tests
         }
 
         [Fact]
+        public void RoundRestartReloadsTheMapFromItsFileWhateverItsShownName()
+        {
+            HostWorld shown = host.world;
+            shown.name = "Tiny Arena";
+
+            host.RestartRound();
+            Assert.NotSame(shown, host.world);
+            Assert.Equal(shown.file, host.world.file);
+        }
+
+        [Fact]
+        public void ScriptApiFindsNoEntityByAnUnknownNameAndARemovedEventNeverFires()
+        {
+            Assert.NotNull(host.api.spawns["spawn0"]);
+            Assert.Null(host.api.spawns["nowhere"]);
+            Assert.Null(host.api.lights["nowhere"]);
+            Assert.Null(host.api.sections["nowhere"]);
+            Assert.Null(host.api.captures["nowhere"]);
+            Assert.Null(host.api.reactors["nowhere"]);
+            Assert.Null(host.api.flags["nowhere"]);
+
+            string fired = "";
+            host.api.event_add("removed", 0, () => fired += "removed ");
+            host.api.event_add("kept", 0, () => fired += "kept ");
+            host.api.event_remove("removed");
+            Pump(() => fired != "");
+            Assert.Equal("kept ", fired);
+        }
+
+        [Fact]
         public void ScripterPrintsThroughItsOutputAndKeepsTheErrorOfABadScript()
         {
             Scripter scripter = new Scripter(root);

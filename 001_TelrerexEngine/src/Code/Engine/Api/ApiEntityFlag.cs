@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Telrerex.Engine.Server;
 using Microsoft.Xna.Framework;
 
@@ -47,7 +48,7 @@ namespace Telrerex.Engine.Server.Api
         {
             get
             {
-                try { return new ApiEntityFlag(this.stack.Find(c => c.Name == key)); }
+                try { return new ApiEntityFlag(this.stack.First(c => c.Name == key)); }
                 catch { return null; }
             }
         }

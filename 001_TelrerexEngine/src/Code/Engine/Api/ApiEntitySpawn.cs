@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Telrerex.Engine.Server;
 using Microsoft.Xna.Framework;
 
@@ -65,7 +66,7 @@ namespace Telrerex.Engine.Server.Api
         {
             get
             {
-                try { return new ApiEntitySpawn(this.stack.Find(c => c.Name == key)); }
+                try { return new ApiEntitySpawn(this.stack.First(c => c.Name == key)); }
                 catch { return null; }
             }
         }

@@ -153,13 +153,13 @@ namespace Telrerex.Engine.Server.Api
             Poem poem = new Poem(true, duration, false);
             poem.OnStopped += c => { this.Invoke(complete); };
             poem.OnRemoved += c => { if (this.events.ContainsKey(id)) this.events.Remove(id); };
-            this.host.poemStack.Add(poem, true);
             this.events.Add(id, poem);
+            this.host.poemStack.Add(poem, true);
         }
 
         public void event_remove(string id)
         {
-            if (this.events.ContainsKey(id)) this.events.Remove(id);
+            if (this.events.ContainsKey(id)) { this.host.poemStack.Remove(this.events[id]); this.events.Remove(id); }
         }
 
         public string name

@@ -14,7 +14,7 @@ namespace Telrerex.Engine.Server {
 
 		public string serverName = "Telrerex Server";
 		public string serverPass = "";
-		public string serverRcon = "abcd";
+		public string serverRcon = "";
 		public Region serverRegion;
 		public int serverPort = 27100;
 		public int serverSlots = 16;
@@ -235,7 +235,7 @@ namespace Telrerex.Engine.Server {
 
 				string[] vals = wStr.Split(new char[]{'|'}, 2, System.StringSplitOptions.RemoveEmptyEntries);
 				if (vals.Length > 1) {
-					byte.TryParse(vals[1].Trim(), out kills);
+					if (!byte.TryParse(vals[1].Trim(), out kills)) kills = 1;
 				}
 
 				if (vals.Length > 0) {

@@ -73,6 +73,7 @@ namespace Telrerex.Engine {
 			
 			device.SetRenderTarget(null);
 
+			if (prerenderMinimap != null) prerenderMinimap.Dispose();
 			prerenderMinimap = rt2;
 
 		}
@@ -84,6 +85,7 @@ namespace Telrerex.Engine {
 
 			krypton.LightMapPrepare(bounding, hulls, matrix, rt2);
 
+			if (prerenderLightmap != null) prerenderLightmap.Dispose();
 			prerenderLightmap = rt2;
 			prerenderLightmapPos = bounding.Min;
 			prerenderLightmapNeeded = false;

@@ -33,6 +33,7 @@ namespace Telrerex.Engine {
 			batch.End();
 			device.SetRenderTarget(null);
 
+			if (prerender != null) prerender.Dispose();
 			prerender = rt2;
 		}
 

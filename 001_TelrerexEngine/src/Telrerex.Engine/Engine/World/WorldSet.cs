@@ -36,8 +36,7 @@ namespace Telrerex.Engine {
 			XmlTextReader treader = new XmlTextReader(path + "set.xml");
 			treader.XmlResolver = null;
 			XmlDocument xml = new XmlDocument();
-			xml.Load(treader);
-			treader.Close();
+			try { xml.Load(treader); } finally { treader.Close(); }
 			textures = new List<WorldSetTexture>();
 			foreach(XmlNode node in xml["set"].ChildNodes) {
 				string newPath = path + node.InnerText;

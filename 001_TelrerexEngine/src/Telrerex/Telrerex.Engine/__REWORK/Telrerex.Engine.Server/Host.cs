@@ -1125,6 +1125,11 @@ restartround, rr"
             Player player = players[id];
             Team team = (Team)incoming.ReadByte();
 
+            if (team != Team.Spectator && (byte)team > scoresRound.Count)
+            {
+                return;
+            }
+
             bool limitSwitch = true;
 
             if (team == Team.Spectator && config.serverSpectator != SpectatorMode.Enabled)
@@ -1307,6 +1312,11 @@ restartround, rr"
         /// <param name="id">The client's system ID</param>
         private void ReadConnectHello(long id)
         {
+            if (players.ContainsKey(id))
+            {
+                return;
+            }
+
             NetConnection connection = incoming.SenderConnection;
             string level = incoming.ReadString();
             string password = incoming.ReadString();
@@ -1442,7 +1452,7 @@ restartround, rr"
                 case FileStatus.MissingSet: strFile = "Sets/" + world.set.name + "/" + file; break;
             }
 
-            if (!config.optionUpload)
+            if (!config.optionUpload || (status == FileStatus.MissingSet && !Path.GetFullPath(path + strFile).StartsWith(Path.GetFullPath(path + "Sets/" + world.set.name + "/"))))
             {
                 incoming.SenderConnection.Disconnect("File not found: " + strFile);
                 return;
@@ -2038,11 +2048,10 @@ restartround, rr"
                 position = spawns[spawnIndex].position;
             }
 
-            world.RegisterPlayerInChunk(player);
-
             player.position = position;
             player.health = player.healthMax;
             player.active = true;
+            world.RegisterPlayerInChunk(player);
             player.spawns++;
             player.ResetDamage();
             return true;
@@ -2050,6 +2059,11 @@ restartround, rr"
 
         private void CheckBulletHit(long shooterID, Player shooter, byte weapon, byte index, Vector2 position, Vector2 exit)
         {
+            if (!weapons.ContainsKey(weapon))
+            {
+                return;
+            }
+
             Weapon weap = weapons[weapon];
             int bulletRadius = weap.bulletSize + 8;
             int bulletOffset = bulletRadius / 2;
@@ -2487,7 +2501,7 @@ restartround, rr"
             Dictionary<long, int> damage = new Dictionary<long, int>();
             Dictionary<long, int> hits = new Dictionary<long, int>();
 
-            list.Sort((x, y) => y.Key.CompareTo(x.Value));
+            list.Sort((x, y) => y.Value.CompareTo(x.Value));
 
             foreach (KeyValuePair<long, int> listPair in list)
             {
@@ -2977,7 +2991,7 @@ restartround, rr"
                                 CreateWorldSkill(player.Value.index, v, skillIndex, victim.healingFactor);
                             }
 
-                            if (skill.playerSupplying)
+                            if (skill.playerSupplying && weapons.ContainsKey(victim.weapon))
                             {
                                 Weapon weapon = weapons[victim.weapon];
 
@@ -3798,7 +3812,7 @@ restartround, rr"
 
             if (map)
             {
-                LoadMap(world.name);
+                LoadMap(world.file.Replace(".map", ""));
             }
 
             CreateWorldLists();
@@ -3823,8 +3837,7 @@ restartround, rr"
                     (
                         world.mode != GameMode.Deathmatch &&
                         world.mode != GameMode.Predator &&
-                        world.mode == GameMode.GunRace &&
-                        !config.grAll
+                        !(world.mode == GameMode.GunRace && config.grAll)
                     )
                     {
                         switch (pair.Value.team)
@@ -4236,7 +4249,7 @@ restartround, rr"
             int count = 1;
             string conflictName = name;
 
-            if (names.Contains(conflictName.ToLower()))
+            while (names.Contains(conflictName.ToLower()))
             {
                 foreach (string nam in names)
                 {
