@@ -25,7 +25,9 @@ namespace Telrerex.Game
         {
             filePath = header.ReadString();
             data = new byte[header.ReadInt32()];
-            fullPath = Path.Combine(basePath, filePath);
+            fullPath = Path.GetFullPath(Path.Combine(basePath, filePath));
+            if (!fullPath.StartsWith(Path.GetFullPath(basePath), StringComparison.Ordinal))
+                throw new InvalidDataException("The server sent a file outside the data folder: " + filePath);
         }
 
         // Returns true when the file is complete and written.
