@@ -25,9 +25,9 @@ namespace Telrerex.Tests
     public class BrowserCollection { }
 
     /// <summary>
-    /// The browser screens, loaded on a Manager that was never started (no window: its Configuration and a bare Input set, glyphless fonts),
-    /// against a real password-protected Host on loopback. The LAN screen scans ports 27100-27199, so the Host takes a free
-    /// one of those and the tests run alone (NetworkTests listens there too).
+    /// The browser screens, loaded on a Manager that was never started (no window: its Configuration, a bare Input and a console that
+    /// only keeps its lines, glyphless fonts; each Update passes a second), against a real password-protected Host on loopback. The LAN
+    /// screen scans ports 27100-27199, so the Host takes a free one of those and the tests run alone (NetworkTests listens there too).
     /// </summary>
     [Collection("Browser")]
     public class BrowserTests : IDisposable
@@ -62,13 +62,18 @@ namespace Telrerex.Tests
             Assert.True(host.LoadMatch("dm_tiny", true));
 
             SpriteFont glyphless = new SpriteFont(null, new List<Rectangle> { Rectangle.Empty }, new List<Rectangle> { Rectangle.Empty }, new List<char> { ' ' }, 0, 0, new List<Vector3> { Vector3.Zero }, ' ');
-            Program.fontTitle = Program.fontSubtitle = Program.fontChat = glyphless;
+            Program.fontTitle = Program.fontSubtitle = Program.fontChat = Program.fontConsolas = glyphless;
+            Globals.Delta = 1f;
             Globals.Path = root + "client/";
             Environment.SetEnvironmentVariable("LIDGREN_BROADCAST_ADDRESS", "127.0.0.1");
             manager = (Manager)RuntimeHelpers.GetUninitializedObject(typeof(Manager));
             GC.SuppressFinalize(manager);
             typeof(Manager).GetProperty("Configuration").SetValue(manager, new ManagerConfig(root + "client/config.cfg"));
             typeof(Manager).GetProperty("Input").SetValue(manager, RuntimeHelpers.GetUninitializedObject(typeof(Telrerex.Engine.Components.Input)));
+            ManagerConsole console = (ManagerConsole)RuntimeHelpers.GetUninitializedObject(typeof(ManagerConsole));
+            typeof(ManagerConsole).GetField("labelsOutput", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(console, new List<Label>());
+            typeof(ManagerConsole).GetField("boxOutput", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(console, new Box(null, 0, 0, 800, 0, Color.Black));
+            typeof(Manager).GetProperty("Console").SetValue(manager, console);
         }
 
         public void Dispose()
@@ -155,6 +160,18 @@ namespace Telrerex.Tests
             Assert.False(ScreenBrowserListFavourites.Favourite(other));
             Assert.True(ScreenBrowserListFavourites.Favourite(server));
             Assert.Equal(new[] { "127.0.0.1:" + server.Port }, File.ReadAllLines(Globals.Path + "favourites.cfg"));
+        }
+
+        [Fact]
+        public void FavouritesReloadedDuringAPingRoundArePingedAgain()
+        {
+            IPEndPoint first = new IPEndPoint(IPAddress.Loopback, 27000);
+            File.WriteAllLines(Globals.Path + "favourites.cfg", Enumerable.Range(first.Port, 100).Append(server.Port).Select(port => "127.0.0.1:" + port));
+
+            ScreenBrowserListFavourites favourites = Open(new ScreenBrowserListFavourites());
+            Pump(() => { favourites.Update(null); return Row(favourites, first).Ping > -2; });
+            favourites.LoadFavourites();
+            Pump(() => { favourites.Update(null); return Row(favourites, server).Ping > -2; });
         }
     }
 }

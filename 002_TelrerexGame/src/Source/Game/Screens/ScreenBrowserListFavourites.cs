@@ -219,7 +219,10 @@ namespace Telrerex.Game.Screens
             if (itemServers.Count > 0)
             {
                 menuMain.RemoveItems(new List<MenuItem>(itemServers));
-                itemServers.Clear();
+                lock (itemServers)
+                {
+                    itemServers.Clear();
+                }
             }
             
 
@@ -241,7 +244,10 @@ namespace Telrerex.Game.Screens
                             {
                                 var endPoint = NetUtility.Resolve(ip, port);
                                 var item = ServerCreate(endPoint);
-                                itemServers.Add(item);
+                                lock (itemServers)
+                                {
+                                    itemServers.Add(item);
+                                }
                                 menuMain.AddItems(item);
                             }
                             catch
@@ -351,6 +357,15 @@ namespace Telrerex.Game.Screens
             }
         }
 
+        // A copy of the server list that the workers and the network callback go through while the game thread changes it
+        private MenuServerItem[] ServerItems()
+        {
+            lock (itemServers)
+            {
+                return itemServers.ToArray();
+            }
+        }
+
         private void FetchServerList()
         {
             if (serverWorker.IsBusy)
@@ -372,7 +387,7 @@ namespace Telrerex.Game.Screens
         {
             try
             {
-                foreach (var item in itemServers)
+                foreach (var item in ServerItems())
                 {
                     if (serverWorker.CancellationPending)
                     {
@@ -398,7 +413,7 @@ namespace Telrerex.Game.Screens
             {
                 if (lastPingTime == 0)
                 {
-                    foreach (var item in itemServers)
+                    foreach (var item in ServerItems())
                     {
                         if (pingWorker.CancellationPending)
                         {
@@ -408,7 +423,7 @@ namespace Telrerex.Game.Screens
                         try
                         {
                             item.ChangeServerPing(-2, true);
-                            var ping = new System.Net.NetworkInformation.Ping();
+                            using var ping = new System.Net.NetworkInformation.Ping();
                             PingReply reply = ping.Send(item.endPoint.Address, 500);
                             item.ChangeServerPing((int)(reply.Status == IPStatus.Success ? reply.RoundtripTime : -1), true);
                         }
@@ -427,6 +442,7 @@ namespace Telrerex.Game.Screens
         #region Networking Shit
         private void GotMessage(object peer)
         {
+            var client = (NetClient)peer;
             var msg = client.ReadMessage();
             switch (msg.MessageType)
             {
@@ -464,7 +480,7 @@ namespace Telrerex.Game.Screens
 
         private MenuServerItem ServerRefresh(IPEndPoint endPoint, NetIncomingMessage incoming)
         {
-            foreach (var item in itemServers)
+            foreach (var item in ServerItems())
             {
                 
                 if (item.endPoint.ToString() == endPoint.ToString() &&
