@@ -118,7 +118,7 @@ namespace Telrerex.Tests
         public void LanDiscoveryAndTheDetailsReadTheServersNameMapSlotsAndPassword()
         {
             ScreenBrowserListLan lan = Open(new ScreenBrowserListLan());
-            Pump(() => Row(lan, server) != null);
+            Pump(() => { lan.Update(null); return Row(lan, server) != null; });
             MenuServerItem row = Row(lan, server);
             Assert.Equal("Browser Test", row.Name);
             Assert.Equal("dm_tiny", row.Map);
@@ -135,6 +135,19 @@ namespace Telrerex.Tests
             Assert.Equal("Region: World", Field<Label>(detail, "labelRegion").Text);
             Assert.True(Field<bool>(detail, "hasPassword"));
             Assert.True(Field<MenuStandardItem>(detail, "itemConnect").enabled);
+        }
+
+        [Fact]
+        public void LanServersRefreshedWhileTheyAreFoundAndPingedArePingedAgain()
+        {
+            ScreenBrowserListLan lan = Open(new ScreenBrowserListLan());
+            Action refresh = Field<MenuStandardItem>(lan, "itemRefresh").select;
+            for (int i = 0; i < 20; i++)
+            {
+                Pump(() => { lan.Update(null); return Row(lan, server) != null; });
+                refresh();
+            }
+            Pump(() => { lan.Update(null); return Row(lan, server)?.Ping > -2; });
         }
 
         [Fact]

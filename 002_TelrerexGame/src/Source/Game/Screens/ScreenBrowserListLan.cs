@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Net;
@@ -21,6 +22,7 @@ namespace Telrerex.Game.Screens
         private MenuStandardItem itemRefresh;
         private MenuLabelItem itemIndicator;
         private List<MenuServerItem> itemServers = new List<MenuServerItem>();
+        private ConcurrentQueue<MenuServerItem> serversFound = new ConcurrentQueue<MenuServerItem>();  // Found by the network callback, listed by Update
 
         private BackgroundWorker serverWorker;
         private BackgroundWorker pingWorker;
@@ -141,6 +143,17 @@ namespace Telrerex.Game.Screens
             {
                 lastPingTime = Math.Max(0f, lastPingTime - Globals.Delta);
             }
+
+            MenuServerItem server;
+            while (serversFound.TryDequeue(out server))
+            {
+                lock (itemServers)
+                {
+                    itemServers.Add(server);
+                }
+                menuMain.AddItems(server);
+                UpdateIndicator();
+            }
             
             menuMain.Update();
         }
@@ -182,7 +195,11 @@ namespace Telrerex.Game.Screens
 
             // Empty server list
             menuMain.RemoveItems(new List<MenuItem>(itemServers));
-            itemServers.Clear();
+            lock (itemServers)
+            {
+                itemServers.Clear();
+            }
+            serversFound.Clear();
 
             itemRefresh.enabled = false;
             lastRefreshTime = -1f;
@@ -230,7 +247,12 @@ namespace Telrerex.Game.Screens
             {
                 if (lastPingTime == 0)
                 {
-                    foreach (var item in itemServers)
+                    MenuServerItem[] servers;
+                    lock (itemServers)
+                    {
+                        servers = itemServers.ToArray();
+                    }
+                    foreach (var item in servers)
                     {
                         if (pingWorker.CancellationPending)
                         {
@@ -239,7 +261,7 @@ namespace Telrerex.Game.Screens
                         try
                         {
                             item.ChangeServerPing(-2, true);
-                            var ping = new System.Net.NetworkInformation.Ping();
+                            using var ping = new System.Net.NetworkInformation.Ping();
                             PingReply reply = ping.Send(item.endPoint.Address, 500);
                             item.ChangeServerPing((int)(reply.Status == IPStatus.Success ? reply.RoundtripTime : -1), true);
                         }
@@ -258,6 +280,7 @@ namespace Telrerex.Game.Screens
         #region Networking Shit
         private void GotMessage(object peer)
         {
+            var client = (NetClient)peer;
             var msg = client.ReadMessage();
             switch (msg.MessageType)
             {
@@ -266,8 +289,7 @@ namespace Telrerex.Game.Screens
                     var server = ServerCreate(msg.SenderEndPoint, msg);
                     if (server != null)
                     {
-                        itemServers.Add(server);
-                        menuMain.AddItems(server);
+                        serversFound.Enqueue(server);
                     }
                     UpdateIndicator();
                     break;
