@@ -115,7 +115,7 @@ namespace Telrerex.Tests
         }
 
         [Fact]
-        public void LanDiscoveryAndTheDetailsReadTheServersNameMapSlotsAndPassword()
+        public void LanDiscoveryAndTheDetailsReadTheServersNameMapSlotsPasswordAndPing()
         {
             ScreenBrowserListLan lan = Open(new ScreenBrowserListLan());
             Pump(() => { lan.Update(null); return Row(lan, server) != null; });
@@ -135,6 +135,14 @@ namespace Telrerex.Tests
             Assert.Equal("Region: World", Field<Label>(detail, "labelRegion").Text);
             Assert.True(Field<bool>(detail, "hasPassword"));
             Assert.True(Field<MenuStandardItem>(detail, "itemConnect").enabled);
+
+            // The ping worker measures; the screen shows it in its next Update, not while the game may be drawing it.
+            detail.Update(null);
+            Pump(() => Field<float>(detail, "lastPingTime") == ScreenBrowserDetail.PING_TIMEOUT);
+            Label ping = Field<Label>(detail, "labelPing");
+            Assert.Equal("n/a", ping.Text);
+            detail.Update(null);
+            Assert.Matches(@"^\d+ ms$", ping.Text);
         }
 
         [Fact]

@@ -71,6 +71,7 @@ namespace Telrerex.Game.Screens
         float lastRequestTime = 0;
         float lastRefreshTime = 1;
         float lastPingTime = -1;
+        int pinged = int.MinValue;  // Set by the ping worker, shown by Update (int.MinValue: nothing new)
 
         Screen previous;
 
@@ -235,6 +236,9 @@ namespace Telrerex.Game.Screens
             if (lastPingTime > 0)
                 lastPingTime = Math.Max(0, lastPingTime - Globals.Delta);
 
+            if (pinged != int.MinValue)
+                UpdateServerPing(Interlocked.Exchange(ref pinged, int.MinValue));
+
             menuMain.Update();
         }
 
@@ -353,6 +357,7 @@ namespace Telrerex.Game.Screens
 
         void GotMessage(object peer)
         {
+            var client = (NetClient)peer;
             var message = client.ReadMessage();
             switch (message.MessageType)
             {
@@ -469,16 +474,16 @@ namespace Telrerex.Game.Screens
                 {
                     try
                     {
-                        UpdateServerPing(-2);
+                        pinged = -2;
 
-                        Ping pingSender = new Ping();
+                        using Ping pingSender = new Ping();
                         PingReply reply = pingSender.Send(endPoint.Address, 500);
 
-                        UpdateServerPing((int)(reply.Status == IPStatus.Success ? reply.RoundtripTime : -1));
+                        pinged = (int)(reply.Status == IPStatus.Success ? reply.RoundtripTime : -1);
                     }
                     catch
                     {
-                        UpdateServerPing(-1);
+                        pinged = -1;
                     }
 
                     lastPingTime = PING_TIMEOUT;
