@@ -514,7 +514,7 @@ namespace Telrerex.Game
 			foreach (var item in items)
 				this.options.Add(item);
 			if (this.optionCurrent == -1) // Avoid bounds error
-				this.ReturnNext();
+				this.optionCurrent = 0;
 			this.optionMaxWidth = 75; // Reset to find a new biggest max width measurement
 			foreach (var item in this.options)
 			{
@@ -631,7 +631,7 @@ namespace Telrerex.Game
 		{
 			get {
 				Vector2 labelSize = this.fontLabel.MeasureString(this.nameLabel),
-						inputSize = this.fontLabel.MeasureString(this.nameInput + " ");
+						inputSize = this.fontInput.MeasureString(this.nameInput + " ");
 				return new Vector2(this.intWidth - paddingHorizontal, labelSize.Y + inputSize.Y); } }
 
 		public override Color Color

@@ -222,7 +222,7 @@ namespace Telrerex.Game {
 			for (i = start; i < items.Count; i++) {
 				MenuItem item = items[i];
 				item.UpdateWidth(ItemWidth);
-				if (titlePadding + item.Rectangle.Height > height)
+				if (i > start && titlePadding + item.Rectangle.Height > height)
 					break;
 				item.Position = new Vector2(itemPositionStart.X + itemPaddingLeft, offset + titlePadding);
 				titlePadding += item.Rectangle.Height + itemPaddingBottom + itemPaddingTop;
@@ -273,14 +273,14 @@ namespace Telrerex.Game {
 			for (int i = start - 1; i > -1; i--)
 				if (items[i] != null)
 					return i;
-			return (int)MathHelper.Clamp(start, 0, items.Count - 1);
+			return Math.Min(Math.Max(start, 0), items.Count - 1);
 		}
 
 		public int ReturnNextValidIndex(int start) {
 			for (int i = start + 1; i < items.Count; i++)
 				if (items[i] != null)
 					return i;
-			return (int)MathHelper.Clamp(start, 0, items.Count - 1);
+			return Math.Min(Math.Max(start, 0), items.Count - 1);
 		}
 
 		public void ChangeCurrentItem(int index, bool click = false) {
