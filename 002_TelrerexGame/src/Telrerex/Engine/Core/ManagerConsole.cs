@@ -440,6 +440,7 @@ namespace Telrerex.Game.Core
 
             Manager.GraphicsDevice.SetRenderTargets( oldTargets );
 
+            if ( previousRender != null ) previousRender.Dispose();
             previousRender = renderTarget;
             previousRenderNeeded = false;
         }
@@ -552,12 +553,12 @@ namespace Telrerex.Game.Core
 					// Set specific
 					
 					try {
-						object propValue = arguments[ 1 ].ToLower();
+						object propValue = arguments[ 1 ];
 						
 						if ( prop.FieldType.IsEnum ) {
 							propValue = Enum.Parse(prop.FieldType, arguments[ 1 ], true);
 						} else if (prop.FieldType == typeof(bool)) {
-							propValue = ( arguments[ 1 ] == "1" || arguments[ 1 ] == "true" );
+							propValue = ( arguments[ 1 ] == "1" || arguments[ 1 ].ToLower() == "true" );
 						}
 						
 						prop.SetValue( parent, Convert.ChangeType( propValue, prop.FieldType ) );
