@@ -78,7 +78,7 @@ namespace Telrerex.Game.Screens
 
 			actionSpawn = delegate
 			{
-				if (screenDefault.player.active || screenDefault.player.team == Team.Spectator)
+				if (screenDefault.player.active || screenDefault.player.team == Team.Spectator || !itemSpawn.enabled)
 					return;
 
 				screenDefault.network.SendSpawnRequest();

@@ -322,7 +322,7 @@ namespace Telrerex.Game.Screens
                 }
             }
 
-            if (currentSlot != WeaponSlot.Grenade)
+            if (currentSlot != WeaponSlot.Grenade && indicator.draw)
             {
                 indicator.UpdateComparison();
                 if (menuMain.priorityItem is MenuInfoItem && menuMain.priorityItem.tag is Weapon)
