@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Linq;
 
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -190,9 +191,9 @@ namespace Telrerex.Game
         }
         public void Remove(params int[] indexList)
         {
-            for (int i = 0; i < indexList.Length; i++)
+            foreach (int index in indexList.OrderByDescending(i => i))
             {
-                scoreList.RemoveAt(indexList[i]);
+                scoreList.RemoveAt(index);
             }
         }
         public void Remove(FloatingScore spriteFontFloatScore)
