@@ -115,6 +115,7 @@ namespace Telrerex.Game.Screens
 
 			//Map render
 			mapRectangle = new Rectangle((int)mapAuthor.Left, (int)mapAuthor.Bottom + 20, 288, 288);
+			if (mapRender != null) mapRender.Dispose();
 			mapRender = new RenderTarget2D(Manager.GraphicsDevice, mapRectangle.Width, mapRectangle.Height);
 			RenderToTexture();
 
@@ -123,6 +124,12 @@ namespace Telrerex.Game.Screens
 			mapModeDescription.Color = Color.White * 0.5F;
 
 			buttonMain.Position = new Vector2(70, Manager.Configuration.screenHeight - buttonMain.Height - 80);
+		}
+
+		public override void UnloadContent()
+		{
+			mapRender.Dispose();
+			base.UnloadContent();
 		}
 
 		/// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
@@ -266,10 +267,10 @@ namespace Telrerex.Game.Screens
 				gameSpectators.Text = string.Format("Spectators: {0}", spectatorNames);
 				gameSpectators.Top = spectatorsLabelPosition + (36 - gameSpectators.Height) / 2;
 
-				players.Sort((LabelPlayer p1, LabelPlayer p2) => p1.labelName.Text.CompareTo(p2.labelName.Text));
-				players.Sort((LabelPlayer p1, LabelPlayer p2) => p2.kills.CompareTo(p1.kills));
+				players = players.OrderBy((LabelPlayer p) => p.labelName.Text).ToList();
+				players = players.OrderByDescending((LabelPlayer p) => p.kills).ToList();
 				if (screenDefault.world.mode == GameMode.GunRace)
-					players.Sort((LabelPlayer p1, LabelPlayer p2) => p2.level.CompareTo(p1.level));
+					players = players.OrderByDescending((LabelPlayer p) => p.level).ToList();
 
 				int[] teamPlayerCount		= new int[4];
 				foreach (LabelPlayer player in players)

@@ -157,7 +157,9 @@ namespace Telrerex.Game.Screens
 
             if (timeServerMessageElapsed > 0)
             {
+                float time = timeServerMessageElapsed;
                 ChangeServerMessage(true, origServerMessage);
+                timeServerMessageElapsed = time;
             }
         }
         public override void Update(GameTime gameTime)

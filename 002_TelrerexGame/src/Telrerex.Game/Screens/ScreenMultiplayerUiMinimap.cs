@@ -45,6 +45,7 @@ namespace Telrerex.Game.Screens
             minimapCenter.X = minimapArea.Width / 2;
             minimapCenter.Y = minimapArea.Height / 2;
 
+            if (finalRenderTarget != null) finalRenderTarget.Dispose();
             finalRenderTarget = new RenderTarget2D(Manager.GraphicsDevice, minimapArea.Width, minimapArea.Height);
         }
 

@@ -7,6 +7,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Telrerex.Game.Screens
 {
@@ -449,9 +450,9 @@ namespace Telrerex.Game.Screens
 			if (buttonPlayers.Count > 0)
 			{
 				int num = 0;
-				buttonPlayers.Sort((ScreenMultiplayerUiSpectator.ButtonPlayer p1, ScreenMultiplayerUiSpectator.ButtonPlayer p2) => p1.name.CompareTo(p2.name));
-				buttonPlayers.Sort((ScreenMultiplayerUiSpectator.ButtonPlayer p1, ScreenMultiplayerUiSpectator.ButtonPlayer p2) => p2.kills.CompareTo(p1.kills));
-				buttonPlayers.Sort((ScreenMultiplayerUiSpectator.ButtonPlayer p1, ScreenMultiplayerUiSpectator.ButtonPlayer p2) => p1.team.CompareTo(p2.team));
+				buttonPlayers = buttonPlayers.OrderBy((ScreenMultiplayerUiSpectator.ButtonPlayer p) => p.name).ToList();
+				buttonPlayers = buttonPlayers.OrderByDescending((ScreenMultiplayerUiSpectator.ButtonPlayer p) => p.kills).ToList();
+				buttonPlayers = buttonPlayers.OrderBy((ScreenMultiplayerUiSpectator.ButtonPlayer p) => p.team).ToList();
 				using (List<ScreenMultiplayerUiSpectator.ButtonPlayer>.Enumerator enumerator2 = buttonPlayers.GetEnumerator())
 				{
 					while (enumerator2.MoveNext())

@@ -231,7 +231,7 @@ namespace Telrerex.Game.Screens
             pos.Y += 12;
             crosshair.Position = pos;
             crosshair.Spread = spreadSimulationAmount;
-            crosshair.visible = menuMain.IsItemVisible(4);
+            crosshair.visible = menuMain.IsItemVisible(3);
             crosshair.Update();
 
             // Simulate spread

@@ -330,6 +330,7 @@ namespace Telrerex.Game.Screens
 			this.drawFovBottom = new Rectangle(0, Manager.Configuration.screenHeight - safeZone.Y, Manager.Configuration.screenWidth, safeZone.Y);
 
 			this.drawFlash = new Box(Globals.TextureBlank, Vector2.Zero, Manager.Configuration.screenWidth, Manager.Configuration.screenHeight, Color.White) { Opacity = 0f };
+			if (this.render != null) this.render.Dispose();
 			this.render = new RenderTarget2D(Manager.GraphicsDevice, Manager.Graphics.PreferredBackBufferWidth, Manager.Graphics.PreferredBackBufferHeight);
 		}
 		public override void UnloadContent()
@@ -339,6 +340,8 @@ namespace Telrerex.Game.Screens
 			Manager.Loading.Hide();
 
 			base.UnloadContent();
+
+			if (this.render != null) this.render.Dispose();
 
 			if (this.player != null)
 			{
@@ -1427,6 +1430,8 @@ namespace Telrerex.Game.Screens
 			// Common functions
 			Manager.Console.AddFunction(this, "draw.diag", delegate(ConsoleCommand command, ConsoleFunction function)
 			{
+				if (!this.Running) return;
+
 				if (this.screenDiag.Showing)
 					this.screenDiag.Hide(false);
 				else

@@ -106,8 +106,7 @@ namespace Telrerex.Game.Screens
 					text = text.Trim();
 					item.Info = text.Remove(text.Length - 1);
 
-					if (count == level - 1)
-						item.enabled = false;
+					item.enabled = count != level - 1;
 				}
 				else
 				{

@@ -50,6 +50,7 @@ namespace Telrerex.Game.Screens
 			menuMain.Refresh();
 
 			descriptionMain = new Label(Program.fontSubtitle, " ") { Color = Color.White * 0.3f };
+			currentSkill = 255;
 
 			Vector2 defaultIconSize = new Vector2(32, 32);
 
