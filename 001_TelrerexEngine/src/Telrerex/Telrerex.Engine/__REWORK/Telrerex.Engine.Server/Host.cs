@@ -1452,7 +1452,7 @@ restartround, rr"
                 case FileStatus.MissingSet: strFile = "Sets/" + world.set.name + "/" + file; break;
             }
 
-            if (!config.optionUpload || (status == FileStatus.MissingSet && !Path.GetFullPath(path + strFile).StartsWith(Path.GetFullPath(path + "Sets/" + world.set.name + "/"))))
+            if (!config.optionUpload || (status == FileStatus.MissingSet && !Path.GetFullPath(path + strFile).StartsWith(world.set.path)))
             {
                 incoming.SenderConnection.Disconnect("File not found: " + strFile);
                 return;
