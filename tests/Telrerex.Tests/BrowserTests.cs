@@ -32,7 +32,7 @@ namespace Telrerex.Tests
     [Collection("Browser")]
     public class BrowserTests : IDisposable
     {
-        static readonly string ShippedData = Path.Combine(AppContext.BaseDirectory, "../../../../../004_TelrerexServer/data");
+        static readonly string ShippedData = Path.Combine(AppContext.BaseDirectory, "../../../../../Telrerex.Server/data");
 
         Manager manager;
         List<Screen> screens = new List<Screen>();

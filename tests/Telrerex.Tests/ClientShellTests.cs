@@ -33,7 +33,7 @@ namespace Telrerex.Tests
     [Collection("ClientShell")]
     public class ClientShellTests
     {
-        static readonly string ShippedData = Path.Combine(AppContext.BaseDirectory, "../../../../../004_TelrerexServer/data");
+        static readonly string ShippedData = Path.Combine(AppContext.BaseDirectory, "../../../../../Telrerex.Server/data");
 
         private static string NewDataFolder()
         {

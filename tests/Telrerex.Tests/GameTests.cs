@@ -28,7 +28,7 @@ namespace Telrerex.Tests
     /// </summary>
     public class GameTests : IDisposable
     {
-        static readonly string ShippedData = Path.Combine(AppContext.BaseDirectory, "../../../../../004_TelrerexServer/data");
+        static readonly string ShippedData = Path.Combine(AppContext.BaseDirectory, "../../../../../Telrerex.Server/data");
 
         internal class Client
         {

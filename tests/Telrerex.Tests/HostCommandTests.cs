@@ -22,7 +22,7 @@ namespace Telrerex.Tests
     [Collection("ClientShell")]
     public class HostCommandTests
     {
-        static readonly string ShippedData = Path.Combine(AppContext.BaseDirectory, "../../../../../004_TelrerexServer/data");
+        static readonly string ShippedData = Path.Combine(AppContext.BaseDirectory, "../../../../../Telrerex.Server/data");
 
         /// <summary>
         /// The client runs in a child process of this assembly (see HostCommandProgram): its console starts a local host on the

@@ -23,7 +23,7 @@ namespace Telrerex.Tests
     /// </summary>
     public class ServerTests : IDisposable
     {
-        static readonly string ShippedData = Path.Combine(AppContext.BaseDirectory, "../../../../../004_TelrerexServer/data");
+        static readonly string ShippedData = Path.Combine(AppContext.BaseDirectory, "../../../../../Telrerex.Server/data");
         static readonly TimeSpan Timeout = TimeSpan.FromSeconds(15);
 
         string root;

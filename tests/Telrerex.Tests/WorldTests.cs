@@ -27,7 +27,7 @@ namespace Telrerex.Tests
         {
             DirectoryInfo dir = new DirectoryInfo(AppContext.BaseDirectory);
             while (!File.Exists(Path.Combine(dir.FullName, "Telrerex.sln"))) dir = dir.Parent;
-            return Path.Combine(dir.FullName, "004_TelrerexServer", "data") + Path.DirectorySeparatorChar;
+            return Path.Combine(dir.FullName, "Telrerex.Server", "data") + Path.DirectorySeparatorChar;
         }
 
         private static World Load(string path, string name)
