@@ -12,8 +12,6 @@ using Telrerex.Engine;
 using System.Xml;
 using Krypton;
 
-using SDR = System.Drawing;
-
 using Telrerex.Engine.Variables;
 
 namespace Telrerex.Mapper
@@ -90,16 +88,16 @@ namespace Telrerex.Mapper
 
                 foreach (Rectangle wall in walls)
                 {
-                    for (int x = 0; x < wall.Width / 32; x++)
+                    for (int x = 0; x < wall.Width / World.TILE_SIZE; x++)
                     {
-                        for (int y = 0; y < wall.Height / 32; y++)
+                        for (int y = 0; y < wall.Height / World.TILE_SIZE; y++)
                         {
-                            int posX = (wall.X / 32) + x;
-                            int posY = (wall.Y / 32) + y;
+                            int posX = (wall.X / World.TILE_SIZE) + x;
+                            int posY = (wall.Y / World.TILE_SIZE) + y;
 
                             if (posX > -1 && posY > -1 && posX < world.length && posY < world.length)
                             {
-                                world.walls[posX, posY] = new Rectangle(posX * 32, posY * 32, 32, 32);
+                                world.walls[posX, posY] = new Rectangle(posX * World.TILE_SIZE, posY * World.TILE_SIZE, World.TILE_SIZE, World.TILE_SIZE);
                             }
                         }
                     }
@@ -107,16 +105,16 @@ namespace Telrerex.Mapper
 
                 foreach (Rectangle hull in hulls)
                 {
-                    for (int x = 0; x < hull.Width / 32; x++)
+                    for (int x = 0; x < hull.Width / World.TILE_SIZE; x++)
                     {
-                        for (int y = 0; y < hull.Height / 32; y++)
+                        for (int y = 0; y < hull.Height / World.TILE_SIZE; y++)
                         {
-                            int posX = (hull.X / 32) + x;
-                            int posY = (hull.Y / 32) + y;
+                            int posX = (hull.X / World.TILE_SIZE) + x;
+                            int posY = (hull.Y / World.TILE_SIZE) + y;
 
                             if (posX > -1 && posY > -1 && posX < world.length && posY < world.length)
                             {
-                                world.hulls[posX, posY] = new Rectangle(posX * 32, posY * 32, 32, 32);
+                                world.hulls[posX, posY] = new Rectangle(posX * World.TILE_SIZE, posY * World.TILE_SIZE, World.TILE_SIZE, World.TILE_SIZE);
                             }
                         }
                     }
@@ -245,7 +243,7 @@ namespace Telrerex.Mapper
 
                 using (var fileStream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write))
                 {
-                    using (XmlTextWriter writer = new XmlTextWriter(fileStream, System.Text.Encoding.Default))
+                    using (XmlTextWriter writer = new XmlTextWriter(fileStream, Encoding.Default))
                     {
                         doc.AppendChild(nWorld);
                         doc.WriteTo(writer);
@@ -273,7 +271,7 @@ namespace Telrerex.Mapper
                         {
                             using (StreamWriter writer = new StreamWriter(fileStream))
                             {
-                                writer.Write(Telrerex.Engine.Components.Crypto.EncryptStringAES(output.GetStringBuilder().ToString(), "MAP_ENCRYPTION_KEY"));
+                                writer.Write(Crypto.EncryptStringAES(output.GetStringBuilder().ToString(), "MAP_ENCRYPTION_KEY"));
                             }
                         }
                     }
@@ -450,7 +448,7 @@ namespace Telrerex.Mapper
 
             foreach (Rectangle rect in rectangles)
             {
-                Rectangle newRect = new Rectangle(rect.X * 32, rect.Y * 32, rect.Width * 32, rect.Height * 32);
+                Rectangle newRect = new Rectangle(rect.X * World.TILE_SIZE, rect.Y * World.TILE_SIZE, rect.Width * World.TILE_SIZE, rect.Height * World.TILE_SIZE);
                 bigger.Add(newRect);
             }
 
