@@ -708,51 +708,51 @@ namespace Telrerex.Engine.Server
 
             CreateWorldPlayer(player, id);
 
-            short var_PlayerBullets = incoming.ReadInt16();
-            short var_PlayerHits = incoming.ReadInt16();
-            short var_PlayerStations = incoming.ReadInt16();
-            short var_PlayerGrenades = incoming.ReadInt16();
-            bool var_PlayerMelee = incoming.ReadBoolean();
-            bool var_PlayerNade = incoming.ReadBoolean();
+            short bulletCount = incoming.ReadInt16();
+            short hitCount = incoming.ReadInt16();
+            short stationHitCount = incoming.ReadInt16();
+            short grenadeHitCount = incoming.ReadInt16();
+            bool meleeRequested = incoming.ReadBoolean();
+            bool grenadeRequested = incoming.ReadBoolean();
 
-            if (var_PlayerBullets > 0)
+            if (bulletCount > 0)
             {
-                for (int i = 0; i < var_PlayerBullets; i++)
+                for (int i = 0; i < bulletCount; i++)
                 {
                     CreateWorldBullet(player.index, incoming.ReadByte(), incoming.ReadByte(), incoming.ReadVector2(), incoming.ReadInt16());
                 }
             }
 
-            if (var_PlayerHits > 0)
+            if (hitCount > 0)
             {
-                for (int i = 0; i < var_PlayerHits; i++)
+                for (int i = 0; i < hitCount; i++)
                 {
                     CheckBulletHit(id, player, incoming.ReadByte(), incoming.ReadByte(), incoming.ReadVector2(), incoming.ReadVector2());
                 }
             }
 
-            if (var_PlayerStations > 0)
+            if (stationHitCount > 0)
             {
-                for (int i = 0; i < var_PlayerStations; i++)
+                for (int i = 0; i < stationHitCount; i++)
                 {
                     CheckStationHit(id, player, incoming.ReadVector2());
                 }
             }
 
-            if (var_PlayerGrenades > 0)
+            if (grenadeHitCount > 0)
             {
-                for (int i = 0; i < var_PlayerGrenades; i++)
+                for (int i = 0; i < grenadeHitCount; i++)
                 {
                     CheckGrenadeHit(id, player, weapons[ReturnValidWeapon(incoming.ReadByte(), WeaponSlot.Grenade)], incoming.ReadVector2());
                 }
             }
 
-            if (var_PlayerMelee)
+            if (meleeRequested)
             {
                 CheckMeleeHit(player.id, player, player.position);
             }
 
-            if (var_PlayerNade)
+            if (grenadeRequested)
             {
                 CreateWorldGrenade(player.index, player.position, (IsPredator(player)) ? player.grenadeO : player.grenade, (short)MathHelper.ToDegrees(player.rotation));
             }
