@@ -2014,11 +2014,11 @@ restartround, rr"
 
                 spawns = ShuffleList(spawns);
 
-                int spawnIndex = 0, minIndex = int.MaxValue;
+                int spawnIndex = 0, minEnemies = int.MaxValue;
 
                 for (int s = 0; s < spawns.Count; s++)
                 {
-                    Dictionary<long, Player> spotSpawnNearbyFriends = new Dictionary<long, Player>();
+                    Dictionary<long, Player> spotSpawnNearbyEnemies = new Dictionary<long, Player>();
 
                     foreach (WorldChunk chunk in spawns[s].chunks)
                     {
@@ -2030,17 +2030,17 @@ restartround, rr"
                             {
                                 Player nearbyPlayer = players[playerID];
 
-                                if (!spotSpawnNearbyFriends.ContainsKey(playerID) && !SameTeam(nearbyPlayer, player))
+                                if (!spotSpawnNearbyEnemies.ContainsKey(playerID) && !SameTeam(nearbyPlayer, player))
                                 {
-                                    spotSpawnNearbyFriends.Add(playerID, nearbyPlayer);
+                                    spotSpawnNearbyEnemies.Add(playerID, nearbyPlayer);
                                 }
                             }
                         }
                     }
 
-                    if (spotSpawnNearbyFriends.Count < minIndex)
+                    if (spotSpawnNearbyEnemies.Count < minEnemies)
                     {
-                        minIndex = spotSpawnNearbyFriends.Count;
+                        minEnemies = spotSpawnNearbyEnemies.Count;
                         spawnIndex = s;
                     }
                 }
@@ -4212,9 +4212,9 @@ restartround, rr"
             {
                 whitelist = new List<string>();
 
-                using (FileStream fmaps = new FileStream(path + "whitelist.cfg", FileMode.Open, FileAccess.Read))
+                using (FileStream fwhitelist = new FileStream(path + "whitelist.cfg", FileMode.Open, FileAccess.Read))
                 {
-                    using (StreamReader reader = new StreamReader(fmaps))
+                    using (StreamReader reader = new StreamReader(fwhitelist))
                     {
                         while (!reader.EndOfStream)
                         {
@@ -4708,17 +4708,17 @@ restartround, rr"
         {
             if (world.mode == GameMode.Predator && player.team == Team.TeamB)
             {
-                byte hello = 0;
+                byte opponents = 0;
 
                 foreach (KeyValuePair<long, Player> pair in players)
                 {
                     if (pair.Value != player && pair.Value.team == Team.TeamA)
                     {
-                        hello++;
+                        opponents++;
                     }
                 }
 
-                switch (hello)
+                switch (opponents)
                 {
                     case 1:
                     case 2:
