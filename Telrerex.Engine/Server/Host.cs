@@ -2552,29 +2552,29 @@ restartround, rr"
 
                     if (playerKiller != playerVictim && !team)
                     {
-                        GunRaceWeapon g = config.grWeapons[playerKiller.level - 1];
+                        GunRaceWeapon raceWeapon = config.grWeapons[playerKiller.level - 1];
 
-                        if (cause == DeathCause.ByMelee && g.melee)
+                        if (cause == DeathCause.ByMelee && raceWeapon.melee)
                         {
                             playerKiller.level++;
                             playerKiller.levelSub = 0;
                             playerKiller.levelLim = 0;
                             empty = true;
                         }
-                        else if (cause == DeathCause.ByWeapon && weapon == g.id)
+                        else if (cause == DeathCause.ByWeapon && weapon == raceWeapon.id)
                         {
                             playerKiller.levelSub++;
 
                             if (playerKiller.levelSub == playerKiller.levelLim)
                             {
                                 playerKiller.level++;
-                                g = config.grWeapons[playerKiller.level - 1];
+                                raceWeapon = config.grWeapons[playerKiller.level - 1];
 
-                                playerKiller.weaponPrimaryO = g.id;
-                                playerKiller.levelLim = g.kills;
+                                playerKiller.weaponPrimaryO = raceWeapon.id;
+                                playerKiller.levelLim = raceWeapon.kills;
                                 playerKiller.levelSub = 0;
 
-                                string nextWeapon = (g.id != 0xFF) ? weapons[g.id].name : "Melee";
+                                string nextWeapon = (raceWeapon.id != 0xFF) ? weapons[raceWeapon.id].name : "Melee";
                                 CreateStatsChat(0, "Server", "You leveled up to the next weapon:\n" + nextWeapon, "", Team.Everyone, playerKiller.index, true);
                             }
                         }
@@ -2732,7 +2732,7 @@ restartround, rr"
 
             if (elapsedScoreTime >= serverScoreSpeed)
             {
-                byte tA = 0, tB = 0, tS = 0;
+                byte capturedA = 0, capturedB = 0, capturedLead = 0;
 
                 foreach (IEntity entity in world.entities)
                 {
@@ -2742,24 +2742,24 @@ restartround, rr"
 
                         if (capture.Team == Team.TeamA)
                         {
-                            tA++;
+                            capturedA++;
                         }
                         else if (capture.Team == Team.TeamB)
                         {
-                            tB++;
+                            capturedB++;
                         }
                     }
                 }
 
-                tS = (byte)MathHelper.Distance(tA, tB);
+                capturedLead = (byte)MathHelper.Distance(capturedA, capturedB);
 
-                if (tA > tB)
+                if (capturedA > capturedB)
                 {
-                    scoresRound[0] += tS;
+                    scoresRound[0] += capturedLead;
                 }
-                else if (tA < tB)
+                else if (capturedA < capturedB)
                 {
-                    scoresRound[1] += tS;
+                    scoresRound[1] += capturedLead;
                 }
 
                 elapsedScoreTime = 0;
@@ -3718,24 +3718,24 @@ restartround, rr"
 
                             HashSet<WorldChunk> chunksInFlag = world.ReturnChunks(flag.Rectangle);
 
-                            foreach (EntityFlag f in world.ReturnChunkFlags(chunksInFlag))
+                            foreach (EntityFlag otherFlag in world.ReturnChunkFlags(chunksInFlag))
                             {
-                                if (flag == f)
+                                if (flag == otherFlag)
                                 {
                                     continue;
                                 }
 
-                                if (flag.Team == f.Team)
+                                if (flag.Team == otherFlag.Team)
                                 {
                                     continue;
                                 }
 
-                                if (f.state != EntityFlagState.Base)
+                                if (otherFlag.state != EntityFlagState.Base)
                                 {
                                     continue;
                                 }
 
-                                if (flag.Intersects(f.RectangleBase))
+                                if (flag.Intersects(otherFlag.RectangleBase))
                                 {
                                     flag.state = EntityFlagState.Base;
                                     flag.position = flag.positionBase;
@@ -4162,11 +4162,11 @@ restartround, rr"
                     {
                         while (!reader.EndOfStream)
                         {
-                            string str = reader.ReadLine();
+                            string line = reader.ReadLine();
 
-                            if (str != "")
+                            if (line != "")
                             {
-                                maps.Add(str.ToLower().Trim());
+                                maps.Add(line.ToLower().Trim());
                             }
                         }
                     }
@@ -4218,11 +4218,11 @@ restartround, rr"
                     {
                         while (!reader.EndOfStream)
                         {
-                            string str = reader.ReadLine();
+                            string line = reader.ReadLine();
 
-                            if (str != "")
+                            if (line != "")
                             {
-                                whitelist.Add(str.ToLower().Trim());
+                                whitelist.Add(line.ToLower().Trim());
                             }
                         }
                     }
@@ -4251,9 +4251,9 @@ restartround, rr"
 
             while (names.Contains(conflictName.ToLower()))
             {
-                foreach (string nam in names)
+                foreach (string taken in names)
                 {
-                    if (nam == conflictName.ToLower())
+                    if (taken == conflictName.ToLower())
                     {
                         conflictName = name + count.ToString();
                         count++;
