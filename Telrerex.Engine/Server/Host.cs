@@ -2526,7 +2526,7 @@ restartround, rr"
             return str;
         }
 
-        private void PlayerDeath(long killer, long victim, DeathCause cause, string str = "committed suicide", byte weapon = 0, bool team = false)
+        private void PlayerDeath(long killer, long victim, DeathCause cause, string causeText = "committed suicide", byte weapon = 0, bool team = false)
         {
             const string msgDeathKillerActual = "{0} [{2}] {1}";
             const string msgDeathKillerNoDmg = "{1} {2}";
@@ -2635,9 +2635,9 @@ restartround, rr"
                 }
             }
 
-            CreateStatsDeath(playerKiller, playerVictim, cause, weapon, str, config.waitSpawn);
-            api.OnPlayerDeath(playerKiller, playerVictim, str);
-            logger.WriteInfo(strMsgDeathKiller, playerKiller.name, playerVictim.name, str);
+            CreateStatsDeath(playerKiller, playerVictim, cause, weapon, causeText, config.waitSpawn);
+            api.OnPlayerDeath(playerKiller, playerVictim, causeText);
+            logger.WriteInfo(strMsgDeathKiller, playerKiller.name, playerVictim.name, causeText);
 
             sendStats = true;
         }
@@ -5053,9 +5053,9 @@ restartround, rr"
             queueStatsPickups.Add(new EventStatsPickup(player.index, (byte)station.CurrentPackage));
         }
 
-        public void CreateStatsDeath(Player killer, Player victim, DeathCause cause, byte weapon, string str, short wait)
+        public void CreateStatsDeath(Player killer, Player victim, DeathCause cause, byte weapon, string causeText, short wait)
         {
-            queueStatsDeaths.Add(new EventStatsDeath(killer.index, victim.index, weapon, (byte)cause, str, wait));
+            queueStatsDeaths.Add(new EventStatsDeath(killer.index, victim.index, weapon, (byte)cause, causeText, wait));
         }
 
         public void CreateStatsSpawn(Player player, Vector2 position, byte grenades)

@@ -129,14 +129,14 @@ namespace Telrerex.Engine.Server {
 		public byte victim;
 		public byte weapon;
 		public byte cause;
-		public string str;
+		public string causeText;
 		public short wait;
-		public EventStatsDeath(byte killer, byte victim, byte weapon, byte cause, string str, short wait) {
+		public EventStatsDeath(byte killer, byte victim, byte weapon, byte cause, string causeText, short wait) {
 			this.killer = killer;
 			this.victim = victim;
 			this.weapon = weapon;
 			this.cause = cause;
-			this.str = str;
+			this.causeText = causeText;
 			this.wait = wait;
 		}
 		public void Write(NetOutgoingMessage outgoing) {
@@ -144,7 +144,7 @@ namespace Telrerex.Engine.Server {
 			outgoing.Write(victim);
 			outgoing.Write(weapon);
 			outgoing.Write(cause);
-			outgoing.Write(str);
+			outgoing.Write(causeText);
 			outgoing.Write(wait);
 		}
 		public static EventStatsDeath Read(NetIncomingMessage incoming) {

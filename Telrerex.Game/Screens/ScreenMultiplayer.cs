@@ -2915,7 +2915,7 @@ namespace Telrerex.Game.Screens
 				{
 					victim = this.player;
 					victim.overlayTimeElapsed = victim.overlayTimeLimit;
-					this.screenKillcam.ShowKillcam(killer, cause, evt.str, evt.weapon);
+					this.screenKillcam.ShowKillcam(killer, cause, evt.causeText, evt.weapon);
 
 					this.SwapPlayerState(false, evt.wait, this.network.killcam && !(cause == DeathCause.ByRestart));
 				}
@@ -2934,9 +2934,9 @@ namespace Telrerex.Game.Screens
 					this.deadPlayers.Add(victim.position, victim.rotation);
 
 					if (evt.killer == evt.victim)
-						this.screenEvent.AddEvent(victim.name, "", evt.str, victim.drawNameColor, Color.White);
+						this.screenEvent.AddEvent(victim.name, "", evt.causeText, victim.drawNameColor, Color.White);
 					else
-						this.screenEvent.AddEvent(killer.name, victim.name, "[" + evt.str + "]", killer.drawNameColor, victim.drawNameColor);
+						this.screenEvent.AddEvent(killer.name, victim.name, "[" + evt.causeText + "]", killer.drawNameColor, victim.drawNameColor);
 				}
 			}
 		}
