@@ -1105,7 +1105,7 @@ restartround, rr"
                 return;
             }
 
-            string cause = (incoming.ReadByte() == 2) ? "was caught out of bounds" : "committed suicide";
+            string cause = ((SuicideCause)incoming.ReadByte() == SuicideCause.OutOfBounds) ? "was caught out of bounds" : "committed suicide";
 
             PlayerDeath(id, id, DeathCause.BySuicide, cause);
             CreateStatsPlayer(players[id], id);
@@ -1433,7 +1433,7 @@ restartround, rr"
 
             api.OnPlayerReady(players[id]);
 
-            worldResetPasses = 12;
+            worldResetPasses = Consts.GAME_WORLD_PASSES;
         }
 
         /// <summary>
@@ -1761,7 +1761,7 @@ restartround, rr"
                 endRound = endMatch;
                 worldResetPasses++;
 
-                if (worldResetPasses >= 12)
+                if (worldResetPasses >= Consts.GAME_WORLD_PASSES)
                 {
                     CreateWorldPlayer(players);
                     CreateWorldStation(world.entityStations);
@@ -4087,7 +4087,7 @@ restartround, rr"
         /// <returns>the fixed parameter.</returns>
         public float ReturnFixed(float value, float delta)
         {
-            return (float)((value * delta) / 0.01666666753590107f);
+            return (float)((value * delta) / Consts.GAME_STEP);
         }
 
         /// <summary>
@@ -4098,7 +4098,7 @@ restartround, rr"
         /// <returns>the fixed parameter.</returns>
         public double ReturnFixed(double value, float delta)
         {
-            return (double)((value * delta) / 0.01666666753590107f);
+            return (double)((value * delta) / Consts.GAME_STEP);
         }
 
         /// <summary>
@@ -4109,7 +4109,7 @@ restartround, rr"
         /// <returns>the fixed parameter.</returns>
         public Vector2 ReturnFixed(Vector2 value, float delta)
         {
-            return (value * delta) / 0.01666666753590107f;
+            return (value * delta) / Consts.GAME_STEP;
         }
 
         /// <summary>
@@ -4241,9 +4241,9 @@ restartround, rr"
         /// <returns>A valid name for the player.</returns>
         private string ReturnCorrectName(string name)
         {
-            if (name.Length > 30)
+            if (name.Length > Consts.NAME_CHAR_LIMIT)
             {
-                name = name.Substring(0, 30);
+                name = name.Substring(0, Consts.NAME_CHAR_LIMIT);
             }
 
             int count = 1;
