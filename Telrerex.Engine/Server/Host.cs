@@ -1558,7 +1558,7 @@ restartround, rr"
 
                     if (readyPlayers.Count > 0)
                     {
-                        serverMain.SendMessage(outgoing, readyPlayers, NetDeliveryMethod.UnreliableSequenced, 1);
+                        serverMain.SendMessage(outgoing, readyPlayers, NetDeliveryMethod.UnreliableSequenced, (int)MessageChannel.UpdateWorld);
                     }
                 }
 
@@ -1752,7 +1752,7 @@ restartround, rr"
 
                     if (readyPlayers.Count > 0)
                     {
-                        serverMain.SendMessage(outgoing, readyPlayers, NetDeliveryMethod.ReliableOrdered, 2);
+                        serverMain.SendMessage(outgoing, readyPlayers, NetDeliveryMethod.ReliableOrdered, (int)MessageChannel.UpdateStats);
                     }
                 }
 
@@ -1962,7 +1962,7 @@ restartround, rr"
                                 }
                             }
 
-                            serverMain.SendMessage(outgoing, player.Value.connection, NetDeliveryMethod.UnreliableSequenced, 5);
+                            serverMain.SendMessage(outgoing, player.Value.connection, NetDeliveryMethod.UnreliableSequenced, (int)MessageChannel.UpdateVoip);
                         }
                     }
 
