@@ -2090,7 +2090,7 @@ restartround, rr"
                 }
 
                 Skill victimSkill = skills.ContainsKey(victim.skill) ? skills[victim.skill] : null;
-                BoundingRect victimBounds = victim.rectF.Inflate(20, 20);
+                BoundingRect victimBounds = victim.rectF.Inflate(Consts.PLAYER_HITBOX_INFLATE_FACTOR, Consts.PLAYER_HITBOX_INFLATE_FACTOR);
 
                 if (!rect.Intersects(victimBounds))
                 {
@@ -2194,7 +2194,7 @@ restartround, rr"
                 }
 
                 Skill victimSkill = skills.ContainsKey(victim.skill) ? skills[victim.skill] : null;
-                BoundingRect victimBounds = victim.rectF.Inflate(20, 20);
+                BoundingRect victimBounds = victim.rectF.Inflate(Consts.PLAYER_HITBOX_INFLATE_FACTOR, Consts.PLAYER_HITBOX_INFLATE_FACTOR);
 
                 switch (grenade.gren)
                 {
@@ -2307,7 +2307,7 @@ restartround, rr"
                 return;
             }
 
-            BoundingRect pickerBounds = picker.rectF.Inflate(20, 20);
+            BoundingRect pickerBounds = picker.rectF.Inflate(Consts.PLAYER_HITBOX_INFLATE_FACTOR, Consts.PLAYER_HITBOX_INFLATE_FACTOR);
 
             if (Vector2.Distance(picker.position, position) >= 32)
             {
@@ -2318,7 +2318,7 @@ restartround, rr"
             {
                 if (station.CurrentPackage != EntityStationType.None)
                 {
-                    BoundingRect rect = BoundingRect.FromRectangle(station.Rectangle).Inflate(12, 12);
+                    BoundingRect rect = BoundingRect.FromRectangle(station.Rectangle).Inflate(Consts.PLAYER_STATION_INFLATE_FACTOR, Consts.PLAYER_STATION_INFLATE_FACTOR);
 
                     if (pickerBounds.Intersects(rect))
                     {
@@ -2354,7 +2354,7 @@ restartround, rr"
             }
 
             bool hit = false;
-            BoundingRect rect = knifer.rectF.Inflate(4, 4);
+            BoundingRect rect = knifer.rectF.Inflate(Consts.PLAYER_MELEE_INFLATE_FACTOR, Consts.PLAYER_MELEE_INFLATE_FACTOR);
 
             HashSet<WorldChunk> chunks = world.ReturnChunks(rect);
             HashSet<byte> playerIndexes = world.ReturnChunkPlayers(chunks);
@@ -2955,7 +2955,7 @@ restartround, rr"
                                 continue;
                             }
 
-                            BoundingRect victimBounds = victim.rectF.Inflate(20, 20);
+                            BoundingRect victimBounds = victim.rectF.Inflate(Consts.PLAYER_HITBOX_INFLATE_FACTOR, Consts.PLAYER_HITBOX_INFLATE_FACTOR);
 
                             if (!rect.Intersects(victimBounds))
                             {

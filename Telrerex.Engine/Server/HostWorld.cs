@@ -31,7 +31,7 @@ namespace Telrerex.Engine.Server
 
         public void RegisterPlayerInChunk(Player player)
         {
-            player.chunks = this.ReturnChunks(player.rectF.Inflate(20, 20));
+            player.chunks = this.ReturnChunks(player.rectF.Inflate(Consts.PLAYER_HITBOX_INFLATE_FACTOR, Consts.PLAYER_HITBOX_INFLATE_FACTOR));
             this.RegisterPlayer(player.chunks, player.index);
         }
     }
