@@ -1284,7 +1284,7 @@ restartround, rr"
                 return;
             }
 
-            long key = ReturnByIndex((byte)incoming.ReadByte());
+            long key = ReturnByIndex(incoming.ReadByte());
 
             if (!players.ContainsKey(key))
             {
@@ -2155,8 +2155,8 @@ restartround, rr"
                 CreateWorldPlayer(victim, victimID);
                 CreateStatsPlayer(victim, victimID);
 
-                shooter.damageGiven.Add(new KeyValuePair<long, int>(victimID, (int)damage));
-                victim.damageTaken.Add(new KeyValuePair<long, int>(shooterID, (int)damage));
+                shooter.damageGiven.Add(new KeyValuePair<long, int>(victimID, damage));
+                victim.damageTaken.Add(new KeyValuePair<long, int>(shooterID, damage));
 
                 PredatorRegisterDamage(shooter, victim, damageDone);
 
@@ -2244,8 +2244,8 @@ restartround, rr"
                             );
                         }
 
-                        grenader.damageGiven.Add(new KeyValuePair<long, int>(victimID, (int)damage));
-                        victim.damageTaken.Add(new KeyValuePair<long, int>(grenaderID, (int)damage));
+                        grenader.damageGiven.Add(new KeyValuePair<long, int>(victimID, damage));
+                        victim.damageTaken.Add(new KeyValuePair<long, int>(grenaderID, damage));
 
                         PredatorRegisterDamage(grenader, victim, damageDone);
 
@@ -2433,8 +2433,8 @@ restartround, rr"
                 CreateWorldPlayer(victim, victimID);
                 CreateStatsPlayer(victim, victimID);
 
-                knifer.damageGiven.Add(new KeyValuePair<long, int>(victimID, (int)damage));
-                victim.damageTaken.Add(new KeyValuePair<long, int>(kniferID, (int)damage));
+                knifer.damageGiven.Add(new KeyValuePair<long, int>(victimID, damage));
+                victim.damageTaken.Add(new KeyValuePair<long, int>(kniferID, damage));
 
                 PredatorRegisterDamage(knifer, victim, damageDone);
 
@@ -2790,7 +2790,7 @@ restartround, rr"
 
         private bool CheckBaseAttack()
         {
-            float percA = scoresRound[0] / (float)serverScoreLimit;
+            float percA = scoresRound[0] / serverScoreLimit;
             float percB = world.entityReactors.Count > 0 ? scoresRound[1] / (float)world.entityReactors.Count : 1;
 
             serverRoundProgress = 1 - ((percA < percB) ? percA : percB);
@@ -2986,7 +2986,7 @@ restartround, rr"
                             if (skill.playerHealing)
                             {
                                 victim.healingFactor = elapsedTime * skill.playerHealPerSec * proximity;
-                                victim.health = (float)Math.Min(victim.health + victim.healingFactor, victim.healthMax);
+                                victim.health = Math.Min(victim.health + victim.healingFactor, victim.healthMax);
 
                                 CreateWorldSkill(player.Value.index, v, skillIndex, victim.healingFactor);
                             }
@@ -4087,7 +4087,7 @@ restartround, rr"
         /// <returns>the fixed parameter.</returns>
         public float ReturnFixed(float value, float delta)
         {
-            return (float)((value * delta) / Consts.GAME_STEP);
+            return (value * delta) / Consts.GAME_STEP;
         }
 
         /// <summary>
@@ -4098,7 +4098,7 @@ restartround, rr"
         /// <returns>the fixed parameter.</returns>
         public double ReturnFixed(double value, float delta)
         {
-            return (double)((value * delta) / Consts.GAME_STEP);
+            return (value * delta) / Consts.GAME_STEP;
         }
 
         /// <summary>
