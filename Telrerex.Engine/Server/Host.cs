@@ -824,7 +824,7 @@ namespace Telrerex.Engine.Server
                     switch (command.function)
                     {
                         case "list":
-                            reply = string.Format(
+                            reply =
 @"info
 players
 playerinfo [name]
@@ -833,8 +833,7 @@ next
 reload, restart
 map [file]
 triggerendmatch, forceendmatch, endmatch
-restartround, rr"
-, new object[0]);
+restartround, rr";
                             break;
 
 
