@@ -49,9 +49,9 @@ namespace Telrerex.Engine.Server {
 		public bool optionDomKillsCount = false;
 		
 		public float switchProgress = 0.75f;
-		public float stationTime = 35;
+		public float stationTime = Consts.STATION_SPAWN_TIME;
 
-		public float damageMelee = 75f;
+		public float damageMelee = Consts.MELEE_DAMAGE;
 		public float playerSpeedBase = 1f;
 		public float playerSpeedSprint = 1.75f;
 		
@@ -161,7 +161,7 @@ namespace Telrerex.Engine.Server {
 
 			this.serverRegion = (Region) (byte) MathHelper.Clamp(config.GetByte("server_region", (byte)this.serverRegion), (byte)Region.World, (byte)Region.Africa);
 			this.serverName = config.GetValue("server_name", this.serverName, true);
-			this.serverName = (this.serverName.Length > 100 ? this.serverName.Substring(0, 100).TrimEnd() : this.serverName);
+			this.serverName = (this.serverName.Length > Consts.SERVER_CHAR_LIMIT ? this.serverName.Substring(0, Consts.SERVER_CHAR_LIMIT).TrimEnd() : this.serverName);
 			this.serverRcon = config.GetValue("server_rcon", this.serverRcon, true);
 			this.serverPass = config.GetValue("server_pass", this.serverPass, true);
 
