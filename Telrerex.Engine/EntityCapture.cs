@@ -172,7 +172,7 @@ namespace Telrerex.Engine {
         public List<long> activityStartingPlayers;
 
         public void Draw(SpriteBatch batch, Texture2D texture) {
-            batch.Draw(texture, this.position, new Rectangle?(this.drawRectangle), Color.White, this.drawRotation, this.drawOrigin, 1, SpriteEffects.None, 0);
+            batch.Draw(texture, this.position, this.drawRectangle, Color.White, this.drawRotation, this.drawOrigin, 1, SpriteEffects.None, 0);
         }
 
         public float drawRotation;

@@ -39,7 +39,7 @@ namespace Telrerex.Engine
         public Team Team { get { return team; } set { if ((value != Team.Everyone) && (value != Team.Spectator)) { switch (mode) { case GameMode.Deathmatch: if (value > Team.Spectator) return; break; case GameMode.TeamDeathmatch: case GameMode.Domination: case GameMode.BaseAttack: case GameMode.GunRace: if (value > Team.TeamB) return; break; } } team = value; } }
 		
 		[Browsable(false)]
-        public float Radius { get { return (float)Consts.SPAWN_RADIUS; } }
+        public float Radius { get { return Consts.SPAWN_RADIUS; } }
         [Browsable(false)]
         public Rectangle Rectangle { get { return new Rectangle((int)position.X - Consts.SPAWN_RADIUS, (int)position.Y - Consts.SPAWN_RADIUS, Consts.SPAWN_SIZE, Consts.SPAWN_SIZE); } }
         [Browsable(false)]

@@ -141,7 +141,7 @@ namespace Telrerex.Engine {
         }
 
         public void Draw(SpriteBatch batch, Texture2D texture) {
-            batch.Draw(texture, this.position, new Rectangle?(this.drawRectangle), Color.White, this.rotation, this.origin, 1, SpriteEffects.None, 0);
+            batch.Draw(texture, this.position, this.drawRectangle, Color.White, this.rotation, this.origin, 1, SpriteEffects.None, 0);
         }
         public bool Intersects(BoundingRect rect) {
             return rect.Intersects(this.Rectangle);

@@ -1014,9 +1014,9 @@ namespace Telrerex.Engine {
 
         public void Resupply(int amount, bool remaining = true) {
             if(!remaining) {
-                gAmmoCurrent = (int)MathHelper.Clamp(gAmmoCurrent + amount, 0, bulletRounds);
+                gAmmoCurrent = MathHelper.Clamp(gAmmoCurrent + amount, 0, bulletRounds);
             } else {
-                gAmmoRemaining = (int)MathHelper.Clamp(gAmmoRemaining + amount, 0, bulletRounds * bulletClips);
+                gAmmoRemaining = MathHelper.Clamp(gAmmoRemaining + amount, 0, bulletRounds * bulletClips);
             }
         }
 
@@ -1062,7 +1062,7 @@ namespace Telrerex.Engine {
 
                 float angleFinal = (rotation - MathHelper.ToRadians(angle + middle));
 
-                Bullet b = new Bullet(position, angleFinal, off, bulletSpeed, (int)bulletSize) { weapon = gID, color = lightColor };
+                Bullet b = new Bullet(position, angleFinal, off, bulletSpeed, bulletSize) { weapon = gID, color = lightColor };
                 if(walls != null) {
                     Collision.Check(walls, ref b.position, b.radius, 0f);
                 }

@@ -79,7 +79,7 @@ namespace Telrerex.Engine {
 		}
 
 		public void PrerenderLightmap(GraphicsDevice device, KryptonEngine krypton, HashSet<ShadowHull> hulls) {
-			BoundingRect bounding = new BoundingRect((float)rectangle.X, (float)rectangle.Y, (float)rectangle.Width, (float)rectangle.Height);
+			BoundingRect bounding = new BoundingRect(rectangle.X, rectangle.Y, rectangle.Width, rectangle.Height);
 			Matrix matrix = Matrix.CreateTranslation(-rectangle.X, -rectangle.Y, 0);
 			RenderTarget2D rt2 = new RenderTarget2D(device, rectangle.Width, rectangle.Height, false, SurfaceFormat.Color, DepthFormat.Depth24Stencil8, 0, RenderTargetUsage.PlatformContents);
 

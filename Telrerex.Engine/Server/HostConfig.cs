@@ -165,8 +165,8 @@ namespace Telrerex.Engine.Server {
 			this.serverRcon = config.GetValue("server_rcon", this.serverRcon, true);
 			this.serverPass = config.GetValue("server_pass", this.serverPass, true);
 
-			this.serverPort = (int)MathHelper.Clamp(config.GetInteger("server_port", this.serverPort), 1, 65535);
-			this.serverSlots = (int)MathHelper.Clamp(config.GetInteger("server_slots", this.serverSlots), 1, 16);
+			this.serverPort = MathHelper.Clamp(config.GetInteger("server_port", this.serverPort), 1, 65535);
+			this.serverSlots = MathHelper.Clamp(config.GetInteger("server_slots", this.serverSlots), 1, 16);
 
 			this.optionPure = config.GetBoolean("server_pure", this.optionPure);
 			this.optionVoip = config.GetBoolean("server_voip", this.optionVoip);
@@ -241,7 +241,7 @@ namespace Telrerex.Engine.Server {
 				if (vals.Length > 0) {
 					Weapon lookup = _weapons.Find(weapon => weapon.id == vals[0].Trim());
 					if (lookup != null)
-						id = (byte)lookup.gID;
+						id = lookup.gID;
 				}
 
 				if (id != 255) {
