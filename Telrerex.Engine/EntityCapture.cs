@@ -79,9 +79,9 @@ namespace Telrerex.Engine {
                     default: this.drawRectangle.Y = 96; break;
                 }
                 bool allow = false;
-                if (value == Team.Everyone || (byte)value == 0)
+                if (value == Team.Everyone || value == Team.Spectator)
                     allow = true;
-                else if ((byte)value > 2)
+                else if (value > Team.TeamB)
                     return;
                 if (allow)
                     this.team = Team.Everyone;

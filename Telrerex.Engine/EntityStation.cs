@@ -54,12 +54,12 @@ namespace Telrerex.Engine {
         }
         [Browsable(false)]
         public float Radius {
-            get { return 16; }
+            get { return Consts.STATION_RADIUS; }
         }
         [Browsable(false)]
         public Rectangle Rectangle {
             get {
-                return new Rectangle((int)position.X - 16, (int)position.Y - 16, 32, 32);
+                return new Rectangle((int)position.X - Consts.STATION_RADIUS, (int)position.Y - Consts.STATION_RADIUS, Consts.STATION_SIZE, Consts.STATION_SIZE);
             }
         }
         [Browsable(false)]

@@ -44,7 +44,7 @@ namespace Telrerex.Engine {
 		public Vector2 prerenderLightmapPos = Vector2.Zero;
 
 		public WorldChunk(int chunkX, int chunkY, int chunkSize, byte layers) {
-			int wsize = chunkSize / 32;
+			int wsize = chunkSize / World.TILE_SIZE;
 			
 			rectangle = new Rectangle(chunkX * chunkSize, chunkY * chunkSize, chunkSize, chunkSize);
 			rectangleDebug = new Rectangle(rectangle.X + 5, rectangle.Y + 5, rectangle.Width - 10, rectangle.Height - 10);

@@ -11,8 +11,8 @@ namespace Telrerex.Engine {
 		public Color color = Color.White;
 
 		public WorldTile(Vector2 positionMap, Vector2 positionChunk) {
-			this.positionWorld = new Rectangle((int)positionMap.X * 32, (int)positionMap.Y * 32, 32, 32);
-			this.positionChunk = new Rectangle((int)positionChunk.X * 32, (int)positionChunk.Y * 32, 32, 32);
+			this.positionWorld = new Rectangle((int)positionMap.X * World.TILE_SIZE, (int)positionMap.Y * World.TILE_SIZE, World.TILE_SIZE, World.TILE_SIZE);
+			this.positionChunk = new Rectangle((int)positionChunk.X * World.TILE_SIZE, (int)positionChunk.Y * World.TILE_SIZE, World.TILE_SIZE, World.TILE_SIZE);
 		}
 
 		public void Draw(SpriteBatch batch, WorldSetTexture setTexture) {
