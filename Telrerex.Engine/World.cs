@@ -82,18 +82,18 @@ namespace Telrerex.Engine {
 
 			foreach(IEntity e in this.entities) {
 				if((e) is EntitySection) {
-					EntitySection p = (EntitySection)(e);
+					EntitySection section = (EntitySection)(e);
 
-					HashSet<WorldChunk> s = this.ReturnChunks(p.Rectangle);
+					HashSet<WorldChunk> entityChunks = this.ReturnChunks(section.Rectangle);
 
-					foreach(WorldChunk x in s) {
-						x.entitySections.Add(p);
+					foreach(WorldChunk chunk in entityChunks) {
+						chunk.entitySections.Add(section);
 					}
 
-					p.index = (short)this.entitySections.Count;
-					p.chunks = s;
+					section.index = (short)this.entitySections.Count;
+					section.chunks = entityChunks;
 
-					this.entitySections.Add(p);
+					this.entitySections.Add(section);
 				}
 			}
 		}
@@ -103,18 +103,18 @@ namespace Telrerex.Engine {
 
 			foreach(IEntity e in this.entities) {
 				if((e) is EntityLight) {
-					EntityLight p = (EntityLight)(e);
+					EntityLight light = (EntityLight)(e);
 
-					HashSet<WorldChunk> s = this.ReturnChunks(p.Rectangle);
+					HashSet<WorldChunk> entityChunks = this.ReturnChunks(light.Rectangle);
 
-					foreach(WorldChunk x in s) {
-						x.entityLights.Add(p);
+					foreach(WorldChunk chunk in entityChunks) {
+						chunk.entityLights.Add(light);
 					}
 
-					p.index = (short)this.entityLights.Count;
-					p.chunks = s;
+					light.index = (short)this.entityLights.Count;
+					light.chunks = entityChunks;
 
-					this.entityLights.Add(p);
+					this.entityLights.Add(light);
 				}
 			}
 		}
@@ -124,18 +124,18 @@ namespace Telrerex.Engine {
 
 			foreach(IEntity e in this.entities) {
 				if((e) is EntitySpawn) {
-					EntitySpawn p = (EntitySpawn)(e);
+					EntitySpawn spawn = (EntitySpawn)(e);
 
-					HashSet<WorldChunk> s = this.ReturnChunks(p.Rectangle);
+					HashSet<WorldChunk> entityChunks = this.ReturnChunks(spawn.Rectangle);
 
-					foreach(WorldChunk x in s) {
-						x.entitySpawns.Add(p);
+					foreach(WorldChunk chunk in entityChunks) {
+						chunk.entitySpawns.Add(spawn);
 					}
 
-					p.index = (short)this.entitySpawns.Count;
-					p.chunks = s;
+					spawn.index = (short)this.entitySpawns.Count;
+					spawn.chunks = entityChunks;
 
-					this.entitySpawns.Add(p);
+					this.entitySpawns.Add(spawn);
 				}
 			}
 		}
@@ -145,18 +145,18 @@ namespace Telrerex.Engine {
 
 			foreach(IEntity e in this.entities) {
 				if((e) is EntityStation) {
-					EntityStation p = (EntityStation)(e);
+					EntityStation station = (EntityStation)(e);
 
-					HashSet<WorldChunk> s = this.ReturnChunks(p.Rectangle);
+					HashSet<WorldChunk> entityChunks = this.ReturnChunks(station.Rectangle);
 
-					foreach(WorldChunk x in s) {
-						x.entityStations.Add(p);
+					foreach(WorldChunk chunk in entityChunks) {
+						chunk.entityStations.Add(station);
 					}
 
-					p.index = (short)this.entityStations.Count;
-					p.chunks = s;
+					station.index = (short)this.entityStations.Count;
+					station.chunks = entityChunks;
 
-					this.entityStations.Add(p);
+					this.entityStations.Add(station);
 				}
 			}
 		}
@@ -166,18 +166,18 @@ namespace Telrerex.Engine {
 
 			foreach(IEntity e in this.entities) {
 				if((e) is EntityCapture) {
-					EntityCapture p = (EntityCapture)(e);
+					EntityCapture capture = (EntityCapture)(e);
 
-					HashSet<WorldChunk> s = this.ReturnChunks(p.Rectangle);
+					HashSet<WorldChunk> entityChunks = this.ReturnChunks(capture.Rectangle);
 
-					foreach(WorldChunk x in s) {
-						x.entityCaptures.Add(p);
+					foreach(WorldChunk chunk in entityChunks) {
+						chunk.entityCaptures.Add(capture);
 					}
 
-					p.index = (short)this.entityCaptures.Count;
-					p.chunks = s;
+					capture.index = (short)this.entityCaptures.Count;
+					capture.chunks = entityChunks;
 
-					this.entityCaptures.Add(p);
+					this.entityCaptures.Add(capture);
 				}
 			}
 		}
@@ -187,18 +187,18 @@ namespace Telrerex.Engine {
 
 			foreach(IEntity e in this.entities) {
 				if((e) is EntityReactor) {
-					EntityReactor p = (EntityReactor)(e);
+					EntityReactor reactor = (EntityReactor)(e);
 
-					HashSet<WorldChunk> s = this.ReturnChunks(p.Rectangle);
+					HashSet<WorldChunk> entityChunks = this.ReturnChunks(reactor.Rectangle);
 
-					foreach(WorldChunk x in s) {
-						x.entityReactors.Add(p);
+					foreach(WorldChunk chunk in entityChunks) {
+						chunk.entityReactors.Add(reactor);
 					}
 
-					p.index = (short)this.entityReactors.Count;
-					p.chunks = s;
+					reactor.index = (short)this.entityReactors.Count;
+					reactor.chunks = entityChunks;
 
-					this.entityReactors.Add(p);
+					this.entityReactors.Add(reactor);
 				}
 			}
 		}
@@ -208,18 +208,18 @@ namespace Telrerex.Engine {
 
 			foreach(IEntity e in this.entities) {
 				if((e) is EntityFlag) {
-					EntityFlag p = (EntityFlag)(e);
+					EntityFlag flag = (EntityFlag)(e);
 
-					HashSet<WorldChunk> s = this.ReturnChunks(p.Rectangle);
+					HashSet<WorldChunk> entityChunks = this.ReturnChunks(flag.Rectangle);
 
-					foreach(WorldChunk x in s) {
-						x.entityFlags.Add(p);
+					foreach(WorldChunk chunk in entityChunks) {
+						chunk.entityFlags.Add(flag);
 					}
 
-					p.index = (short)this.entityFlags.Count;
-					p.chunks = s;
+					flag.index = (short)this.entityFlags.Count;
+					flag.chunks = entityChunks;
 
-					this.entityFlags.Add(p);
+					this.entityFlags.Add(flag);
 				}
 			}
 		}
@@ -244,7 +244,7 @@ namespace Telrerex.Engine {
 		}
 
 		public IEntity NewEntityLight(Vector2 position, Texture2D textureLight) {
-			EntityLight spawn = new EntityLight() {
+			EntityLight light = new EntityLight() {
 				Name = this.EntityValidName("", "light"),
 
 				light = new Light2D() {
@@ -257,11 +257,11 @@ namespace Telrerex.Engine {
 				}
 			};
 
-			this.entities.Add(spawn);
-			this.entityLights.Add(spawn);
-			this.krypton.LightsDynamic.Add(spawn.light);
+			this.entities.Add(light);
+			this.entityLights.Add(light);
+			this.krypton.LightsDynamic.Add(light.light);
 
-			return spawn;
+			return light;
 		}
 
 		public IEntity NewEntitySpawn(Vector2 position, GameMode mode) {
@@ -567,8 +567,8 @@ namespace Telrerex.Engine {
 
 		public HashSet<ShadowHull> ReturnShadowHulls() {
 			HashSet<ShadowHull> hulls = new HashSet<ShadowHull>();
-			foreach(WorldChunk e in this.chunks) {
-				foreach(ShadowHull hull in e.shadowHulls) {
+			foreach(WorldChunk chunk in this.chunks) {
+				foreach(ShadowHull hull in chunk.shadowHulls) {
 					hulls.Add(hull);
 				}
 			}
@@ -695,53 +695,53 @@ namespace Telrerex.Engine {
 		}
 
 		public void XmlLoadEntitySection(XmlNode node) {
-			EntitySection s = new EntitySection();
-			s.Read(node);
-			s.Name = this.EntityValidName(s.Name);
-			this.entities.Add(s);
+			EntitySection section = new EntitySection();
+			section.Read(node);
+			section.Name = this.EntityValidName(section.Name);
+			this.entities.Add(section);
 		}
 
 		public void XmlLoadEntityLight(XmlNode node) {
-			EntityLight s = new EntityLight();
-			s.Read(node);
-			s.Name = this.EntityValidName(s.Name);
-			this.entities.Add(s);
+			EntityLight light = new EntityLight();
+			light.Read(node);
+			light.Name = this.EntityValidName(light.Name);
+			this.entities.Add(light);
 		}
 
 		public void XmlLoadEntitySpawn(XmlNode node) {
-			EntitySpawn s = new EntitySpawn();
-			s.mode = mode;
-			s.Read(node);
-			s.Name = this.EntityValidName(s.Name);
-			this.entities.Add(s);
+			EntitySpawn spawn = new EntitySpawn();
+			spawn.mode = mode;
+			spawn.Read(node);
+			spawn.Name = this.EntityValidName(spawn.Name);
+			this.entities.Add(spawn);
 		}
 
 		public void XmlLoadEntityStation(XmlNode node) {
-			EntityStation s = new EntityStation();
-			s.Read(node);
-			s.Name = this.EntityValidName(s.Name);
-			this.entities.Add(s);
+			EntityStation station = new EntityStation();
+			station.Read(node);
+			station.Name = this.EntityValidName(station.Name);
+			this.entities.Add(station);
 		}
 
 		public void XmlLoadEntityCapture(XmlNode node) {
-			EntityCapture s = new EntityCapture();
-			s.Read(node);
-			s.Name = this.EntityValidName(s.Name);
-			this.entities.Add(s);
+			EntityCapture capture = new EntityCapture();
+			capture.Read(node);
+			capture.Name = this.EntityValidName(capture.Name);
+			this.entities.Add(capture);
 		}
 
 		public void XmlLoadEntityReactor(XmlNode node) {
-			EntityReactor s = new EntityReactor();
-			s.Read(node);
-			s.Name = this.EntityValidName(s.Name);
-			this.entities.Add(s);
+			EntityReactor reactor = new EntityReactor();
+			reactor.Read(node);
+			reactor.Name = this.EntityValidName(reactor.Name);
+			this.entities.Add(reactor);
 		}
 
 		public void XmlLoadEntityFlag(XmlNode node) {
-			EntityFlag s = new EntityFlag();
-			s.Read(node);
-			s.Name = this.EntityValidName(s.Name);
-			this.entities.Add(s);
+			EntityFlag flag = new EntityFlag();
+			flag.Read(node);
+			flag.Name = this.EntityValidName(flag.Name);
+			this.entities.Add(flag);
 		}
 
 		public bool EntityUniqueName(string name) {
@@ -799,7 +799,7 @@ namespace Telrerex.Engine {
 
 			this.hash = ConvertHash.CheckFile(this.path);
 
-			string mapData;
+			string basePath;
 			using(StringWriter writer = new StringWriter()) {
 				using(FileStream readFile = new FileStream(mapFile, FileMode.Open, FileAccess.Read)) {
 					using(StreamReader reader = new StreamReader(readFile)) {
@@ -818,9 +818,9 @@ namespace Telrerex.Engine {
 				}
 			}
 
-			mapData = Path.GetFullPath(Path.Combine(new FileInfo(mapFile).Directory.FullName, ".." + Path.DirectorySeparatorChar));
+			basePath = Path.GetFullPath(Path.Combine(new FileInfo(mapFile).Directory.FullName, ".." + Path.DirectorySeparatorChar));
 
-			this.set = new WorldSet(this.doc["world"]["set"].InnerText, mapData);
+			this.set = new WorldSet(this.doc["world"]["set"].InnerText, basePath);
 			if(this.set.error) {
 				this.fileError = FileStatus.MissingSet;
 				throw new Exception("The texture set \"" + this.set.name + "\" is missing or corrupt");
