@@ -744,7 +744,7 @@ namespace Telrerex.Engine {
 			this.entities.Add(flag);
 		}
 
-		public bool EntityUniqueName(string name) {
+		public bool EntityNameExists(string name) {
 			return this.entities.FindIndex(item => {
 				return item.Name.ToLower() == name.ToLower();
 			}) > -1;
