@@ -9,7 +9,7 @@ namespace Telrerex.Engine {
     /// A player's skill: its stats (server presets, skills.cfg, sent to the client) and its use on the client
     /// (gTime counts the seconds used up to usageTimeLimit and runs back to 0 while the skill rests).
     /// </summary>
-    public partial class Skill : ICloneable {
+    public class Skill : ICloneable {
         #region Skill Stats
         public string id = "none";
         public string name = "None";
