@@ -119,24 +119,24 @@ namespace Telrerex.Engine {
         }
 
         public void ReadStats(Configuration cfg) {
-            string scp = id + "_";
-            name = cfg.GetValue(scp + "name", name, true);
-            description = cfg.GetValue(scp + "description", description, true);
-            enabled = cfg.GetBoolean(scp + "enabled", enabled);
-            usageTimeLimit = cfg.GetFloat(scp + "usage_time_limit", usageTimeLimit);
-            usageFull = cfg.GetBoolean(scp + "usage_full", usageFull);
-            usageAoe = cfg.GetBoolean(scp + "usage_aoe", usageAoe);
-            usageRadius = cfg.GetFloat(scp + "usage_radius", usageRadius);
-            usageAoeTeam = cfg.GetBoolean(scp + "usage_aoe_team", usageAoeTeam);
-            usageAoeProximity = cfg.GetBoolean(scp + "usage_aoe_proximity", usageAoeProximity);
-            playerInvincible = cfg.GetBoolean(scp + "player_invincible", playerInvincible);
-            playerHealing = cfg.GetBoolean(scp + "player_healing", playerHealing);
-            playerHealPerSec = cfg.GetFloat(scp + "player_heal_per_sec", playerHealPerSec);
-            playerSupplying = cfg.GetBoolean(scp + "player_supplying", playerSupplying);
-            playerSupplyPerSec = cfg.GetFloat(scp + "player_supply_per_sec", playerSupplyPerSec);
-            playerInvisible = cfg.GetBoolean(scp + "player_invisible", playerInvisible);
-            playerSpeed = cfg.GetBoolean(scp + "player_speed", playerSpeed);
-            playerSpeedFactor = cfg.GetFloat(scp + "player_speed_factor", playerSpeedFactor);
+            string keyPrefix = id + "_";
+            name = cfg.GetValue(keyPrefix + "name", name, true);
+            description = cfg.GetValue(keyPrefix + "description", description, true);
+            enabled = cfg.GetBoolean(keyPrefix + "enabled", enabled);
+            usageTimeLimit = cfg.GetFloat(keyPrefix + "usage_time_limit", usageTimeLimit);
+            usageFull = cfg.GetBoolean(keyPrefix + "usage_full", usageFull);
+            usageAoe = cfg.GetBoolean(keyPrefix + "usage_aoe", usageAoe);
+            usageRadius = cfg.GetFloat(keyPrefix + "usage_radius", usageRadius);
+            usageAoeTeam = cfg.GetBoolean(keyPrefix + "usage_aoe_team", usageAoeTeam);
+            usageAoeProximity = cfg.GetBoolean(keyPrefix + "usage_aoe_proximity", usageAoeProximity);
+            playerInvincible = cfg.GetBoolean(keyPrefix + "player_invincible", playerInvincible);
+            playerHealing = cfg.GetBoolean(keyPrefix + "player_healing", playerHealing);
+            playerHealPerSec = cfg.GetFloat(keyPrefix + "player_heal_per_sec", playerHealPerSec);
+            playerSupplying = cfg.GetBoolean(keyPrefix + "player_supplying", playerSupplying);
+            playerSupplyPerSec = cfg.GetFloat(keyPrefix + "player_supply_per_sec", playerSupplyPerSec);
+            playerInvisible = cfg.GetBoolean(keyPrefix + "player_invisible", playerInvisible);
+            playerSpeed = cfg.GetBoolean(keyPrefix + "player_speed", playerSpeed);
+            playerSpeedFactor = cfg.GetFloat(keyPrefix + "player_speed_factor", playerSpeedFactor);
         }
 
         public void ReadStats(NetIncomingMessage incoming) {

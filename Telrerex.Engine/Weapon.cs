@@ -790,52 +790,52 @@ namespace Telrerex.Engine {
         }
 
         public void ReadStats(Configuration cfg) {
-            string wcp = id + "_";
-            name = cfg.GetValue(wcp + "name", name, true);
-            nameShort = cfg.GetValue(wcp + "name_short", nameShort, true);
-            description = cfg.GetValue(wcp + "description", description, true);
-            enabled = cfg.GetBoolean(wcp + "enabled", enabled);
-            autoFire = cfg.GetBoolean(wcp + "auto_fire", autoFire);
+            string keyPrefix = id + "_";
+            name = cfg.GetValue(keyPrefix + "name", name, true);
+            nameShort = cfg.GetValue(keyPrefix + "name_short", nameShort, true);
+            description = cfg.GetValue(keyPrefix + "description", description, true);
+            enabled = cfg.GetBoolean(keyPrefix + "enabled", enabled);
+            autoFire = cfg.GetBoolean(keyPrefix + "auto_fire", autoFire);
 
-            blastFire = cfg.GetBoolean(wcp + "blast_fire", blastFire);
+            blastFire = cfg.GetBoolean(keyPrefix + "blast_fire", blastFire);
 
-            burstFire = cfg.GetBoolean(wcp + "burst_fire", burstFire);
+            burstFire = cfg.GetBoolean(keyPrefix + "burst_fire", burstFire);
 
-            halfOffset = cfg.GetBoolean(wcp + "half_offset", halfOffset);
-            spreadBase = cfg.GetFloat(wcp + "spread_base", spreadBase);
-            spreadDecay = cfg.GetFloat(wcp + "spread_decay", spreadDecay);
-            spreadTime = cfg.GetFloat(wcp + "spread_time", spreadTime);
-            reloadTime = cfg.GetFloat(wcp + "reload_time", reloadTime);
-            burstInterval = cfg.GetFloat(wcp + "burst_interval", burstInterval);
-            bulletBurst = cfg.GetShort(wcp + "bullet_burst", bulletBurst);
-            bulletCount = cfg.GetShort(wcp + "bullet_count", bulletCount);
-            bulletClips = cfg.GetShort(wcp + "bullet_clips", bulletClips);
-            bulletRounds = cfg.GetShort(wcp + "bullet_rounds", bulletRounds);
-            bulletInterval = cfg.GetFloat(wcp + "bullet_interval", bulletInterval);
-            bulletOffsetMax = cfg.GetFloat(wcp + "bullet_offset_max", bulletOffsetMax);
-            bulletOffsetTime = cfg.GetFloat(wcp + "bullet_offset_time", bulletOffsetTime);
-            bulletOffsetTimeMoving = cfg.GetFloat(wcp + "bullet_offset_time_moving", bulletOffsetTimeMoving);
-            bulletOffsetTimeEach = cfg.GetFloat(wcp + "bullet_offset_time_each", bulletOffsetTimeEach);
-            bulletOffsetVertical = cfg.GetFloat(wcp + "bullet_offset_vertical", bulletOffsetVertical);
-            bulletOffsetMiddle = cfg.GetFloat(wcp + "bullet_offset_middle", bulletOffsetMiddle);
-            bulletSpeed = cfg.GetFloat(wcp + "bullet_speed", bulletSpeed);
-            bulletDamageMin = cfg.GetFloat(wcp + "bullet_damage_min", bulletDamageMin);
-            bulletDamageMax = cfg.GetFloat(wcp + "bullet_damage_max", bulletDamageMax);
-            bulletDistanceMin = cfg.GetFloat(wcp + "bullet_distance_min", bulletDistanceMin);
-            bulletDistanceMax = cfg.GetFloat(wcp + "bullet_distance_max", bulletDistanceMax);
-            bulletBlastRadius = cfg.GetFloat(wcp + "bullet_blast_radius", bulletBlastRadius);
-            bulletSize = cfg.GetShort(wcp + "bullet_size", bulletSize);
-            supplyTime = cfg.GetFloat(wcp + "supply_amount", supplyTime);
+            halfOffset = cfg.GetBoolean(keyPrefix + "half_offset", halfOffset);
+            spreadBase = cfg.GetFloat(keyPrefix + "spread_base", spreadBase);
+            spreadDecay = cfg.GetFloat(keyPrefix + "spread_decay", spreadDecay);
+            spreadTime = cfg.GetFloat(keyPrefix + "spread_time", spreadTime);
+            reloadTime = cfg.GetFloat(keyPrefix + "reload_time", reloadTime);
+            burstInterval = cfg.GetFloat(keyPrefix + "burst_interval", burstInterval);
+            bulletBurst = cfg.GetShort(keyPrefix + "bullet_burst", bulletBurst);
+            bulletCount = cfg.GetShort(keyPrefix + "bullet_count", bulletCount);
+            bulletClips = cfg.GetShort(keyPrefix + "bullet_clips", bulletClips);
+            bulletRounds = cfg.GetShort(keyPrefix + "bullet_rounds", bulletRounds);
+            bulletInterval = cfg.GetFloat(keyPrefix + "bullet_interval", bulletInterval);
+            bulletOffsetMax = cfg.GetFloat(keyPrefix + "bullet_offset_max", bulletOffsetMax);
+            bulletOffsetTime = cfg.GetFloat(keyPrefix + "bullet_offset_time", bulletOffsetTime);
+            bulletOffsetTimeMoving = cfg.GetFloat(keyPrefix + "bullet_offset_time_moving", bulletOffsetTimeMoving);
+            bulletOffsetTimeEach = cfg.GetFloat(keyPrefix + "bullet_offset_time_each", bulletOffsetTimeEach);
+            bulletOffsetVertical = cfg.GetFloat(keyPrefix + "bullet_offset_vertical", bulletOffsetVertical);
+            bulletOffsetMiddle = cfg.GetFloat(keyPrefix + "bullet_offset_middle", bulletOffsetMiddle);
+            bulletSpeed = cfg.GetFloat(keyPrefix + "bullet_speed", bulletSpeed);
+            bulletDamageMin = cfg.GetFloat(keyPrefix + "bullet_damage_min", bulletDamageMin);
+            bulletDamageMax = cfg.GetFloat(keyPrefix + "bullet_damage_max", bulletDamageMax);
+            bulletDistanceMin = cfg.GetFloat(keyPrefix + "bullet_distance_min", bulletDistanceMin);
+            bulletDistanceMax = cfg.GetFloat(keyPrefix + "bullet_distance_max", bulletDistanceMax);
+            bulletBlastRadius = cfg.GetFloat(keyPrefix + "bullet_blast_radius", bulletBlastRadius);
+            bulletSize = cfg.GetShort(keyPrefix + "bullet_size", bulletSize);
+            supplyTime = cfg.GetFloat(keyPrefix + "supply_amount", supplyTime);
             byte r = 0, g = 0, b = 0;
-            r = cfg.GetByte(wcp + "light_color_r", lightColor.R);
-            g = cfg.GetByte(wcp + "light_color_g", lightColor.G);
-            b = cfg.GetByte(wcp + "light_color_b", lightColor.B);
+            r = cfg.GetByte(keyPrefix + "light_color_r", lightColor.R);
+            g = cfg.GetByte(keyPrefix + "light_color_g", lightColor.G);
+            b = cfg.GetByte(keyPrefix + "light_color_b", lightColor.B);
             lightColor = new Color(r, g, b);
-            lightRange = cfg.GetFloat(wcp + "light_range", lightRange);
-            lightIntensity = cfg.GetFloat(wcp + "light_intensity", lightIntensity);
-            graphDamage = cfg.GetByte(wcp + "graph_damage", graphDamage);
-            graphAccuracy = cfg.GetByte(wcp + "graph_accuracy", graphAccuracy);
-            graphRateOfFire = cfg.GetByte(wcp + "graph_rate_of_fire", graphRateOfFire);
+            lightRange = cfg.GetFloat(keyPrefix + "light_range", lightRange);
+            lightIntensity = cfg.GetFloat(keyPrefix + "light_intensity", lightIntensity);
+            graphDamage = cfg.GetByte(keyPrefix + "graph_damage", graphDamage);
+            graphAccuracy = cfg.GetByte(keyPrefix + "graph_accuracy", graphAccuracy);
+            graphRateOfFire = cfg.GetByte(keyPrefix + "graph_rate_of_fire", graphRateOfFire);
         }
 
         public void ReadStats(NetIncomingMessage incoming) {
