@@ -151,7 +151,7 @@ namespace Telrerex.Engine
                 XmlElement       _rotate = doc.CreateElement("rotate");
                 XmlElement       _rSped  = doc.CreateElement("speed");
         
-                XmlAttribute     _enabled= doc.CreateAttribute("enabled");
+                XmlAttribute     _bEnabl = doc.CreateAttribute("enabled");
                 XmlAttribute     _rEnabl = doc.CreateAttribute("enabled");
                 XmlAttribute     _rInver = doc.CreateAttribute("inverted");
 
@@ -166,7 +166,7 @@ namespace Telrerex.Engine
             _b.InnerText = this.Color.B.ToString(Constants.NumberCulture);
             _a.InnerText = this.Color.A.ToString(Constants.NumberCulture);
 
-            _enabled.Value = this.Blink.ToString(Constants.NumberCulture);
+            _bEnabl.Value = this.Blink.ToString(Constants.NumberCulture);
             _bSped.InnerText = this.BlinkSpeed.ToString(Constants.NumberCulture);
             _rEnabl.Value = this.Rotate.ToString(Constants.NumberCulture);
             _rInver.Value = this.RotateInverted.ToString(Constants.NumberCulture);
@@ -178,7 +178,7 @@ namespace Telrerex.Engine
             _color.AppendChild(_a);
 
             _blink.AppendChild(_bSped);
-            _blink.Attributes.Append(_enabled);
+            _blink.Attributes.Append(_bEnabl);
             
             _rotate.AppendChild(_rSped);
             _rotate.Attributes.Append(_rEnabl);
