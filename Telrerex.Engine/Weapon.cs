@@ -1062,11 +1062,11 @@ namespace Telrerex.Engine {
 
                 float angleFinal = (rotation - MathHelper.ToRadians(angle + middle));
 
-                Bullet b = new Bullet(position, angleFinal, off, bulletSpeed, bulletSize) { weapon = gID, color = lightColor };
+                Bullet bullet = new Bullet(position, angleFinal, off, bulletSpeed, bulletSize) { weapon = gID, color = lightColor };
                 if(walls != null) {
-                    Collision.Check(walls, ref b.position, b.radius, 0f);
+                    Collision.Check(walls, ref bullet.position, bullet.radius, 0f);
                 }
-                bullets.Add(b);
+                bullets.Add(bullet);
 
                 if(bulletCount > 1) {
                     gSpread += bulletOffsetTimeEach;

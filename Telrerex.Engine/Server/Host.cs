@@ -444,19 +444,19 @@ namespace Telrerex.Engine.Server
                         break;
 
                     default:
-                        string dat = "";
+                        string text = "";
 
                         try
                         {
-                            dat = incoming.ReadString();
+                            text = incoming.ReadString();
                         }
                         catch (System.Exception)
                         {
-                            dat = incoming.ToString();
+                            text = incoming.ToString();
                         }
                         finally
                         {
-                            logger.WriteDebug("{0}: {1}", incoming.MessageType, dat);
+                            logger.WriteDebug("{0}: {1}", incoming.MessageType, text);
                         }
                         break;
                 }

@@ -227,7 +227,7 @@ namespace Telrerex.Engine.Server {
 
 		public List<GunRaceWeapon> InitGunRaceConfig(string str, Dictionary<byte, Weapon> weapons) {
 			List<Weapon> _weapons = new List<Weapon>(weapons.Values);
-			List<GunRaceWeapon> arr = new List<GunRaceWeapon>();
+			List<GunRaceWeapon> raceWeapons = new List<GunRaceWeapon>();
 			
 			foreach(string wStr in str.Split(new char[]{','}, System.StringSplitOptions.RemoveEmptyEntries)) {
 				byte id = 255;
@@ -245,14 +245,14 @@ namespace Telrerex.Engine.Server {
 				}
 
 				if (id != 255) {
-					arr.Add(new GunRaceWeapon() { id = id, kills = kills });
+					raceWeapons.Add(new GunRaceWeapon() { id = id, kills = kills });
 				}
 
 			}
 
-			arr.Add(new GunRaceWeapon() { id = 255, kills = 1, melee = true });
+			raceWeapons.Add(new GunRaceWeapon() { id = 255, kills = 1, melee = true });
 
-			return arr;
+			return raceWeapons;
 		}
 
 		public byte ReturnGrenadeAmount(GrenadeType type) {
