@@ -31,7 +31,7 @@ namespace Telrerex.Engine
         public float activityElapsed, armedElapsed;
         public float lastBeepedArmedElapsed, lastBeepedArmedNext;
         public float lastBeepedAction;
-        public float armedParticleElapsed, armedLightElapsed = 0.15f;
+        public float armedParticleElapsed, armedLightElapsed = Consts.BASE_FLASH_LIMIT;
         public byte activityPercentage, armedPercentage;
         public List<long> activityStartingPlayers;
         public List<long> activityPlayers;

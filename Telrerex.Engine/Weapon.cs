@@ -996,7 +996,7 @@ namespace Telrerex.Engine {
             if(gReloading && gAmmoCurrent > 0) {
                 gReloading = false;
             }
-            gTime = Math.Max(0.3f, bulletInterval) + (gReloading ? reloadTime : 0);
+            gTime = Math.Max(Consts.WEAPON_SWITCH_TIME, bulletInterval) + (gReloading ? reloadTime : 0);
             gLocked = true;
             gCanShoot = true;
         }
@@ -1025,7 +1025,7 @@ namespace Telrerex.Engine {
 
             #region No Gun
             if(gAmmoEmpty) {
-                gTime = 0.1f;
+                gTime = Consts.WEAPON_EMPTY_TIME;
                 gLocked = true;
                 gCanShoot = false;
                 gFireBurst = false;
