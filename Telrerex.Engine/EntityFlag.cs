@@ -145,11 +145,11 @@ namespace Telrerex.Engine
 
             e.Attributes.Append(nodeName); e.Attributes.Append(nodeType); e.Attributes.Append(nodeX); e.Attributes.Append(nodeY);
 
-            XmlElement tempElement;
+            XmlElement teamNode;
 
-            tempElement = doc.CreateElement("team");
-            tempElement.InnerText = ((byte)team).ToString(Variables.Constants.NumberCulture);
-            e.AppendChild(tempElement);
+            teamNode = doc.CreateElement("team");
+            teamNode.InnerText = ((byte)team).ToString(Variables.Constants.NumberCulture);
+            e.AppendChild(teamNode);
 
             return e;
         }
