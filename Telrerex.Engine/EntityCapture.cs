@@ -79,9 +79,9 @@ namespace Telrerex.Engine {
                     default: this.drawRectangle.Y = 96; break;
                 }
                 bool allow = false;
-                if (value == Team.Everyone || (byte)value == 0)
+                if (value == Team.Everyone || value == Team.Spectator)
                     allow = true;
-                else if ((byte)value > 2)
+                else if (value > Team.TeamB)
                     return;
                 if (allow)
                     this.team = Team.Everyone;
@@ -172,7 +172,7 @@ namespace Telrerex.Engine {
         public List<long> activityStartingPlayers;
 
         public void Draw(SpriteBatch batch, Texture2D texture) {
-            batch.Draw(texture, this.position, new Rectangle?(this.drawRectangle), Color.White, this.drawRotation, this.drawOrigin, 1, SpriteEffects.None, 0);
+            batch.Draw(texture, this.position, this.drawRectangle, Color.White, this.drawRotation, this.drawOrigin, 1, SpriteEffects.None, 0);
         }
 
         public float drawRotation;

@@ -54,12 +54,12 @@ namespace Telrerex.Engine {
         }
         [Browsable(false)]
         public float Radius {
-            get { return 16; }
+            get { return Consts.STATION_RADIUS; }
         }
         [Browsable(false)]
         public Rectangle Rectangle {
             get {
-                return new Rectangle((int)position.X - 16, (int)position.Y - 16, 32, 32);
+                return new Rectangle((int)position.X - Consts.STATION_RADIUS, (int)position.Y - Consts.STATION_RADIUS, Consts.STATION_SIZE, Consts.STATION_SIZE);
             }
         }
         [Browsable(false)]
@@ -141,7 +141,7 @@ namespace Telrerex.Engine {
         }
 
         public void Draw(SpriteBatch batch, Texture2D texture) {
-            batch.Draw(texture, this.position, new Rectangle?(this.drawRectangle), Color.White, this.rotation, this.origin, 1, SpriteEffects.None, 0);
+            batch.Draw(texture, this.position, this.drawRectangle, Color.White, this.rotation, this.origin, 1, SpriteEffects.None, 0);
         }
         public bool Intersects(BoundingRect rect) {
             return rect.Intersects(this.Rectangle);

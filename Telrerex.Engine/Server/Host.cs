@@ -444,19 +444,19 @@ namespace Telrerex.Engine.Server
                         break;
 
                     default:
-                        string dat = "";
+                        string text = "";
 
                         try
                         {
-                            dat = incoming.ReadString();
+                            text = incoming.ReadString();
                         }
                         catch (System.Exception)
                         {
-                            dat = incoming.ToString();
+                            text = incoming.ToString();
                         }
                         finally
                         {
-                            logger.WriteDebug("{0}: {1}", incoming.MessageType, dat);
+                            logger.WriteDebug("{0}: {1}", incoming.MessageType, text);
                         }
                         break;
                 }
@@ -708,51 +708,51 @@ namespace Telrerex.Engine.Server
 
             CreateWorldPlayer(player, id);
 
-            short var_PlayerBullets = incoming.ReadInt16();
-            short var_PlayerHits = incoming.ReadInt16();
-            short var_PlayerStations = incoming.ReadInt16();
-            short var_PlayerGrenades = incoming.ReadInt16();
-            bool var_PlayerMelee = incoming.ReadBoolean();
-            bool var_PlayerNade = incoming.ReadBoolean();
+            short bulletCount = incoming.ReadInt16();
+            short hitCount = incoming.ReadInt16();
+            short stationHitCount = incoming.ReadInt16();
+            short grenadeHitCount = incoming.ReadInt16();
+            bool meleeRequested = incoming.ReadBoolean();
+            bool grenadeRequested = incoming.ReadBoolean();
 
-            if (var_PlayerBullets > 0)
+            if (bulletCount > 0)
             {
-                for (int i = 0; i < var_PlayerBullets; i++)
+                for (int i = 0; i < bulletCount; i++)
                 {
                     CreateWorldBullet(player.index, incoming.ReadByte(), incoming.ReadByte(), incoming.ReadVector2(), incoming.ReadInt16());
                 }
             }
 
-            if (var_PlayerHits > 0)
+            if (hitCount > 0)
             {
-                for (int i = 0; i < var_PlayerHits; i++)
+                for (int i = 0; i < hitCount; i++)
                 {
                     CheckBulletHit(id, player, incoming.ReadByte(), incoming.ReadByte(), incoming.ReadVector2(), incoming.ReadVector2());
                 }
             }
 
-            if (var_PlayerStations > 0)
+            if (stationHitCount > 0)
             {
-                for (int i = 0; i < var_PlayerStations; i++)
+                for (int i = 0; i < stationHitCount; i++)
                 {
                     CheckStationHit(id, player, incoming.ReadVector2());
                 }
             }
 
-            if (var_PlayerGrenades > 0)
+            if (grenadeHitCount > 0)
             {
-                for (int i = 0; i < var_PlayerGrenades; i++)
+                for (int i = 0; i < grenadeHitCount; i++)
                 {
                     CheckGrenadeHit(id, player, weapons[ReturnValidWeapon(incoming.ReadByte(), WeaponSlot.Grenade)], incoming.ReadVector2());
                 }
             }
 
-            if (var_PlayerMelee)
+            if (meleeRequested)
             {
                 CheckMeleeHit(player.id, player, player.position);
             }
 
-            if (var_PlayerNade)
+            if (grenadeRequested)
             {
                 CreateWorldGrenade(player.index, player.position, (IsPredator(player)) ? player.grenadeO : player.grenade, (short)MathHelper.ToDegrees(player.rotation));
             }
@@ -824,7 +824,7 @@ namespace Telrerex.Engine.Server
                     switch (command.function)
                     {
                         case "list":
-                            reply = string.Format(
+                            reply =
 @"info
 players
 playerinfo [name]
@@ -833,8 +833,7 @@ next
 reload, restart
 map [file]
 triggerendmatch, forceendmatch, endmatch
-restartround, rr"
-, new object[0]);
+restartround, rr";
                             break;
 
 
@@ -1105,7 +1104,7 @@ restartround, rr"
                 return;
             }
 
-            string cause = (incoming.ReadByte() == 2) ? "was caught out of bounds" : "committed suicide";
+            string cause = ((SuicideCause)incoming.ReadByte() == SuicideCause.OutOfBounds) ? "was caught out of bounds" : "committed suicide";
 
             PlayerDeath(id, id, DeathCause.BySuicide, cause);
             CreateStatsPlayer(players[id], id);
@@ -1284,7 +1283,7 @@ restartround, rr"
                 return;
             }
 
-            long key = ReturnByIndex((byte)incoming.ReadByte());
+            long key = ReturnByIndex(incoming.ReadByte());
 
             if (!players.ContainsKey(key))
             {
@@ -1433,7 +1432,7 @@ restartround, rr"
 
             api.OnPlayerReady(players[id]);
 
-            worldResetPasses = 12;
+            worldResetPasses = Consts.GAME_WORLD_PASSES;
         }
 
         /// <summary>
@@ -1558,7 +1557,7 @@ restartround, rr"
 
                     if (readyPlayers.Count > 0)
                     {
-                        serverMain.SendMessage(outgoing, readyPlayers, NetDeliveryMethod.UnreliableSequenced, 1);
+                        serverMain.SendMessage(outgoing, readyPlayers, NetDeliveryMethod.UnreliableSequenced, (int)MessageChannel.UpdateWorld);
                     }
                 }
 
@@ -1752,7 +1751,7 @@ restartround, rr"
 
                     if (readyPlayers.Count > 0)
                     {
-                        serverMain.SendMessage(outgoing, readyPlayers, NetDeliveryMethod.ReliableOrdered, 2);
+                        serverMain.SendMessage(outgoing, readyPlayers, NetDeliveryMethod.ReliableOrdered, (int)MessageChannel.UpdateStats);
                     }
                 }
 
@@ -1761,7 +1760,7 @@ restartround, rr"
                 endRound = endMatch;
                 worldResetPasses++;
 
-                if (worldResetPasses >= 12)
+                if (worldResetPasses >= Consts.GAME_WORLD_PASSES)
                 {
                     CreateWorldPlayer(players);
                     CreateWorldStation(world.entityStations);
@@ -1962,7 +1961,7 @@ restartround, rr"
                                 }
                             }
 
-                            serverMain.SendMessage(outgoing, player.Value.connection, NetDeliveryMethod.UnreliableSequenced, 5);
+                            serverMain.SendMessage(outgoing, player.Value.connection, NetDeliveryMethod.UnreliableSequenced, (int)MessageChannel.UpdateVoip);
                         }
                     }
 
@@ -2014,11 +2013,11 @@ restartround, rr"
 
                 spawns = ShuffleList(spawns);
 
-                int spawnIndex = 0, minIndex = int.MaxValue;
+                int spawnIndex = 0, minEnemies = int.MaxValue;
 
                 for (int s = 0; s < spawns.Count; s++)
                 {
-                    Dictionary<long, Player> spotSpawnNearbyFriends = new Dictionary<long, Player>();
+                    Dictionary<long, Player> spotSpawnNearbyEnemies = new Dictionary<long, Player>();
 
                     foreach (WorldChunk chunk in spawns[s].chunks)
                     {
@@ -2030,17 +2029,17 @@ restartround, rr"
                             {
                                 Player nearbyPlayer = players[playerID];
 
-                                if (!spotSpawnNearbyFriends.ContainsKey(playerID) && !SameTeam(nearbyPlayer, player))
+                                if (!spotSpawnNearbyEnemies.ContainsKey(playerID) && !SameTeam(nearbyPlayer, player))
                                 {
-                                    spotSpawnNearbyFriends.Add(playerID, nearbyPlayer);
+                                    spotSpawnNearbyEnemies.Add(playerID, nearbyPlayer);
                                 }
                             }
                         }
                     }
 
-                    if (spotSpawnNearbyFriends.Count < minIndex)
+                    if (spotSpawnNearbyEnemies.Count < minEnemies)
                     {
-                        minIndex = spotSpawnNearbyFriends.Count;
+                        minEnemies = spotSpawnNearbyEnemies.Count;
                         spawnIndex = s;
                     }
                 }
@@ -2090,7 +2089,7 @@ restartround, rr"
                 }
 
                 Skill victimSkill = skills.ContainsKey(victim.skill) ? skills[victim.skill] : null;
-                BoundingRect victimBounds = victim.rectF.Inflate(20, 20);
+                BoundingRect victimBounds = victim.rectF.Inflate(Consts.PLAYER_HITBOX_INFLATE_FACTOR, Consts.PLAYER_HITBOX_INFLATE_FACTOR);
 
                 if (!rect.Intersects(victimBounds))
                 {
@@ -2155,8 +2154,8 @@ restartround, rr"
                 CreateWorldPlayer(victim, victimID);
                 CreateStatsPlayer(victim, victimID);
 
-                shooter.damageGiven.Add(new KeyValuePair<long, int>(victimID, (int)damage));
-                victim.damageTaken.Add(new KeyValuePair<long, int>(shooterID, (int)damage));
+                shooter.damageGiven.Add(new KeyValuePair<long, int>(victimID, damage));
+                victim.damageTaken.Add(new KeyValuePair<long, int>(shooterID, damage));
 
                 PredatorRegisterDamage(shooter, victim, damageDone);
 
@@ -2194,7 +2193,7 @@ restartround, rr"
                 }
 
                 Skill victimSkill = skills.ContainsKey(victim.skill) ? skills[victim.skill] : null;
-                BoundingRect victimBounds = victim.rectF.Inflate(20, 20);
+                BoundingRect victimBounds = victim.rectF.Inflate(Consts.PLAYER_HITBOX_INFLATE_FACTOR, Consts.PLAYER_HITBOX_INFLATE_FACTOR);
 
                 switch (grenade.gren)
                 {
@@ -2244,8 +2243,8 @@ restartround, rr"
                             );
                         }
 
-                        grenader.damageGiven.Add(new KeyValuePair<long, int>(victimID, (int)damage));
-                        victim.damageTaken.Add(new KeyValuePair<long, int>(grenaderID, (int)damage));
+                        grenader.damageGiven.Add(new KeyValuePair<long, int>(victimID, damage));
+                        victim.damageTaken.Add(new KeyValuePair<long, int>(grenaderID, damage));
 
                         PredatorRegisterDamage(grenader, victim, damageDone);
 
@@ -2307,7 +2306,7 @@ restartround, rr"
                 return;
             }
 
-            BoundingRect pickerBounds = picker.rectF.Inflate(20, 20);
+            BoundingRect pickerBounds = picker.rectF.Inflate(Consts.PLAYER_HITBOX_INFLATE_FACTOR, Consts.PLAYER_HITBOX_INFLATE_FACTOR);
 
             if (Vector2.Distance(picker.position, position) >= 32)
             {
@@ -2318,7 +2317,7 @@ restartround, rr"
             {
                 if (station.CurrentPackage != EntityStationType.None)
                 {
-                    BoundingRect rect = BoundingRect.FromRectangle(station.Rectangle).Inflate(12, 12);
+                    BoundingRect rect = BoundingRect.FromRectangle(station.Rectangle).Inflate(Consts.PLAYER_STATION_INFLATE_FACTOR, Consts.PLAYER_STATION_INFLATE_FACTOR);
 
                     if (pickerBounds.Intersects(rect))
                     {
@@ -2354,7 +2353,7 @@ restartround, rr"
             }
 
             bool hit = false;
-            BoundingRect rect = knifer.rectF.Inflate(4, 4);
+            BoundingRect rect = knifer.rectF.Inflate(Consts.PLAYER_MELEE_INFLATE_FACTOR, Consts.PLAYER_MELEE_INFLATE_FACTOR);
 
             HashSet<WorldChunk> chunks = world.ReturnChunks(rect);
             HashSet<byte> playerIndexes = world.ReturnChunkPlayers(chunks);
@@ -2433,8 +2432,8 @@ restartround, rr"
                 CreateWorldPlayer(victim, victimID);
                 CreateStatsPlayer(victim, victimID);
 
-                knifer.damageGiven.Add(new KeyValuePair<long, int>(victimID, (int)damage));
-                victim.damageTaken.Add(new KeyValuePair<long, int>(kniferID, (int)damage));
+                knifer.damageGiven.Add(new KeyValuePair<long, int>(victimID, damage));
+                victim.damageTaken.Add(new KeyValuePair<long, int>(kniferID, damage));
 
                 PredatorRegisterDamage(knifer, victim, damageDone);
 
@@ -2526,7 +2525,7 @@ restartround, rr"
             return str;
         }
 
-        private void PlayerDeath(long killer, long victim, DeathCause cause, string str = "committed suicide", byte weapon = 0, bool team = false)
+        private void PlayerDeath(long killer, long victim, DeathCause cause, string causeText = "committed suicide", byte weapon = 0, bool team = false)
         {
             const string msgDeathKillerActual = "{0} [{2}] {1}";
             const string msgDeathKillerNoDmg = "{1} {2}";
@@ -2552,29 +2551,29 @@ restartround, rr"
 
                     if (playerKiller != playerVictim && !team)
                     {
-                        GunRaceWeapon g = config.grWeapons[playerKiller.level - 1];
+                        GunRaceWeapon raceWeapon = config.grWeapons[playerKiller.level - 1];
 
-                        if (cause == DeathCause.ByMelee && g.melee)
+                        if (cause == DeathCause.ByMelee && raceWeapon.melee)
                         {
                             playerKiller.level++;
                             playerKiller.levelSub = 0;
                             playerKiller.levelLim = 0;
                             empty = true;
                         }
-                        else if (cause == DeathCause.ByWeapon && weapon == g.id)
+                        else if (cause == DeathCause.ByWeapon && weapon == raceWeapon.id)
                         {
                             playerKiller.levelSub++;
 
                             if (playerKiller.levelSub == playerKiller.levelLim)
                             {
                                 playerKiller.level++;
-                                g = config.grWeapons[playerKiller.level - 1];
+                                raceWeapon = config.grWeapons[playerKiller.level - 1];
 
-                                playerKiller.weaponPrimaryO = g.id;
-                                playerKiller.levelLim = g.kills;
+                                playerKiller.weaponPrimaryO = raceWeapon.id;
+                                playerKiller.levelLim = raceWeapon.kills;
                                 playerKiller.levelSub = 0;
 
-                                string nextWeapon = (g.id != 0xFF) ? weapons[g.id].name : "Melee";
+                                string nextWeapon = (raceWeapon.id != 0xFF) ? weapons[raceWeapon.id].name : "Melee";
                                 CreateStatsChat(0, "Server", "You leveled up to the next weapon:\n" + nextWeapon, "", Team.Everyone, playerKiller.index, true);
                             }
                         }
@@ -2635,9 +2634,9 @@ restartround, rr"
                 }
             }
 
-            CreateStatsDeath(playerKiller, playerVictim, cause, weapon, str, config.waitSpawn);
-            api.OnPlayerDeath(playerKiller, playerVictim, str);
-            logger.WriteInfo(strMsgDeathKiller, playerKiller.name, playerVictim.name, str);
+            CreateStatsDeath(playerKiller, playerVictim, cause, weapon, causeText, config.waitSpawn);
+            api.OnPlayerDeath(playerKiller, playerVictim, causeText);
+            logger.WriteInfo(strMsgDeathKiller, playerKiller.name, playerVictim.name, causeText);
 
             sendStats = true;
         }
@@ -2732,7 +2731,7 @@ restartround, rr"
 
             if (elapsedScoreTime >= serverScoreSpeed)
             {
-                byte tA = 0, tB = 0, tS = 0;
+                byte capturedA = 0, capturedB = 0, capturedLead = 0;
 
                 foreach (IEntity entity in world.entities)
                 {
@@ -2742,24 +2741,24 @@ restartround, rr"
 
                         if (capture.Team == Team.TeamA)
                         {
-                            tA++;
+                            capturedA++;
                         }
                         else if (capture.Team == Team.TeamB)
                         {
-                            tB++;
+                            capturedB++;
                         }
                     }
                 }
 
-                tS = (byte)MathHelper.Distance(tA, tB);
+                capturedLead = (byte)MathHelper.Distance(capturedA, capturedB);
 
-                if (tA > tB)
+                if (capturedA > capturedB)
                 {
-                    scoresRound[0] += tS;
+                    scoresRound[0] += capturedLead;
                 }
-                else if (tA < tB)
+                else if (capturedA < capturedB)
                 {
-                    scoresRound[1] += tS;
+                    scoresRound[1] += capturedLead;
                 }
 
                 elapsedScoreTime = 0;
@@ -2790,7 +2789,7 @@ restartround, rr"
 
         private bool CheckBaseAttack()
         {
-            float percA = scoresRound[0] / (float)serverScoreLimit;
+            float percA = scoresRound[0] / serverScoreLimit;
             float percB = world.entityReactors.Count > 0 ? scoresRound[1] / (float)world.entityReactors.Count : 1;
 
             serverRoundProgress = 1 - ((percA < percB) ? percA : percB);
@@ -2955,7 +2954,7 @@ restartround, rr"
                                 continue;
                             }
 
-                            BoundingRect victimBounds = victim.rectF.Inflate(20, 20);
+                            BoundingRect victimBounds = victim.rectF.Inflate(Consts.PLAYER_HITBOX_INFLATE_FACTOR, Consts.PLAYER_HITBOX_INFLATE_FACTOR);
 
                             if (!rect.Intersects(victimBounds))
                             {
@@ -2986,7 +2985,7 @@ restartround, rr"
                             if (skill.playerHealing)
                             {
                                 victim.healingFactor = elapsedTime * skill.playerHealPerSec * proximity;
-                                victim.health = (float)Math.Min(victim.health + victim.healingFactor, victim.healthMax);
+                                victim.health = Math.Min(victim.health + victim.healingFactor, victim.healthMax);
 
                                 CreateWorldSkill(player.Value.index, v, skillIndex, victim.healingFactor);
                             }
@@ -3718,24 +3717,24 @@ restartround, rr"
 
                             HashSet<WorldChunk> chunksInFlag = world.ReturnChunks(flag.Rectangle);
 
-                            foreach (EntityFlag f in world.ReturnChunkFlags(chunksInFlag))
+                            foreach (EntityFlag otherFlag in world.ReturnChunkFlags(chunksInFlag))
                             {
-                                if (flag == f)
+                                if (flag == otherFlag)
                                 {
                                     continue;
                                 }
 
-                                if (flag.Team == f.Team)
+                                if (flag.Team == otherFlag.Team)
                                 {
                                     continue;
                                 }
 
-                                if (f.state != EntityFlagState.Base)
+                                if (otherFlag.state != EntityFlagState.Base)
                                 {
                                     continue;
                                 }
 
-                                if (flag.Intersects(f.RectangleBase))
+                                if (flag.Intersects(otherFlag.RectangleBase))
                                 {
                                     flag.state = EntityFlagState.Base;
                                     flag.position = flag.positionBase;
@@ -4087,7 +4086,7 @@ restartround, rr"
         /// <returns>the fixed parameter.</returns>
         public float ReturnFixed(float value, float delta)
         {
-            return (float)((value * delta) / 0.01666666753590107f);
+            return (value * delta) / Consts.GAME_STEP;
         }
 
         /// <summary>
@@ -4098,7 +4097,7 @@ restartround, rr"
         /// <returns>the fixed parameter.</returns>
         public double ReturnFixed(double value, float delta)
         {
-            return (double)((value * delta) / 0.01666666753590107f);
+            return (value * delta) / Consts.GAME_STEP;
         }
 
         /// <summary>
@@ -4109,7 +4108,7 @@ restartround, rr"
         /// <returns>the fixed parameter.</returns>
         public Vector2 ReturnFixed(Vector2 value, float delta)
         {
-            return (value * delta) / 0.01666666753590107f;
+            return (value * delta) / Consts.GAME_STEP;
         }
 
         /// <summary>
@@ -4162,11 +4161,11 @@ restartround, rr"
                     {
                         while (!reader.EndOfStream)
                         {
-                            string str = reader.ReadLine();
+                            string line = reader.ReadLine();
 
-                            if (str != "")
+                            if (line != "")
                             {
-                                maps.Add(str.ToLower().Trim());
+                                maps.Add(line.ToLower().Trim());
                             }
                         }
                     }
@@ -4212,17 +4211,17 @@ restartround, rr"
             {
                 whitelist = new List<string>();
 
-                using (FileStream fmaps = new FileStream(path + "whitelist.cfg", FileMode.Open, FileAccess.Read))
+                using (FileStream fwhitelist = new FileStream(path + "whitelist.cfg", FileMode.Open, FileAccess.Read))
                 {
-                    using (StreamReader reader = new StreamReader(fmaps))
+                    using (StreamReader reader = new StreamReader(fwhitelist))
                     {
                         while (!reader.EndOfStream)
                         {
-                            string str = reader.ReadLine();
+                            string line = reader.ReadLine();
 
-                            if (str != "")
+                            if (line != "")
                             {
-                                whitelist.Add(str.ToLower().Trim());
+                                whitelist.Add(line.ToLower().Trim());
                             }
                         }
                     }
@@ -4241,9 +4240,9 @@ restartround, rr"
         /// <returns>A valid name for the player.</returns>
         private string ReturnCorrectName(string name)
         {
-            if (name.Length > 30)
+            if (name.Length > Consts.NAME_CHAR_LIMIT)
             {
-                name = name.Substring(0, 30);
+                name = name.Substring(0, Consts.NAME_CHAR_LIMIT);
             }
 
             int count = 1;
@@ -4251,9 +4250,9 @@ restartround, rr"
 
             while (names.Contains(conflictName.ToLower()))
             {
-                foreach (string nam in names)
+                foreach (string taken in names)
                 {
-                    if (nam == conflictName.ToLower())
+                    if (taken == conflictName.ToLower())
                     {
                         conflictName = name + count.ToString();
                         count++;
@@ -4708,17 +4707,17 @@ restartround, rr"
         {
             if (world.mode == GameMode.Predator && player.team == Team.TeamB)
             {
-                byte hello = 0;
+                byte opponents = 0;
 
                 foreach (KeyValuePair<long, Player> pair in players)
                 {
                     if (pair.Value != player && pair.Value.team == Team.TeamA)
                     {
-                        hello++;
+                        opponents++;
                     }
                 }
 
-                switch (hello)
+                switch (opponents)
                 {
                     case 1:
                     case 2:
@@ -5053,9 +5052,9 @@ restartround, rr"
             queueStatsPickups.Add(new EventStatsPickup(player.index, (byte)station.CurrentPackage));
         }
 
-        public void CreateStatsDeath(Player killer, Player victim, DeathCause cause, byte weapon, string str, short wait)
+        public void CreateStatsDeath(Player killer, Player victim, DeathCause cause, byte weapon, string causeText, short wait)
         {
-            queueStatsDeaths.Add(new EventStatsDeath(killer.index, victim.index, weapon, (byte)cause, str, wait));
+            queueStatsDeaths.Add(new EventStatsDeath(killer.index, victim.index, weapon, (byte)cause, causeText, wait));
         }
 
         public void CreateStatsSpawn(Player player, Vector2 position, byte grenades)

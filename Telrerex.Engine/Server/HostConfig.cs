@@ -49,9 +49,9 @@ namespace Telrerex.Engine.Server {
 		public bool optionDomKillsCount = false;
 		
 		public float switchProgress = 0.75f;
-		public float stationTime = 35;
+		public float stationTime = Consts.STATION_SPAWN_TIME;
 
-		public float damageMelee = 75f;
+		public float damageMelee = Consts.MELEE_DAMAGE;
 		public float playerSpeedBase = 1f;
 		public float playerSpeedSprint = 1.75f;
 		
@@ -161,12 +161,12 @@ namespace Telrerex.Engine.Server {
 
 			this.serverRegion = (Region) (byte) MathHelper.Clamp(config.GetByte("server_region", (byte)this.serverRegion), (byte)Region.World, (byte)Region.Africa);
 			this.serverName = config.GetValue("server_name", this.serverName, true);
-			this.serverName = (this.serverName.Length > 100 ? this.serverName.Substring(0, 100).TrimEnd() : this.serverName);
+			this.serverName = (this.serverName.Length > Consts.SERVER_CHAR_LIMIT ? this.serverName.Substring(0, Consts.SERVER_CHAR_LIMIT).TrimEnd() : this.serverName);
 			this.serverRcon = config.GetValue("server_rcon", this.serverRcon, true);
 			this.serverPass = config.GetValue("server_pass", this.serverPass, true);
 
-			this.serverPort = (int)MathHelper.Clamp(config.GetInteger("server_port", this.serverPort), 1, 65535);
-			this.serverSlots = (int)MathHelper.Clamp(config.GetInteger("server_slots", this.serverSlots), 1, 16);
+			this.serverPort = MathHelper.Clamp(config.GetInteger("server_port", this.serverPort), 1, 65535);
+			this.serverSlots = MathHelper.Clamp(config.GetInteger("server_slots", this.serverSlots), 1, 16);
 
 			this.optionPure = config.GetBoolean("server_pure", this.optionPure);
 			this.optionVoip = config.GetBoolean("server_voip", this.optionVoip);
@@ -227,7 +227,7 @@ namespace Telrerex.Engine.Server {
 
 		public List<GunRaceWeapon> InitGunRaceConfig(string str, Dictionary<byte, Weapon> weapons) {
 			List<Weapon> _weapons = new List<Weapon>(weapons.Values);
-			List<GunRaceWeapon> arr = new List<GunRaceWeapon>();
+			List<GunRaceWeapon> raceWeapons = new List<GunRaceWeapon>();
 			
 			foreach(string wStr in str.Split(new char[]{','}, System.StringSplitOptions.RemoveEmptyEntries)) {
 				byte id = 255;
@@ -241,18 +241,18 @@ namespace Telrerex.Engine.Server {
 				if (vals.Length > 0) {
 					Weapon lookup = _weapons.Find(weapon => weapon.id == vals[0].Trim());
 					if (lookup != null)
-						id = (byte)lookup.gID;
+						id = lookup.gID;
 				}
 
 				if (id != 255) {
-					arr.Add(new GunRaceWeapon() { id = id, kills = kills });
+					raceWeapons.Add(new GunRaceWeapon() { id = id, kills = kills });
 				}
 
 			}
 
-			arr.Add(new GunRaceWeapon() { id = 255, kills = 1, melee = true });
+			raceWeapons.Add(new GunRaceWeapon() { id = 255, kills = 1, melee = true });
 
-			return arr;
+			return raceWeapons;
 		}
 
 		public byte ReturnGrenadeAmount(GrenadeType type) {
