@@ -31,19 +31,19 @@ namespace Telrerex.Game {
 		}
 
 		public static float ReturnFixed(float value) {
-			return (float)(value * Delta / 0.016666668f);
+			return value * Delta / 0.016666668f;
 		}
 
 		public static float ReturnFixed(float value, float delta) {
-			return (float)(value * delta / 0.016666668f);
+			return value * delta / 0.016666668f;
 		}
 
 		public static double ReturnFixed(double value) {
-			return (double)(value * Delta / 0.01666666753590107);
+			return value * Delta / 0.01666666753590107;
 		}
 
 		public static double ReturnFixed(double value, float delta) {
-			return (double)(value * delta / 0.01666666753590107);
+			return value * delta / 0.01666666753590107;
 		}
 
 		public static Vector2 ReturnFixed(Vector2 value) {
