@@ -4,6 +4,8 @@ using Microsoft.Xna.Framework;
 
 using Microsoft.Xna.Framework.Graphics;
 
+using Telrerex.Engine;
+
 namespace Telrerex.Game {
 
 	public static class Globals {
@@ -31,27 +33,27 @@ namespace Telrerex.Game {
 		}
 
 		public static float ReturnFixed(float value) {
-			return value * Delta / 0.016666668f;
+			return value * Delta / Consts.GAME_STEP;
 		}
 
 		public static float ReturnFixed(float value, float delta) {
-			return value * delta / 0.016666668f;
+			return value * delta / Consts.GAME_STEP;
 		}
 
 		public static double ReturnFixed(double value) {
-			return value * Delta / 0.01666666753590107;
+			return value * Delta / Consts.GAME_STEP;
 		}
 
 		public static double ReturnFixed(double value, float delta) {
-			return value * delta / 0.01666666753590107;
+			return value * delta / Consts.GAME_STEP;
 		}
 
 		public static Vector2 ReturnFixed(Vector2 value) {
-			return value * Delta / 0.016666668f;
+			return value * Delta / Consts.GAME_STEP;
 		}
 
 		public static Vector2 ReturnFixed(Vector2 value, float delta) {
-			return value * delta / 0.016666668f;
+			return value * delta / Consts.GAME_STEP;
 		}
 
 	}
