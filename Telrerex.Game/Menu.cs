@@ -93,8 +93,8 @@ namespace Telrerex.Game {
 			scrollBarOverall.Height = limitHeight - (int)title.Height - titlePadding;
 			scrollBarOverall.X = (int)(itemPositionStart.X + limitWidth - scrollBarWidth + scrollBarOffset);
 			scrollBarOverall.Y = (int)(title.Bottom + titlePadding);
-			scrollBarItem = (float)itemTotalHeight / (float)items.Count;
-			scrollBarScale = (float)itemTotalHeight / (float)scrollBarOverall.Height;
+			scrollBarItem = (float)itemTotalHeight / items.Count;
+			scrollBarScale = (float)itemTotalHeight / scrollBarOverall.Height;
 			scrollBar.Width = scrollBarWidth;
 			scrollBar.X = scrollBarOverall.X;
 			positionArrowUp = new Vector2(itemPositionStart.X + (limitWidth - spriteArrowUp.Width) / 2, itemPositionStart.Y - arrowOffset);

@@ -160,7 +160,7 @@ namespace Telrerex.Game.Screens
             pingWorker.WorkerSupportsCancellation = true;
             pingWorker.RunWorkerAsync();
 
-            config = new NetPeerConfiguration(string.Format("Telrerex_v{0}", Constants.Version).ToString());
+            config = new NetPeerConfiguration(string.Format("Telrerex_v{0}", Constants.Version));
             config.SetMessageTypeEnabled(NetIncomingMessageType.Data, false);
             config.SetMessageTypeEnabled(NetIncomingMessageType.Receipt, false);
             config.SetMessageTypeEnabled(NetIncomingMessageType.ConnectionApproval, false);

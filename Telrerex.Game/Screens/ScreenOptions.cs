@@ -63,7 +63,7 @@ namespace Telrerex.Game.Screens
 
 		public override void ReloadContent()
 		{
-			boxMain.Height = (float)Manager.Configuration.screenHeight;
+			boxMain.Height = Manager.Configuration.screenHeight;
 			menuMain.Refresh();
 		}
 

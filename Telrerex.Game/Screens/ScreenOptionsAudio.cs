@@ -69,7 +69,7 @@ namespace Telrerex.Game.Screens
 
 		public override void ReloadContent()
 		{
-			boxMain.Height = (float)Manager.Configuration.screenHeight;
+			boxMain.Height = Manager.Configuration.screenHeight;
 			menuMain.Refresh();
 			itemVolumeEffects.ResetItems();
 			itemVolumeEffects.AddItems(new object[]
