@@ -382,7 +382,7 @@ namespace Telrerex.Game
 		public bool Password { get { return this.hasPassword; } }
 		public int Slots { get { return this.originalSlots; } }
 		public int Ping { get { return this.originalPing; } }
-		public int PingOrder { get { return this.originalPing >= 0 ? this.originalPing : 32767; } }
+		public int PingOrder { get { return this.originalPing >= 0 ? this.originalPing : short.MaxValue; } }
 	}
 
 	public class MenuOptionItem : MenuItem

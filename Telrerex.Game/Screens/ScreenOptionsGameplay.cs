@@ -2,6 +2,7 @@ using System;
 
 using Microsoft.Xna.Framework;
 
+using Telrerex.Engine;
 using Telrerex.Engine.Interface;
 using Telrerex.Game.Core;
 
@@ -127,7 +128,7 @@ namespace Telrerex.Game.Screens
                 new MenuLabelItem("Multiplayer"),
                 itemName = new MenuTextInputItem("Player name", ItemFinished, ItemChanged)
                 {
-                    limit = 30,
+                    limit = Consts.NAME_CHAR_LIMIT,
                     placeholder = "Your name here",
                     tip = "Changes your in-game."
                 },
