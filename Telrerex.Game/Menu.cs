@@ -216,16 +216,16 @@ namespace Telrerex.Game {
 			int start = itemStart;
 			int offset = (int)title.Bottom;
 			int height = limitHeight - (int)title.Height - (int)tip.Height;
-			int titlePadding = this.titlePadding;
+			int itemOffset = this.titlePadding;
 			if (itemCurrent < itemStart)
 				start = itemCurrent;
 			for (i = start; i < items.Count; i++) {
 				MenuItem item = items[i];
 				item.UpdateWidth(ItemWidth);
-				if (i > start && titlePadding + item.Rectangle.Height > height)
+				if (i > start && itemOffset + item.Rectangle.Height > height)
 					break;
-				item.Position = new Vector2(itemPositionStart.X + itemPaddingLeft, offset + titlePadding);
-				titlePadding += item.Rectangle.Height + itemPaddingBottom + itemPaddingTop;
+				item.Position = new Vector2(itemPositionStart.X + itemPaddingLeft, offset + itemOffset);
+				itemOffset += item.Rectangle.Height + itemPaddingBottom + itemPaddingTop;
 			}
 			itemStart = start;
 			itemEnd = i;

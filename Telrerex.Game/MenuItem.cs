@@ -565,12 +565,12 @@ namespace Telrerex.Game
 		{
 			if(!this.editing && (confirmKey || clicked))
 			{ this.editing = true;
-				string tyu = manager.Input.TypedText;
+				string typedText = manager.Input.TypedText;
 				return MenuItemInputResult.Selected; }
 			else if (this.editing && (confirmKey || clicked))
 			{ this.editing = false;
 				this.finish();
-				string tyu = manager.Input.TypedText;
+				string typedText = manager.Input.TypedText;
 
 				return MenuItemInputResult.Selected; }
 			else if (randomKey && this.editing)
@@ -600,13 +600,13 @@ namespace Telrerex.Game
 
 		public override void Focus(Manager manager)
 		{
-			string tyu = manager.Input.TypedText;
+			string typedText = manager.Input.TypedText;
 			base.Focus(manager);
 		}
 
 		public override void Blur(Manager manager)
 		{
-			string tyu = manager.Input.TypedText;
+			string typedText = manager.Input.TypedText;
 			this.finish();
 			this.editing = false;
 			base.Blur(manager);

@@ -40,14 +40,14 @@ namespace Telrerex.Game {
 				Keys[] keys = manager.Input.KeyboardStatePrev.GetPressedKeys();
 				if (keys.Length == 0)
 					return MenuItemInputResult.None;
-				String keyS = "";
+				String keyName = "";
 				foreach (Keys key in keys)
 					if (manager.Input.KeyPressed(key)) {
-					keyS = key.ToString();
+					keyName = key.ToString();
 						break;
 					}
-				if (keyS != "" && !optionLeft && !optionRight && !confirmKey) {
-					this.nameKey = keyS != "Escape" ? keyS : "";
+				if (keyName != "" && !optionLeft && !optionRight && !confirmKey) {
+					this.nameKey = keyName != "Escape" ? keyName : "";
 					editing = false;
 					change(this);
 					manager.CancelConsole = false;
