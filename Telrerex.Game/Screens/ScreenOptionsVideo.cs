@@ -221,15 +221,15 @@ namespace Telrerex.Game.Screens
             // Parse the value.
             string[] resStrings = itemResolution.Value.Split(new char[] { 'x', ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
-            int res1 = Int32.Parse(resStrings[0], Constants.NumberStyle, Constants.NumberCulture);
-            int res2 = Int32.Parse(resStrings[1], Constants.NumberStyle, Constants.NumberCulture);
+            int resWidth = Int32.Parse(resStrings[0], Constants.NumberStyle, Constants.NumberCulture);
+            int resHeight = Int32.Parse(resStrings[1], Constants.NumberStyle, Constants.NumberCulture);
 
             // Video.
             Manager.Configuration.screenFull = itemFullscreen.Value == "On";
             Manager.Configuration.screenVsync = itemVsync.Value == "On";
             Manager.Configuration.screenSampling = itemSampling.optionCurrent;
             Manager.Configuration.screenMousetrap = itemMousetrap.optionCurrent;
-            Manager.Configuration.ChangeResolutionValues(res1, res2, Manager.Configuration.screenFull);
+            Manager.Configuration.ChangeResolutionValues(resWidth, resHeight, Manager.Configuration.screenFull);
             Manager.Configuration.ChangeResolution(null);
 
             // Save!
