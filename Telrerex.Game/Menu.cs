@@ -93,8 +93,8 @@ namespace Telrerex.Game {
 			scrollBarOverall.Height = limitHeight - (int)title.Height - titlePadding;
 			scrollBarOverall.X = (int)(itemPositionStart.X + limitWidth - scrollBarWidth + scrollBarOffset);
 			scrollBarOverall.Y = (int)(title.Bottom + titlePadding);
-			scrollBarItem = (float)itemTotalHeight / (float)items.Count;
-			scrollBarScale = (float)itemTotalHeight / (float)scrollBarOverall.Height;
+			scrollBarItem = (float)itemTotalHeight / items.Count;
+			scrollBarScale = (float)itemTotalHeight / scrollBarOverall.Height;
 			scrollBar.Width = scrollBarWidth;
 			scrollBar.X = scrollBarOverall.X;
 			positionArrowUp = new Vector2(itemPositionStart.X + (limitWidth - spriteArrowUp.Width) / 2, itemPositionStart.Y - arrowOffset);
@@ -216,16 +216,16 @@ namespace Telrerex.Game {
 			int start = itemStart;
 			int offset = (int)title.Bottom;
 			int height = limitHeight - (int)title.Height - (int)tip.Height;
-			int titlePadding = this.titlePadding;
+			int itemOffset = this.titlePadding;
 			if (itemCurrent < itemStart)
 				start = itemCurrent;
 			for (i = start; i < items.Count; i++) {
 				MenuItem item = items[i];
 				item.UpdateWidth(ItemWidth);
-				if (i > start && titlePadding + item.Rectangle.Height > height)
+				if (i > start && itemOffset + item.Rectangle.Height > height)
 					break;
-				item.Position = new Vector2(itemPositionStart.X + itemPaddingLeft, offset + titlePadding);
-				titlePadding += item.Rectangle.Height + itemPaddingBottom + itemPaddingTop;
+				item.Position = new Vector2(itemPositionStart.X + itemPaddingLeft, offset + itemOffset);
+				itemOffset += item.Rectangle.Height + itemPaddingBottom + itemPaddingTop;
 			}
 			itemStart = start;
 			itemEnd = i;
