@@ -20,7 +20,7 @@ namespace Telrerex.Game {
 		float timeElapsed, timeLimit = 0.1f;
 
 		public CrosshairType type;
-		public CrosshairColor colorO;
+		public CrosshairColor colorOption;
 		public Color colorCrosshair = Color.White * 0.5f;
 		public Color colorHitmark = Color.White;
 
@@ -50,7 +50,7 @@ namespace Telrerex.Game {
 
 		public CrosshairColor color {
 			set {
-				colorO = value;
+				colorOption = value;
 				switch (value) {
 					case CrosshairColor.LightRed: colorCrosshair = Color.OrangeRed; break;
 					case CrosshairColor.LightYellow: colorCrosshair = Color.Yellow; break;
@@ -68,7 +68,7 @@ namespace Telrerex.Game {
 
 		public bool translucent {
 			set {
-				color = colorO;
+				color = colorOption;
 				colorCrosshair *= value ? 0.5f : 1;
 			}
 		}

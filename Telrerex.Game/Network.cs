@@ -555,13 +555,13 @@ namespace Telrerex.Game
 
         public List<Light2D> ReturnPlayerLights()
         {
-            List<Light2D> fList = new List<Light2D>();
+            List<Light2D> flashlights = new List<Light2D>();
             foreach (KeyValuePair<byte, Player> player in players)
             {
-                fList.Add(player.Value.flashlight);
+                flashlights.Add(player.Value.flashlight);
             }
 
-            return fList;
+            return flashlights;
         }
         public Player PlayerConnected(byte index, long id, Texture2D texturePlayer, Texture2D textureLight)
         {

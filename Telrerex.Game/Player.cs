@@ -256,27 +256,27 @@ namespace Telrerex.Game
 
         public static Rectangle SwapPlayerSprite(GameMode mode, Team team, int size, bool grAll)
         {
-            Rectangle zero = new Rectangle(0, 0, size, size);
+            Rectangle sprite = new Rectangle(0, 0, size, size);
 
             if ((mode == GameMode.Deathmatch || (mode == GameMode.GunRace && grAll)) && team == Team.TeamA)
-                return zero;
+                return sprite;
 
             switch (team)
             {
                 case Team.TeamA:
                 case Team.TeamC:
-                    zero.X = size;
+                    sprite.X = size;
                     break;
                 case Team.TeamB:
                 case Team.TeamD:
-                    zero.X = (mode == GameMode.Predator ? 3 : 2) * size;
+                    sprite.X = (mode == GameMode.Predator ? 3 : 2) * size;
                     break;
                 default:
-                    zero.X = 5 * size;
+                    sprite.X = 5 * size;
                     break;
             }
 
-            return zero;
+            return sprite;
         }
 
         public void Swap(GameMode mode, Team activePlayerTeam, bool activePlayer, bool grAll)
