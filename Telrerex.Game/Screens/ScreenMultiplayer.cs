@@ -3319,12 +3319,12 @@ namespace Telrerex.Game.Screens
 		{
 			if (!this.Running) return;
 
-			Int64 steam = this.network.incoming.ReadInt64();
+			Int64 id = this.network.incoming.ReadInt64();
 			Byte index = this.network.incoming.ReadByte();
 
 			if (this.network.players.ContainsKey(index)) return;
 
-			Player player = this.network.PlayerConnected(index, steam, this.texturePlayer, this.world.textureLight);
+			Player player = this.network.PlayerConnected(index, id, this.texturePlayer, this.world.textureLight);
 			this.world.krypton.LightsDynamic.Add(player.flashlight);
 
 			if (this.network.incoming.ReadBoolean())

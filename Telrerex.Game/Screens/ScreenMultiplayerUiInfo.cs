@@ -275,19 +275,19 @@ namespace Telrerex.Game.Screens
 				int[] teamPlayerCount		= new int[4];
 				foreach (LabelPlayer player in players)
 				{
-					short first	= screenDefault.world.mode == GameMode.GunRace ? (short)0 : player.team;
-					if (first == -1)
+					short boxIndex	= screenDefault.world.mode == GameMode.GunRace ? (short)0 : player.team;
+					if (boxIndex == -1)
 						continue;
 
-					if (teamPlayerCount[first] > 7)
-						first++;
-					player.position	= new Vector2(boxes[first].Left, boxes[first].Top + PLAYER_SIZE * teamPlayerCount[first]);
+					if (teamPlayerCount[boxIndex] > 7)
+						boxIndex++;
+					player.position	= new Vector2(boxes[boxIndex].Left, boxes[boxIndex].Top + PLAYER_SIZE * teamPlayerCount[boxIndex]);
 					if (player.id == screenDefault.network.playerID)
 					{
 						boxCurrent.Rectangle.X	= (int)player.position.X;
 						boxCurrent.Rectangle.Y	= (int)player.position.Y;
 					}
-					teamPlayerCount[first]++;
+					teamPlayerCount[boxIndex]++;
 				}
 
 				if (screenDefault.world.mode != GameMode.Deathmatch && screenDefault.world.mode != GameMode.GunRace)

@@ -106,10 +106,10 @@ namespace Telrerex.Game.Screens
         {
             if (!isToggled) { return; }
             
-            Vector2 localWorld = new Vector2(screenDefault.world.size / 2);
-            float zoom = screenDefault.camera.Rotation;
+            Vector2 worldCenter = new Vector2(screenDefault.world.size / 2);
+            float rotation = screenDefault.camera.Rotation;
             float zoomLevel = ScaledZoomLevel;
-            Matrix matrix = Matrix.CreateTranslation(-localWorld.X, -localWorld.Y, 0) * Matrix.CreateRotationZ(zoom) * Matrix.CreateScale(zoomLevel) * Matrix.CreateTranslation(minimapCenter.X, minimapCenter.Y, 0);
+            Matrix matrix = Matrix.CreateTranslation(-worldCenter.X, -worldCenter.Y, 0) * Matrix.CreateRotationZ(rotation) * Matrix.CreateScale(zoomLevel) * Matrix.CreateTranslation(minimapCenter.X, minimapCenter.Y, 0);
             Manager.GraphicsDevice.SetRenderTarget(finalRenderTarget);
             Manager.GraphicsDevice.Clear(Color.Transparent);
 
@@ -142,7 +142,7 @@ namespace Telrerex.Game.Screens
 
             Manager.Batch.End();
 
-            Matrix semiMatrix = Matrix.CreateTranslation(-localWorld.X * zoomLevel, -localWorld.Y * zoomLevel, 0) * Matrix.CreateRotationZ(zoom) * Matrix.CreateTranslation(minimapCenter.X, minimapCenter.Y, 0);
+            Matrix semiMatrix = Matrix.CreateTranslation(-worldCenter.X * zoomLevel, -worldCenter.Y * zoomLevel, 0) * Matrix.CreateRotationZ(rotation) * Matrix.CreateTranslation(minimapCenter.X, minimapCenter.Y, 0);
 
             Manager.Batch.Begin(SpriteSortMode.Immediate, BlendState.AlphaBlend, SamplerState.LinearClamp, null, null, null, semiMatrix);
 

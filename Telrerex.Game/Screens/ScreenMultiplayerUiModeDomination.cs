@@ -316,12 +316,12 @@ namespace Telrerex.Game.Screens
 
             int i = 0;
             screenDefault.player.capture = null;
-            foreach (WorldCapture worlcapture in captures)
+            foreach (WorldCapture worldCapture in captures)
             {
-                worlcapture.Update(screenDefault, 
-                                   (screenDefault.player.team == worlcapture.capture.Team) ? 
+                worldCapture.Update(screenDefault, 
+                                   (screenDefault.player.team == worldCapture.capture.Team) ? 
                                                     capturePlayerOwn : capturePlayerNotOwn, 
-                                                    i, captures.Count, (!CheckOutBounds(worlcapture.capture)));
+                                                    i, captures.Count, (!CheckOutBounds(worldCapture.capture)));
                 i++;
             }
 
@@ -334,15 +334,15 @@ namespace Telrerex.Game.Screens
 
             if (!screenDefault.screenSpawn.Updating || screenDefault.screenSpawn.IsSpectatorModeOpen)
             {
-                foreach (WorldCapture worlcapture in captures)
+                foreach (WorldCapture worldCapture in captures)
                 {
-                    worlcapture.DrawWorld(Manager.Batch, screenDefault.textureIcons, screenDefault.camera.Zoom);
+                    worldCapture.DrawWorld(Manager.Batch, screenDefault.textureIcons, screenDefault.camera.Zoom);
                 }
             }
             
-            foreach (WorldCapture worlcapture in captures)
+            foreach (WorldCapture worldCapture in captures)
             {
-                worlcapture.DrawHud(Manager.Batch, screenDefault.textureIcons);
+                worldCapture.DrawHud(Manager.Batch, screenDefault.textureIcons);
             }
 
             foreach (Box b in boxes)
@@ -373,18 +373,18 @@ namespace Telrerex.Game.Screens
 
         public void DrawMinimap(float zoom)
         {
-            foreach (WorldCapture worlcapture in captures)
+            foreach (WorldCapture worldCapture in captures)
             {
-                worlcapture.DrawMinimap(Manager.Batch, screenDefault.textureIcons, zoom);
+                worldCapture.DrawMinimap(Manager.Batch, screenDefault.textureIcons, zoom);
             }
         }
 
         public void DrawMinimap(BoundingRect worldBounds, float zoom)
         {
-            foreach (WorldCapture worlcapture in captures)
+            foreach (WorldCapture worldCapture in captures)
             {
-                if (worldBounds.Intersects(worlcapture.capture.Rectangle))
-                    worlcapture.DrawMinimap(Manager.Batch, screenDefault.textureIcons, zoom);
+                if (worldBounds.Intersects(worldCapture.capture.Rectangle))
+                    worldCapture.DrawMinimap(Manager.Batch, screenDefault.textureIcons, zoom);
             }
         }
     }

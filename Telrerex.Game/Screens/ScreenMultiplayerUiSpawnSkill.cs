@@ -96,11 +96,11 @@ namespace Telrerex.Game.Screens
 			int[] count = new int[screenDefault.skills.Count];
 			int[] countSame = new int[screenDefault.skills.Count];
 
-			foreach (KeyValuePair<byte, Player> network in screenDefault.network.players)
+			foreach (KeyValuePair<byte, Player> pair in screenDefault.network.players)
 			{
-				count[network.Value.skill]++;
-				if (network.Value.team == screenDefault.player.team)
-					countSame[network.Value.skill]++;
+				count[pair.Value.skill]++;
+				if (pair.Value.team == screenDefault.player.team)
+					countSame[pair.Value.skill]++;
 			}
 			count[screenDefault.player.skill]++;
 			countSame[screenDefault.player.skill]++;

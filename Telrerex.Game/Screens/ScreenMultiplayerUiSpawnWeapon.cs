@@ -197,18 +197,18 @@ namespace Telrerex.Game.Screens
                     var item = new MenuInfoItem(weapon.name, " ", new Action<MenuItem>(obj =>
                     {
                         MenuInfoItem iitem = (MenuInfoItem)obj;
-                        Weapon weapon_c = (Weapon)iitem.tag;
+                        Weapon chosenWeapon = (Weapon)iitem.tag;
 
                         iitem.enabled = false;
 
                         byte weaponPrimary = screenDefault.player.weaponPrimary, weaponSecondary = screenDefault.player.weaponSecondary, grenade = screenDefault.player.grenade, skill = screenDefault.player.skill;
 
                         if (currentSlot == WeaponSlot.Secondary)
-                            weaponSecondary = weapon_c.gID;
+                            weaponSecondary = chosenWeapon.gID;
                         else if (currentSlot == WeaponSlot.Primary)
-                            weaponPrimary = weapon_c.gID;
+                            weaponPrimary = chosenWeapon.gID;
                         else if (currentSlot == WeaponSlot.Grenade)
-                            grenade = weapon_c.gID;
+                            grenade = chosenWeapon.gID;
 
                         screenDefault.network.SendEquipmentRequest(weaponPrimary, weaponSecondary, grenade, skill);
                     }))
