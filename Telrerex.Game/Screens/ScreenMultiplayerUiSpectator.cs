@@ -156,59 +156,59 @@ namespace Telrerex.Game.Screens
 			}
 			if (screenDefault.network.spectator == SpectatorMode.Enabled || screenDefault.player.team == Team.Spectator)
 			{
-				Vector2 vector = Vector2.Zero;
+				Vector2 movement = Vector2.Zero;
 				Vector2 position = screenDefault.camera.Position;
-				float num = Globals.ReturnFixed(5f);
+				float speed = Globals.ReturnFixed(5f);
 				if (Manager.Input.KeyDown(new Keys[]
 				{
 					Manager.Configuration.KEY_WALK_UP
 				}))
 				{
-					vector.Y -= num;
+					movement.Y -= speed;
 				}
 				if (Manager.Input.KeyDown(new Keys[]
 				{
 					Manager.Configuration.KEY_WALK_DOWN
 				}))
 				{
-					vector.Y += num;
+					movement.Y += speed;
 				}
 				if (Manager.Input.KeyDown(new Keys[]
 				{
 					Manager.Configuration.KEY_WALK_LEFT
 				}))
 				{
-					vector.X -= num;
+					movement.X -= speed;
 				}
 				if (Manager.Input.KeyDown(new Keys[]
 				{
 					Manager.Configuration.KEY_WALK_RIGHT
 				}))
 				{
-					vector.X += num;
+					movement.X += speed;
 				}
 				if (Manager.Input.KeyDown(new Keys[]
 				{
 					Manager.Configuration.KEY_SKILL
 				}))
 				{
-					vector *= 2f;
+					movement *= 2f;
 				}
-				if (vector != Vector2.Zero)
+				if (movement != Vector2.Zero)
 				{
-					position += vector;
+					position += movement;
 					position.X = MathHelper.Clamp(position.X, 0f, (float)screenDefault.world.chunkWorldRect.Right);
 					position.Y = MathHelper.Clamp(position.Y, 0f, (float)screenDefault.world.chunkWorldRect.Bottom);
 					screenDefault.camera.Position = position;
 					DisableFollow();
 				}
-				float num2 = 0f;
+				float zoom = 0f;
 				if (Manager.Input.KeyPressed(new Keys[]
 				{
 					Manager.Configuration.KEY_SPECTATOR_ZOOM_NORMAL
 				}))
 				{
-					num2 = 0f;
+					zoom = 0f;
 					screenDefault.camera.ZoomRes = 1f;
 				}
 				else if (Manager.Input.KeyDown(new Keys[]
@@ -216,18 +216,18 @@ namespace Telrerex.Game.Screens
 					Manager.Configuration.KEY_SPECTATOR_ZOOM_IN
 				}))
 				{
-					num2 += 0.01f;
+					zoom += 0.01f;
 				}
 				else if (Manager.Input.KeyDown(new Keys[]
 				{
 					Manager.Configuration.KEY_SPECTATOR_ZOOM_OUT
 				}))
 				{
-					num2 -= 0.01f;
+					zoom -= 0.01f;
 				}
-				if (num2 != 0f)
+				if (zoom != 0f)
 				{
-					screenDefault.camera.ZoomRes = MathHelper.Clamp(screenDefault.camera.ZoomRes + Globals.ReturnFixed(num2), 0.1f, 5f);
+					screenDefault.camera.ZoomRes = MathHelper.Clamp(screenDefault.camera.ZoomRes + Globals.ReturnFixed(zoom), 0.1f, 5f);
 				}
 			}
 			if (buttonFocusPrev.Clicked(Manager.Input, Manager.Input.KeyPressed(new Keys[]
@@ -275,20 +275,20 @@ namespace Telrerex.Game.Screens
 			{
 				buttonPlayersCurrent = -1;
 			}
-			int num = 0;
+			int index = 0;
 			foreach (ScreenMultiplayerUiSpectator.ButtonPlayer buttonPlayer in buttonPlayers)
 			{
 				if (buttonPlayer.button.Clicked(Manager.Input, Manager.Input.KeyPressed(new Keys[]
 				{
 					Manager.Configuration.KEY_OPTION_CONFIRM
-				}) && buttonPlayersCurrent == num))
+				}) && buttonPlayersCurrent == index))
 				{
 					buttonFocusCancel.TriggerClick();
 					GoToPlayer(buttonPlayer.index);
 					return;
 				}
-				buttonPlayer.Hover(Manager.Input, buttonPlayersCurrent == num);
-				num++;
+				buttonPlayer.Hover(Manager.Input, buttonPlayersCurrent == index);
+				index++;
 			}
 			if (buttonFocusCancelFull.Clicked(Manager.Input, false))
 			{
@@ -353,32 +353,32 @@ namespace Telrerex.Game.Screens
 				hasPlayerFocus = true;
 				return;
 			}
-			int num = activePlayerIndexes.FindIndex((byte id) => id == current);
-			if (num == -1)
+			int index = activePlayerIndexes.FindIndex((byte id) => id == current);
+			if (index == -1)
 			{
 				DisableFollow();
 				return;
 			}
 			if (previous)
 			{
-				if (num > 0)
+				if (index > 0)
 				{
-					num--;
+					index--;
 				}
 				else
 				{
-					num = activePlayerIndexes.Count - 1;
+					index = activePlayerIndexes.Count - 1;
 				}
 			}
-			else if (num < activePlayerIndexes.Count - 1)
+			else if (index < activePlayerIndexes.Count - 1)
 			{
-				num++;
+				index++;
 			}
 			else
 			{
-				num = 0;
+				index = 0;
 			}
-			focusedPlayerIndex = activePlayerIndexes[num];
+			focusedPlayerIndex = activePlayerIndexes[index];
 			focusedPlayerObject = screenDefault.network.players[focusedPlayerIndex];
 			hasPlayerFocus = true;
 		}
@@ -390,13 +390,13 @@ namespace Telrerex.Game.Screens
 			{
 				return;
 			}
-			int num = activePlayerIndexes.FindIndex((byte id) => id == current);
-			if (num == -1)
+			int index = activePlayerIndexes.FindIndex((byte id) => id == current);
+			if (index == -1)
 			{
 				DisableFollow();
 				return;
 			}
-			focusedPlayerIndex = activePlayerIndexes[num];
+			focusedPlayerIndex = activePlayerIndexes[index];
 			focusedPlayerObject = screenDefault.network.players[focusedPlayerIndex];
 			hasPlayerFocus = true;
 		}
@@ -411,10 +411,8 @@ namespace Telrerex.Game.Screens
 				return;
 			}
 			buttonFocusSelect.boxNormal = player.drawNameColor * 0.2f;
-			string text = string.Format("{0} {1}", player.name, (screenDefault.world.mode == GameMode.Deathmatch) ? "" : ("(" + player.team.ToString().Replace("Team", "") + ")"));
-			string text2 = string.Format("Health: {0}%\nK/D: {1}/{2}", player.health, player.kills, player.deaths);
-			labelFollowingName.Text = text;
-			labelFollowingStats.Text = text2;
+			labelFollowingName.Text = string.Format("{0} {1}", player.name, (screenDefault.world.mode == GameMode.Deathmatch) ? "" : ("(" + player.team.ToString().Replace("Team", "") + ")"));
+			labelFollowingStats.Text = string.Format("Health: {0}%\nK/D: {1}/{2}", player.health, player.kills, player.deaths);
 		}
 
 		public void DisableFollow()
@@ -449,22 +447,21 @@ namespace Telrerex.Game.Screens
 			}
 			if (buttonPlayers.Count > 0)
 			{
-				int num = 0;
+				int index = 0;
 				buttonPlayers = buttonPlayers.OrderBy((ScreenMultiplayerUiSpectator.ButtonPlayer p) => p.name).ToList();
 				buttonPlayers = buttonPlayers.OrderByDescending((ScreenMultiplayerUiSpectator.ButtonPlayer p) => p.kills).ToList();
 				buttonPlayers = buttonPlayers.OrderBy((ScreenMultiplayerUiSpectator.ButtonPlayer p) => p.team).ToList();
-				using (List<ScreenMultiplayerUiSpectator.ButtonPlayer>.Enumerator enumerator2 = buttonPlayers.GetEnumerator())
+				using (List<ScreenMultiplayerUiSpectator.ButtonPlayer>.Enumerator enumerator = buttonPlayers.GetEnumerator())
 				{
-					while (enumerator2.MoveNext())
+					while (enumerator.MoveNext())
 					{
-						ScreenMultiplayerUiSpectator.ButtonPlayer buttonPlayer = enumerator2.Current;
-						buttonPlayer.button.Y -= (num + 1) * 33;
-						num++;
+						ScreenMultiplayerUiSpectator.ButtonPlayer buttonPlayer = enumerator.Current;
+						buttonPlayer.button.Y -= (index + 1) * 33;
+						index++;
 					}
 				}
 			}
-			int num2 = 33 * buttonPlayers.Count + 71;
-			ChangeBoxBehindButton((buttonPlayers.Count > 0) ? num2 : 70);
+			ChangeBoxBehindButton((buttonPlayers.Count > 0) ? (33 * buttonPlayers.Count + 71) : 70);
 		}
 
 		public void ChangeBoxBehindButton(int height = 70)
