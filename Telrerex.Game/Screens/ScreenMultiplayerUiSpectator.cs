@@ -49,7 +49,7 @@ namespace Telrerex.Game.Screens
 
 		private Player focusedPlayerObject;
 
-		private List<ScreenMultiplayerUiSpectator.ButtonPlayer> buttonPlayers;
+		private List<ButtonPlayer> buttonPlayers;
 
 		private int buttonPlayersCurrent;
 
@@ -147,10 +147,7 @@ namespace Telrerex.Game.Screens
 				Group.CloseLast(true);
 				return;
 			}
-			if (Manager.Input.KeyPressed(new Keys[]
-			{
-				Manager.Configuration.KEY_SPECTATOR_HIDE
-			}))
+			if (Manager.Input.KeyPressed(Manager.Configuration.KEY_SPECTATOR_HIDE))
 			{
 				overrideVisible = !overrideVisible;
 			}
@@ -159,38 +156,23 @@ namespace Telrerex.Game.Screens
 				Vector2 movement = Vector2.Zero;
 				Vector2 position = screenDefault.camera.Position;
 				float speed = Globals.ReturnFixed(5f);
-				if (Manager.Input.KeyDown(new Keys[]
-				{
-					Manager.Configuration.KEY_WALK_UP
-				}))
+				if (Manager.Input.KeyDown(Manager.Configuration.KEY_WALK_UP))
 				{
 					movement.Y -= speed;
 				}
-				if (Manager.Input.KeyDown(new Keys[]
-				{
-					Manager.Configuration.KEY_WALK_DOWN
-				}))
+				if (Manager.Input.KeyDown(Manager.Configuration.KEY_WALK_DOWN))
 				{
 					movement.Y += speed;
 				}
-				if (Manager.Input.KeyDown(new Keys[]
-				{
-					Manager.Configuration.KEY_WALK_LEFT
-				}))
+				if (Manager.Input.KeyDown(Manager.Configuration.KEY_WALK_LEFT))
 				{
 					movement.X -= speed;
 				}
-				if (Manager.Input.KeyDown(new Keys[]
-				{
-					Manager.Configuration.KEY_WALK_RIGHT
-				}))
+				if (Manager.Input.KeyDown(Manager.Configuration.KEY_WALK_RIGHT))
 				{
 					movement.X += speed;
 				}
-				if (Manager.Input.KeyDown(new Keys[]
-				{
-					Manager.Configuration.KEY_SKILL
-				}))
+				if (Manager.Input.KeyDown(Manager.Configuration.KEY_SKILL))
 				{
 					movement *= 2f;
 				}
@@ -203,25 +185,16 @@ namespace Telrerex.Game.Screens
 					DisableFollow();
 				}
 				float zoom = 0f;
-				if (Manager.Input.KeyPressed(new Keys[]
-				{
-					Manager.Configuration.KEY_SPECTATOR_ZOOM_NORMAL
-				}))
+				if (Manager.Input.KeyPressed(Manager.Configuration.KEY_SPECTATOR_ZOOM_NORMAL))
 				{
 					zoom = 0f;
 					screenDefault.camera.ZoomRes = 1f;
 				}
-				else if (Manager.Input.KeyDown(new Keys[]
-				{
-					Manager.Configuration.KEY_SPECTATOR_ZOOM_IN
-				}))
+				else if (Manager.Input.KeyDown(Manager.Configuration.KEY_SPECTATOR_ZOOM_IN))
 				{
 					zoom += 0.01f;
 				}
-				else if (Manager.Input.KeyDown(new Keys[]
-				{
-					Manager.Configuration.KEY_SPECTATOR_ZOOM_OUT
-				}))
+				else if (Manager.Input.KeyDown(Manager.Configuration.KEY_SPECTATOR_ZOOM_OUT))
 				{
 					zoom -= 0.01f;
 				}
@@ -230,17 +203,11 @@ namespace Telrerex.Game.Screens
 					screenDefault.camera.ZoomRes = MathHelper.Clamp(screenDefault.camera.ZoomRes + Globals.ReturnFixed(zoom), 0.1f, 5f);
 				}
 			}
-			if (buttonFocusPrev.Clicked(Manager.Input, Manager.Input.KeyPressed(new Keys[]
-			{
-				Manager.Configuration.KEY_OPTION_LEFT
-			})))
+			if (buttonFocusPrev.Clicked(Manager.Input, Manager.Input.KeyPressed(Manager.Configuration.KEY_OPTION_LEFT)))
 			{
 				GoToPlayer(focusedPlayerIndex, true);
 			}
-			else if (buttonFocusNext.Clicked(Manager.Input, Manager.Input.KeyPressed(new Keys[]
-			{
-				Manager.Configuration.KEY_OPTION_RIGHT
-			})))
+			else if (buttonFocusNext.Clicked(Manager.Input, Manager.Input.KeyPressed(Manager.Configuration.KEY_OPTION_RIGHT)))
 			{
 				GoToPlayer(focusedPlayerIndex, false);
 			}
@@ -257,17 +224,11 @@ namespace Telrerex.Game.Screens
 			{
 				return;
 			}
-			if (Manager.Input.KeyPressed(new Keys[]
-			{
-				Manager.Configuration.KEY_OPTION_DOWN
-			}))
+			if (Manager.Input.KeyPressed(Manager.Configuration.KEY_OPTION_DOWN))
 			{
 				buttonPlayersCurrent = ((buttonPlayersCurrent > 0) ? (buttonPlayersCurrent - 1) : (buttonPlayers.Count - 1));
 			}
-			else if (Manager.Input.KeyPressed(new Keys[]
-			{
-				Manager.Configuration.KEY_OPTION_UP
-			}))
+			else if (Manager.Input.KeyPressed(Manager.Configuration.KEY_OPTION_UP))
 			{
 				buttonPlayersCurrent = ((buttonPlayersCurrent < buttonPlayers.Count - 1) ? (buttonPlayersCurrent + 1) : 0);
 			}
@@ -276,12 +237,9 @@ namespace Telrerex.Game.Screens
 				buttonPlayersCurrent = -1;
 			}
 			int index = 0;
-			foreach (ScreenMultiplayerUiSpectator.ButtonPlayer buttonPlayer in buttonPlayers)
+			foreach (ButtonPlayer buttonPlayer in buttonPlayers)
 			{
-				if (buttonPlayer.button.Clicked(Manager.Input, Manager.Input.KeyPressed(new Keys[]
-				{
-					Manager.Configuration.KEY_OPTION_CONFIRM
-				}) && buttonPlayersCurrent == index))
+				if (buttonPlayer.button.Clicked(Manager.Input, Manager.Input.KeyPressed(Manager.Configuration.KEY_OPTION_CONFIRM) && buttonPlayersCurrent == index))
 				{
 					buttonFocusCancel.TriggerClick();
 					GoToPlayer(buttonPlayer.index);
@@ -307,7 +265,7 @@ namespace Telrerex.Game.Screens
 			if (listingPlayers)
 			{
 				buttonFocusCancel.Draw(Manager.Batch);
-				foreach (ScreenMultiplayerUiSpectator.ButtonPlayer buttonPlayer in buttonPlayers)
+				foreach (ButtonPlayer buttonPlayer in buttonPlayers)
 				{
 					buttonPlayer.button.Draw(Manager.Batch);
 				}
@@ -434,12 +392,12 @@ namespace Telrerex.Game.Screens
 
 		public void CreatePlayerButtonList()
 		{
-			buttonPlayers = new List<ScreenMultiplayerUiSpectator.ButtonPlayer>();
+			buttonPlayers = new List<ButtonPlayer>();
 			foreach (KeyValuePair<byte, Player> keyValuePair in screenDefault.network.players)
 			{
 				if (keyValuePair.Value.active && CheckIfPlayerCanFocus(keyValuePair.Value))
 				{
-					buttonPlayers.Add(new ScreenMultiplayerUiSpectator.ButtonPlayer(keyValuePair.Key, keyValuePair.Value.name, keyValuePair.Value.kills, keyValuePair.Value.team, new Button(Globals.TextureBlank, Program.fontChat, string.Format("{0} {1}", keyValuePair.Value.name, (screenDefault.world.mode == GameMode.Deathmatch) ? "" : ("(" + keyValuePair.Value.team.ToString().Replace("Team", "") + ")")), new Vector2((float)buttonFocusCancel.X, (float)buttonFocusCancel.Y), Vector2.Zero, 250, 32, true)
+					buttonPlayers.Add(new ButtonPlayer(keyValuePair.Key, keyValuePair.Value.name, keyValuePair.Value.kills, keyValuePair.Value.team, new Button(Globals.TextureBlank, Program.fontChat, string.Format("{0} {1}", keyValuePair.Value.name, (screenDefault.world.mode == GameMode.Deathmatch) ? "" : ("(" + keyValuePair.Value.team.ToString().Replace("Team", "") + ")")), new Vector2((float)buttonFocusCancel.X, (float)buttonFocusCancel.Y), Vector2.Zero, 250, 32, true)
 					{
 						boxNormal = keyValuePair.Value.drawNameColor * 0.2f
 					}));
@@ -448,14 +406,14 @@ namespace Telrerex.Game.Screens
 			if (buttonPlayers.Count > 0)
 			{
 				int index = 0;
-				buttonPlayers = buttonPlayers.OrderBy((ScreenMultiplayerUiSpectator.ButtonPlayer p) => p.name).ToList();
-				buttonPlayers = buttonPlayers.OrderByDescending((ScreenMultiplayerUiSpectator.ButtonPlayer p) => p.kills).ToList();
-				buttonPlayers = buttonPlayers.OrderBy((ScreenMultiplayerUiSpectator.ButtonPlayer p) => p.team).ToList();
-				using (List<ScreenMultiplayerUiSpectator.ButtonPlayer>.Enumerator enumerator = buttonPlayers.GetEnumerator())
+				buttonPlayers = buttonPlayers.OrderBy((ButtonPlayer p) => p.name).ToList();
+				buttonPlayers = buttonPlayers.OrderByDescending((ButtonPlayer p) => p.kills).ToList();
+				buttonPlayers = buttonPlayers.OrderBy((ButtonPlayer p) => p.team).ToList();
+				using (List<ButtonPlayer>.Enumerator enumerator = buttonPlayers.GetEnumerator())
 				{
 					while (enumerator.MoveNext())
 					{
-						ScreenMultiplayerUiSpectator.ButtonPlayer buttonPlayer = enumerator.Current;
+						ButtonPlayer buttonPlayer = enumerator.Current;
 						buttonPlayer.button.Y -= (index + 1) * 33;
 						index++;
 					}
