@@ -1633,7 +1633,7 @@ namespace Telrerex.Game.Screens
 			if (this.world.mode == GameMode.GunRace)
 			{
 				this.currentWeapons = this.player.weaponPrimaryO != 255
-					? new Weapon[] { (Weapon)this.weapons[(Int32)this.player.weaponPrimaryO].Clone() }
+					? new Weapon[] { (Weapon)this.weapons[this.player.weaponPrimaryO].Clone() }
 					: new Weapon[] { Weapon.Melee };
 			}
 			else if (this.world.mode == GameMode.Predator && this.player.team == Team.TeamB)
@@ -1642,13 +1642,13 @@ namespace Telrerex.Game.Screens
 			}
 			else
 			{
-				this.currentWeapons = new Weapon[] { (Weapon)this.weapons[(Int32)this.player.weaponPrimary].Clone(), (Weapon)this.weapons[(Int32)this.player.weaponSecondary].Clone() };
+				this.currentWeapons = new Weapon[] { (Weapon)this.weapons[this.player.weaponPrimary].Clone(), (Weapon)this.weapons[this.player.weaponSecondary].Clone() };
 			}
 
 			foreach (Weapon weapon in this.currentWeapons)
 				weapon.Reset(alive, this.world.mode == GameMode.GunRace);
 
-			this.currentWeaponSlot = (Byte)MathHelper.Clamp(current, 0f, (Single)(this.currentWeapons.Length - 1));
+			this.currentWeaponSlot = (Byte)MathHelper.Clamp(current, 0f, this.currentWeapons.Length - 1);
 			this.currentWeapon = this.currentWeapons[this.currentWeaponSlot];
 			this.currentGrenadeCount = this.lastGrenadeSpawnCount;
 
@@ -1947,7 +1947,7 @@ namespace Telrerex.Game.Screens
 			if (this.skills.Count > 0)
 			{
 				Byte index = this.world.mode == GameMode.GunRace || (this.world.mode == GameMode.Predator && this.player.team == Team.TeamB) ? this.player.skillO : this.player.skill;
-				this.currentSkill = (Skill)this.skills[(Int32)index].Clone();
+				this.currentSkill = (Skill)this.skills[index].Clone();
 				this.currentSkill.Reset();
 
 				if (alive)
@@ -2205,7 +2205,7 @@ namespace Telrerex.Game.Screens
 			{
 				foreach (Grenade remove in removal)
 				{
-					Weapon data = this.weapons[(Int32)remove.type];
+					Weapon data = this.weapons[remove.type];
 
 					if (remove.local) this.network.QueueGrenadeHit(remove);
 
@@ -2264,7 +2264,7 @@ namespace Telrerex.Game.Screens
 				Weapon data = this.weapons[bullet.weapon];
 
 				// Affected Velocity by slow-grounds
-				Vector2 affectedVelocity = (Globals.ReturnFixed(bullet.velocity) / (Single)factor);
+				Vector2 affectedVelocity = (Globals.ReturnFixed(bullet.velocity) / factor);
 
 				//If the network has received a removal packet from what we received, we'll try to force
 				//the bullet to collide
@@ -2514,7 +2514,7 @@ namespace Telrerex.Game.Screens
 					Weapon weapon = this.weapons[evt.weapon];
 
 					Light2D light = new Light2D { Texture = this.world.textureLight, Position = evt.position, Intensity = weapon.lightIntensity, Range = weapon.lightRange, Color = weapon.lightColor };
-					Bullet bullet = new Bullet(evt.player, evt.index, evt.position, MathHelper.ToRadians(evt.degrees), weapon.bulletSpeed, (Int32)weapon.bulletSize) { texture = Globals.TextureBlank, weapon = evt.weapon, light = light, color = weapon.lightColor };
+					Bullet bullet = new Bullet(evt.player, evt.index, evt.position, MathHelper.ToRadians(evt.degrees), weapon.bulletSpeed, weapon.bulletSize) { texture = Globals.TextureBlank, weapon = evt.weapon, light = light, color = weapon.lightColor };
 					this.bullets.Add(bullet);
 					this.world.krypton.LightsDynamic.Add(light);
 
@@ -2640,7 +2640,7 @@ namespace Telrerex.Game.Screens
 
 				Weapon weapon = this.weapons[evt.grenade];
 
-				Grenade grenade = new Grenade(evt.player, evt.exit, MathHelper.ToRadians(evt.degrees), weapon.bulletSpeed, weapon.reloadTime, weapon.spreadTime, (Int32)weapon.bulletSize) { local = evt.player == this.network.playerIndex, type = evt.grenade };
+				Grenade grenade = new Grenade(evt.player, evt.exit, MathHelper.ToRadians(evt.degrees), weapon.bulletSpeed, weapon.reloadTime, weapon.spreadTime, weapon.bulletSize) { local = evt.player == this.network.playerIndex, type = evt.grenade };
 				grenade.texture = Globals.TextureBlank;
 				grenade.color = weapon.lightColor;
 				grenade.light = new Light2D { Texture = this.world.textureLight, Position = evt.exit, Intensity = weapon.lightIntensity, Range = weapon.lightRange, Color = weapon.lightColor };

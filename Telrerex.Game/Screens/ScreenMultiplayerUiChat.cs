@@ -265,7 +265,7 @@ namespace Telrerex.Game.Screens
                 float _nScaleLimit = _nScale * start;
                 float _hFinal = _nScaleLimit * _nScaleReverse;
 
-                this.boxScroll.Height = (int)Math.Round((double)_hSize, 0);
+                this.boxScroll.Height = (int)Math.Round(_hSize, 0);
                 this.boxScroll.Top = (int)MathHelper.Clamp(boxMain.Bottom - this.boxScroll.Height - _hFinal - 1, boxMain.Top + 1, boxMain.Bottom - this.boxScroll.Height - 1);
             }
             else

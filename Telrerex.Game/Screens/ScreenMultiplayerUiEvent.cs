@@ -120,9 +120,9 @@ namespace Telrerex.Game.Screens
                     float wW = weapon.Width + (player2.Text != "" ? 7 : 0);
                     float p1W = player1.Width + 7;
                     float p2W = player2.Width;
-                    player1.Left = (float)(int)(value - p1W - p2W - wW);
-                    player2.Left = (float)(int)(value - p2W);
-                    weapon.Left = (float)(int)(value - p2W - wW);
+                    player1.Left = (int)(value - p1W - p2W - wW);
+                    player2.Left = (int)(value - p2W);
+                    weapon.Left = (int)(value - p2W - wW);
                 }
             }
 
@@ -130,9 +130,9 @@ namespace Telrerex.Game.Screens
             {
                 set
                 {
-                    player1.Top = (float)(int)value;
-                    player2.Top = (float)(int)value;
-                    weapon.Top = (float)(int)value;
+                    player1.Top = (int)value;
+                    player2.Top = (int)value;
+                    weapon.Top = (int)value;
                 }
             }
 

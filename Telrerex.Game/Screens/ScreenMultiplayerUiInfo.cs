@@ -331,7 +331,7 @@ namespace Telrerex.Game.Screens
 
 					for (int boxID = boxIDSecond; boxID < boxIDCount; boxID++)
 					{
-						Team team	= (Team)(byte)(boxID - boxIDFirst);
+						Team team	= (Team)(boxID - boxIDFirst);
 						if (screenDefault.player.team == Telrerex.Engine.Team.Spectator)
 						{
 							switch (team)
@@ -353,7 +353,7 @@ namespace Telrerex.Game.Screens
 					endMatchTimeRemaining -= Globals.Delta;
 					if (endMatchTimeRemaining <= -1)
 						endMatchTimer	= false;
-					endMatch.Text		= string.Format(endMatchLine, Math.Truncate((double)endMatchTimeRemaining) + 1);
+					endMatch.Text		= string.Format(endMatchLine, Math.Truncate(endMatchTimeRemaining) + 1);
 					endMatch.Left		= (Manager.Configuration.screenWidth - endMatch.Width) / 2;
 				}
 			}

@@ -85,7 +85,7 @@ namespace Telrerex.Game.Screens
         {
             get
             {
-                return (float)System.Math.Min(minimapArea.Width, minimapArea.Height) * usefulArea / screenDefault.world.size;
+                return System.Math.Min(minimapArea.Width, minimapArea.Height) * usefulArea / screenDefault.world.size;
             }
         }
 

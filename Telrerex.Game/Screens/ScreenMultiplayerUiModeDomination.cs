@@ -365,8 +365,8 @@ namespace Telrerex.Game.Screens
 
         public void UpdateScores()
         {
-            boxes[2].Width = (int)((screenDefault.scoresRound[0] / (float)screenDefault.network.scoreLimit) * 75);
-            boxes[3].Width = (int)((screenDefault.scoresRound[1] / (float)screenDefault.network.scoreLimit) * 75);
+            boxes[2].Width = (int)((screenDefault.scoresRound[0] / screenDefault.network.scoreLimit) * 75);
+            boxes[3].Width = (int)((screenDefault.scoresRound[1] / screenDefault.network.scoreLimit) * 75);
             boxes[2].Left = boxes[0].Right - 1 - boxes[2].Width;
             boxes[3].Left = boxes[1].Left + 1;
         }

@@ -32,7 +32,7 @@ namespace Telrerex.Game.Screens
 			boxes = new List<Box>();
 			labels = new List<Label>();
 
-			Vector2 boxPosition = new Vector2((float)((Manager.Configuration.screenWidth - screenDefault.network.gunRaceWeapons.Count * 26) / 2 + 6), 20);
+			Vector2 boxPosition = new Vector2((Manager.Configuration.screenWidth - screenDefault.network.gunRaceWeapons.Count * 26) / 2 + 6, 20);
 			Rectangle spriteFrame = new Rectangle(224, 24, 32, 24);
 			Color colorDefault = Color.Gray;
 
@@ -64,7 +64,7 @@ namespace Telrerex.Game.Screens
 
 			CheckLevel(screenDefault.player, weapons);
 
-			int index = 0, levelIndex = (int)screenDefault.player.level - 1;
+			int index = 0, levelIndex = screenDefault.player.level - 1;
 			foreach (GunRaceWeapon weapon in screenDefault.network.gunRaceWeapons)
 			{
 				Box box = boxes[index];

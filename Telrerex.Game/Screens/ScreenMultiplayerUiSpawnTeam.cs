@@ -232,7 +232,7 @@ namespace Telrerex.Game.Screens
                         Vector2.Zero,
                         1f,
                         SpriteEffects.None,
-                        ((GameObject)screenDefault.player).depth);
+                        screenDefault.player.depth);
                 }
             }
 

@@ -252,32 +252,32 @@ namespace Telrerex.Game.Screens
                 case WeaponSlot.Primary:
                     foreach (var kvp in screenDefault.network.players)
                     {
-                        playerCount[(int)kvp.Value.weaponPrimary]++;
+                        playerCount[kvp.Value.weaponPrimary]++;
                         if (kvp.Value.team == screenDefault.player.team)
-                            playerCountTeam[(int)kvp.Value.weaponPrimary]++;
+                            playerCountTeam[kvp.Value.weaponPrimary]++;
                     }
-                    playerCount[(int)screenDefault.player.weaponPrimary]++;
-                    playerCountTeam[(int)screenDefault.player.weaponPrimary]++;
+                    playerCount[screenDefault.player.weaponPrimary]++;
+                    playerCountTeam[screenDefault.player.weaponPrimary]++;
                     break;
                 case WeaponSlot.Secondary:
                     foreach (var kvp in screenDefault.network.players)
                     {
-                        playerCount[(int)kvp.Value.weaponSecondary]++;
+                        playerCount[kvp.Value.weaponSecondary]++;
                         if (kvp.Value.team == screenDefault.player.team)
-                            playerCountTeam[(int)kvp.Value.weaponSecondary]++;
+                            playerCountTeam[kvp.Value.weaponSecondary]++;
                     }
-                    playerCount[(int)screenDefault.player.weaponSecondary]++;
-                    playerCountTeam[(int)screenDefault.player.weaponSecondary]++;
+                    playerCount[screenDefault.player.weaponSecondary]++;
+                    playerCountTeam[screenDefault.player.weaponSecondary]++;
                     break;
                 case WeaponSlot.Grenade:
                     foreach (var kvp in screenDefault.network.players)
                     {
-                        playerCount[(int)kvp.Value.grenade]++;
+                        playerCount[kvp.Value.grenade]++;
                         if (kvp.Value.team == screenDefault.player.team)
-                            playerCountTeam[(int)kvp.Value.grenade]++;
+                            playerCountTeam[kvp.Value.grenade]++;
                     }
-                    playerCount[(int)screenDefault.player.grenade]++;
-                    playerCountTeam[(int)screenDefault.player.grenade]++;
+                    playerCount[screenDefault.player.grenade]++;
+                    playerCountTeam[screenDefault.player.grenade]++;
                     break;
             }
 
@@ -315,7 +315,7 @@ namespace Telrerex.Game.Screens
                             description.Top = menuMain.TitleBottom;
                         }
 
-                        iitem.Info = String.Format("{0} player{1} using {2}", playerCount[(int)weapon.gID], (playerCount[(int)weapon.gID] == 1 ? "" : "s"), (screenDefault.world.mode != GameMode.Deathmatch ? String.Format("(on team: {0})", playerCountTeam[(int)weapon.gID]) : ""));
+                        iitem.Info = String.Format("{0} player{1} using {2}", playerCount[weapon.gID], (playerCount[weapon.gID] == 1 ? "" : "s"), (screenDefault.world.mode != GameMode.Deathmatch ? String.Format("(on team: {0})", playerCountTeam[weapon.gID]) : ""));
 
                         iitem.enabled = !isCurrent && weapon.enabled;
                     }

@@ -62,7 +62,7 @@ namespace Telrerex.Game.Screens
 		{
 			CanFocus = true;
 			boxMain = new Box(Globals.TextureBlank, 0f, 0f, 456f, 100f, Color.Black * 0.8f);
-			boxMain.Center((float)Manager.Configuration.screenWidth, (float)((Manager.Configuration.screenHeight - 50) * 2));
+			boxMain.Center(Manager.Configuration.screenWidth, (Manager.Configuration.screenHeight - 50) * 2);
 			buttonQuit = new Button(Globals.TextureBlank, Program.fontSubtitle, "Back", Vector2.Zero, Vector2.Zero, 110, 70, true);
 			buttonFocusPrev = new Button(Globals.TextureBlank, Program.fontSubtitle, "<", Vector2.Zero, Vector2.Zero, 25, 70, true);
 			buttonFocusNext = new Button(Globals.TextureBlank, Program.fontSubtitle, ">", Vector2.Zero, Vector2.Zero, 25, 70, true);
@@ -78,7 +78,7 @@ namespace Telrerex.Game.Screens
 				listingPlayers = false;
 				ChangeBoxBehindButton(70);
 			};
-			boxBehindButton = new Box(Globals.TextureBlank, 0f, 0f, (float)buttonFocusSelect.Width, (float)buttonFocusSelect.Height, new Color(16, 16, 16) * 0.85f);
+			boxBehindButton = new Box(Globals.TextureBlank, 0f, 0f, buttonFocusSelect.Width, buttonFocusSelect.Height, new Color(16, 16, 16) * 0.85f);
 			labelFollowingName = new Label(Program.fontChat, "Following Nobody");
 			labelFollowingStats = new Label(Program.fontChat, "");
 			ReloadInterface();
@@ -88,14 +88,14 @@ namespace Telrerex.Game.Screens
 
 		public override void ReloadInterface()
 		{
-			boxMain.Center((float)Manager.Configuration.screenWidth, (float)((Manager.Configuration.screenHeight - 70) * 2));
+			boxMain.Center(Manager.Configuration.screenWidth, (Manager.Configuration.screenHeight - 70) * 2);
 			buttonQuit.Position = new Vector2(boxMain.Right - 125f, boxMain.Top + 15f);
 			buttonFocusPrev.Position = new Vector2(boxMain.Left + 15f, boxMain.Top + 15f);
-			buttonFocusSelect.Position = new Vector2((float)(buttonFocusPrev.Right + 1), (float)buttonFocusPrev.Y);
-			buttonFocusCancel.Position = new Vector2((float)(buttonFocusPrev.Right + 1), (float)buttonFocusPrev.Y);
-			buttonFocusNext.Position = new Vector2((float)(buttonFocusSelect.Right + 1), (float)buttonFocusPrev.Y);
-			boxBehindButton.Position = new Vector2((float)buttonFocusSelect.X, (float)buttonFocusSelect.Y);
-			labelFollowingName.Position = new Vector2((float)(buttonFocusSelect.X + 10), (float)(buttonFocusSelect.Y + 11));
+			buttonFocusSelect.Position = new Vector2(buttonFocusPrev.Right + 1, buttonFocusPrev.Y);
+			buttonFocusCancel.Position = new Vector2(buttonFocusPrev.Right + 1, buttonFocusPrev.Y);
+			buttonFocusNext.Position = new Vector2(buttonFocusSelect.Right + 1, buttonFocusPrev.Y);
+			boxBehindButton.Position = new Vector2(buttonFocusSelect.X, buttonFocusSelect.Y);
+			labelFollowingName.Position = new Vector2(buttonFocusSelect.X + 10, buttonFocusSelect.Y + 11);
 			labelFollowingStats.Position = new Vector2(labelFollowingName.Left, labelFollowingName.Bottom);
 			buttonPlayersCurrent = -1;
 			buttonFocusCancel.TriggerClick();
@@ -179,8 +179,8 @@ namespace Telrerex.Game.Screens
 				if (movement != Vector2.Zero)
 				{
 					position += movement;
-					position.X = MathHelper.Clamp(position.X, 0f, (float)screenDefault.world.chunkWorldRect.Right);
-					position.Y = MathHelper.Clamp(position.Y, 0f, (float)screenDefault.world.chunkWorldRect.Bottom);
+					position.X = MathHelper.Clamp(position.X, 0f, screenDefault.world.chunkWorldRect.Right);
+					position.Y = MathHelper.Clamp(position.Y, 0f, screenDefault.world.chunkWorldRect.Bottom);
 					screenDefault.camera.Position = position;
 					DisableFollow();
 				}
@@ -397,7 +397,7 @@ namespace Telrerex.Game.Screens
 			{
 				if (keyValuePair.Value.active && CheckIfPlayerCanFocus(keyValuePair.Value))
 				{
-					buttonPlayers.Add(new ButtonPlayer(keyValuePair.Key, keyValuePair.Value.name, keyValuePair.Value.kills, keyValuePair.Value.team, new Button(Globals.TextureBlank, Program.fontChat, string.Format("{0} {1}", keyValuePair.Value.name, (screenDefault.world.mode == GameMode.Deathmatch) ? "" : ("(" + keyValuePair.Value.team.ToString().Replace("Team", "") + ")")), new Vector2((float)buttonFocusCancel.X, (float)buttonFocusCancel.Y), Vector2.Zero, 250, 32, true)
+					buttonPlayers.Add(new ButtonPlayer(keyValuePair.Key, keyValuePair.Value.name, keyValuePair.Value.kills, keyValuePair.Value.team, new Button(Globals.TextureBlank, Program.fontChat, string.Format("{0} {1}", keyValuePair.Value.name, (screenDefault.world.mode == GameMode.Deathmatch) ? "" : ("(" + keyValuePair.Value.team.ToString().Replace("Team", "") + ")")), new Vector2(buttonFocusCancel.X, buttonFocusCancel.Y), Vector2.Zero, 250, 32, true)
 					{
 						boxNormal = keyValuePair.Value.drawNameColor * 0.2f
 					}));
@@ -424,8 +424,8 @@ namespace Telrerex.Game.Screens
 
 		public void ChangeBoxBehindButton(int height = 70)
 		{
-			boxBehindButton.Height = (float)height;
-			boxBehindButton.Bottom = (float)buttonFocusSelect.Bottom;
+			boxBehindButton.Height = height;
+			boxBehindButton.Bottom = buttonFocusSelect.Bottom;
 		}
 
 		private class ButtonPlayer
