@@ -1,6 +1,7 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
+using Telrerex.Engine;
 using Telrerex.Engine.Components;
 
 namespace Telrerex.Game {
@@ -10,7 +11,7 @@ namespace Telrerex.Game {
 		public Color color = Color.White * 0.5f;
 		public float rotation = 0f;
 		public float fade = 1f;
-		public float elapsed = 4f;
+		public float elapsed = Consts.PLAYER_DEAD_LIMIT;
 
 		public void Draw(SpriteBatch batch, Texture2D texture) {
 			batch.Draw(texture, position, null, color, rotation, origin, 1f, SpriteEffects.None, 0);

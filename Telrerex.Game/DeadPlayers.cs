@@ -3,6 +3,8 @@ using System.Collections;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
+using Telrerex.Engine;
+
 namespace Telrerex.Game
 {
     internal class DeadPlayers
@@ -33,7 +35,7 @@ namespace Telrerex.Game
             foreach (DeadPlayer dead in deadPlayerList)
             {
                 dead.elapsed -= Globals.Delta;
-                dead.fade = dead.elapsed / 4f;
+                dead.fade = dead.elapsed / Consts.PLAYER_DEAD_LIMIT;
 
                 if (dead.elapsed <= 0f)
                 {

@@ -368,7 +368,7 @@ namespace Telrerex.Game
                 }
             }
 
-            clientMain.SendMessage(outgoing, NetDeliveryMethod.ReliableOrdered, 1);
+            clientMain.SendMessage(outgoing, NetDeliveryMethod.ReliableOrdered, (int)MessageChannel.UpdateWorld);
 
             sendMovementNext = (1f / rateWorld);
             queueBullets.Clear();
@@ -384,7 +384,7 @@ namespace Telrerex.Game
             outgoing = clientMain.CreateMessage();
             outgoing.Write((byte)DataStatus.GameVoip);
             outgoing.Write(data);
-            clientMain.SendMessage(outgoing, NetDeliveryMethod.ReliableSequenced, 5);
+            clientMain.SendMessage(outgoing, NetDeliveryMethod.ReliableSequenced, (int)MessageChannel.UpdateVoip);
         }
 
         public void QueueBullet(Bullet bullet)

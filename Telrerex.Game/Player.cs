@@ -49,13 +49,13 @@ namespace Telrerex.Game
 
         private byte animCurrentFrame;
         private float animTimeElapsed;
-        private float animTimeLimit = 0.05f;
+        private float animTimeLimit = Consts.PLAYER_ANIM_INTERVAL;
 
         public float voipTimeElapsed;
         public float voipTimeLimit;
 
         public float overlayTimeElapsed;
-        public float overlayTimeLimit = 1;
+        public float overlayTimeLimit = Consts.PLAYER_OVERLAY_TIME;
 	
 	    public int width
 	    {
@@ -108,7 +108,7 @@ namespace Telrerex.Game
                 this.rotation = (float)Math.Atan2(delta.Y, delta.X);
             }
 
-            byte loop = (byte)(Globals.Delta > 0.05f ? 2 : 1);
+            byte loop = (byte)(Globals.Delta > Consts.GAME_STEP_BAD ? 2 : 1);
 
             for (byte i = 0; i < loop; i++)
             {
@@ -162,11 +162,11 @@ namespace Telrerex.Game
             if (this.posnetwork != this.position)
             {
                 if (interp > 0)
-                    this.position = Engine.Methods.Interpolate(this.position, this.posnetwork, Globals.Delta, interp, 2);
+                    this.position = Engine.Methods.Interpolate(this.position, this.posnetwork, Globals.Delta, interp, Consts.PLAYER_INTERP_THRESHOLD);
                 else
                     this.position = this.posnetwork;
 
-                this.lastMoved = 0.09f;
+                this.lastMoved = Consts.PLAYER_LAST_MOVED_LIMIT;
 
                 if (this.flashlight.IsOn)
                     this.UpdateFlashlight();
@@ -226,7 +226,7 @@ namespace Telrerex.Game
                 {
                     this.animCurrentFrame++;
 
-                    if (this.animCurrentFrame == 7)
+                    if (this.animCurrentFrame == Consts.ANIM_FRAMES)
                         this.animCurrentFrame = 0;
 
                     this.sprite.Y = this.animCurrentFrame * this.size;
@@ -234,7 +234,7 @@ namespace Telrerex.Game
                     this.spriteOverlay.Y = this.sprite.Y;
 
                     this.animTimeElapsed = 0;
-                    this.animTimeLimit = 0.05f / this.speedFactor;
+                    this.animTimeLimit = Consts.PLAYER_ANIM_INTERVAL / this.speedFactor;
                 }
             }
             else

@@ -89,7 +89,7 @@ namespace Telrerex.Game
                     }
                     else
                     {
-                        float value = Globals.ReturnFixed(2);
+                        float value = Globals.ReturnFixed(Consts.STATION_ROTATE_SPEED);
                         float degrees = MathHelper.ToDegrees(entityStation.rotation) + value;
 
                         entityStation.rotation = MathHelper.ToRadians(degrees > 360 ? 0 : degrees);
@@ -212,7 +212,7 @@ namespace Telrerex.Game
 
                 if (player.rectF.Intersects(targetRect))
                 {
-                    stationCollisionFlood = 1;
+                    stationCollisionFlood = Consts.STATION_FLOOD_TIME;
 
                     return player.active ? entityStation : null;
                 }
@@ -235,7 +235,7 @@ namespace Telrerex.Game
                 }
             }
 
-            sectionCollisionFlood = 3;
+            sectionCollisionFlood = Consts.SECTION_FLOOD_TIME;
 
             return null;
         }
