@@ -89,8 +89,7 @@ namespace Telrerex.Game
                     }
                     else
                     {
-                        float value = Globals.ReturnFixed(Consts.STATION_ROTATE_SPEED);
-                        float degrees = MathHelper.ToDegrees(entityStation.rotation) + value;
+                        float degrees = MathHelper.ToDegrees(entityStation.rotation) + Globals.ReturnFixed(Consts.STATION_ROTATE_SPEED);
 
                         entityStation.rotation = MathHelper.ToRadians(degrees > 360 ? 0 : degrees);
                     }
