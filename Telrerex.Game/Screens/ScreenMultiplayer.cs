@@ -81,7 +81,7 @@ namespace Telrerex.Game.Screens
 
 		public bool NetworkDelayed
 		{
-			get { return network.lastWorldPacket > 1f; }
+			get { return network.lastWorldPacket > Consts.NETWORK_PACKET_TIMEOUT; }
 			set { network.lastWorldPacket = value ? 2f : 0f; }
 		}
 
@@ -500,7 +500,7 @@ namespace Telrerex.Game.Screens
 
 						// Are we allowed to see the player name?
 						else
-							if (this.SameTeam(kvp.Value, this.player) || (this.player.active && kvp.Value.render && Vector2.Distance(this.player.position, kvp.Value.position) < 60f))
+							if (this.SameTeam(kvp.Value, this.player) || (this.player.active && kvp.Value.render && Vector2.Distance(this.player.position, kvp.Value.position) < Consts.PLAYER_OVERLAY_DISTANCE))
 								kvp.Value.drawOverlay = true;
 							else
 								kvp.Value.drawOverlay = false;
@@ -1145,13 +1145,13 @@ namespace Telrerex.Game.Screens
 
 						if (reactor.lastBeepedArmedElapsed >= reactor.lastBeepedArmedNext)
 						{
-							float interm = 1f;
+							float interm = Consts.BASE_SOUND_INTERVAL_STANDARD;
 							float lightp = (1f - reactor.armedPercentage / 100);
 							string sfx = "Base_Armed1";
-							if (reactor.armedPercentage >= 90)
+							if (reactor.armedPercentage >= Consts.BASE_SOUND_START_ALTERNATE)
 							{
 								sfx = "Base_Armed2";
-								interm = 0.55f;
+								interm = Consts.BASE_SOUND_INTERVAL_ALTERNATE;
 								lightp = 0.55f;
 							}
 							reactor.lastBeepedArmedNext = reactor.lastBeepedArmedElapsed + (interm * lightp);
@@ -1166,12 +1166,12 @@ namespace Telrerex.Game.Screens
 							Manager.Sound.PlaySfxCue(sfx, reactor.position, true);
 						}
 
-						if (reactor.armedLightElapsed < 0.15f)
+						if (reactor.armedLightElapsed < Consts.BASE_FLASH_LIMIT)
 						{
 							reactor.drawRectangle = this.baseArmedRect;
 
 							// Light
-							reactor.light.Intensity = 1f - (reactor.armedLightElapsed / 0.15f);
+							reactor.light.Intensity = 1f - (reactor.armedLightElapsed / Consts.BASE_FLASH_LIMIT);
 						}
 						else
 						{
@@ -1259,7 +1259,7 @@ namespace Telrerex.Game.Screens
 				if (kvp.Value.active && kvp.Value.team == Team.TeamA)
 				{
 					float distance = Vector2.Distance(this.player.position, kvp.Value.position);
-					float length = kvp.Value.secondHeartbeat ? 0.18f : Math.Max(0.27f, (distance * 0.6f / 192f));
+					float length = kvp.Value.secondHeartbeat ? Consts.SOUND_HEARTBEAT_INTERVAL_BETWEEN : Math.Max(Consts.SOUND_HEARTBEAT_INTERVAL_MIN, (distance * Consts.SOUND_HEARTBEAT_DISTANCE_TIME / Consts.SOUND_HEARTBEAT_DISTANCE_LENGTH));
 
 					kvp.Value.lastHeartbeat += Globals.Delta;
 					if (kvp.Value.lastHeartbeat >= length)
@@ -1334,7 +1334,7 @@ namespace Telrerex.Game.Screens
 		#endregion
 		#region Game - Floating Scores
 
-		private FloatingScore CreateScore(Vector2 position, String score, float lifeSpan, Color color, float horizontalOffset = 20.0f, float verticalOffset = 40.0f)
+		private FloatingScore CreateScore(Vector2 position, String score, float lifeSpan, Color color, float horizontalOffset = Consts.FSCORE_HORIZONTAL_OFFSET, float verticalOffset = Consts.FSCORE_VERTICAL_OFFSET)
 		{
 			BoundingRect restrain = new BoundingRect(this.camera.Bounds.X + 20, this.camera.Bounds.Y + 20, this.camera.Bounds.Width - 40, this.camera.Bounds.Height - 40);
 			Vector2 positionRestrained = new Vector2(MathHelper.Clamp(position.X, restrain.Left, restrain.Right), MathHelper.Clamp(position.Y, restrain.Top, restrain.Bottom));
@@ -1606,13 +1606,13 @@ namespace Telrerex.Game.Screens
 						new Emitter
 						{
 							BlendMode = EmitterBlendMode.Alpha,
-							Budget = 500,
-							Term = 0.18f,
+							Budget = Consts.WEAPON_PARTICLE_BUDGET,
+							Term = Consts.WEAPON_PARTICLE_TERM,
 							ReleaseQuantity = Math.Max(weapon.bulletSize - 1, 1),
-							ReleaseScale = new VariableFloat { Value = 24, Variation = 32 },
-							ReleaseSpeed = new VariableFloat { Value = 100, Variation = 300 },
+							ReleaseScale = new VariableFloat { Value = Consts.WEAPON_PARTICLE_SCALE_VALUE, Variation = Consts.WEAPON_PARTICLE_SCALE_VARIATION },
+							ReleaseSpeed = new VariableFloat { Value = Consts.WEAPON_PARTICLE_SPEED_VALUE, Variation = Consts.WEAPON_PARTICLE_SPEED_VARIATION },
 							ReleaseColour = new VariableFloat3 { Value = new Vector3(weapon.lightColor.R, weapon.lightColor.G, weapon.lightColor.B) / 255 },
-							ParticleTextureAssetName = "Particles/PixelBurst",
+							ParticleTextureAssetName = Consts.WEAPON_PARTICLE_TEXTURE,
 							Modifiers = new ModifierCollection
 							{
 								new OpacityFastFadeModifier(),
@@ -1802,7 +1802,7 @@ namespace Telrerex.Game.Screens
 							new Emitter
 							{
 								BlendMode = EmitterBlendMode.Additive,
-								Budget = 500,
+								Budget = Consts.SKILL_PARTICLE_BUDGET,
 								Term = 1f,
 								ReleaseQuantity = 1,
 								ReleaseScale = new VariableFloat { Value = 16, Variation = 64 },
@@ -1826,7 +1826,7 @@ namespace Telrerex.Game.Screens
 							new CircleEmitter
 							{
 								BlendMode = EmitterBlendMode.Additive,
-								Budget = 500,
+								Budget = Consts.SKILL_PARTICLE_BUDGET,
 								Radius = 32,
 								Term = 1f,
 								ReleaseQuantity = 1,
@@ -1849,7 +1849,7 @@ namespace Telrerex.Game.Screens
 							new CircleEmitter
 							{
 								BlendMode = EmitterBlendMode.Additive,
-								Budget = 500,
+								Budget = Consts.SKILL_PARTICLE_BUDGET,
 								Radius = 8,
 								Term = 1f,
 								ReleaseQuantity = 1,
@@ -1874,7 +1874,7 @@ namespace Telrerex.Game.Screens
 							new CircleEmitter
 							{
 								BlendMode = EmitterBlendMode.Additive,
-								Budget = 500,
+								Budget = Consts.SKILL_PARTICLE_BUDGET,
 								Radius = 32,
 								Term = 1f,
 								ReleaseQuantity = 1,
@@ -1897,7 +1897,7 @@ namespace Telrerex.Game.Screens
 							new CircleEmitter
 							{
 								BlendMode = EmitterBlendMode.Additive,
-								Budget = 500,
+								Budget = Consts.SKILL_PARTICLE_BUDGET,
 								Radius = 8,
 								Term = 1f,
 								ReleaseQuantity = 1,
@@ -1922,7 +1922,7 @@ namespace Telrerex.Game.Screens
 							new Emitter
 							{
 								BlendMode = EmitterBlendMode.Additive,
-								Budget = 500,
+								Budget = Consts.SKILL_PARTICLE_BUDGET,
 								Term = 0.5f,
 								MinimumTriggerPeriod = 0.295f,
 								ReleaseQuantity = 10,
@@ -2025,7 +2025,7 @@ namespace Telrerex.Game.Screens
 
 			this.network.QueueMelee();
 
-			this.meleeTime = 1f;
+			this.meleeTime = Consts.MELEE_WAIT_TIME;
 			this.meleeLocked = true;
 			this.meleeFreeShot = false;
 		}
@@ -2140,7 +2140,7 @@ namespace Telrerex.Game.Screens
 				return;
 
 			HashSet<Grenade> removal = new HashSet<Grenade>();
-			Byte factor = Globals.Delta > (1f / 60f) ? (Byte)4 : (Byte)2;
+			Byte factor = Globals.Delta > Consts.GAME_STEP ? (Byte)4 : (Byte)2;
 
 			foreach (Grenade grenade in this.grenades)
 			{
@@ -2256,7 +2256,7 @@ namespace Telrerex.Game.Screens
 			if (this.bullets.Count <= 0) return;
 
 			HashSet<Bullet> removal = new HashSet<Bullet>();
-			Byte factor = Globals.Delta > (1f / 60f) ? (Byte)4 : (Byte)2;
+			Byte factor = Globals.Delta > Consts.GAME_STEP ? Consts.BULLET_PHYSICS_REPEAT_AMOUNT : Consts.BULLET_PHYSICS_REPEAT_AMOUNT_MIN;
 
 			foreach (Bullet bullet in this.bullets)
 			{
@@ -2602,7 +2602,7 @@ namespace Telrerex.Game.Screens
 
 					this.crosshair.Hit();
 					Manager.Sound.PlaySfxCue("Hitmark", this.player.position);
-					this.floatingScores.Add(CreateScore(evt.exit, "-" + evt.damage, 0.7f, colorText * 0.8f));
+					this.floatingScores.Add(CreateScore(evt.exit, "-" + evt.damage, Consts.FSCORE_LIFESPAN_DAMAGE, colorText * 0.8f));
 				}
 				// Local player is the victim
 				else if (evt.victim == this.network.playerIndex)
@@ -2612,7 +2612,7 @@ namespace Telrerex.Game.Screens
 							this.network.players[evt.hitter].ActivateOverlay(false);
 
 					Manager.Sound.PlaySfxCue("Player_Hit", this.player.position);
-					this.floatingScores.Add(CreateScore(evt.exit, "-" + evt.damage, 0.7f, Color.OrangeRed * 0.8f));
+					this.floatingScores.Add(CreateScore(evt.exit, "-" + evt.damage, Consts.FSCORE_LIFESPAN_DAMAGE, Color.OrangeRed * 0.8f));
 				}
 
 				if (evt.remove)
@@ -3036,7 +3036,7 @@ namespace Telrerex.Game.Screens
 				EventStatsScore evt = EventStatsScore.Read(this.network.incoming);
 
 				ScoreType type = (ScoreType)evt.type;
-				float length = 1.5f;
+				float length = Consts.FSCORE_LIFESPAN_OBJECTIVE;
 				String message = "";
 				String soundString = "Score";
 
