@@ -135,12 +135,12 @@ namespace Telrerex.Game.Screens
                             value = value.Remove(value.Length - 1, 1);
                         }
                     }
-				    else if (value.Length <= 100)
+				    else if (value.Length <= Consts.CHAT_CHAR_LIMIT)
 				    {
                         value += currentChar.ToString().Replace("\n", "").Replace("\t", "").Replace("\r", "").Replace("\b", "").Replace("\\", "");
 					
-					    if (value.Length > 100)
-                            value = value.Substring(0, 100);
+					    if (value.Length > Consts.CHAT_CHAR_LIMIT)
+                            value = value.Substring(0, Consts.CHAT_CHAR_LIMIT);
 				    }
 			    }
 		    }

@@ -66,7 +66,7 @@ namespace Telrerex.Game.Screens
         public override void ReloadInterface()
         {
             primitiveBatch = new PrimitiveBatch(Manager.GraphicsDevice);
-            posY = Manager.Configuration.screenHeight - 100;
+            posY = Manager.Configuration.screenHeight - GRAPH_DRAW_Y;
         }
 
         public override void Update(GameTime gameTime)

@@ -135,7 +135,7 @@ namespace Telrerex.Game.Screens
 		public void ShowKillcam(Player playerWhoKilled, DeathCause cause, string str, byte weapon)
 		{
 			playerToFollow = playerWhoKilled;
-			timeElapsed = 3F;
+			timeElapsed = Consts.PLAYER_KILLCAM_TIME;
 
 			killedByLabel.Text = playerWhoKilled.index == screenDefault.network.playerIndex ? "You failed at life..." : "Killed by...";
 			playerNameLabel.Text = playerWhoKilled.name;

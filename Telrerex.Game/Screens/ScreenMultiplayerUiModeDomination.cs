@@ -131,7 +131,7 @@ namespace Telrerex.Game.Screens
                 if (capture.state == EntityCaptureState.Capturing || capture.state == EntityCaptureState.Neutralizing)
                 {
                     _flash += Globals.Delta;
-                    if (_flash >= 0.2f)
+                    if (_flash >= Consts.CAPTURE_FLASH_LIMIT)
                     {
                         visibleIcon = (!visibleIcon);
                         _flash = 0;
@@ -188,7 +188,7 @@ namespace Telrerex.Game.Screens
                 }
 
                 float dist = Vector2.Distance(screenDefault.camera.Position, capture.position);
-                float lng = 2000;
+                float lng = Consts.CAPTURE_SHOW_DISTANCE;
                 float opacity = (lng - dist) / lng;
 
                 if (capture.Intersects(screenDefault.player.rectF) && screenDefault.player.active)

@@ -183,7 +183,7 @@ namespace Telrerex.Game.Screens
 
             Vector2 weaponIconSize = new Vector2(32);
 
-            WeaponType lastType = (WeaponType)0;
+            WeaponType lastType = WeaponType.None;
 
             if (menuMain.items.Count > 0)
                 menuMain.RemoveItems(itemWeapons);

@@ -79,7 +79,7 @@ namespace Telrerex.Game.Screens
 				ChangeBoxBehindButton(70);
 			};
 			boxBehindButton = new Box(Globals.TextureBlank, 0f, 0f, buttonFocusSelect.Width, buttonFocusSelect.Height, new Color(16, 16, 16) * 0.85f);
-			labelFollowingName = new Label(Program.fontChat, "Following Nobody");
+			labelFollowingName = new Label(Program.fontChat, FOLLOWING_NOBODY);
 			labelFollowingStats = new Label(Program.fontChat, "");
 			ReloadInterface();
 			base.LoadContent();
@@ -364,7 +364,7 @@ namespace Telrerex.Game.Screens
 			if (player == null)
 			{
 				buttonFocusSelect.boxNormal = FOLLOWING_NOBODY_COLOR;
-				labelFollowingName.Text = "Following Nobody";
+				labelFollowingName.Text = FOLLOWING_NOBODY;
 				labelFollowingStats.Text = "";
 				return;
 			}
@@ -397,7 +397,7 @@ namespace Telrerex.Game.Screens
 			{
 				if (keyValuePair.Value.active && CheckIfPlayerCanFocus(keyValuePair.Value))
 				{
-					buttonPlayers.Add(new ButtonPlayer(keyValuePair.Key, keyValuePair.Value.name, keyValuePair.Value.kills, keyValuePair.Value.team, new Button(Globals.TextureBlank, Program.fontChat, string.Format("{0} {1}", keyValuePair.Value.name, (screenDefault.world.mode == GameMode.Deathmatch) ? "" : ("(" + keyValuePair.Value.team.ToString().Replace("Team", "") + ")")), new Vector2(buttonFocusCancel.X, buttonFocusCancel.Y), Vector2.Zero, 250, 32, true)
+					buttonPlayers.Add(new ButtonPlayer(keyValuePair.Key, keyValuePair.Value.name, keyValuePair.Value.kills, keyValuePair.Value.team, new Button(Globals.TextureBlank, Program.fontChat, string.Format("{0} {1}", keyValuePair.Value.name, (screenDefault.world.mode == GameMode.Deathmatch) ? "" : ("(" + keyValuePair.Value.team.ToString().Replace("Team", "") + ")")), new Vector2(buttonFocusCancel.X, buttonFocusCancel.Y), Vector2.Zero, FOLLOWING_BUTTON_WIDTH, FOLLOWING_BUTTON_HEIGHT, true)
 					{
 						boxNormal = keyValuePair.Value.drawNameColor * 0.2f
 					}));
