@@ -188,8 +188,8 @@ namespace Telrerex.Game.Screens
                 }
 
                 float dist = Vector2.Distance(screenDefault.camera.Position, capture.position);
-                float lng = Consts.CAPTURE_SHOW_DISTANCE;
-                float opacity = (lng - dist) / lng;
+                float max = Consts.CAPTURE_SHOW_DISTANCE;
+                float opacity = (max - dist) / max;
 
                 if (capture.Intersects(screenDefault.player.rectF) && screenDefault.player.active)
                 {
