@@ -130,7 +130,7 @@ namespace Telrerex.Game.Screens
 
 	    public void UpdateScores()
 	    {
-            boxes[2].Width = (int)(((float)screenDefault.scoresRound[0] / screenDefault.network.scoreLimit) * 75);
+            boxes[2].Width = (int)((screenDefault.scoresRound[0] / screenDefault.network.scoreLimit) * 75);
             boxes[3].Width = (int)(((float)screenDefault.scoresRound[1] / (float)Math.Max(1, screenDefault.world.entityReactors.Count)) * 75);
 
 	 	    boxes[2].Left = boxes[0].Right - 1 - boxes[2].Width;

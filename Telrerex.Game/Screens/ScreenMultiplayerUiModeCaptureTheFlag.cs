@@ -310,8 +310,8 @@ namespace Telrerex.Game.Screens
 
 		public void UpdateScores()
 		{
-			this.boxes[2].Width = (int)((float)this.screenDefault.scoresRound[0] / screenDefault.network.scoreLimit * 75);
-			this.boxes[3].Width = (int)((float)this.screenDefault.scoresRound[1] / screenDefault.network.scoreLimit * 75);
+			this.boxes[2].Width = (int)(this.screenDefault.scoresRound[0] / screenDefault.network.scoreLimit * 75);
+			this.boxes[3].Width = (int)(this.screenDefault.scoresRound[1] / screenDefault.network.scoreLimit * 75);
 			this.boxes[2].Left = this.boxes[0].Right - 1 - this.boxes[2].Width;
 			this.boxes[3].Left = this.boxes[1].Left + 1;
 		}
