@@ -368,7 +368,7 @@ namespace Telrerex.Game
                 }
             }
 
-            clientMain.SendMessage(outgoing, NetDeliveryMethod.ReliableOrdered, 1);
+            clientMain.SendMessage(outgoing, NetDeliveryMethod.ReliableOrdered, (int)MessageChannel.UpdateWorld);
 
             sendMovementNext = (1f / rateWorld);
             queueBullets.Clear();
@@ -384,7 +384,7 @@ namespace Telrerex.Game
             outgoing = clientMain.CreateMessage();
             outgoing.Write((byte)DataStatus.GameVoip);
             outgoing.Write(data);
-            clientMain.SendMessage(outgoing, NetDeliveryMethod.ReliableSequenced, 5);
+            clientMain.SendMessage(outgoing, NetDeliveryMethod.ReliableSequenced, (int)MessageChannel.UpdateVoip);
         }
 
         public void QueueBullet(Bullet bullet)
@@ -555,13 +555,13 @@ namespace Telrerex.Game
 
         public List<Light2D> ReturnPlayerLights()
         {
-            List<Light2D> fList = new List<Light2D>();
+            List<Light2D> flashlights = new List<Light2D>();
             foreach (KeyValuePair<byte, Player> player in players)
             {
-                fList.Add(player.Value.flashlight);
+                flashlights.Add(player.Value.flashlight);
             }
 
-            return fList;
+            return flashlights;
         }
         public Player PlayerConnected(byte index, long id, Texture2D texturePlayer, Texture2D textureLight)
         {

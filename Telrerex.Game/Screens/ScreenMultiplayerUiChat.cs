@@ -135,12 +135,12 @@ namespace Telrerex.Game.Screens
                             value = value.Remove(value.Length - 1, 1);
                         }
                     }
-				    else if (value.Length <= 100)
+				    else if (value.Length <= Consts.CHAT_CHAR_LIMIT)
 				    {
                         value += currentChar.ToString().Replace("\n", "").Replace("\t", "").Replace("\r", "").Replace("\b", "").Replace("\\", "");
 					
-					    if (value.Length > 100)
-                            value = value.Substring(0, 100);
+					    if (value.Length > Consts.CHAT_CHAR_LIMIT)
+                            value = value.Substring(0, Consts.CHAT_CHAR_LIMIT);
 				    }
 			    }
 		    }
@@ -265,7 +265,7 @@ namespace Telrerex.Game.Screens
                 float _nScaleLimit = _nScale * start;
                 float _hFinal = _nScaleLimit * _nScaleReverse;
 
-                this.boxScroll.Height = (int)Math.Round((double)_hSize, 0);
+                this.boxScroll.Height = (int)Math.Round(_hSize, 0);
                 this.boxScroll.Top = (int)MathHelper.Clamp(boxMain.Bottom - this.boxScroll.Height - _hFinal - 1, boxMain.Top + 1, boxMain.Bottom - this.boxScroll.Height - 1);
             }
             else

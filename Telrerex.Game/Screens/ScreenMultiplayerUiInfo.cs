@@ -275,19 +275,19 @@ namespace Telrerex.Game.Screens
 				int[] teamPlayerCount		= new int[4];
 				foreach (LabelPlayer player in players)
 				{
-					short first	= screenDefault.world.mode == GameMode.GunRace ? (short)0 : player.team;
-					if (first == -1)
+					short boxIndex	= screenDefault.world.mode == GameMode.GunRace ? (short)0 : player.team;
+					if (boxIndex == -1)
 						continue;
 
-					if (teamPlayerCount[first] > 7)
-						first++;
-					player.position	= new Vector2(boxes[first].Left, boxes[first].Top + PLAYER_SIZE * teamPlayerCount[first]);
+					if (teamPlayerCount[boxIndex] > 7)
+						boxIndex++;
+					player.position	= new Vector2(boxes[boxIndex].Left, boxes[boxIndex].Top + PLAYER_SIZE * teamPlayerCount[boxIndex]);
 					if (player.id == screenDefault.network.playerID)
 					{
 						boxCurrent.Rectangle.X	= (int)player.position.X;
 						boxCurrent.Rectangle.Y	= (int)player.position.Y;
 					}
-					teamPlayerCount[first]++;
+					teamPlayerCount[boxIndex]++;
 				}
 
 				if (screenDefault.world.mode != GameMode.Deathmatch && screenDefault.world.mode != GameMode.GunRace)
@@ -331,7 +331,7 @@ namespace Telrerex.Game.Screens
 
 					for (int boxID = boxIDSecond; boxID < boxIDCount; boxID++)
 					{
-						Team team	= (Team)(byte)(boxID - boxIDFirst);
+						Team team	= (Team)(boxID - boxIDFirst);
 						if (screenDefault.player.team == Telrerex.Engine.Team.Spectator)
 						{
 							switch (team)
@@ -353,7 +353,7 @@ namespace Telrerex.Game.Screens
 					endMatchTimeRemaining -= Globals.Delta;
 					if (endMatchTimeRemaining <= -1)
 						endMatchTimer	= false;
-					endMatch.Text		= string.Format(endMatchLine, Math.Truncate((double)endMatchTimeRemaining) + 1);
+					endMatch.Text		= string.Format(endMatchLine, Math.Truncate(endMatchTimeRemaining) + 1);
 					endMatch.Left		= (Manager.Configuration.screenWidth - endMatch.Width) / 2;
 				}
 			}

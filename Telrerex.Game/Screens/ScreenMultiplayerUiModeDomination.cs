@@ -131,7 +131,7 @@ namespace Telrerex.Game.Screens
                 if (capture.state == EntityCaptureState.Capturing || capture.state == EntityCaptureState.Neutralizing)
                 {
                     _flash += Globals.Delta;
-                    if (_flash >= 0.2f)
+                    if (_flash >= Consts.CAPTURE_FLASH_LIMIT)
                     {
                         visibleIcon = (!visibleIcon);
                         _flash = 0;
@@ -188,8 +188,8 @@ namespace Telrerex.Game.Screens
                 }
 
                 float dist = Vector2.Distance(screenDefault.camera.Position, capture.position);
-                float lng = 2000;
-                float opacity = (lng - dist) / lng;
+                float max = Consts.CAPTURE_SHOW_DISTANCE;
+                float opacity = (max - dist) / max;
 
                 if (capture.Intersects(screenDefault.player.rectF) && screenDefault.player.active)
                 {
@@ -316,12 +316,12 @@ namespace Telrerex.Game.Screens
 
             int i = 0;
             screenDefault.player.capture = null;
-            foreach (WorldCapture worlcapture in captures)
+            foreach (WorldCapture worldCapture in captures)
             {
-                worlcapture.Update(screenDefault, 
-                                   (screenDefault.player.team == worlcapture.capture.Team) ? 
+                worldCapture.Update(screenDefault, 
+                                   (screenDefault.player.team == worldCapture.capture.Team) ? 
                                                     capturePlayerOwn : capturePlayerNotOwn, 
-                                                    i, captures.Count, (!CheckOutBounds(worlcapture.capture)));
+                                                    i, captures.Count, (!CheckOutBounds(worldCapture.capture)));
                 i++;
             }
 
@@ -334,15 +334,15 @@ namespace Telrerex.Game.Screens
 
             if (!screenDefault.screenSpawn.Updating || screenDefault.screenSpawn.IsSpectatorModeOpen)
             {
-                foreach (WorldCapture worlcapture in captures)
+                foreach (WorldCapture worldCapture in captures)
                 {
-                    worlcapture.DrawWorld(Manager.Batch, screenDefault.textureIcons, screenDefault.camera.Zoom);
+                    worldCapture.DrawWorld(Manager.Batch, screenDefault.textureIcons, screenDefault.camera.Zoom);
                 }
             }
             
-            foreach (WorldCapture worlcapture in captures)
+            foreach (WorldCapture worldCapture in captures)
             {
-                worlcapture.DrawHud(Manager.Batch, screenDefault.textureIcons);
+                worldCapture.DrawHud(Manager.Batch, screenDefault.textureIcons);
             }
 
             foreach (Box b in boxes)
@@ -365,26 +365,26 @@ namespace Telrerex.Game.Screens
 
         public void UpdateScores()
         {
-            boxes[2].Width = (int)((screenDefault.scoresRound[0] / (float)screenDefault.network.scoreLimit) * 75);
-            boxes[3].Width = (int)((screenDefault.scoresRound[1] / (float)screenDefault.network.scoreLimit) * 75);
+            boxes[2].Width = (int)((screenDefault.scoresRound[0] / screenDefault.network.scoreLimit) * 75);
+            boxes[3].Width = (int)((screenDefault.scoresRound[1] / screenDefault.network.scoreLimit) * 75);
             boxes[2].Left = boxes[0].Right - 1 - boxes[2].Width;
             boxes[3].Left = boxes[1].Left + 1;
         }
 
         public void DrawMinimap(float zoom)
         {
-            foreach (WorldCapture worlcapture in captures)
+            foreach (WorldCapture worldCapture in captures)
             {
-                worlcapture.DrawMinimap(Manager.Batch, screenDefault.textureIcons, zoom);
+                worldCapture.DrawMinimap(Manager.Batch, screenDefault.textureIcons, zoom);
             }
         }
 
         public void DrawMinimap(BoundingRect worldBounds, float zoom)
         {
-            foreach (WorldCapture worlcapture in captures)
+            foreach (WorldCapture worldCapture in captures)
             {
-                if (worldBounds.Intersects(worlcapture.capture.Rectangle))
-                    worlcapture.DrawMinimap(Manager.Batch, screenDefault.textureIcons, zoom);
+                if (worldBounds.Intersects(worldCapture.capture.Rectangle))
+                    worldCapture.DrawMinimap(Manager.Batch, screenDefault.textureIcons, zoom);
             }
         }
     }

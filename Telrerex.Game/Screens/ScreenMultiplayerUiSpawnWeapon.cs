@@ -183,7 +183,7 @@ namespace Telrerex.Game.Screens
 
             Vector2 weaponIconSize = new Vector2(32);
 
-            WeaponType lastType = (WeaponType)0;
+            WeaponType lastType = WeaponType.None;
 
             if (menuMain.items.Count > 0)
                 menuMain.RemoveItems(itemWeapons);
@@ -197,18 +197,18 @@ namespace Telrerex.Game.Screens
                     var item = new MenuInfoItem(weapon.name, " ", new Action<MenuItem>(obj =>
                     {
                         MenuInfoItem iitem = (MenuInfoItem)obj;
-                        Weapon weapon_c = (Weapon)iitem.tag;
+                        Weapon chosenWeapon = (Weapon)iitem.tag;
 
                         iitem.enabled = false;
 
                         byte weaponPrimary = screenDefault.player.weaponPrimary, weaponSecondary = screenDefault.player.weaponSecondary, grenade = screenDefault.player.grenade, skill = screenDefault.player.skill;
 
                         if (currentSlot == WeaponSlot.Secondary)
-                            weaponSecondary = weapon_c.gID;
+                            weaponSecondary = chosenWeapon.gID;
                         else if (currentSlot == WeaponSlot.Primary)
-                            weaponPrimary = weapon_c.gID;
+                            weaponPrimary = chosenWeapon.gID;
                         else if (currentSlot == WeaponSlot.Grenade)
-                            grenade = weapon_c.gID;
+                            grenade = chosenWeapon.gID;
 
                         screenDefault.network.SendEquipmentRequest(weaponPrimary, weaponSecondary, grenade, skill);
                     }))
@@ -252,32 +252,32 @@ namespace Telrerex.Game.Screens
                 case WeaponSlot.Primary:
                     foreach (var kvp in screenDefault.network.players)
                     {
-                        playerCount[(int)kvp.Value.weaponPrimary]++;
+                        playerCount[kvp.Value.weaponPrimary]++;
                         if (kvp.Value.team == screenDefault.player.team)
-                            playerCountTeam[(int)kvp.Value.weaponPrimary]++;
+                            playerCountTeam[kvp.Value.weaponPrimary]++;
                     }
-                    playerCount[(int)screenDefault.player.weaponPrimary]++;
-                    playerCountTeam[(int)screenDefault.player.weaponPrimary]++;
+                    playerCount[screenDefault.player.weaponPrimary]++;
+                    playerCountTeam[screenDefault.player.weaponPrimary]++;
                     break;
                 case WeaponSlot.Secondary:
                     foreach (var kvp in screenDefault.network.players)
                     {
-                        playerCount[(int)kvp.Value.weaponSecondary]++;
+                        playerCount[kvp.Value.weaponSecondary]++;
                         if (kvp.Value.team == screenDefault.player.team)
-                            playerCountTeam[(int)kvp.Value.weaponSecondary]++;
+                            playerCountTeam[kvp.Value.weaponSecondary]++;
                     }
-                    playerCount[(int)screenDefault.player.weaponSecondary]++;
-                    playerCountTeam[(int)screenDefault.player.weaponSecondary]++;
+                    playerCount[screenDefault.player.weaponSecondary]++;
+                    playerCountTeam[screenDefault.player.weaponSecondary]++;
                     break;
                 case WeaponSlot.Grenade:
                     foreach (var kvp in screenDefault.network.players)
                     {
-                        playerCount[(int)kvp.Value.grenade]++;
+                        playerCount[kvp.Value.grenade]++;
                         if (kvp.Value.team == screenDefault.player.team)
-                            playerCountTeam[(int)kvp.Value.grenade]++;
+                            playerCountTeam[kvp.Value.grenade]++;
                     }
-                    playerCount[(int)screenDefault.player.grenade]++;
-                    playerCountTeam[(int)screenDefault.player.grenade]++;
+                    playerCount[screenDefault.player.grenade]++;
+                    playerCountTeam[screenDefault.player.grenade]++;
                     break;
             }
 
@@ -315,7 +315,7 @@ namespace Telrerex.Game.Screens
                             description.Top = menuMain.TitleBottom;
                         }
 
-                        iitem.Info = String.Format("{0} player{1} using {2}", playerCount[(int)weapon.gID], (playerCount[(int)weapon.gID] == 1 ? "" : "s"), (screenDefault.world.mode != GameMode.Deathmatch ? String.Format("(on team: {0})", playerCountTeam[(int)weapon.gID]) : ""));
+                        iitem.Info = String.Format("{0} player{1} using {2}", playerCount[weapon.gID], (playerCount[weapon.gID] == 1 ? "" : "s"), (screenDefault.world.mode != GameMode.Deathmatch ? String.Format("(on team: {0})", playerCountTeam[weapon.gID]) : ""));
 
                         iitem.enabled = !isCurrent && weapon.enabled;
                     }

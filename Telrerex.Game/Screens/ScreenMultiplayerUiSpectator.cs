@@ -49,7 +49,7 @@ namespace Telrerex.Game.Screens
 
 		private Player focusedPlayerObject;
 
-		private List<ScreenMultiplayerUiSpectator.ButtonPlayer> buttonPlayers;
+		private List<ButtonPlayer> buttonPlayers;
 
 		private int buttonPlayersCurrent;
 
@@ -62,7 +62,7 @@ namespace Telrerex.Game.Screens
 		{
 			CanFocus = true;
 			boxMain = new Box(Globals.TextureBlank, 0f, 0f, 456f, 100f, Color.Black * 0.8f);
-			boxMain.Center((float)Manager.Configuration.screenWidth, (float)((Manager.Configuration.screenHeight - 50) * 2));
+			boxMain.Center(Manager.Configuration.screenWidth, (Manager.Configuration.screenHeight - 50) * 2);
 			buttonQuit = new Button(Globals.TextureBlank, Program.fontSubtitle, "Back", Vector2.Zero, Vector2.Zero, 110, 70, true);
 			buttonFocusPrev = new Button(Globals.TextureBlank, Program.fontSubtitle, "<", Vector2.Zero, Vector2.Zero, 25, 70, true);
 			buttonFocusNext = new Button(Globals.TextureBlank, Program.fontSubtitle, ">", Vector2.Zero, Vector2.Zero, 25, 70, true);
@@ -78,8 +78,8 @@ namespace Telrerex.Game.Screens
 				listingPlayers = false;
 				ChangeBoxBehindButton(70);
 			};
-			boxBehindButton = new Box(Globals.TextureBlank, 0f, 0f, (float)buttonFocusSelect.Width, (float)buttonFocusSelect.Height, new Color(16, 16, 16) * 0.85f);
-			labelFollowingName = new Label(Program.fontChat, "Following Nobody");
+			boxBehindButton = new Box(Globals.TextureBlank, 0f, 0f, buttonFocusSelect.Width, buttonFocusSelect.Height, new Color(16, 16, 16) * 0.85f);
+			labelFollowingName = new Label(Program.fontChat, FOLLOWING_NOBODY);
 			labelFollowingStats = new Label(Program.fontChat, "");
 			ReloadInterface();
 			base.LoadContent();
@@ -88,14 +88,14 @@ namespace Telrerex.Game.Screens
 
 		public override void ReloadInterface()
 		{
-			boxMain.Center((float)Manager.Configuration.screenWidth, (float)((Manager.Configuration.screenHeight - 70) * 2));
+			boxMain.Center(Manager.Configuration.screenWidth, (Manager.Configuration.screenHeight - 70) * 2);
 			buttonQuit.Position = new Vector2(boxMain.Right - 125f, boxMain.Top + 15f);
 			buttonFocusPrev.Position = new Vector2(boxMain.Left + 15f, boxMain.Top + 15f);
-			buttonFocusSelect.Position = new Vector2((float)(buttonFocusPrev.Right + 1), (float)buttonFocusPrev.Y);
-			buttonFocusCancel.Position = new Vector2((float)(buttonFocusPrev.Right + 1), (float)buttonFocusPrev.Y);
-			buttonFocusNext.Position = new Vector2((float)(buttonFocusSelect.Right + 1), (float)buttonFocusPrev.Y);
-			boxBehindButton.Position = new Vector2((float)buttonFocusSelect.X, (float)buttonFocusSelect.Y);
-			labelFollowingName.Position = new Vector2((float)(buttonFocusSelect.X + 10), (float)(buttonFocusSelect.Y + 11));
+			buttonFocusSelect.Position = new Vector2(buttonFocusPrev.Right + 1, buttonFocusPrev.Y);
+			buttonFocusCancel.Position = new Vector2(buttonFocusPrev.Right + 1, buttonFocusPrev.Y);
+			buttonFocusNext.Position = new Vector2(buttonFocusSelect.Right + 1, buttonFocusPrev.Y);
+			boxBehindButton.Position = new Vector2(buttonFocusSelect.X, buttonFocusSelect.Y);
+			labelFollowingName.Position = new Vector2(buttonFocusSelect.X + 10, buttonFocusSelect.Y + 11);
 			labelFollowingStats.Position = new Vector2(labelFollowingName.Left, labelFollowingName.Bottom);
 			buttonPlayersCurrent = -1;
 			buttonFocusCancel.TriggerClick();
@@ -147,100 +147,67 @@ namespace Telrerex.Game.Screens
 				Group.CloseLast(true);
 				return;
 			}
-			if (Manager.Input.KeyPressed(new Keys[]
-			{
-				Manager.Configuration.KEY_SPECTATOR_HIDE
-			}))
+			if (Manager.Input.KeyPressed(Manager.Configuration.KEY_SPECTATOR_HIDE))
 			{
 				overrideVisible = !overrideVisible;
 			}
 			if (screenDefault.network.spectator == SpectatorMode.Enabled || screenDefault.player.team == Team.Spectator)
 			{
-				Vector2 vector = Vector2.Zero;
+				Vector2 movement = Vector2.Zero;
 				Vector2 position = screenDefault.camera.Position;
-				float num = Globals.ReturnFixed(5f);
-				if (Manager.Input.KeyDown(new Keys[]
+				float speed = Globals.ReturnFixed(5f);
+				if (Manager.Input.KeyDown(Manager.Configuration.KEY_WALK_UP))
 				{
-					Manager.Configuration.KEY_WALK_UP
-				}))
-				{
-					vector.Y -= num;
+					movement.Y -= speed;
 				}
-				if (Manager.Input.KeyDown(new Keys[]
+				if (Manager.Input.KeyDown(Manager.Configuration.KEY_WALK_DOWN))
 				{
-					Manager.Configuration.KEY_WALK_DOWN
-				}))
-				{
-					vector.Y += num;
+					movement.Y += speed;
 				}
-				if (Manager.Input.KeyDown(new Keys[]
+				if (Manager.Input.KeyDown(Manager.Configuration.KEY_WALK_LEFT))
 				{
-					Manager.Configuration.KEY_WALK_LEFT
-				}))
-				{
-					vector.X -= num;
+					movement.X -= speed;
 				}
-				if (Manager.Input.KeyDown(new Keys[]
+				if (Manager.Input.KeyDown(Manager.Configuration.KEY_WALK_RIGHT))
 				{
-					Manager.Configuration.KEY_WALK_RIGHT
-				}))
-				{
-					vector.X += num;
+					movement.X += speed;
 				}
-				if (Manager.Input.KeyDown(new Keys[]
+				if (Manager.Input.KeyDown(Manager.Configuration.KEY_SKILL))
 				{
-					Manager.Configuration.KEY_SKILL
-				}))
-				{
-					vector *= 2f;
+					movement *= 2f;
 				}
-				if (vector != Vector2.Zero)
+				if (movement != Vector2.Zero)
 				{
-					position += vector;
-					position.X = MathHelper.Clamp(position.X, 0f, (float)screenDefault.world.chunkWorldRect.Right);
-					position.Y = MathHelper.Clamp(position.Y, 0f, (float)screenDefault.world.chunkWorldRect.Bottom);
+					position += movement;
+					position.X = MathHelper.Clamp(position.X, 0f, screenDefault.world.chunkWorldRect.Right);
+					position.Y = MathHelper.Clamp(position.Y, 0f, screenDefault.world.chunkWorldRect.Bottom);
 					screenDefault.camera.Position = position;
 					DisableFollow();
 				}
-				float num2 = 0f;
-				if (Manager.Input.KeyPressed(new Keys[]
+				float zoom = 0f;
+				if (Manager.Input.KeyPressed(Manager.Configuration.KEY_SPECTATOR_ZOOM_NORMAL))
 				{
-					Manager.Configuration.KEY_SPECTATOR_ZOOM_NORMAL
-				}))
-				{
-					num2 = 0f;
+					zoom = 0f;
 					screenDefault.camera.ZoomRes = 1f;
 				}
-				else if (Manager.Input.KeyDown(new Keys[]
+				else if (Manager.Input.KeyDown(Manager.Configuration.KEY_SPECTATOR_ZOOM_IN))
 				{
-					Manager.Configuration.KEY_SPECTATOR_ZOOM_IN
-				}))
-				{
-					num2 += 0.01f;
+					zoom += 0.01f;
 				}
-				else if (Manager.Input.KeyDown(new Keys[]
+				else if (Manager.Input.KeyDown(Manager.Configuration.KEY_SPECTATOR_ZOOM_OUT))
 				{
-					Manager.Configuration.KEY_SPECTATOR_ZOOM_OUT
-				}))
-				{
-					num2 -= 0.01f;
+					zoom -= 0.01f;
 				}
-				if (num2 != 0f)
+				if (zoom != 0f)
 				{
-					screenDefault.camera.ZoomRes = MathHelper.Clamp(screenDefault.camera.ZoomRes + Globals.ReturnFixed(num2), 0.1f, 5f);
+					screenDefault.camera.ZoomRes = MathHelper.Clamp(screenDefault.camera.ZoomRes + Globals.ReturnFixed(zoom), 0.1f, 5f);
 				}
 			}
-			if (buttonFocusPrev.Clicked(Manager.Input, Manager.Input.KeyPressed(new Keys[]
-			{
-				Manager.Configuration.KEY_OPTION_LEFT
-			})))
+			if (buttonFocusPrev.Clicked(Manager.Input, Manager.Input.KeyPressed(Manager.Configuration.KEY_OPTION_LEFT)))
 			{
 				GoToPlayer(focusedPlayerIndex, true);
 			}
-			else if (buttonFocusNext.Clicked(Manager.Input, Manager.Input.KeyPressed(new Keys[]
-			{
-				Manager.Configuration.KEY_OPTION_RIGHT
-			})))
+			else if (buttonFocusNext.Clicked(Manager.Input, Manager.Input.KeyPressed(Manager.Configuration.KEY_OPTION_RIGHT)))
 			{
 				GoToPlayer(focusedPlayerIndex, false);
 			}
@@ -257,17 +224,11 @@ namespace Telrerex.Game.Screens
 			{
 				return;
 			}
-			if (Manager.Input.KeyPressed(new Keys[]
-			{
-				Manager.Configuration.KEY_OPTION_DOWN
-			}))
+			if (Manager.Input.KeyPressed(Manager.Configuration.KEY_OPTION_DOWN))
 			{
 				buttonPlayersCurrent = ((buttonPlayersCurrent > 0) ? (buttonPlayersCurrent - 1) : (buttonPlayers.Count - 1));
 			}
-			else if (Manager.Input.KeyPressed(new Keys[]
-			{
-				Manager.Configuration.KEY_OPTION_UP
-			}))
+			else if (Manager.Input.KeyPressed(Manager.Configuration.KEY_OPTION_UP))
 			{
 				buttonPlayersCurrent = ((buttonPlayersCurrent < buttonPlayers.Count - 1) ? (buttonPlayersCurrent + 1) : 0);
 			}
@@ -275,20 +236,17 @@ namespace Telrerex.Game.Screens
 			{
 				buttonPlayersCurrent = -1;
 			}
-			int num = 0;
-			foreach (ScreenMultiplayerUiSpectator.ButtonPlayer buttonPlayer in buttonPlayers)
+			int index = 0;
+			foreach (ButtonPlayer buttonPlayer in buttonPlayers)
 			{
-				if (buttonPlayer.button.Clicked(Manager.Input, Manager.Input.KeyPressed(new Keys[]
-				{
-					Manager.Configuration.KEY_OPTION_CONFIRM
-				}) && buttonPlayersCurrent == num))
+				if (buttonPlayer.button.Clicked(Manager.Input, Manager.Input.KeyPressed(Manager.Configuration.KEY_OPTION_CONFIRM) && buttonPlayersCurrent == index))
 				{
 					buttonFocusCancel.TriggerClick();
 					GoToPlayer(buttonPlayer.index);
 					return;
 				}
-				buttonPlayer.Hover(Manager.Input, buttonPlayersCurrent == num);
-				num++;
+				buttonPlayer.Hover(Manager.Input, buttonPlayersCurrent == index);
+				index++;
 			}
 			if (buttonFocusCancelFull.Clicked(Manager.Input, false))
 			{
@@ -307,7 +265,7 @@ namespace Telrerex.Game.Screens
 			if (listingPlayers)
 			{
 				buttonFocusCancel.Draw(Manager.Batch);
-				foreach (ScreenMultiplayerUiSpectator.ButtonPlayer buttonPlayer in buttonPlayers)
+				foreach (ButtonPlayer buttonPlayer in buttonPlayers)
 				{
 					buttonPlayer.button.Draw(Manager.Batch);
 				}
@@ -353,32 +311,32 @@ namespace Telrerex.Game.Screens
 				hasPlayerFocus = true;
 				return;
 			}
-			int num = activePlayerIndexes.FindIndex((byte id) => id == current);
-			if (num == -1)
+			int index = activePlayerIndexes.FindIndex((byte id) => id == current);
+			if (index == -1)
 			{
 				DisableFollow();
 				return;
 			}
 			if (previous)
 			{
-				if (num > 0)
+				if (index > 0)
 				{
-					num--;
+					index--;
 				}
 				else
 				{
-					num = activePlayerIndexes.Count - 1;
+					index = activePlayerIndexes.Count - 1;
 				}
 			}
-			else if (num < activePlayerIndexes.Count - 1)
+			else if (index < activePlayerIndexes.Count - 1)
 			{
-				num++;
+				index++;
 			}
 			else
 			{
-				num = 0;
+				index = 0;
 			}
-			focusedPlayerIndex = activePlayerIndexes[num];
+			focusedPlayerIndex = activePlayerIndexes[index];
 			focusedPlayerObject = screenDefault.network.players[focusedPlayerIndex];
 			hasPlayerFocus = true;
 		}
@@ -390,13 +348,13 @@ namespace Telrerex.Game.Screens
 			{
 				return;
 			}
-			int num = activePlayerIndexes.FindIndex((byte id) => id == current);
-			if (num == -1)
+			int index = activePlayerIndexes.FindIndex((byte id) => id == current);
+			if (index == -1)
 			{
 				DisableFollow();
 				return;
 			}
-			focusedPlayerIndex = activePlayerIndexes[num];
+			focusedPlayerIndex = activePlayerIndexes[index];
 			focusedPlayerObject = screenDefault.network.players[focusedPlayerIndex];
 			hasPlayerFocus = true;
 		}
@@ -406,15 +364,13 @@ namespace Telrerex.Game.Screens
 			if (player == null)
 			{
 				buttonFocusSelect.boxNormal = FOLLOWING_NOBODY_COLOR;
-				labelFollowingName.Text = "Following Nobody";
+				labelFollowingName.Text = FOLLOWING_NOBODY;
 				labelFollowingStats.Text = "";
 				return;
 			}
 			buttonFocusSelect.boxNormal = player.drawNameColor * 0.2f;
-			string text = string.Format("{0} {1}", player.name, (screenDefault.world.mode == GameMode.Deathmatch) ? "" : ("(" + player.team.ToString().Replace("Team", "") + ")"));
-			string text2 = string.Format("Health: {0}%\nK/D: {1}/{2}", player.health, player.kills, player.deaths);
-			labelFollowingName.Text = text;
-			labelFollowingStats.Text = text2;
+			labelFollowingName.Text = string.Format("{0} {1}", player.name, (screenDefault.world.mode == GameMode.Deathmatch) ? "" : ("(" + player.team.ToString().Replace("Team", "") + ")"));
+			labelFollowingStats.Text = string.Format("Health: {0}%\nK/D: {1}/{2}", player.health, player.kills, player.deaths);
 		}
 
 		public void DisableFollow()
@@ -436,12 +392,12 @@ namespace Telrerex.Game.Screens
 
 		public void CreatePlayerButtonList()
 		{
-			buttonPlayers = new List<ScreenMultiplayerUiSpectator.ButtonPlayer>();
+			buttonPlayers = new List<ButtonPlayer>();
 			foreach (KeyValuePair<byte, Player> keyValuePair in screenDefault.network.players)
 			{
 				if (keyValuePair.Value.active && CheckIfPlayerCanFocus(keyValuePair.Value))
 				{
-					buttonPlayers.Add(new ScreenMultiplayerUiSpectator.ButtonPlayer(keyValuePair.Key, keyValuePair.Value.name, keyValuePair.Value.kills, keyValuePair.Value.team, new Button(Globals.TextureBlank, Program.fontChat, string.Format("{0} {1}", keyValuePair.Value.name, (screenDefault.world.mode == GameMode.Deathmatch) ? "" : ("(" + keyValuePair.Value.team.ToString().Replace("Team", "") + ")")), new Vector2((float)buttonFocusCancel.X, (float)buttonFocusCancel.Y), Vector2.Zero, 250, 32, true)
+					buttonPlayers.Add(new ButtonPlayer(keyValuePair.Key, keyValuePair.Value.name, keyValuePair.Value.kills, keyValuePair.Value.team, new Button(Globals.TextureBlank, Program.fontChat, string.Format("{0} {1}", keyValuePair.Value.name, (screenDefault.world.mode == GameMode.Deathmatch) ? "" : ("(" + keyValuePair.Value.team.ToString().Replace("Team", "") + ")")), new Vector2(buttonFocusCancel.X, buttonFocusCancel.Y), Vector2.Zero, FOLLOWING_BUTTON_WIDTH, FOLLOWING_BUTTON_HEIGHT, true)
 					{
 						boxNormal = keyValuePair.Value.drawNameColor * 0.2f
 					}));
@@ -449,28 +405,27 @@ namespace Telrerex.Game.Screens
 			}
 			if (buttonPlayers.Count > 0)
 			{
-				int num = 0;
-				buttonPlayers = buttonPlayers.OrderBy((ScreenMultiplayerUiSpectator.ButtonPlayer p) => p.name).ToList();
-				buttonPlayers = buttonPlayers.OrderByDescending((ScreenMultiplayerUiSpectator.ButtonPlayer p) => p.kills).ToList();
-				buttonPlayers = buttonPlayers.OrderBy((ScreenMultiplayerUiSpectator.ButtonPlayer p) => p.team).ToList();
-				using (List<ScreenMultiplayerUiSpectator.ButtonPlayer>.Enumerator enumerator2 = buttonPlayers.GetEnumerator())
+				int index = 0;
+				buttonPlayers = buttonPlayers.OrderBy((ButtonPlayer p) => p.name).ToList();
+				buttonPlayers = buttonPlayers.OrderByDescending((ButtonPlayer p) => p.kills).ToList();
+				buttonPlayers = buttonPlayers.OrderBy((ButtonPlayer p) => p.team).ToList();
+				using (List<ButtonPlayer>.Enumerator enumerator = buttonPlayers.GetEnumerator())
 				{
-					while (enumerator2.MoveNext())
+					while (enumerator.MoveNext())
 					{
-						ScreenMultiplayerUiSpectator.ButtonPlayer buttonPlayer = enumerator2.Current;
-						buttonPlayer.button.Y -= (num + 1) * 33;
-						num++;
+						ButtonPlayer buttonPlayer = enumerator.Current;
+						buttonPlayer.button.Y -= (index + 1) * 33;
+						index++;
 					}
 				}
 			}
-			int num2 = 33 * buttonPlayers.Count + 71;
-			ChangeBoxBehindButton((buttonPlayers.Count > 0) ? num2 : 70);
+			ChangeBoxBehindButton((buttonPlayers.Count > 0) ? (33 * buttonPlayers.Count + 71) : 70);
 		}
 
 		public void ChangeBoxBehindButton(int height = 70)
 		{
-			boxBehindButton.Height = (float)height;
-			boxBehindButton.Bottom = (float)buttonFocusSelect.Bottom;
+			boxBehindButton.Height = height;
+			boxBehindButton.Bottom = buttonFocusSelect.Bottom;
 		}
 
 		private class ButtonPlayer
