@@ -29,10 +29,10 @@ namespace Telrerex.Game.Screens
 
             menuMain = new Menu(Manager, "Change Team", false);
             menuMain.cancelKey = Manager.Configuration.KEY_OPTION_CANCEL;
-            menuMain.cancelItem = new MenuStandardItem("Back", new Action(() =>
+            menuMain.cancelItem = new MenuStandardItem("Back", () =>
             {
                 Group.CloseLast(true);
-            }))
+            })
             {
                 paddingVertical = 20,
                 tip = "Goes back to the previous screen.",

@@ -157,10 +157,10 @@ namespace Telrerex.Game.Screens
 
             menuMain = new Menu(Manager, "Change " + currentSlot.ToString() + (currentSlot == WeaponSlot.Grenade ? "" : " Weapon"), false) { styleWidth = 300 };
             menuMain.cancelKey = Manager.Configuration.KEY_OPTION_CANCEL;
-            menuMain.cancelItem = new MenuStandardItem("Back", new Action(() =>
+            menuMain.cancelItem = new MenuStandardItem("Back", () =>
             {
                 Group.CloseLast(true);
-            }))
+            })
             {
                 paddingVertical = 20,
                 tip = "Goes back to the previous screen.",

@@ -409,14 +409,10 @@ namespace Telrerex.Game.Screens
 				buttonPlayers = buttonPlayers.OrderBy((ButtonPlayer p) => p.name).ToList();
 				buttonPlayers = buttonPlayers.OrderByDescending((ButtonPlayer p) => p.kills).ToList();
 				buttonPlayers = buttonPlayers.OrderBy((ButtonPlayer p) => p.team).ToList();
-				using (List<ButtonPlayer>.Enumerator enumerator = buttonPlayers.GetEnumerator())
+				foreach (ButtonPlayer buttonPlayer in buttonPlayers)
 				{
-					while (enumerator.MoveNext())
-					{
-						ButtonPlayer buttonPlayer = enumerator.Current;
-						buttonPlayer.button.Y -= (index + 1) * 33;
-						index++;
-					}
+					buttonPlayer.button.Y -= (index + 1) * 33;
+					index++;
 				}
 			}
 			ChangeBoxBehindButton((buttonPlayers.Count > 0) ? (33 * buttonPlayers.Count + 71) : 70);
