@@ -320,7 +320,7 @@ namespace Telrerex.Engine.Server
 
             try
             {
-                serverConfig = new NetPeerConfiguration(string.Concat("Telrerex", "_v", Constants.Version.ToString()));
+                serverConfig = new NetPeerConfiguration("Telrerex_v" + Constants.Version);
                 serverConfig.EnableMessageType(NetIncomingMessageType.DiscoveryRequest);
                 serverConfig.EnableMessageType(NetIncomingMessageType.UnconnectedData);
                 serverConfig.Port = config.serverPort;
