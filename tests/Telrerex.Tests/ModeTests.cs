@@ -92,7 +92,7 @@ namespace Telrerex.Tests
                 EventStatsPlayer before = alice.stats[alice.network.playerIndex];
                 Vector2 victim = match.host.players.Values.Single(p => p.name == "Bob").position;
 
-                match.Pump(() => { alice.Shoot(victim, alice.stats[alice.network.playerIndex].wPrimaryO); return alice.stats[alice.network.playerIndex].level > before.level; });
+                match.Pump(() => { alice.Shoot(victim, alice.stats[alice.network.playerIndex].wPrimaryO); return alice.stats[alice.network.playerIndex].level > before.level && bob.scoresRound.Count > 0 && bob.scoresRound[0] > before.level; });
 
                 EventStatsPlayer after = alice.stats[alice.network.playerIndex];
                 Assert.Equal(before.level + 1, after.level);
